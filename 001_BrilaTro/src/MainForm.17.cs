@@ -17,7 +17,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using BrilaTro.Models;
 using BrilaTro.Services;
 using BrilaTro.Forms;
-using BrilaTro.Tools;
 
 namespace BrilaTro
 {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using BrilaTro.Forms;
-using BrilaTro.Infrastructure;
 using BrilaTro.Services;
 using Services = BrilaTro.Services;
 using Microsoft.Web.WebView2.Core;

@@ -2,7 +2,6 @@ using DevExpress.Utils;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using FastReport;
-using Inpos.ExternalSale;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
 using BrilaTro.Forms;
@@ -557,7 +556,7 @@ namespace BrilaTro
         /// <summary>
         /// Windows 7 is version 6.1; any 6.x with minor ≤ 1, or major &lt; 6, counts as older.
         /// </summary>
-        private static readonly bool IsWindows7OrOlder = Environment.OSVersion.Platform == PlatformID.Win32NT
+        private readonly bool IsWindows7OrOlder = Environment.OSVersion.Platform == PlatformID.Win32NT
             && (Environment.OSVersion.Version.Major < 6
                 || (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor <= 1));
 

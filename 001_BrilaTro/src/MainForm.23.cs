@@ -24,7 +24,6 @@ using DevExpress.XtraTab;
 using BrilaTro.Data;
 using BrilaTro.Models;
 using BrilaTro.Services;
-using BrilaTro.Views;
 
 namespace BrilaTro
 {

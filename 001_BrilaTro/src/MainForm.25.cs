@@ -12,7 +12,6 @@ using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraLayout;
 using DevExpress.Utils;
 using BrilaTro.Forms;
-using BrilaTro.Printing;
 using BrilaTro.Services;
 
 namespace BrilaTro

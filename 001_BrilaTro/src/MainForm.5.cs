@@ -9,16 +9,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using BrilaTro.Controls;
-using BrilaTro.Dialogs;
-using BrilaTro.Logic;
 using BrilaTro.Models;
-using BrilaTro.Pos;
 using BrilaTro.Services;
-using BrilaTro.App.Logic;
-using BrilaTro.App.Services;
-using BrilaTro.Features;
-using BrilaTro.TUI;
-using BrilaTro.Panels;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -28,8 +20,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Windows.Forms;
-using PosKeyboardInputMode = BrilaTro.Pos.PosKeyboardInputMode;
-using PosPaymentKind = BrilaTro.Pos.PosPaymentKind;
 
 namespace BrilaTro
 {

@@ -32,7 +32,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
-using ProductionPosApp.Services;
 using Dapper;
 
 namespace BrilaTro

@@ -21,7 +21,6 @@ using DevExpress.XtraGrid.Views.Layout;
 using DevExpress.XtraGrid.Views.Layout.ViewInfo;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid.Localization;
-using BrilaTro.DataAccess;
 using BrilaTro.Services;
 using System.ComponentModel;
 using System.Threading;

@@ -12,12 +12,10 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using FastReport;
 using FastReport.Design;
-using Inpos.Ext.Core.Interface;
 using Newtonsoft.Json;
 using BrilaTro.Controls;
 using BrilaTro.Data;
 using BrilaTro.Forms;
-using BrilaTro.Printing;
 using BrilaTro.Services;
 
 namespace BrilaTro

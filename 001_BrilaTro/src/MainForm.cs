@@ -36,87 +36,6 @@ namespace BrilaTro
         private const uint ModNoRepeat = 0x4000;
 
         private System.ComponentModel.IContainer components;
-        private Panel panelRoot;
-        private TableLayoutPanel tableLayoutRoot;
-        private TableLayoutPanel tableLayoutMain;
-        private Panel panelLeftOuter;
-        private Panel panelLeftCard;
-        private TableLayoutPanel tableLayoutLeft;
-        private Panel panelProductSearch;
-        private TableLayoutPanel tableLayoutProductSearch;
-        private Label lblCaptionProductSearch;
-        private TextEdit txtProductSearch;
-        private Label lblCaptionGroups;
-        private Panel panelGroupScroll;
-        private FlowLayoutPanel flowGroups;
-        private Label lblCaptionProducts;
-        private Panel panelProductHost;
-        private FlowLayoutPanel flowProducts;
-        private Panel panelCenterOuter;
-        private Panel panelCenterCard;
-        private TableLayoutPanel tableLayoutCenter;
-        private Panel panelBarcodeRow;
-        private TableLayoutPanel tableLayoutBarcode;
-        private TextEdit txtBarcode;
-        private SimpleButton btnBarcodeSearch;
-        private DataGridView gridCart;
-        private DataGridViewTextBoxColumn ColProduct;
-        private DataGridViewTextBoxColumn ColQty;
-        private DataGridViewTextBoxColumn ColPrice;
-        private DataGridViewTextBoxColumn ColDisc;
-        private DataGridViewTextBoxColumn ColLine;
-        private Panel panelCartFooter;
-        private TableLayoutPanel tableLayoutCartFooter;
-        private TableLayoutPanel tableLayoutCartFooterActions;
-        private TableLayoutPanel tableLayoutTotals;
-        private Label lblSubtotalCaption;
-        private Label lblSubtotalValue;
-        private Label lblServiceFeeCaption;
-        private Label lblServiceFeeValue;
-        private Label lblDiscountCaption;
-        private Label lblDiscountValue;
-        private Label lblTaxCaption;
-        private Label lblTaxValue;
-        private Label lblGrandCaption;
-        private Label lblGrandValue;
-        private SimpleButton btnClearCart;
-        private SimpleButton btnCancelReceipt;
-        private Panel panelRightOuter;
-        private Panel panelRightCard;
-        private TableLayoutPanel tableLayoutRightRoot;
-        private TableLayoutPanel tableLayoutRightQuick;
-        private Panel panelRightNumpadHost;
-        private TableLayoutPanel tableLayoutRightPayments;
-        private Panel panelSelectedCustomer;
-        private TableLayoutPanel tableLayoutSelectedCustomer;
-        private Label lblSelectedCustomerName;
-        private Label lblSelectedCustomerPhone;
-        private Label lblSelectedCustomerBalance;
-        private SimpleButton btnActionCustomer;
-        private SimpleButton btnRightQuickDayEnd;
-        private SimpleButton btnActionHold;
-        private SimpleButton btnActionCustomerCollection;
-        private SimpleButton btnPayCash;
-        private SimpleButton btnPayCard;
-        private SimpleButton btnPayPartial;
-        private SimpleButton btnPayCredit;
-        private SimpleButton btnPayMeal;
-        private SimpleButton btnServiceFee;
-        private SimpleButton btnInvoice;
-        private Panel panelHeader;
-        private TableLayoutPanel tableLayoutHeader;
-        private Label lblHeaderBrand;
-        private FlowLayoutPanel flowHeaderMid;
-        private Label lblHeaderUser;
-        private Label lblHeaderBranch;
-        private Panel panelHeaderFill;
-        private FlowLayoutPanel flowHeaderRight;
-        private Label lblHeaderCloudSyncBadge;
-        private SimpleButton btnHeaderFiscalMode;
-        private SimpleButton btnHeaderCloudConnection;
-        private SimpleButton btnHeaderSettings;
-        private Label lblClock;
-        private SimpleButton btnHeaderClose;
 
         private System.Windows.Forms.Timer? _clockTimer;
         private System.Windows.Forms.Timer? _networkStatusTimer;
@@ -363,13 +282,6 @@ namespace BrilaTro
         [DllImport("user32.dll", EntryPoint = "UnregisterHotKey", SetLastError = true)]
         private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
-        /// <summary>
-        /// Windows 7 is version 6.1. Any major version below 6, or 6 with minor 0 or 1, counts as
-        /// older.
-        /// </summary>
-        private static readonly bool IsWindows7OrOlder =
-            Environment.OSVersion.Version.Major < 6 ||
-            (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor <= 1);
 
         public static MainForm? Current { get; private set; }
 
