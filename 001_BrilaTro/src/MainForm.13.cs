@@ -102,6 +102,23 @@ namespace BrilaTro
             Add("p30", "Fındık içi 200 g", 88.00m, "kuruyemis", Color.FromArgb(205, 220, 57), null, 0, null);
             Add("p31", "Kedi kumu 10 L", 165.00m, "pet", Color.FromArgb(158, 158, 158), null, 0, null);
             Add("p32", "Lor peyniri 250 g", 54.00m, "sut", Color.FromArgb(206, 147, 216), null, 0, null);
+
+            void Add(string id, string name, decimal price, string groupId, Color swatch, string barcode, decimal stock, string imageUrl)
+            {
+                _products.Add(new ProductDto
+                {
+                    Id = id,
+                    Name = name,
+                    Price = price,
+                    GroupId = groupId,
+                    Swatch = swatch,
+                    Barcode = barcode ?? string.Empty,
+                    Code = string.Empty,
+                    StockQty = stock,
+                    ImageUrl = imageUrl ?? string.Empty,
+                    Unit = "Adet",
+                });
+            }
         }
 
         // ---------------- Events ----------------
@@ -123,6 +140,173 @@ namespace BrilaTro
             {
                 kv.Value.Active = kv.Key == _activeGroupId;
             }
+        }
+
+        /// <summary>
+        /// One chip per category in the group strip. The chips are rebuilt only when the category
+        /// ids or names changed; otherwise only the active chip is refreshed.
+        /// </summary>
+        private void PopulateCategoryButtons()
+        {
+            if (flowGroups == null)
+                return;
+            string fingerprint = string.Join("\n", _categories.Select(c => c.Id + "\t" + c.Name));
+            if (_groupButtonsBuilt && fingerprint == _categoryButtonsFingerprint)
+            {
+                HighlightActiveGroup();
+                return;
+            }
+
+            flowGroups.SuspendLayout();
+            try
+            {
+                foreach (var chip in _groupButtons.Values)
+                {
+                    chip.Click -= GroupButton_Click;
+                    flowGroups.Controls.Remove(chip);
+                    chip.Dispose();
+                }
+                _groupButtons.Clear();
+                foreach (var c in _categories)
+                {
+                    if (c == null || string.IsNullOrEmpty(c.Id) || _groupButtons.ContainsKey(c.Id))
+                        continue;
+                    var chip = new FastSaleCategoryChip { Text = c.Name ?? string.Empty, Tag = c.Id };
+                    chip.Width = TextRenderer.MeasureText(chip.Text, chip.Font).Width + chip.Padding.Horizontal + 4;
+                    chip.Click += GroupButton_Click;
+                    _groupButtons[c.Id] = chip;
+                    flowGroups.Controls.Add(chip);
+                }
+            }
+            finally
+            {
+                flowGroups.ResumeLayout(true);
+            }
+            _categoryButtonsFingerprint = fingerprint;
+            _groupButtonsBuilt = true;
+            _groupRowHeightCategoryCount = -1;
+            AdaptLeftGroupChromeForSize();
+            foreach (var chip in _groupButtons.Values)
+                chip.Width = TextRenderer.MeasureText(chip.Text, chip.Font).Width + chip.Padding.Horizontal + 4;
+            ApplyFastSaleQuickAddMenuToTree(flowGroups);
+            HighlightActiveGroup();
+            PanelGroupScroll_Resize(panelGroupScroll, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// The touch scroll bar docks at the right of the product host, and the wheel filter
+        /// scrolls the cards wherever the pointer is over the host. Both are made once.
+        /// </summary>
+        private void EnsureProductTouchScrollBar()
+        {
+            if (panelProductHost == null)
+                return;
+            if (_productTouchScroll == null)
+            {
+                _productTouchScroll = new BrilaTro.Controls.TouchVScrollBar { Dock = DockStyle.Right, Width = ProductTouchScrollWidth, Visible = false, SmallChange = 40 };
+                _productTouchScroll.ValueChanged += ProductTouchScroll_ValueChanged;
+                panelProductHost.Controls.Add(_productTouchScroll);
+            }
+            if (!_productHostWheelFilterAdded)
+            {
+                _productHostWheelFilter = new ProductHostWheelFilter(this);
+                Application.AddMessageFilter(_productHostWheelFilter);
+                _productHostWheelFilterAdded = true;
+            }
+        }
+
+        private int ProductHostViewportHeight()
+            => panelProductHost == null ? 0 : Math.Max(0, panelProductHost.ClientSize.Height - panelProductHost.Padding.Vertical);
+
+        private int FlowProductsContentHeight(int width)
+            => flowProducts == null ? 0 : flowProducts.GetPreferredSize(new Size(Math.Max(1, width), 0)).Height;
+
+        /// <summary>
+        /// The card panel is as tall as its wrapped cards, and never shorter than the host; the
+        /// scroll bar range follows it.
+        /// </summary>
+        private void RefreshFlowProductsHeight()
+        {
+            if (flowProducts == null || panelProductHost == null)
+                return;
+            int viewH = ProductHostViewportHeight();
+            int height = Math.Max(viewH, FlowProductsContentHeight(flowProducts.Width));
+            if (flowProducts.Height != height)
+                flowProducts.Height = height;
+            if (_productTouchScroll == null)
+                return;
+            int overflow = Math.Max(0, height - viewH);
+            _productTouchScroll.Visible = overflow > 0;
+            _productTouchScroll.Minimum = 0;
+            _productTouchScroll.LargeChange = Math.Max(1, viewH);
+            _productTouchScroll.Maximum = overflow + _productTouchScroll.LargeChange - 1;
+            if (_productTouchScroll.Value > overflow)
+                _productTouchScroll.Value = overflow;
+            ProductTouchScroll_ValueChanged(_productTouchScroll, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Fits the card panel to the host width, leaving room for the scroll bar when the cards
+        /// are taller than the host, resizes the cards when that width changed, then refreshes
+        /// the height and the scroll position.
+        /// </summary>
+        private void RelayoutProductHostAndScroll()
+        {
+            if (flowProducts == null || panelProductHost == null)
+                return;
+            var pad = panelProductHost.Padding;
+            int fullW = Math.Max(40, panelProductHost.ClientSize.Width - pad.Horizontal);
+            bool needScroll = _productTouchScroll != null && FlowProductsContentHeight(fullW) > ProductHostViewportHeight();
+            int w = needScroll ? Math.Max(40, fullW - _productTouchScroll!.Width) : fullW;
+            flowProducts.Left = pad.Left;
+            if (flowProducts.Width != w)
+            {
+                flowProducts.Width = w;
+                SyncProductCardLayouts();
+            }
+            RefreshFlowProductsHeight();
+        }
+
+        private void PanelProductHost_Resize(object? sender, EventArgs e)
+        {
+            if (_isBuildingProductCards)
+                return;
+            RelayoutProductHostAndScroll();
+        }
+
+        /// <summary>The chip strip keeps its natural width, so the group panel scrolls sideways when the chips do not fit.</summary>
+        private void PanelGroupScroll_Resize(object? sender, EventArgs e)
+        {
+            if (panelGroupScroll == null || flowGroups == null)
+                return;
+            int h = Math.Max(1, panelGroupScroll.ClientSize.Height);
+            int w = Math.Max(panelGroupScroll.ClientSize.Width, flowGroups.GetPreferredSize(new Size(0, h)).Width);
+            flowGroups.SetBounds(0, 0, w, h);
+        }
+
+        private void ProductTouchScroll_ValueChanged(object? sender, EventArgs e)
+        {
+            if (flowProducts == null || panelProductHost == null)
+                return;
+            int value = _productTouchScroll != null && _productTouchScroll.Visible ? _productTouchScroll.Value : 0;
+            flowProducts.Top = panelProductHost.Padding.Top - value;
+        }
+
+        /// <summary>One wheel notch (120) moves the cards by a quarter of the visible height, at least 40 px.</summary>
+        private void ApplyProductHostWheelDelta(int delta)
+        {
+            if (_productTouchScroll == null || !_productTouchScroll.Visible)
+                return;
+            int step = Math.Max(40, ProductHostViewportHeight() / 4) * delta / 120;
+            int max = Math.Max(0, _productTouchScroll.Maximum - _productTouchScroll.LargeChange + 1);
+            _productTouchScroll.Value = Math.Max(0, Math.Min(max, _productTouchScroll.Value - step));
+        }
+
+        private bool IsPointOverProductHost(Point screenPoint)
+        {
+            if (panelProductHost == null || !panelProductHost.Visible || !panelProductHost.IsHandleCreated)
+                return false;
+            return panelProductHost.RectangleToScreen(panelProductHost.ClientRectangle).Contains(screenPoint);
         }
 
         /// <summary>

@@ -460,7 +460,7 @@ namespace BrilaTro
         }
 
         /// <summary>Satırı cihazdan iptal fişi ile kaldırır; olumsuz KDV / yetki durumunda satırda kalır.</summary>
-        private void TryRemoveCartRow(DataGridViewRow row, bool askConfirm)
+        private void TryRemoveCartRow(DataGridViewRow row, bool askConfirm = false, bool showLockedMessage = false, bool skipQuantityPermission = false, bool requireConfirmation = false)
         {
             if (row == null || row.IsNewRow || IsSaleOperationsBlocked())
                 return;
@@ -491,7 +491,7 @@ namespace BrilaTro
             if (line.LineTotal <= 0m && line.UnitPrice > 0m && line.Quantity > 0m)
                 line.LineTotal = Math.Max(0m, line.UnitPrice * line.Quantity - line.Discount);
 
-            if (askConfirm)
+            if (askConfirm || requireConfirmation)
             {
                 string name = !string.IsNullOrWhiteSpace(line.ProductName) ? line.ProductName : "ürün";
                 var ask = TortadorMessageBox.Show(
@@ -525,7 +525,7 @@ namespace BrilaTro
                 if (!TryPersistActiveCartAsCancelledSale(
                         new List<CartLineRow> { line },
                         "Satır silindi",
-                        showErrors: false,
+                        allocateGlobalDiscount: false,
                         out string persistError))
                 {
                     TortadorMessageBox.Show(

@@ -475,7 +475,7 @@ namespace BrilaTro
                 }
             }
 
-            return AddProductToCart(product, false, weight, fromScannerInput: true, autoAdd: true);
+            return AddProductToCart(product, false, weight);
         }
 
         /// <summary>
@@ -526,6 +526,54 @@ namespace BrilaTro
             return null;
         }
 
+        /// <summary>
+        /// Rebuilds the index when the catalog was reloaded since the last build (a new load
+        /// token), or when products exist but the index is empty.
+        /// </summary>
+        private void EnsureBarcodeIndex()
+        {
+            if (_barcodeIndexCatalogVersion != Volatile.Read(ref _catalogLoadToken)
+                || (_barcodeIndex.Count == 0 && _products.Count > 0))
+                RebuildBarcodeIndex();
+        }
+
+        /// <summary>
+        /// Maps each product's main barcode, code and alternative barcodes to the product; a key
+        /// shared by several products lists all of them, in catalog order.
+        /// </summary>
+        private void RebuildBarcodeIndex()
+        {
+            _barcodeIndex.Clear();
+            void Index(string key, ProductDto p)
+            {
+                var k = NormalizeBarcode(key);
+                if (k.Length == 0) return;
+                if (!_barcodeIndex.TryGetValue(k, out var list))
+                    _barcodeIndex[k] = list = new List<ProductDto>();
+                if (!list.Contains(p)) list.Add(p);
+            }
+            foreach (var p in _products)
+            {
+                if (p == null) continue;
+                Index(p.Barcode, p);
+                Index(p.Code, p);
+                if (p.AlternativeBarcodes != null)
+                    foreach (var alt in p.AlternativeBarcodes)
+                        Index(alt, p);
+            }
+            _barcodeIndexCatalogVersion = Volatile.Read(ref _catalogLoadToken);
+        }
+
+        /// <summary>Trims the scanned text and drops spaces, tabs and line breaks a scanner may add.</summary>
+        private static string NormalizeBarcode(string barcode)
+        {
+            if (string.IsNullOrWhiteSpace(barcode)) return string.Empty;
+            var sb = new System.Text.StringBuilder(barcode.Length);
+            foreach (var ch in barcode.Trim())
+                if (!char.IsWhiteSpace(ch) && !char.IsControl(ch)) sb.Append(ch);
+            return sb.ToString();
+        }
+
         private void ClearBarcodeInputAndFocus()
         {
             if (txtBarcode == null)
@@ -559,7 +607,7 @@ namespace BrilaTro
                             return;
                         // A full catalog reload is needed so the newly created product appears in
                         // _products before it is looked up by its local id.
-                        ReloadBootstrapCatalogAndLockFlag(forceFullDownload: true);
+                        ReloadBootstrapCatalogAndLockFlag(rebuildProductGrid: true);
                         var created = _products.FirstOrDefault(x => x.LocalDbId == addForm.CreatedProductId);
                         if (created != null)
                             TryAddProductConsideringVariants(created, true);

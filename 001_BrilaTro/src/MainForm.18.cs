@@ -463,7 +463,7 @@ namespace BrilaTro
 
             // The save is routed through RunOnPosUi so it runs on the UI thread even if the
             // continuation resumed elsewhere.
-            RunOnPosUi(() => SaveLocalSale("Cash", fiscalReceiptIssued: fiscalReceiptIssued));
+            RunOnPosUi(() => SaveLocalSale("Cash", fiscalReceiptIssuedOverride: fiscalReceiptIssued));
             }
             finally
             {
@@ -512,7 +512,7 @@ namespace BrilaTro
             if (!await TryFiscalSaleBeforeLocalSave(creditCard: true, posSelection: posSel).ConfigureAwait(true))
                 return;
 
-            SaveLocalSale("Card", posAccount: posSel, posPickMessage: posMsg);
+            SaveLocalSale("Card", posSelection: posSel, posAccountInfo: posMsg);
         }
 
         /// <summary>

@@ -597,6 +597,21 @@ namespace BrilaTro
             PosUiPerfProfiler.MarkPhaseMs("ctor." + name, sw.ElapsedMilliseconds);
         }
 
+        /// <summary>Header sizing shared by the header buttons of one layout pass.</summary>
+        private struct HeaderButtonMetrics
+        {
+            public int btnH;
+            public bool header1366;
+            public bool narrow;
+        }
+
+        /// <summary>Font size and side padding given to the text of the right-panel buttons.</summary>
+        private struct ButtonTextMetrics
+        {
+            public float fontSize;
+            public int pad;
+        }
+
         private static void ApplyHeaderButtonSize(SimpleButton btn, int width, ref HeaderButtonMetrics metrics)
         {
             if (btn == null)

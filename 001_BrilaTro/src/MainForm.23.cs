@@ -261,6 +261,45 @@ namespace BrilaTro
 
         #endregion
 
+        /// <summary>
+        /// A rounded rectangle path; the radius is limited to half the shorter side and the path
+        /// stays inside the bounds (the same shape as the account picker's cards).
+        /// </summary>
+        internal static GraphicsPath RoundedRect(Rectangle bounds, int radius)
+        {
+            var path = new GraphicsPath();
+            int r = Math.Max(1, Math.Min(radius, Math.Min(bounds.Width, bounds.Height) / 2));
+            int right = Math.Max(1, bounds.Width - 1);
+            int bottom = Math.Max(1, bounds.Height - 1);
+            path.AddArc(bounds.X, bounds.Y, r * 2, r * 2, 180, 90);
+            path.AddArc(bounds.X + right - r * 2, bounds.Y, r * 2, r * 2, 270, 90);
+            path.AddArc(bounds.X + right - r * 2, bounds.Y + bottom - r * 2, r * 2, r * 2, 0, 90);
+            path.AddArc(bounds.X, bounds.Y + bottom - r * 2, r * 2, r * 2, 90, 90);
+            path.CloseFigure();
+            return path;
+        }
+
+        /// <summary>Rounded at the top corners only, square at the bottom (the image area of a product card).</summary>
+        internal static GraphicsPath TopRoundedRect(Rectangle bounds, int radius)
+        {
+            var path = new GraphicsPath();
+            int r = Math.Max(1, Math.Min(radius, Math.Min(bounds.Width, bounds.Height) / 2));
+            path.AddArc(bounds.X, bounds.Y, r * 2, r * 2, 180, 90);
+            path.AddArc(bounds.Right - r * 2, bounds.Y, r * 2, r * 2, 270, 90);
+            path.AddLine(bounds.Right, bounds.Y + r, bounds.Right, bounds.Bottom);
+            path.AddLine(bounds.Right, bounds.Bottom, bounds.X, bounds.Bottom);
+            path.CloseFigure();
+            return path;
+        }
+
+        /// <summary>Turns on the protected DoubleBuffered flag of any control.</summary>
+        private static void EnableDoubleBuffered(Control control)
+        {
+            if (control == null) return;
+            typeof(Control).GetProperty("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                ?.SetValue(control, true, null);
+        }
+
         #region Ürün paneli fare tekeri (global)
 
         /// <summary>Ürün paneli üzerinde (alt kontroller dahil) fare tekeri → yatay kaydırma.</summary>

@@ -283,7 +283,8 @@ namespace BrilaTro
                 NoImage,
                 Loading,
                 Ready,
-                Failed
+                Failed,
+                Placeholder = NoImage
             }
         }
 

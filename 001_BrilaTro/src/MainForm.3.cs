@@ -671,7 +671,7 @@ namespace BrilaTro
                     // "1" for quantity or "₺0,00" for discount.
                     posBasketSnapshot.Lines.Add(new PosCartLineSnapshot
                     {
-                        ProductName = this.GetCartLineProductName(dataGridViewRow),
+                        ProductName = GetCartLineProductName(dataGridViewRow),
                         Qty = (Convert.ToString(dataGridViewRow.Cells["ColQty"].Value) ?? "1"),
                         Price = (Convert.ToString(dataGridViewRow.Cells["ColPrice"].Value) ?? "0"),
                         Disc = (Convert.ToString(dataGridViewRow.Cells["ColDisc"].Value) ?? "₺0,00"),

@@ -154,7 +154,7 @@ namespace BrilaTro
                         vHeaderPad = 4;
                     else if (PosLayout.IsShortWindow)
                         vHeaderPad = 4;
-                    else if (PosLayout.Kind == MainWindowLayoutKind.Compact)
+                    else if (PosLayout.Kind == UiLayoutKind.Compact)
                         vHeaderPad = 6;
                     else
                         vHeaderPad = 8;
@@ -399,6 +399,29 @@ namespace BrilaTro
                 // Kritik değil — sabit buton/satır boyutlarında kalır.
             }
         }
+        /// <summary>
+        /// A light header button (fiscal mode, cloud connection, settings): fixed size, hand
+        /// cursor and touch feedback around the colours it already has.
+        /// </summary>
+        private static void ApplyPrimaryCommandButtonStyle(SimpleButton btn, int width, int height)
+        {
+            if (btn == null) return;
+            var metrics = new HeaderButtonMetrics { btnH = height };
+            ApplyHeaderButtonSize(btn, width, ref metrics);
+            Color back = btn.Appearance.BackColor.IsEmpty ? Color.White : btn.Appearance.BackColor;
+            Color fore = btn.Appearance.ForeColor.IsEmpty ? Color.FromArgb(56, 60, 70) : btn.Appearance.ForeColor;
+            ApplyTouchLightChrome(btn, back, fore);
+        }
+
+        /// <summary>The red header close button, sized like the other header buttons.</summary>
+        private static void ApplyDangerCommandButtonStyle(SimpleButton btn, int width, int height)
+        {
+            if (btn == null) return;
+            var metrics = new HeaderButtonMetrics { btnH = height };
+            ApplyHeaderButtonSize(btn, width, ref metrics);
+            ApplyTouchColoredFlat(btn, PosReceiptCancel, Color.White);
+        }
+
         private void MainForm_Resize_ResponsiveLayout(object sender, EventArgs e)
         {
             if (WindowState == FormWindowState.Minimized)

@@ -549,5 +549,23 @@ namespace BrilaTro
             EnsureTouchRowMinimums(tableLayoutRightPayments);
             EnsureTouchRowMinimums(panelRightNumpadHost);
         }
+
+        /// <summary>
+        /// Fixed-height rows of the table layouts under <paramref name="root"/> are kept at least
+        /// 40 design pixels high, so every button stays large enough to touch.
+        /// </summary>
+        private void EnsureTouchRowMinimums(Control root)
+        {
+            if (root == null) return;
+            if (root is TableLayoutPanel table)
+            {
+                int min = IsShortPosLayout() ? DpiPx(34) : DpiPx(40);
+                foreach (RowStyle rs in table.RowStyles)
+                    if (rs.SizeType == SizeType.Absolute && rs.Height > 0f && rs.Height < min)
+                        rs.Height = min;
+            }
+            foreach (Control c in root.Controls)
+                if (c.HasChildren) EnsureTouchRowMinimums(c);
+        }
     }
 }

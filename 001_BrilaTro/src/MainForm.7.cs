@@ -188,6 +188,47 @@ namespace BrilaTro
             }
         }
 
+        /// <summary>
+        /// Lays out a right-panel button's text at the given size and padding, on one line when
+        /// it fits the button and on two lines otherwise.
+        /// </summary>
+        private void ApplyBtnText(SimpleButton btn, string full, string line1, string line2, float fontSize, int pad)
+        {
+            if (btn == null) return;
+            var metrics = new ButtonTextMetrics { fontSize = fontSize, pad = pad };
+            ApplyButtonTextLayout(btn, true, false, ref metrics);
+            int room = btn.Width - 2 * pad - 6;
+            bool fits = room <= 0 || TextRenderer.MeasureText(full, btn.Appearance.Font ?? btn.Font).Width <= room;
+            btn.Text = fits ? full : line1 + Environment.NewLine + line2;
+        }
+
+        private readonly Dictionary<Control, float> _rightButtonBaseFontPt = new Dictionary<Control, float>();
+
+        /// <summary>
+        /// Shrinks the fonts of the buttons under <paramref name="root"/> on compact layouts (to
+        /// at most 10 pt, 9 pt on short windows) and gives back the size they had before otherwise.
+        /// </summary>
+        private void CompactRightButtonFont(Control root, bool compact, bool includeShowcase)
+        {
+            if (root == null) return;
+            foreach (Control c in root.Controls)
+            {
+                if (c is SimpleButton b && (includeShowcase || b.Visible))
+                {
+                    var font = b.Appearance.Font ?? b.Font;
+                    if (!_rightButtonBaseFontPt.TryGetValue(b, out var basePt))
+                        _rightButtonBaseFontPt[b] = basePt = font.SizeInPoints;
+                    float target = compact ? Math.Min(basePt, IsShortPosLayout() ? 9f : 10f) : basePt;
+                    if (Math.Abs(font.SizeInPoints - target) > 0.05f)
+                    {
+                        b.Appearance.Font = MakeUiFont(font.FontFamily.Name, target, font.Style);
+                        b.Appearance.Options.UseFont = true;
+                    }
+                }
+                if (c.HasChildren) CompactRightButtonFont(c, compact, includeShowcase);
+            }
+        }
+
         private void AdaptSelectedCustomerChrome()
         {
             if (panelSelectedCustomer == null)
@@ -456,6 +497,89 @@ namespace BrilaTro
                 catch (ObjectDisposedException) { }
                 catch (InvalidOperationException) { }
             });
+        }
+
+        /// <summary>
+        /// Reads the active products of the local database into new cart DTOs, with their group,
+        /// fiscal section and alternative barcodes. It touches no form state, so it may run off
+        /// the UI thread. False when the database has no active product or cannot be read.
+        /// </summary>
+        private bool TryBuildCatalogSnapshot(out List<ProductDto>? products)
+        {
+            products = null;
+            try
+            {
+                var locals = _productLocalService.GetActiveProductsForPosGrid();
+                var groups = new Dictionary<long, LocalProductGroup>();
+                try
+                {
+                    foreach (var g in _productGroupLocalService.GetAllGroups() ?? new List<LocalProductGroup>())
+                        groups[g.Id] = g;
+                }
+                catch { /* grup yoksa "all" */ }
+                var altByProduct = new Dictionary<long, List<string>>();
+                try
+                {
+                    foreach (var alt in new ProductAlternativeBarcodeLocalService().GetAllActive() ?? new List<LocalProductAlternativeBarcode>())
+                    {
+                        if (alt == null || string.IsNullOrWhiteSpace(alt.Barcode)) continue;
+                        if (!altByProduct.TryGetValue(alt.ProductId, out var list))
+                            altByProduct[alt.ProductId] = list = new List<string>();
+                        list.Add(alt.Barcode.Trim());
+                    }
+                }
+                catch { }
+
+                var result = new List<ProductDto>(locals.Count);
+                foreach (var p in locals)
+                {
+                    if (p == null) continue;
+                    string cloudId = p.GetUiProductId();
+                    groups.TryGetValue(p.ProductGroupId, out var gr);
+                    altByProduct.TryGetValue(p.Id, out var alts);
+                    result.Add(new ProductDto
+                    {
+                        Id = cloudId,
+                        LocalDbId = p.Id,
+                        Name = string.IsNullOrWhiteSpace(p.Name) ? "-" : p.Name.Trim(),
+                        Price = p.Price,
+                        Price2 = p.Price2,
+                        Price3 = p.Price3,
+                        StockQty = p.StockQuantity,
+                        GroupId = gr != null ? gr.GetUiGroupId() : "all",
+                        Barcode = p.Barcode ?? string.Empty,
+                        Code = p.Code ?? string.Empty,
+                        Swatch = SwatchFromProductKey(cloudId),
+                        ImageUrl = p.ImageUrl ?? string.Empty,
+                        HasLocalImage = p.HasLocalImage,
+                        VatRate = p.VatRate,
+                        SearchNormalizedName = NormalizeForSearch(p.Name ?? string.Empty),
+                        FiscalSectionNo = gr?.FiscalSectionNo,
+                        IsScaleProduct = p.IsScaleProduct,
+                        AutoScaleEnabled = p.AutoScaleEnabled,
+                        Unit = string.IsNullOrWhiteSpace(p.Unit) ? "Adet" : p.Unit.Trim(),
+                        AlternativeBarcodes = alts,
+                    });
+                }
+                products = result;
+                return result.Count > 0;
+            }
+            catch (Exception ex)
+            {
+                PosUiPerfLog("TryBuildCatalogSnapshot failed", ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>Replaces the loaded products with the local database catalog; false leaves them as they were.</summary>
+        private bool TryLoadCatalogFromSqlite()
+        {
+            if (!TryBuildCatalogSnapshot(out var products) || products == null)
+                return false;
+            _products.Clear();
+            _products.AddRange(products);
+            RebuildBarcodeIndex();
+            return true;
         }
 
         private void ApplyCatalogSnapshotToUi(List<ProductDto>? prods, bool allowDemo, int token, bool rebuildProductGrid, bool immediateGrid)

@@ -296,6 +296,64 @@ namespace BrilaTro
                 SetChildControlsEnabledRecursive(c, enabled);
         }
 
+        private static void SetSaleButtonLockState(SimpleButton btn, ref bool locked)
+        {
+            if (btn != null)
+                btn.Enabled = !locked;
+        }
+
+        private void AddNumpadButton(TableLayoutPanel pad, int column, int row, string key)
+        {
+            SimpleButton button = CreateNumpadWhiteButton(key);
+            button.Click += (s, e) => KeyPress_Click(key);
+            pad.Controls.Add(button, column, row);
+        }
+
+        /// <summary>
+        /// Digits, "." and "00" go to the value being typed; DEL takes off the last character;
+        /// CLR leaves a discount, price or quantity entry, and in normal mode drops the pending
+        /// quantity and the barcode text.
+        /// </summary>
+        private void KeyPress_Click(string key)
+        {
+            if (IsSaleOperationsBlocked())
+                return;
+            switch (key)
+            {
+                case "DEL":
+                    NumpadBackspace();
+                    break;
+                case "CLR":
+                    if (_currentInputMode != InputMode.Normal)
+                    {
+                        InlineCancel();
+                        break;
+                    }
+                    DiscardPendingScanQuantity();
+                    ClearBarcodeInputAndFocus();
+                    break;
+                default:
+                    AppendBarcodeToken(key);
+                    break;
+            }
+        }
+
+        /// <summary>Enter applies an open discount, price or quantity entry; otherwise it commits the barcode box.</summary>
+        private void NumpadEnterClicked()
+        {
+            if (IsSaleOperationsBlocked())
+                return;
+            if (_currentInputMode != InputMode.Normal)
+            {
+                InlineApply();
+                return;
+            }
+            if (!string.IsNullOrWhiteSpace(txtBarcode?.Text))
+                TryCommitBarcodeScan(true);
+            else
+                FocusBarcodeInput();
+        }
+
         /// <summary>
         /// Enter and Leave must be paired; the counter lets overlapping print jobs keep the lock
         /// until the last one leaves.

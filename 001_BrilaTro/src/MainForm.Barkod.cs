@@ -280,7 +280,7 @@ namespace BrilaTro
             };
         }
 
-        private bool TryAddProductConsideringVariants(ProductDto p, bool incrementIfExists = false)
+        private bool TryAddProductConsideringVariants(ProductDto p, bool incrementIfExists = false, bool showMissingVariantsMessage = false, bool skipCartExpansion = false)
         {
             if (p == null) return false;
             if (!DesktopPosPermissions.Allows("DesktopSatis.SatisYap"))

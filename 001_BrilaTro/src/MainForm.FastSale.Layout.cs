@@ -195,6 +195,18 @@ namespace BrilaTro
             });
 
             Try("DiscountButtons", InitializeDiscountButtons);
+
+            void Try(string step, Action action)
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    PosUiPerfLog("InitializeFastSaleLayout step failed: " + step, ex.GetType().Name + ": " + ex.Message);
+                }
+            }
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace BrilaTro
         /// is lowered inside the same transaction. Receipt printing and basket clearing happen only
         /// after commit.
         /// </summary>
-        private void SaveLocalSale(string paymentType, decimal? paidTotalOverride, List<PaymentRow> paymentRowsOverride = null, PosAccountSelection posSelection = null, string posAccountInfo = null, bool? fiscalReceiptIssuedOverride = null)
+        private void SaveLocalSale(string paymentType, decimal? paidTotalOverride = null, List<PaymentRow> paymentRowsOverride = null, PosAccountSelection posSelection = null, string posAccountInfo = null, bool? fiscalReceiptIssuedOverride = null)
         {
             // A one-shot flag that skips exactly one save request and clears itself. It is checked
             // before the gate, so it never touches the gate.

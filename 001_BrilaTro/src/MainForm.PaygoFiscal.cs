@@ -567,9 +567,7 @@ public partial class MainForm
 
             var task = Task.Run(() =>
             {
-                // Resume is turned off so that a collection never finishes some other pending
-                // document.
-                return BrilaTro.Services.HuginPcLinkChargeAccount.Execute(source, allowResume: false);
+                return BrilaTro.Services.HuginPcLinkChargeAccount.Execute(source);
             });
 
             while (!task.IsCompleted)
