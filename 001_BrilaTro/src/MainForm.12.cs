@@ -719,6 +719,49 @@ namespace BrilaTro
             });
         }
 
+        /// <summary>
+        /// Starts one background upload of the sales waiting in the local queue, unless one is
+        /// already running. Without <paramref name="force"/> it runs only while online and with
+        /// something queued. The header badge is refreshed afterwards.
+        /// </summary>
+        private void TrySchedulePendingSalesSync(bool force)
+        {
+            if (IsDisposed)
+                return;
+            if (Interlocked.CompareExchange(ref _pendingSyncGate, 1, 0) != 0)
+                return;
+            Task.Run(async () =>
+            {
+                try
+                {
+                    var sync = new PosSyncClientService(_appSettings);
+                    if (force || (NetworkService.IsOnline() && sync.CountPendingSales() > 0))
+                        await sync.SyncPendingSalesAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    SaleSyncLog.Sync("scheduled sync exception=" + ex.Message);
+                }
+                finally
+                {
+                    Interlocked.Exchange(ref _pendingSyncGate, 0);
+                    try
+                    {
+                        if (!IsDisposed && IsHandleCreated)
+                            BeginInvoke(new Action(ApplyHeaderCloudBadgeFromCache));
+                    }
+                    catch (ObjectDisposedException) { }
+                    catch (InvalidOperationException) { }
+                }
+            });
+        }
+
+        /// <summary>Pushes a just-saved sale or collection out at once.</summary>
+        private void SyncPendingSalesImmediately()
+        {
+            TrySchedulePendingSalesSync(true);
+        }
+
         /// <summary>Başlık rozeti: bulut erişimi, SignalR ve bekleyen satış durumunu gösterir.</summary>
         private void ApplyHeaderCloudBadgeFromCache()
         {

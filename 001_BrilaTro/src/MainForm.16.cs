@@ -250,10 +250,10 @@ namespace BrilaTro
                 }
 
                 // The active brand-specific scale definition is tried before the generic parser.
-                // Matched or Invalid from it ends the scan, so the generic format is only reached
+                // Parsed or Invalid from it ends the scan, so the generic format is only reached
                 // when the brand definition is NotApplicable.
                 var scanResult = TryParseActiveBrandBarcode(barcode, out var brandScale);
-                if (scanResult == ScaleBrandParseStatus.Matched)
+                if (scanResult == ScaleBrandParseStatus.Parsed)
                 {
                     // If the brand's own product code is itself a known barcode, it replaces the
                     // parsed product barcode for the lookup in TryAddScaleBarcodeToCart.
@@ -826,6 +826,44 @@ namespace BrilaTro
             if (btnPayPartial != null) btnPayPartial.Enabled = enabled;
             if (btnPayCredit != null) btnPayCredit.Enabled = enabled;
             if (btnPayMeal != null) btnPayMeal.Enabled = enabled;
+        }
+
+        /// <summary>
+        /// Fiş İptal on Hugin: the document open on the device is looked up and, after the
+        /// cashier confirms, cancelled through the recovery path.
+        /// </summary>
+        private void RunHuginManualReceiptCancelFromSaleScreen()
+        {
+            HuginPcLinkOpenDocument.ProbeResult probe = null;
+            try
+            {
+                probe = RunHuginRecoveryWork("Hugin açık belge sorgulanıyor...", () => HuginPcLinkOpenDocument.Probe());
+            }
+            catch (Exception ex)
+            {
+                TortadorMessageBox.Show(this, "Hugin durum sorgusu başarısız." + Environment.NewLine + ex.Message, "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (probe == null || !probe.TransportOk)
+            {
+                TortadorMessageBox.Show(this, probe?.ErrorMessage ?? "Hugin durum sorgusu başarısız.", "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (!probe.HasOpenDocument || string.IsNullOrWhiteSpace(probe.DocumentId))
+            {
+                TortadorMessageBox.Show(this, "Hugin yazarkasada açık fiş bulunmuyor.", "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (!probe.CanCancelSafely)
+            {
+                TortadorMessageBox.Show(this, string.IsNullOrWhiteSpace(probe.BlockedReason) ? "Açık belgede tahsilat var veya sonuç belirsiz; fiş iptal edilmedi." : probe.BlockedReason,
+                    "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (TortadorMessageBox.Show(this, "Hugin yazarkasadaki açık fiş iptal edilsin mi?", "Fiş İptal",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                return;
+            FinishHuginCancel(probe.DocumentId, HuginPcLinkPending.Peek());
         }
 
         private void RunReceiptCancelInpos()

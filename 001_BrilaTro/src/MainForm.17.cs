@@ -500,7 +500,7 @@ namespace BrilaTro
                     {
                         Task.Run(() =>
                         {
-                            try { paygo.Logout(); }
+                            try { paygo.CashierLogout(); }
                             catch { /* ignore */ }
                         }).ContinueWith(_ =>
                         {

@@ -515,6 +515,189 @@ namespace BrilaTro
             SaveLocalSale("Card", posSelection: posSel, posAccountInfo: posMsg);
         }
 
+        /// <summary>Veresiye: the sale goes on the selected customer's account; without one the customer picker opens first.</summary>
+        private void btnPayCredit_Click(object sender, EventArgs e)
+        {
+            if (IsSaleOperationsBlocked()) return;
+            if (!CurrentUserHasCreditSalePermission())
+            {
+                TortadorMessageBox.Show(this, "Veresiye satış için yetkiniz bulunmamaktadır.", "Yetki Hatası", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (BuildCartLines().Count == 0)
+            {
+                TortadorMessageBox.Show(this, "Sepet boş.", "POS", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (!TryPrepareShiftForSale()) return;
+            // Without a customer the picker opens and OnCustomerSelected finishes the sale.
+            if (!TryEnsureCustomerForCreditSale()) return;
+            if (!TryBekoCreditSaleFiscalBeforeLocalSave()) return;
+            SaveLocalSale("Credit", 0m);
+        }
+
+        /// <summary>
+        /// Parçalı ödeme: the split is taken in the partial payment window, sent to the active
+        /// fiscal device where one is on, and then saved with its cash and card parts.
+        /// </summary>
+        private async void btnPayPartial_Click(object sender, EventArgs e)
+        {
+            if (IsSaleOperationsBlocked()) return;
+            if (!CurrentUserHasPartialPaymentPermission())
+            {
+                TortadorMessageBox.Show(this, "Parçalı ödeme için yetkiniz bulunmamaktadır.", "Yetki Hatası", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            var cartLines = BuildCartLines();
+            decimal grand = ParseLabelMoney(lblGrandValue?.Text);
+            if (cartLines.Count == 0 || grand <= 0m)
+            {
+                TortadorMessageBox.Show(this, "Sepet boş.", "POS", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (!TryPrepareShiftForSale()) return;
+
+            bool fiscal = YazarkasaIniStore.UseFiscalDevice();
+            PartialPaymentResult? partial;
+            if (fiscal && YazarkasaIniStore.IsPaygoYazarkasaActive())
+            {
+                // The partial payment window sends each piece to the Paygo device itself.
+                if (!PartialPaymentForm.TryGetPartialPaymentWithPaygo(this, grand, BuildPaygoSaleLinesFromCart(), out partial, out var cleared, _paygoOpenReceiptAwaitingPayment) || partial == null)
+                {
+                    if (cleared) _paygoOpenReceiptAwaitingPayment = false;
+                    return;
+                }
+                _paygoOpenReceiptAwaitingPayment = false;
+            }
+            else if (fiscal && YazarkasaIniStore.IsInposYazarkasaActive())
+            {
+                var inposLines = cartLines.Select(l => new InPosSaleLine
+                {
+                    ProductName = l.ProductName,
+                    Quantity = l.Quantity,
+                    UnitPrice = l.UnitPrice,
+                    DiscountAmount = l.Discount,
+                    Section = l.FiscalSectionNo ?? 1
+                }).ToList();
+                if (!PartialPaymentForm.TryGetPartialPaymentWithInpos(this, grand, inposLines, out partial) || partial == null)
+                    return;
+                SaveLocalSalePartial(partial.CashAmount, partial.CardAmount, FirstInposCardPos(partial), InposPosInfo(partial), partial.Pieces);
+                return;
+            }
+            else
+            {
+                if (!PartialPaymentForm.TryGetPartialPaymentKeepingPieces(this, grand, out partial) || partial == null)
+                    return;
+                if (fiscal && YazarkasaIniStore.IsBekoX30YazarkasaActive()
+                    && !TryBekoFiscalSaleBeforeLocalSave(false, partial.CashAmount, partial.CardAmount))
+                    return;
+                if (fiscal && YazarkasaIniStore.IsPavoYazarkasaActive()
+                    && !await TryPavoPartialSaleBeforeLocalSave(partial).ConfigureAwait(true))
+                    return;
+                if (fiscal && YazarkasaIniStore.IsProPayYazarkasaActive()
+                    && !await TryProPayPartialSaleBeforeLocalSave(partial.CashAmount, partial.CardAmount).ConfigureAwait(true))
+                    return;
+            }
+            var cardPos = FirstInposCardPos(partial);
+            RunOnPosUi(() => SaveLocalSalePartial(partial.CashAmount, partial.CardAmount, cardPos, cardPos?.CompletionLine, partial.Pieces));
+        }
+
+        /// <summary>Fatura: prints the receipt document of the last completed sale for the selected customer.</summary>
+        private void btnInvoice_Click(object sender, EventArgs e)
+        {
+            if (!CurrentUserHasInvoicePermission())
+            {
+                TortadorMessageBox.Show(this, "Fatura kesmek için yetkiniz bulunmamaktadır.", "Yetki Hatası", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (string.IsNullOrWhiteSpace(_lastCommittedLocalSaleId))
+            {
+                TortadorMessageBox.Show(this, "Fatura için önce satışı tamamlayın.", "Fatura", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            try
+            {
+                var model = InfoReceiptPrintService.BuildModelForLocalSale(_lastCommittedLocalSaleId, _selectedCustomer);
+                InfoReceiptPrintService.PrintReceiptCopy(model, false, this);
+            }
+            catch (Exception ex)
+            {
+                TortadorMessageBox.Show(this, "Fatura yazdırılamadı." + Environment.NewLine + ex.Message, "Fatura", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// INPOS: the basket and its payment go to the device as one fiscal receipt; the local
+        /// save may follow only when the device reports the sale done.
+        /// </summary>
+        private bool TryInposFiscalSaleBeforeLocalSave(bool creditCard, decimal? cashOverride = null)
+        {
+            var cartLines = BuildCartLines();
+            if (cartLines.Count == 0)
+            {
+                TortadorMessageBox.Show(this, "Sepet boş, satış kaydedilemedi.", "POS", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return false;
+            }
+            var paymentAmount = ParseLabelMoney(lblGrandValue?.Text);
+            if (paymentAmount <= 0m)
+            {
+                TortadorMessageBox.Show(this, "Ödeme tutarı geçersiz.", "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return false;
+            }
+            var inpos = InPosFiscalService.Instance;
+            if (!inpos.IsConnected)
+            {
+                TortadorMessageBox.Show(this, "INPOS yazarkasa bağlı değil. Önce Yazarkasa Bağlan ile bağlanın.", "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return false;
+            }
+            var lines = cartLines.Select(l => new InPosSaleLine
+            {
+                ProductName = l.ProductName,
+                Quantity = l.Quantity,
+                UnitPrice = l.UnitPrice,
+                DiscountAmount = l.Discount,
+                Section = l.FiscalSectionNo ?? 1
+            }).ToList();
+            decimal cash = creditCard ? 0m : (cashOverride ?? paymentAmount);
+            decimal card = creditCard ? paymentAmount : 0m;
+
+            InPosFiscalResult result = null;
+            Exception failure = null;
+            YazarkasaConnectingForm wait = null;
+            EnterYazarkasaUiLock();
+            try
+            {
+                wait = new YazarkasaConnectingForm("INPOS") { PreventUserCancel = true };
+                wait.SetStatus(creditCard ? "Kredi kartı fişi yazarkasaya gönderiliyor" : "Nakit fiş yazarkasaya gönderiliyor");
+                wait.Show(this);
+                Application.DoEvents();
+                var task = Task.Run(() => inpos.PrintFiscalReceipt(lines, paymentAmount, cash, card));
+                while (!task.IsCompleted)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(25);
+                }
+                result = task.GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                failure = ex;
+            }
+            finally
+            {
+                try { if (wait != null && !wait.IsDisposed) wait.Close(); } catch { }
+                LeaveYazarkasaUiLock();
+            }
+
+            if (result != null && result.Success)
+                return true;
+            TortadorMessageBox.Show(this,
+                failure != null ? "INPOS satış hatası:" + Environment.NewLine + failure.Message
+                    : result?.Message ?? "INPOS mali fiş oluşturulamadı. Satış kaydedilmedi.",
+                "Yazarkasa", MessageBoxButtons.OK, result != null && result.Uncertain ? MessageBoxIcon.Warning : MessageBoxIcon.Error);
+            return false;
+        }
+
         /// <summary>
         /// The first active brand in this order handles the sale. When the fiscal device is on but
         /// no brand matches, true is returned and the local save goes ahead without a fiscal

@@ -209,6 +209,30 @@ namespace BrilaTro
             }
         }
 
+        private void UpdateClock()
+        {
+            if (lblClock != null && !lblClock.IsDisposed)
+                lblClock.Text = DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>A hairline under the header separates it from the sale area.</summary>
+        private void HeaderPanel_Paint(object? sender, PaintEventArgs e)
+        {
+            if (sender is not Control header) return;
+            using (var pen = new Pen(ProductCardBorder))
+                e.Graphics.DrawLine(pen, 0, header.Height - 1, header.Width, header.Height - 1);
+        }
+
+        /// <summary>The three column cards get a rounded outline in the product card border colour.</summary>
+        private void CardPanel_Paint(object? sender, PaintEventArgs e)
+        {
+            if (sender is not Control card || card.Width < 4 || card.Height < 4) return;
+            e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            using (var path = RoundedRect(new Rectangle(0, 0, card.Width, card.Height), ProductCardCornerRadius))
+            using (var pen = new Pen(ProductCardBorder))
+                e.Graphics.DrawPath(pen, path);
+        }
+
         /// <summary>
         /// Ayarlar veya bulut bağlantısı değiştikten sonra senkronu, teraziyi ve katalog kilit durumunu yeniler.
         /// </summary>

@@ -542,6 +542,49 @@ namespace BrilaTro
             return ApplyHuginDeviceSaleResult(res);
         }
 
+        /// <summary>
+        /// The device already printed this very basket. When its local sale was saved too, only
+        /// the basket is cleared; otherwise the local save goes ahead without a second receipt.
+        /// </summary>
+        private bool FinishAlreadyFiscalizedHuginSale(string completeJson)
+        {
+            if (HuginPcLinkPending.HasLocalSaleSaved(completeJson))
+            {
+                ClearActiveBasketAfterSavedSale(HuginPcLinkPending.Peek()?.SaleId);
+                TortadorMessageBox.Show(this, "Bu satış yazarkasada ve bu bilgisayarda zaten kayıtlı. Sepet temizlendi.",
+                    "Hugin Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return false;
+            }
+            YazarkasaIniStore.SetFiscalOnline(true);
+            ApplyFiscalOnlineHeaderChrome();
+            return true;
+        }
+
+        /// <summary>
+        /// The local sale may be saved only when the device confirmed the receipt, or when a
+        /// paper-out stop was resumed to completion.
+        /// </summary>
+        private bool ApplyHuginDeviceSaleResult(HuginPcLinkCashSale.Result res)
+        {
+            if (res != null && res.Success)
+            {
+                YazarkasaIniStore.SetFiscalOnline(true);
+                ApplyFiscalOnlineHeaderChrome();
+                UpdateYazarkasaHeaderConnectedStatus("HUGIN");
+                return true;
+            }
+            if (res != null && res.NeedsResume)
+                return TryHuginPaperResumeUi(res.DocumentId, out var resumeDone) && resumeDone;
+
+            string message = res == null
+                ? "Hugin satış sonucu alınamadı. Satış kaydedilmedi."
+                : res.PaymentUncertain
+                    ? HuginPcLinkResume.UnverifiedMessage
+                    : !string.IsNullOrWhiteSpace(res.ErrorMessage) ? res.ErrorMessage : "Hugin satışı tamamlanamadı. Satış kaydedilmedi.";
+            TortadorMessageBox.Show(this, message, "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            return false;
+        }
+
         private static int? ResolveHuginAcquirerBankId(PosAccountSelection posSelection)
         {
             if (posSelection == null)

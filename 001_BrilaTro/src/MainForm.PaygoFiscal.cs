@@ -676,7 +676,7 @@ public partial class MainForm
                     creditCard,
                     paygoLines,
                     paymentAmount,
-                    keepDocumentOpenForCard: true),
+                    requireFullySettled: false),
                 creditCard
                     ? "Kredi kartı fişi yazarkasaya gönderiliyor"
                     : "Nakit fiş yazarkasaya gönderiliyor",
@@ -774,6 +774,144 @@ public partial class MainForm
         return creditCard && !string.IsNullOrWhiteSpace(openResult.Status);
     }
 
+    /// <summary>The cart lines as Paygo receipt lines; the service fee line goes on the receipt too.</summary>
+    private List<BrilaTro.Services.PaygoSaleLine> BuildPaygoSaleLinesFromCart()
+    {
+        var lines = new List<BrilaTro.Services.PaygoSaleLine>();
+        foreach (var line in BuildCartLines())
+        {
+            if (line == null || line.Quantity <= 0m) continue;
+            lines.Add(new BrilaTro.Services.PaygoSaleLine
+            {
+                ProductName = line.ProductName,
+                Barcode = line.Barcode,
+                Quantity = line.Quantity,
+                UnitPrice = line.UnitPrice,
+                VatRate = line.VatRate,
+                FiscalSectionNo = line.FiscalSectionNo
+            });
+        }
+        return lines;
+    }
+
+    /// <summary>
+    /// Runs one Paygo receipt call off the UI thread behind the connecting window. The cashier
+    /// may cancel the wait; the call itself is left to finish.
+    /// </summary>
+    private BrilaTro.Services.PaygoConnectResult? RunPaygoPrintReceiptDialog(
+        Func<BrilaTro.Services.PaygoConnectResult> work,
+        string status,
+        out bool cancelled,
+        out Exception? failure)
+    {
+        cancelled = false;
+        failure = null;
+        Forms.YazarkasaConnectingForm? wait = null;
+        EnterYazarkasaUiLock();
+        try
+        {
+            wait = new Forms.YazarkasaConnectingForm("Paygo");
+            wait.SetStatus(status);
+            wait.Show(this);
+            Application.DoEvents();
+            var task = Task.Run(work);
+            while (!task.IsCompleted)
+            {
+                Application.DoEvents();
+                if (wait.IsDisposed || wait.WasCancelled)
+                {
+                    cancelled = true;
+                    return null;
+                }
+                Thread.Sleep(25);
+            }
+            return task.GetAwaiter().GetResult();
+        }
+        catch (Exception ex)
+        {
+            failure = ex;
+            return null;
+        }
+        finally
+        {
+            try { if (wait is { IsDisposed: false }) wait.Close(); } catch { }
+            LeaveYazarkasaUiLock();
+        }
+    }
+
+    /// <summary>Tells the cashier the payment was not taken; the caller then voids the open receipt.</summary>
+    private void PromptPaygoRetryPaymentOrVoidReceipt(BrilaTro.Services.PaygoConnectResult? openResult)
+    {
+        string reason = openResult != null && !string.IsNullOrWhiteSpace(openResult.Message)
+            ? openResult.Message
+            : BrilaTro.Services.PaygoStatusCodes.Describe("PAYMENT", openResult?.Status);
+        TortadorMessageBox.Show(this,
+            "Ödeme alınamadı." + (string.IsNullOrWhiteSpace(reason) ? string.Empty : Environment.NewLine + reason)
+            + Environment.NewLine + "Yazarkasadaki açık fiş iptal edilecek; satışı nakit veya kart ile tekrar deneyin.",
+            "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+    }
+
+    /// <summary>Cancels the receipt left open on the Paygo device; a failure is only reported.</summary>
+    private void TryVoidPaygoOpenReceipt()
+    {
+        BrilaTro.Services.PaygoConnectResult? result = null;
+        try
+        {
+            result = RunPaygoPrintReceiptDialog(
+                () => BrilaTro.Services.PaygoFiscalService.Instance.CancelOpenReceipt(),
+                "Açık fiş iptal ediliyor",
+                out _,
+                out _);
+        }
+        catch { }
+        if (result is not { Ok: true })
+            TortadorMessageBox.Show(this,
+                result?.Message ?? "Yazarkasadaki açık fiş iptal edilemedi. Lütfen cihazdan kontrol edin.",
+                "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+    }
+
+    private static bool IsSameHuginSaleFingerprint(string currentCompleteJson, string storedFingerprint)
+    {
+        var fingerprint = BrilaTro.Services.HuginPcLinkPending.ComputeFingerprint(currentCompleteJson);
+        return !string.IsNullOrWhiteSpace(fingerprint)
+            && string.Equals(fingerprint, storedFingerprint, StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Paper ran out in the middle of a Hugin receipt: once the cashier has loaded paper the
+    /// document is resumed. True when the resume call ran; resumeDone tells whether the device
+    /// finished the receipt.
+    /// </summary>
+    private bool TryHuginPaperResumeUi(string documentId, out bool resumeDone)
+    {
+        resumeDone = false;
+        if (TortadorMessageBox.Show(this,
+                "Yazarkasada kağıt bitti veya kapak açık. Kağıdı takıp kapağı kapattıktan sonra fişe devam edin.",
+                "Hugin Yazarkasa", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning,
+                MessageBoxDefaultButton.Button1, "Fişe Devam Et", "Vazgeç") != DialogResult.OK)
+            return false;
+
+        BrilaTro.Services.HuginPcLinkResume.Result? result;
+        try
+        {
+            result = RunHuginRecoveryWork("Hugin fişe devam ediliyor...", () => BrilaTro.Services.HuginPcLinkResume.Execute(documentId));
+        }
+        catch (Exception ex)
+        {
+            TortadorMessageBox.Show(this, "Hugin fişe devam edilemedi." + Environment.NewLine + ex.Message,
+                "Hugin Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return false;
+        }
+
+        resumeDone = result is { Success: true };
+        if (!resumeDone)
+            TortadorMessageBox.Show(this,
+                result is { Uncertain: true } ? BrilaTro.Services.HuginPcLinkResume.UnverifiedMessage
+                    : result?.ErrorMessage ?? "Hugin fişi tamamlanamadı.",
+                "Hugin Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        return true;
+    }
+
     private static void ShowPaygoPaperOutPanel(IWin32Window owner)
     {
         TortadorMessageBox.Show(
@@ -817,7 +955,7 @@ public partial class MainForm
                         paygoLines,
                         paymentAmount,
                         openReceiptPaymentOnly,
-                        keepDocumentOpenForCard: true),
+                        requireFullySettled: false),
                     "Yazarkasa fişi tamamlanıyor",
                     out var cancelled,
                     out var failure);
