@@ -11,7 +11,6 @@ using Microsoft.Web.WebView2.WinForms;
 using System.Threading.Tasks;
 using System.Windows.Forms.Layout;
 using DevExpress.LookAndFeel;
-using DevExpress.Skins;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Columns;

@@ -55,19 +55,15 @@ using DevExpress.LookAndFeel;
 
 using DevExpress.Utils;
 
-using DevExpress.Utils.Controls;
 
 using DevExpress.XtraEditors;
 
-using DevExpress.Skins;
 
 using DevExpress.XtraLayout;
 
-using DevExpress.XtraLayout.Customization;
 
 using DevExpress.XtraTab;
 
-using DevExpress.XtraTab.ViewInfo;
 
 using DevExpress.XtraEditors.Repository;
 

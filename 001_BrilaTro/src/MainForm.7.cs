@@ -1,14 +1,9 @@
-using DevExpress.XtraDataLayout;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
-using DevExpress.XtraGrid.Views.Layout;
-using DevExpress.XtraGrid.Views.Layout.ViewInfo;
 using DevExpress.XtraLayout;
 using DevExpress.LookAndFeel;
-using DevExpress.Skins;
 using DevExpress.XtraEditors;
-using DevExpress.XtraLayout.Utils;
 using BrilaTro.Controls;
 using BrilaTro.Forms;
 using BrilaTro.Models;

@@ -13,7 +13,6 @@ using BrilaTro.Forms;
 using BrilaTro.Models;
 using BrilaTro.Services;
 using DevExpress.XtraEditors;
-using DevExpress.XtraEditors.Popup;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -21,7 +21,6 @@ using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraLayout;
 using DevExpress.XtraTab;
 using DevExpress.Utils;
-using DevExpress.XtraEditors.Drawing;
 
 namespace BrilaTro.Forms
 {
