@@ -19,7 +19,6 @@ using DevExpress.XtraGrid.Views.Grid;
 using BrilaTro.Helpers;
 using System.Net.Http.Headers;
 using Microsoft.Data.Sqlite;
-using InposExt;
 using System.Drawing.Drawing2D;
 using System.Threading;
 using System.Reflection.Emit;

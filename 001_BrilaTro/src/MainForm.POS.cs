@@ -44,7 +44,6 @@ using BrilaTro.Services.Load;
 using BrilaTro.Services.Sadakat;
 using BrilaTro.Services.PayTRResultReconciliation;
 using MelvotroPayPayTR.IframeCallback;
-using BrilaTro.Services.IntegrationHub;
 
 namespace BrilaTro
 {

@@ -1,4 +1,3 @@
-using InposExt;
 using BrilaTro.Forms.Ops;
 using BrilaTro.Services.Pavo;
 using System;
