@@ -243,7 +243,7 @@ namespace FastReport
 
         public void Load(string fileName)
         {
-            Xml = XDocument.Load(fileName).Root;
+            Xml = Parse(File.ReadAllText(fileName));
             Children.Clear();
             FileName = fileName;
             PreparedPages = null;
@@ -252,6 +252,16 @@ namespace FastReport
             PrintSettings.ShowDialog = GetB("PrintSettings.ShowDialog", true);
             foreach (var e in Xml.Elements().Where(e => e.Name.LocalName.EndsWith("Page")))
                 Wrap(this, e);
+        }
+
+        /// <summary>Like the engine's own reader, takes a bare '&' (as in script text) as a literal.</summary>
+        private static XElement Parse(string text)
+        {
+            try { return XDocument.Parse(text).Root; }
+            catch (System.Xml.XmlException)
+            {
+                return XDocument.Parse(Regex.Replace(text, @"&(?!(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;")).Root;
+            }
         }
 
         private static void Wrap(Base parent, XElement e)

@@ -327,3 +327,7 @@ namespace Inpos
         private static int ToUnix(DateTime t) => (int)(t.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds;
     }
 }
+
+// The program imports these SDK namespaces without using a type from them.
+namespace Inpos.ExternalSale { internal static class NamespaceMarker { } }
+namespace Inpos.Ext.Core.Interface { internal static class NamespaceMarker { } }
