@@ -479,7 +479,7 @@ namespace BrilaTro.Forms
                 // ConfigureAwait(true) brings the rest of this method back to the UI thread,
                 // because the labels below and UnlockAndClose touch controls.
                 var result = await FirmSuspensionService.CheckFirmStatusOnlineAsync(_settings).ConfigureAwait(true);
-                if (result == FirmSuspensionCheckResult.Active)
+                if (result == FirmStatusCheckResult.Active)
                 {
                     _isSuccess = true;
                     _lblTitle.Text = "Firma Aktif Edildi!";

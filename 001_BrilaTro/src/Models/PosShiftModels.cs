@@ -83,4 +83,17 @@ namespace BrilaTro.Models
             return type;
         }
     }
+
+    /// <summary>Totals of one shift's completed sales, as PosShiftService.GetShiftSummary computes them.</summary>
+    public sealed class PosShiftSummary
+    {
+        public int SaleCount { get; set; }
+        public decimal CashTotal { get; set; }
+        public decimal CardTotal { get; set; }
+        public decimal CreditTotal { get; set; }
+        public decimal OtherTotal { get; set; }
+        public decimal RefundTotal { get; set; }
+        public decimal NetTotal { get; set; }
+        public decimal OpeningCash { get; set; }
+    }
 }

@@ -86,4 +86,33 @@ namespace BrilaTro.Services
         public string documentNo { get; set; }
         public string subscriberNo { get; set; }
     }
+
+    /// <summary>One cart line sent to the BEKO X30 device.</summary>
+    public sealed class BekoSaleLine
+    {
+        public string Barcode { get; set; }
+        public string ProductName { get; set; }
+        public decimal Quantity { get; set; }
+        public decimal UnitPrice { get; set; }
+        public decimal LineTotal { get; set; }
+        public decimal VatRate { get; set; }
+        public int? FiscalSectionNo { get; set; }
+    }
+
+    /// <summary>A basket item of the BEKO X30 basket JSON (price in kuruş, quantity as the device scales it).</summary>
+    sealed class BekoItem
+    {
+        public string barcode { get; set; }
+        public string name { get; set; }
+        public int pluNo { get; set; }
+        public int price { get; set; }
+        public int sectionNo { get; set; }
+        public int taxPercent { get; set; }
+        public int type { get; set; }
+        public string unit { get; set; }
+        public int vatID { get; set; }
+        public int limit { get; set; }
+        public int quantity { get; set; }
+        public int paymentType { get; set; }
+    }
 }

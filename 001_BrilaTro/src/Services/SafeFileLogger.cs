@@ -9,10 +9,12 @@ namespace BrilaTro.Services
     {
         private static readonly object _localLock = new object();
 
-        public static void AppendText(string path, string contents, Encoding? encoding = null)
+        public static void AppendText(string path, string contents, Encoding? encoding = null, string? logCaller = null)
         {
             if (string.IsNullOrWhiteSpace(path))
                 return;
+            if (!string.IsNullOrWhiteSpace(logCaller))
+                contents = "[" + logCaller + "] " + contents;
 
             // Folds case and path separators so that every spelling of the same path maps to one
             // mutex name. "Global\" makes the mutex visible across sessions as well as processes.
