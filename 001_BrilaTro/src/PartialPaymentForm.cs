@@ -498,10 +498,10 @@ namespace BrilaTro
                     {
                         try
                         {
-                            // The header is printed first only when this was not the first payment
-                            // of the receipt, which is the inverse of isFirst.
+                            // Only the first payment sends the lines; a later one pays on the
+                            // receipt already open.
                             var work = Task.Run(() => retry = PaygoFiscalService.Instance.CompletePendingReceipt(
-                                creditCard, _paygoLines!, amount, printHeaderFirst: !isFirst, verifyAfter: false));
+                                creditCard, _paygoLines!, amount, openReceiptPaymentOnly: !isFirst, requireFullySettled: false));
                             // After 120 s the retry result stays null. The wait closes and the
                             // loop asks again, because a null retry is not a success.
                             var finished = await Task.WhenAny(work, Task.Delay(120_000)).ConfigureAwait(true);
@@ -1295,7 +1295,7 @@ namespace BrilaTro
                             if (isFirst)
                             {
                                 result = PaygoFiscalService.Instance.PrintFiscalReceipt(
-                                    creditCard, _paygoLines!, amount, verifyAfter: false);
+                                    creditCard, _paygoLines!, amount, requireFullySettled: false);
                             }
                             else
                             {

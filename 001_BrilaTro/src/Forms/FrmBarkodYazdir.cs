@@ -50,7 +50,7 @@ namespace BrilaTro.Forms
             IEnumerable<LocalProduct> products,
             string preferredDesignFileName,
             string windowTitle,
-            bool allowProductSearch)
+            bool allowProductSearch = false)
         {
             // Null products are dropped here, so later code can read p.Barcode on _products
             // without a null check.

@@ -183,8 +183,10 @@ namespace BrilaTro.Forms
             return decimal.TryParse(t, NumberStyles.Number, ShelfLabelItem.TrCulture, out value);
         }
 
-        private XtraForm BuildPriceEditorDialog(LocalProduct product, out TextEdit priceInput)
+        private XtraForm BuildPriceEditorDialog(LocalProduct product, out TextEdit priceInputResult)
         {
+            // A local copy: the lambdas below may not capture the out parameter.
+            TextEdit priceInput;
             var culture = ShelfLabelItem.TrCulture;
 
             var dlg = new XtraForm
@@ -555,6 +557,7 @@ namespace BrilaTro.Forms
             // inputState for the first keystroke.
             dlg.Shown += (s, e) => priceInput.Select();
 
+            priceInputResult = priceInput;
             return dlg;
         }
         private void AddSelectedCatalogRowsToQueue(bool isBulkButtonClick = false)
@@ -653,7 +656,7 @@ namespace BrilaTro.Forms
                 // Change notification is held back for each item and raised once through the
                 // refresh calls below. Only items that were actually added are counted and
                 // focused.
-                if (AddToQueue(p, qty: 1, notifyQueueChanged: false))
+                if (AddToQueue(p, quantity: 1, focusRow: false))
                 {
                     addedCount++;
                     lastAddedIndex = _queue.Count - 1;

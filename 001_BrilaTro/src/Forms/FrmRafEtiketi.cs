@@ -204,7 +204,7 @@ namespace BrilaTro.Forms
                 UpdatePreview();
                 // Cloud labels load at startup as well, so the tab badge count is filled in before
                 // the user opens that tab.
-                LoadCloudPendingLabelsAsync(forceLoad: true);
+                LoadCloudPendingLabelsAsync(silently: true);
             };
 
             // Barkod istasyonundan gelen etiket güncellemelerini dinle
@@ -302,7 +302,7 @@ namespace BrilaTro.Forms
             _btnAddSelected.Appearance.ForeColor = Color.FromArgb(29, 78, 216);
             _btnAddSelected.Appearance.Options.UseBackColor = true;
             _btnAddSelected.Appearance.Options.UseForeColor = true;
-            _btnAddSelected.Click += (s, e) => AddSelectedCatalogRowsToQueue(showMessage: true);
+            _btnAddSelected.Click += (s, e) => AddSelectedCatalogRowsToQueue(isBulkButtonClick: true);
 
             header.Controls.Add(lblHeaderTitle);
             header.Controls.Add(lblHeaderSub);
@@ -382,7 +382,7 @@ namespace BrilaTro.Forms
                 // twice from the catalog.
                 if (_viewCatalog.GetFocusedRow() is LocalProduct p && IsProductInQueue(p))
                     return;
-                AddSelectedCatalogRowsToQueue(showMessage: false);
+                AddSelectedCatalogRowsToQueue(isBulkButtonClick: false);
             };
             _gridCatalog.KeyDown += (s, e) =>
             {
@@ -391,7 +391,7 @@ namespace BrilaTro.Forms
                     e.Handled = true;
                     if (_viewCatalog.GetFocusedRow() is LocalProduct p && IsProductInQueue(p))
                         return;
-                    AddSelectedCatalogRowsToQueue(showMessage: false);
+                    AddSelectedCatalogRowsToQueue(isBulkButtonClick: false);
                 }
             };
 
@@ -559,7 +559,7 @@ namespace BrilaTro.Forms
                 {
                     // Each switch to the cloud tab forces a reload, so the list is current rather
                     // than cached.
-                    LoadCloudPendingLabelsAsync(forceLoad: true);
+                    LoadCloudPendingLabelsAsync(silently: true);
                 }
                 // The preview follows the active tab: manual queue items or the selected cloud
                 // label.

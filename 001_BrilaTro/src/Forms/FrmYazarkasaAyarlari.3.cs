@@ -155,7 +155,7 @@ public partial class FrmYazarkasaAyarlari : XtraForm
             string? closeError = null;
             try
             {
-                close = HuginPcLinkOpenDocument.CancelUnpaidOpenDocument(documentId, verboseLogging: true);
+                close = HuginPcLinkOpenDocument.CancelUnpaidOpenDocument(documentId);
             }
             catch (Exception ex)
             {
@@ -350,7 +350,7 @@ private void RunHuginChargeAccount()
     /// </summary>
     private static void PublishHuginFiscalOnline()
     {
-        YazarkasaIniStore.TrySaveActiveBrand("HUGIN", alsoActive: true, out _, out _);
+        YazarkasaIniStore.TrySaveActiveBrand("HUGIN", enabled: true, out _, out _);
         YazarkasaIniStore.SetFiscalOnline(true);
         try
         {

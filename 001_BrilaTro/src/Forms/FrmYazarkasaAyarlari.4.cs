@@ -37,7 +37,7 @@ public partial class FrmYazarkasaAyarlari : XtraForm
     {
         if (online)
         {
-            YazarkasaIniStore.TrySaveActiveBrand("PAVO", makeActive: true, out _, out _);
+            YazarkasaIniStore.TrySaveActiveBrand("PAVO", enabled: true, out _, out _);
         }
 
         YazarkasaIniStore.SetFiscalOnline(online);
@@ -190,7 +190,7 @@ public partial class FrmYazarkasaAyarlari : XtraForm
         }
 
         var cfg = PavoRestIniSettings.Load();
-        RefreshPavoDeviceSummary(cfg, cfg.IsPaired, cfg.IsPaired ? PavoPairingState.Paired : PavoPairingState.NotPaired, allowVerify: true);
+        RefreshPavoDeviceSummary(cfg, cfg.IsPaired, cfg.IsPaired ? PavoPairingState.Paired : PavoPairingState.NotPaired, isLiveUpdate: true);
     }
 
     private void RunPavoManualCancel()
@@ -726,7 +726,7 @@ public partial class FrmYazarkasaAyarlari : XtraForm
         // Settings are reloaded so the device summary reflects anything saved during the
         // operation, such as a newly chosen meal mediator.
         var cfg = PavoRestIniSettings.Load();
-        RefreshPavoDeviceSummary(cfg, cfg.IsPaired, cfg.IsPaired ? PavoPairingState.Paired : PavoPairingState.NotPaired, allowVerify: true);
+        RefreshPavoDeviceSummary(cfg, cfg.IsPaired, cfg.IsPaired ? PavoPairingState.Paired : PavoPairingState.NotPaired, isLiveUpdate: true);
         XtraMessageBox.Show(this, msg, "PAVO Mali Test", MessageBoxButtons.OK, status == "SUCCESS" || status == "CANCELLED" ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
     }
 

@@ -177,9 +177,8 @@ namespace BrilaTro.Forms
             _btnHuginCancelOpen.LookAndFeel.Style = DevExpress.LookAndFeel.LookAndFeelStyle.Flat;
             _btnHuginCancelOpen.LookAndFeel.UseDefaultLookAndFeel = false;
             _btnHuginCancelOpen.Cursor = Cursors.Hand;
-            // Cancelling the open receipt goes straight through RunHuginAction. It does not save
-            // the settings first and does not disable the other buttons.
-            _btnHuginCancelOpen.Click += delegate { RunHuginAction(() => HuginPcLinkConnection.CancelOpenDocument()); };
+            // Cancelling the open receipt probes the device first and asks before it cancels.
+            _btnHuginCancelOpen.Click += delegate { RunHuginCancelOpenDocument(); };
             _tabHugin.Controls.Add(_btnHuginCancelOpen);
 
             y += 48;
@@ -196,7 +195,7 @@ namespace BrilaTro.Forms
             _btnHuginCustomSlip.LookAndFeel.Style = DevExpress.LookAndFeel.LookAndFeelStyle.Flat;
             _btnHuginCustomSlip.LookAndFeel.UseDefaultLookAndFeel = false;
             _btnHuginCustomSlip.Cursor = Cursors.Hand;
-            _btnHuginCustomSlip.Click += delegate { RunHuginCashRegisterSlipFromUi(); };
+            _btnHuginCustomSlip.Click += delegate { RunHuginCustomSlip(); };
             _tabHugin.Controls.Add(_btnHuginCustomSlip);
 
             y += 48;
@@ -213,7 +212,7 @@ namespace BrilaTro.Forms
             _btnHuginSlipPreview.LookAndFeel.Style = DevExpress.LookAndFeel.LookAndFeelStyle.Flat;
             _btnHuginSlipPreview.LookAndFeel.UseDefaultLookAndFeel = false;
             _btnHuginSlipPreview.Cursor = Cursors.Hand;
-            _btnHuginSlipPreview.Click += delegate { RunHuginSlipPreviewFromUi(); };
+            _btnHuginSlipPreview.Click += delegate { ShowHuginShoppingSlipPreview(); };
             _tabHugin.Controls.Add(_btnHuginSlipPreview);
 
             y += 52;
@@ -236,7 +235,7 @@ namespace BrilaTro.Forms
             _btnHuginChargeAccount.LookAndFeel.Style = DevExpress.LookAndFeel.LookAndFeelStyle.Flat;
             _btnHuginChargeAccount.LookAndFeel.UseDefaultLookAndFeel = false;
             _btnHuginChargeAccount.Cursor = Cursors.Hand;
-            _btnHuginChargeAccount.Click += delegate { RunHuginCariTahsilatSlipFromUi(); };
+            _btnHuginChargeAccount.Click += delegate { RunHuginChargeAccount(); };
             _tabHugin.Controls.Add(_btnHuginChargeAccount);
 
             y += 56;

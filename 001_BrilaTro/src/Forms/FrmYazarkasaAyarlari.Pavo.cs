@@ -266,8 +266,8 @@ namespace BrilaTro.Forms
             _btnPavoTestYemek.Click += (s, e) => RunPavoManualTest("YEMEK_KARTI");
             _btnPavoTestIptal.Click += (s, e) => RunPavoManualCancel();
             _btnPavoTestSorgula.Click += (s, e) => RunPavoSaleQuery();
-            _btnPavoCloudSuccess.Click += (s, e) => RunPavoManualResultCheck(isSuccess: true);
-            _btnPavoCloudFail.Click += (s, e) => RunPavoManualResultCheck(isSuccess: false);
+            _btnPavoCloudSuccess.Click += (s, e) => RunPavoManualResultCheck(wantSuccess: true);
+            _btnPavoCloudFail.Click += (s, e) => RunPavoManualResultCheck(wantSuccess: false);
 
             receiptGrid.Controls.Add(_btnPavoTestNakit, 0, 0);
             receiptGrid.Controls.Add(_btnPavoTestKart, 1, 0);
