@@ -16,7 +16,6 @@ using BrilaTro.Services;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
-using BrilaTro.Helpers;
 using System.Net.Http.Headers;
 using Microsoft.Data.Sqlite;
 using System.Drawing.Drawing2D;

@@ -13,37 +13,10 @@ using DevExpress.XtraGrid.Views.Grid.ViewInfo;
 using DevExpress.Utils;
 using BrilaTro.Controls;
 using BrilaTro.Forms;
-using BrilaTro.Forms.Cari;
-using BrilaTro.Forms.Cari.carihesap;
-using BrilaTro.Services.Cari;
-using BrilaTro.Forms.Cari.e_faturalar;
-using BrilaTro.Forms.Cari.telsiz;
-using BrilaTro.Forms.Depo;
-using BrilaTro.Forms.Depo.Scanner;
-using BrilaTro.Forms.Musteri_Sadakat;
-using BrilaTro.Forms.Musteri_Sadakat.NakitGiris;
-using BrilaTro.Forms.PersonelTanim;
-using BrilaTro.CloudSync;
-using BrilaTro.Forms.PersonelTanim.Login;
-using BrilaTro.Forms.Radrasarim;
-using BrilaTro.Compliance.SaleEndorsements;
 using BrilaTro.Models;
 using BrilaTro.Services;
 using BrilaTro.Services.Pavo;
 using BrilaTro.Services.ProPay;
-using BrilaTro.Utils;
-using BrilaTro.Repositories;
-using BrilaTro.Services.CariSaha;
-using BrilaTro.Services.CariSaha.Caching;
-using BrilaTro.Services.CariSaha.Modules;
-using BrilaTro.Services.CariSaha.Validation;
-using BrilaTro.Services.Scanner;
-using BrilaTro.Services.Radrasarim;
-using BrilaTro.Services.ETA;
-using BrilaTro.Services.Load;
-using BrilaTro.Services.Sadakat;
-using BrilaTro.Services.PayTRResultReconciliation;
-using MelvotroPayPayTR.IframeCallback;
 
 namespace BrilaTro
 {
