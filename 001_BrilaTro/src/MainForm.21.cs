@@ -562,16 +562,7 @@ namespace BrilaTro
             // The local save comes first; every argument except the price is null, so only the
             // price is changed here. If the save fails, nothing in memory or in the cart is
             // touched and no cloud sync is started.
-            if (!_productLocalService.TryUpdateProductForCloudSync(
-                local.Id,
-                newPrice,
-                clearCloudIdIfBlank: null,
-                namePrefix: null,
-                stockAbsolute: null,
-                isActive: null,
-                groupDbId: null,
-                wholesalePrice: null,
-                allowSale: null))
+            if (!_productLocalService.TryUpdateProductForCloudSync(local.Id, newPrice))
             {
                 TortadorMessageBox.Show(this, "Fiyat güncellenemedi.", "Hata", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;

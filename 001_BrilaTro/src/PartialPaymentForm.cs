@@ -118,7 +118,7 @@ namespace BrilaTro
             // The minimum size is never larger than the client size just set, so the form is not
             // forced to grow past the profile size.
             MinimumSize = new Size(
-                Math.Min(ClientSize.Width, _layout.Kind == ResponsiveLayoutService.LayoutKind.Compact ? 440 : 480),
+                Math.Min(ClientSize.Width, _layout.Kind == UiLayoutKind.Compact ? 440 : 480),
                 Math.Min(ClientSize.Height, _layout.IsShortWindow ? 520 : 560));
             Text = "Parçalı Ödeme";
 

@@ -222,6 +222,8 @@ ON CONFLICT(""Key"") DO UPDATE SET Value = excluded.Value, UpdatedAt = excluded.
         /// failure partway leaves the earlier keys already saved. Null values are stored as empty
         /// strings, unlike Upsert, which stores null.
         /// </summary>
+        public void SaveMany(params KeyValuePair<string, string?>[] items) => SaveMany((IEnumerable<KeyValuePair<string, string?>>)items);
+
         public void SaveMany(IEnumerable<KeyValuePair<string, string?>> items)
         {
             foreach (var kv in items)

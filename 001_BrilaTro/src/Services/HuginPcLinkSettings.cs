@@ -177,7 +177,12 @@ namespace BrilaTro.Services
             return host.Trim();
         }
 
-        public static string Validate(HuginPcLinkSettings s, bool requireSerial)
+        /// <summary>
+        /// requireMerchantBranch, requireFolyo and requireScenario name what a caller's flow asks
+        /// of the device; the [Hugin] settings hold none of those values, so only the connection
+        /// settings and (unless requireSerial is false) the pairing serial are checked here.
+        /// </summary>
+        public static string Validate(HuginPcLinkSettings s, bool requireSerial = true, bool requireMerchantBranch = false, bool requireFolyo = false, bool requireScenario = false)
         {
             if (s == null)
                 return "Hugin ayarları yok.";

@@ -563,6 +563,9 @@ namespace BrilaTro.Services
             return new InPosConnectResult { Ok = ok, Message = msg };
         }
 
+        /// <summary>The settings screen's connection test: the device link only, no login or sale.</summary>
+        public InPosConnectResult Connect() => ConnectDevice();
+
         public InPosConnectResult ConnectDevice()
         {
             var msg = string.Empty;

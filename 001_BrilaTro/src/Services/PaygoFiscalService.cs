@@ -1125,6 +1125,13 @@ namespace BrilaTro.Services
             return new[] { single };
         }
 
+        public PaygoConnectResult Connect(bool serial, string serialPort, string serverAddr, string serverPort)
+            => TryAutoConnect(serial, serialPort, serverAddr, serverPort);
+
+        public PaygoConnectResult Logout() => CashierLogout();
+
+        public PaygoConnectResult Pair() => Gmp3Pair();
+
         /// <summary>
         /// Ayarlardan otomatik bağlantı: seri için port, TCP için ip:port gerekir.
         /// </summary>

@@ -9,14 +9,14 @@ namespace BrilaTro.Services
     {
         /// <summary>
         /// Order matters: an exact product match wins even if the code also looks like a scale
-        /// label.
+        /// label. tartiVarsayilan is true when the code matched a product exactly.
         /// </summary>
         public static PosBarcodeScanKind Resolve(
             string barcode,
-            bool exactProductExists,
+            bool tartiVarsayilan,
             Func<string, bool> isScaleProductFunc)
         {
-            if (exactProductExists)
+            if (tartiVarsayilan)
                 return PosBarcodeScanKind.ExactProduct;
 
             if (barcode != null && barcode.Trim().Length == 13)

@@ -493,7 +493,7 @@ namespace BrilaTro.Services
                 RaiseHubState(false);
                 return Task.CompletedTask;
             };
-            hub.Reconnected += _ =>
+            hub.Reconnected += connectionId =>
             {
                 SyncPerfLog.Write("[SIGNALR]", "Reconnected");
                 RaiseHubState(true);

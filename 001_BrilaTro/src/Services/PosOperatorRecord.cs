@@ -169,5 +169,8 @@ namespace BrilaTro.Services
         public string? UpdatedAt { get; set; }
         public string? BranchId { get; set; }
         public string? BranchName { get; set; }
+
+        /// <summary>True when the operator is bound to a branch (a cloud branch id or name).</summary>
+        public bool HasAssignedLocation() => !string.IsNullOrWhiteSpace(BranchId) || !string.IsNullOrWhiteSpace(BranchName);
     }
 }

@@ -32,7 +32,11 @@ namespace BrilaTro.Services
                 : f.ShowDialog() == DialogResult.OK;
         }
 
-        public static ResetResult ClearAllSalesData(bool clearShifts = true, bool clearCollections = true)
+        /// <summary>
+        /// clearHeldSale: a sale that is held (not completed) lives in the same LocalSales tables,
+        /// so it goes with them; logToSyncFile writes the summary to the sale sync log.
+        /// </summary>
+        public static ResetResult ClearAllSalesData(bool clearShifts = true, bool clearCollections = true, bool clearHeldSale = true, bool logToSyncFile = false)
         {
             ResetResult r = new ResetResult();
             using (SqliteConnection cn = LocalDbContext.CreateOpenConnection())
@@ -76,6 +80,8 @@ namespace BrilaTro.Services
                 tx.Commit();
             }
 
+            if (logToSyncFile)
+                SaleSyncLog.Sync("SALES RESET " + r.ToSummaryText().Replace(Environment.NewLine, " "));
             return r;
         }
 

@@ -32,7 +32,7 @@ namespace BrilaTro.Services
         /// </summary>
         public TimeSpan? NextRetryDelay(RetryContext retryContext)
         {
-            int previous = retryContext == null ? 0 : retryContext.PreviousRetryCount;
+            int previous = retryContext == null ? 0 : (int)Math.Min(retryContext.PreviousRetryCount, int.MaxValue);
             return TimeSpan.FromMilliseconds(BaseDelayMs(previous) + NextJitterMs(MaxJitterMs));
         }
 

@@ -597,11 +597,13 @@ namespace BrilaTro.Services
 
         public Task<ProductBootstrapResult> SyncFromCloudAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
-            return SyncFromCloudAsync(forceFullSync: false, cancellationToken: cancellationToken);
+            return SyncFromCloudAsync(false, cancellationToken);
         }
 
-        public async Task<ProductBootstrapResult> SyncFromCloudAsync(bool forceFullSync, CancellationToken cancellationToken = default(CancellationToken))
+        /// <summary>fullCategoryReplaceIfEmpty (first connection): a full catalog pull with prune instead of the delta.</summary>
+        public async Task<ProductBootstrapResult> SyncFromCloudAsync(bool fullCategoryReplaceIfEmpty, CancellationToken cancellationToken = default(CancellationToken))
         {
+            bool forceFullSync = fullCategoryReplaceIfEmpty;
             // Nothing is contacted when the minimum cloud settings are missing.
             if (!CanSync)
             {

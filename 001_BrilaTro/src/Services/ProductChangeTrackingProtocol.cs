@@ -83,11 +83,11 @@ namespace BrilaTro.Services
         }
 
         /// <summary>Sessiz imleç ilerletme yalnızca başarılı, sayfa sonu, ertelenmemiş senkron.</summary>
-        public static bool ShouldAdvanceCursors(bool applySucceeded, bool hasMore, int deferredCount)
+        public static bool ShouldAdvanceCursors(bool applyCompleted, bool rebaselineRequired, int deferredStockChanges)
         {
             // The cursor advances only after the last page has been applied with nothing deferred.
-            // Example: hasMore true, or 1 deferred item, keeps the old cursor.
-            return applySucceeded && !hasMore && deferredCount <= 0;
+            // Example: more pages (or a rebaseline) pending, or 1 deferred item, keeps the old cursor.
+            return applyCompleted && !rebaselineRequired && deferredStockChanges <= 0;
         }
 
         /// <summary>

@@ -274,9 +274,9 @@ namespace BrilaTro.Services
             // and responseHasMore inside ShouldAdvanceCursors. Any page that deferred a product
             // lands here, and the change version stays where it was.
             if (!ProductChangeTrackingProtocol.ShouldAdvanceCursors(
-                    deltaFullyComplete: combined.ProductsDeferred >= 0,
-                    responseHasMore: lastEnvelope.HasMore,
-                    productsDeferred: combined.ProductsDeferred))
+                    applyCompleted: combined.ProductsDeferred >= 0,
+                    rebaselineRequired: lastEnvelope.HasMore,
+                    deferredStockChanges: combined.ProductsDeferred))
             {
                 // With deferred products, ResolveCursor returns the oldest deferred cloud
                 // timestamp rather than the server watermark. The next run then asks again from

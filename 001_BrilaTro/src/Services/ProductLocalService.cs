@@ -173,7 +173,7 @@ SELECT last_insert_rowid();";
         /// </summary>
         public bool TryUpdateProductForCloudSync(
             long localProductId,
-            decimal? salePrice = null,
+            decimal? price = null,
             string productName = null,
             string barcode = null,
             decimal? stockQuantity = null,
@@ -209,7 +209,7 @@ SELECT last_insert_rowid();";
             // Three cases for barcode: null keeps the stored value, blank or whitespace clears it
             // to NULL, and anything else is trimmed and stored.
             var resolvedBarcode = barcode == null ? current.Barcode : string.IsNullOrWhiteSpace(barcode) ? null : barcode.Trim();
-            var resolvedPrice = salePrice ?? current.Price;
+            var resolvedPrice = price ?? current.Price;
             var resolvedStock = stockQuantity ?? current.StockQuantity;
             var resolvedIsActive = isActive ?? current.IsActive != 0;
             var resolvedGroupId = productGroupId ?? current.ProductGroupId;
@@ -218,7 +218,7 @@ SELECT last_insert_rowid();";
             var now = DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
             // PriceDate moves only when a price was passed in and differs from the stored one.
             // Passing the same price again leaves the old date in place.
-            var priceChanged = salePrice.HasValue && salePrice.Value != current.Price;
+            var priceChanged = price.HasValue && price.Value != current.Price;
             // PriceDate is local time as "dd.MM.yyyy", while UpdatedAt is UTC round-trip "o". Both
             // formats are kept as they are.
             var todayStr = DateTime.Now.ToString("dd.MM.yyyy");

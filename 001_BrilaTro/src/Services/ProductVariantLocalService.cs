@@ -184,7 +184,7 @@ WHERE Id = @id;",
         /// Checks the barcode against both product barcodes and variant barcodes, ignoring case and
         /// surrounding spaces. An exclude id of 0 or less excludes nothing.
         /// </summary>
-        public static bool IsBarcodeInUse(SqliteConnection cn, string barcode, long excludeProductId, long excludeVariantId)
+        public static bool IsBarcodeInUse(SqliteConnection cn, string barcode, long excludeProductId, long excludeVariantId = 0)
         {
             if (string.IsNullOrWhiteSpace(barcode))
             {

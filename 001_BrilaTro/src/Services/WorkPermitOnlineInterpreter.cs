@@ -26,7 +26,7 @@ namespace BrilaTro.Services
             HttpStatusCode statusCode,
             string? responseJson,
             WorkPermitApiEnvelope? envelope,
-            bool parsedOk)
+            bool hasEnvelope)
         {
             var status = (int)statusCode;
             // 401/403 is treated as a denial only when the body proves firm suspension or licence
@@ -60,7 +60,7 @@ namespace BrilaTro.Services
                 return Transient(WorkPermitFailureReason.ApiUnreachable,
                     "API sunucusuna ulaşılamıyor veya uç nokta yok.");
 
-            if (!parsedOk || envelope == null)
+            if (!hasEnvelope || envelope == null)
                 return Transient(WorkPermitFailureReason.ApiError, "API yanıtı okunamadı.");
 
             var msg = Trim(envelope.Message);

@@ -27,5 +27,8 @@ public enum WorkPermitKind
 {
     Ok,
     WarningOffline,
-    Locked
+    Locked,
+
+    /// <summary>The name the startup code uses for Ok.</summary>
+    Allowed = Ok
 }

@@ -10,5 +10,6 @@ internal enum PavoPairingState
 {
     NotPaired,
     Waiting,
-    Paired
+    Paired,
+    Unknown
 }

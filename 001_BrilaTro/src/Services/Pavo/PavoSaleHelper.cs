@@ -1,4 +1,3 @@
-using BrilaTro.Forms.Ops;
 using BrilaTro.Services.Pavo;
 using System;
 using System.Collections.Generic;
