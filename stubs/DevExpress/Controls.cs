@@ -111,8 +111,10 @@ namespace DevExpress.XtraEditors
         protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); if (_mode == LabelAutoSizeMode.Vertical) FitHeight(); }
     }
 
-    public class PanelControl : Panel
+    public class PanelControl : Panel, System.ComponentModel.ISupportInitialize
     {
+        public void BeginInit() => SuspendLayout();
+        public void EndInit() => ResumeLayout();
         private BorderStyles _border;
         public PanelControl() { Appearance.Changed += (s, e) => Appearance.ApplyTo(this); base.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();

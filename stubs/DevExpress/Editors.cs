@@ -112,8 +112,8 @@ namespace DevExpress.XtraEditors
         {
             base.OnLayout(e);
             var r = ClientRectangle;
-            bool oneLine = (Inner is TextBoxBase tb && !tb.Multiline) || Inner is ComboBox || Inner is NumericUpDown || Inner is DateTimePicker || Inner is CheckBox;
-            int h = oneLine ? Math.Min(r.Height, Inner.PreferredSize.Height) : r.Height;
+            bool oneLine = (Inner is TextBoxBase tb && !tb.Multiline) || Inner is ComboBox || Inner is NumericUpDown || Inner is DateTimePicker;
+            int h = oneLine ? Math.Min(r.Height, Math.Max(Inner.PreferredSize.Height, Inner.Font.Height + 7)) : r.Height;
             if (Inner is TextBoxBase t1 && !t1.Multiline) h = Math.Min(r.Height, t1.PreferredHeight);
             Inner.SetBounds(r.X, r.Y + (r.Height - h) / 2, r.Width - ReservedRight, h);
             LayoutExtra(new Rectangle(r.Right - ReservedRight, r.Y, ReservedRight, r.Height));
@@ -131,7 +131,20 @@ namespace DevExpress.XtraEditors
     public delegate void ChangingEventHandler(object sender, ChangingEventArgs e);
 
     /// <summary>The text box a TextEdit hosts.</summary>
-    public class TextBoxMaskBox : TextBox { }
+    public class TextBoxMaskBox : TextBox
+    {
+        internal string Prompt = "";
+        /// <summary>Draws the grey prompt while the box is empty and not focused.</summary>
+        protected override void WndProc(ref Message m)
+        {
+            base.WndProc(ref m);
+            if (m.Msg != 0x000F || Prompt.Length == 0 || TextLength > 0 || Focused) return;
+            using (var g = CreateGraphics())
+                TextRenderer.DrawText(g, Prompt, Font, ClientRectangle, SystemColors.GrayText, BackColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+        }
+        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
+        protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
+    }
 
     public class TextEdit : BaseEdit
     {
@@ -165,6 +178,7 @@ namespace DevExpress.XtraEditors
             tb.UseSystemPasswordChar = p.UseSystemPasswordChar;
             tb.PasswordChar = p.PasswordChar;
             tb.CharacterCasing = p.CharacterCasing;
+            if (tb is TextBoxMaskBox mb && mb.Prompt != p.NullValuePrompt) { mb.Prompt = p.NullValuePrompt; mb.Invalidate(); }
             tb.BorderStyle = p.BorderStyle == BorderStyles.NoBorder ? System.Windows.Forms.BorderStyle.None : System.Windows.Forms.BorderStyle.FixedSingle;
             var h = p.Appearance.TextOptions.HAlignment;
             tb.TextAlign = h == HorzAlignment.Far ? HorizontalAlignment.Right : h == HorzAlignment.Center ? HorizontalAlignment.Center : HorizontalAlignment.Left;
@@ -243,11 +257,19 @@ namespace DevExpress.XtraEditors
         {
             var c = new ComboBox { FormattingEnabled = true, IntegralHeight = false };
             c.SelectedIndexChanged += (s, e) => { if (!Syncing) { SetValueFromUser(ValueOfItem(c.SelectedItem)); } OnSelectedIndexChanged(); };
-            c.TextChanged += (s, e) => { if (!Syncing && c.DropDownStyle == ComboBoxStyle.DropDown && c.SelectedIndex < 0) SetValueFromUser(PropertiesBase.ParseValue(c.Text)); };
+            c.TextChanged += (s, e) =>
+            {
+                if (Syncing || c.DropDownStyle != ComboBoxStyle.DropDown || c.SelectedIndex >= 0) return;
+                var match = c.Items.Cast<object>().FirstOrDefault(i => string.Equals(TextOfItem(i), c.Text, StringComparison.CurrentCultureIgnoreCase));
+                if (match != null) SetValueFromUser(ValueOfItem(match));
+                else if (AcceptsFreeText || c.Text.Length == 0) SetValueFromUser(PropertiesBase.ParseValue(c.Text.Length == 0 && !AcceptsFreeText ? null : c.Text));
+            };
             c.Format += (s, e) => e.Value = PropertiesBase.RaiseCustomDisplayText(ValueOfItem(e.ListItem), TextOfItem(e.ListItem));
             return c;
         }
         protected abstract object ValueOfItem(object item);
+        /// <summary>Whether typed text that matches no item becomes the value (combo boxes) or not (lookups).</summary>
+        protected virtual bool AcceptsFreeText => true;
         protected virtual string TextOfItem(object item) => Convert.ToString(item);
         public event EventHandler SelectedIndexChanged;
         protected virtual void OnSelectedIndexChanged() => SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
@@ -300,6 +322,7 @@ namespace DevExpress.XtraEditors
         protected override RepositoryItem CreateProperties() => new RepositoryItemLookUpEditBase();
         protected RepositoryItemLookUpEditBase LookUpProperties => (RepositoryItemLookUpEditBase)PropertiesBase;
         protected override object ValueOfItem(object item) => item is Entry en ? DataRows.GetValue(en.Row, LookUpProperties.ValueMember) : item;
+        protected override bool AcceptsFreeText => false;
         protected override string TextOfItem(object item) => item is Entry en ? en.Text : Convert.ToString(item);
         private object _filledFrom; private string _filledMembers;
         protected override void ApplyProperties()
@@ -363,6 +386,7 @@ namespace DevExpress.XtraEditors
             return n;
         }
         protected override RepositoryItem CreateProperties() => new RepositoryItemSpinEdit();
+        public SpinEdit() { EditValue = 0m; }
         public new RepositoryItemSpinEdit Properties => (RepositoryItemSpinEdit)PropertiesBase;
         public decimal Value { get => EditValue == null ? 0m : Convert.ToDecimal(EditValue); set => EditValue = value; }
         protected override void ShowValue(object value) { if (value != null && !(value is DBNull)) Num.Value = Clamp(Convert.ToDecimal(value)); }

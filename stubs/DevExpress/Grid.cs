@@ -30,7 +30,19 @@ namespace DevExpress.XtraGrid
         {
             var dx = new DXMouseEventArgs(e.Button, e.Clicks, e.X, e.Y, e.Delta);
             View?.RaiseMouseDown(dx);
+            SkipClick = dx.Handled;
             if (!dx.Handled) base.OnMouseDown(e);
+        }
+        internal bool SkipClick;
+        /// <summary>Enter outside an editor goes to the KeyDown handlers instead of moving to the next row.</summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            if ((keyData & Keys.KeyCode) != Keys.Enter || View == null) return base.ProcessDialogKey(keyData);
+            if (IsCurrentCellInEditMode) { EndEdit(); return true; }
+            var e = new KeyEventArgs(keyData);
+            View.RaiseKeyDown(e);
+            if (!e.Handled) View.GridControl?.RaiseKeyDown(e);
+            return true;
         }
     }
 
@@ -86,6 +98,7 @@ namespace DevExpress.XtraGrid
         public void EndUpdate() { if (_update > 0) _update--; Host.ResumeLayout(); if (_update == 0) (MainView as ColumnView)?.RefreshData(); }
         public void BeginInit() => BeginUpdate();
         public void EndInit() => EndUpdate();
+        internal void RaiseKeyDown(KeyEventArgs e) => OnKeyDown(e);
         public void ForceInitialize() => (MainView as ColumnView)?.RefreshData();
         public void RefreshDataSource() => (MainView as ColumnView)?.RefreshData();
     }
@@ -188,7 +201,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             h.CellValidating += OnCellValidating;
             h.CellMouseClick += OnCellMouseClick;
             h.CellContentClick += OnCellContentClick;
-            h.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) DoubleClick?.Invoke(this, DXMouseEventArgs.GetMouseArgs(EventArgs.Empty)); };
+            h.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) { var p = h.PointToClient(Control.MousePosition); DoubleClick?.Invoke(this, new DXMouseEventArgs(MouseButtons.Left, 2, p.X, p.Y, 0)); } };
             h.ColumnHeaderMouseClick += OnHeaderClick;
             h.ColumnWidthChanged += (s, e) => { if (!_building && e.Column.Tag is GridColumn c && c != _selector) c.GetType(); };
             h.CurrentCellDirtyStateChanged += (s, e) => { if (h.CurrentCell is DataGridViewCheckBoxCell) h.CommitEdit(DataGridViewDataErrorContexts.Commit); };
@@ -198,6 +211,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             OnDataSourceChanged();
         }
         internal void RaiseMouseDown(DXMouseEventArgs e) => MouseDown?.Invoke(this, e);
+        internal void RaiseKeyDown(KeyEventArgs e) => KeyDown?.Invoke(this, e);
 
         // ---- data ----
         internal override void OnDataSourceChanged()
@@ -363,6 +377,13 @@ namespace DevExpress.XtraGrid.Views.Grid
                     }
                 }
                 foreach (DataGridViewColumn dc in h.Columns) ApplyColumn(dc, (GridColumn)dc.Tag);
+                // Removing every column drops the rows of a virtual-mode grid: give them back.
+                if (h.Columns.Count > 0 && h.RowCount != _rows.Count && _update == 0)
+                {
+                    _suppressFocus = true;
+                    try { h.RowCount = 0; h.RowCount = _rows.Count; } finally { _suppressFocus = false; }
+                    if (IsDataRow(_focused)) SetFocus(_focused, false);
+                }
             }
             finally { _building = false; }
             ApplyLayout();
@@ -383,8 +404,11 @@ namespace DevExpress.XtraGrid.Views.Grid
             bool fixedW = c == _selector || c.OptionsColumn.FixedWidth;
             dc.AutoSizeMode = OptionsView.ColumnAutoWidth && !fixedW ? DataGridViewAutoSizeColumnMode.Fill : DataGridViewAutoSizeColumnMode.None;
             if (dc.AutoSizeMode == DataGridViewAutoSizeColumnMode.Fill) dc.FillWeight = Math.Max(1, width); else dc.Width = Math.Max(dc.MinimumWidth, width);
-            dc.ReadOnly = c != _selector && (!OptionsBehavior.Editable || OptionsBehavior.ReadOnly || !c.OptionsColumn.AllowEdit || c.OptionsColumn.ReadOnly || (c.ColumnEdit?.ReadOnly ?? false));
-            dc.DefaultCellStyle = new DataGridViewCellStyle();
+            dc.ReadOnly = c == _selector || (!OptionsBehavior.Editable || OptionsBehavior.ReadOnly || !c.OptionsColumn.AllowEdit || c.OptionsColumn.ReadOnly || (c.ColumnEdit?.ReadOnly ?? false));
+            var pd = c == _selector ? null : DataRows.Fields(_rows).Find(c.FieldName, true);
+            var vt = pd == null ? null : Nullable.GetUnderlyingType(pd.PropertyType) ?? pd.PropertyType;
+            bool numeric = vt != null && vt != typeof(bool) && (vt.IsPrimitive || vt == typeof(decimal)) && !(c.ColumnEdit is RepositoryItemLookUpEditBase);
+            dc.DefaultCellStyle = new DataGridViewCellStyle { Alignment = dc is DataGridViewCheckBoxColumn || dc is DataGridViewButtonColumn ? DataGridViewContentAlignment.MiddleCenter : numeric ? DataGridViewContentAlignment.MiddleRight : DataGridViewContentAlignment.MiddleLeft };
             c.AppearanceCell.ApplyTo(dc.DefaultCellStyle);
             dc.HeaderCell.Style = new DataGridViewCellStyle();
             c.AppearanceHeader.ApplyTo(dc.HeaderCell.Style);
@@ -578,6 +602,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         private void OnCellMouseClick(object sender, DataGridViewCellMouseEventArgs e)
         {
             if (e.RowIndex < 0) return;
+            if (GridControl.Host.SkipClick) { GridControl.Host.SkipClick = false; return; }
             var c = ColumnOf(e.ColumnIndex);
             var m = new MouseEventArgs(e.Button, e.Clicks, e.X, e.Y, e.Delta);
             if (OptionsSelection.MultiSelect && e.Button == MouseButtons.Left)
@@ -629,7 +654,15 @@ namespace DevExpress.XtraGrid.Views.Grid
             var ce = new CancelEventArgs();
             ShowingEditor?.Invoke(this, ce);
             e.Cancel = ce.Cancel;
-            if (!e.Cancel) { _editing = (e.RowIndex, e.ColumnIndex); Host.InvalidateCell(e.ColumnIndex, e.RowIndex); }
+            if (e.Cancel) return;
+            _editing = (e.RowIndex, e.ColumnIndex);
+            if (Host.Columns[e.ColumnIndex] is DataGridViewComboBoxColumn cc)
+            {
+                ApplyColumn(cc, c);
+                var cur = DisplayText(e.RowIndex, c, CellValue(e.RowIndex, c));
+                if (!cc.Items.Contains(cur)) cc.Items.Add(cur);
+            }
+            Host.InvalidateCell(e.ColumnIndex, e.RowIndex);
         }
         private void OnCellValidating(object sender, DataGridViewCellValidatingEventArgs e)
         {
