@@ -329,7 +329,7 @@ namespace BrilaTro
             }
             if (args != null && args.Any(a => string.Equals(a, "/test-urun-open-perf", StringComparison.OrdinalIgnoreCase)))
             {
-                Environment.Exit(UrunOpenPerfSelfTest.Run(applyDevExpressWarmup: false));
+                Environment.Exit(UrunOpenPerfSelfTest.Run(withWarmup: false));
                 return;
             }
             if (args != null && args.Any(a => string.Equals(a, "/test-fast-sale-card-perf", StringComparison.OrdinalIgnoreCase)))
@@ -339,7 +339,7 @@ namespace BrilaTro
             }
             if (args != null && args.Any(a => string.Equals(a, "/test-urun-open-perf-warmup", StringComparison.OrdinalIgnoreCase)))
             {
-                Environment.Exit(UrunOpenPerfSelfTest.Run(applyDevExpressWarmup: true));
+                Environment.Exit(UrunOpenPerfSelfTest.Run(withWarmup: true));
                 return;
             }
 
@@ -745,7 +745,7 @@ namespace BrilaTro
 
             // The advance warning is shown only for 1 to 5 remaining days, and at most once per
             // process.
-            if (eval.Kind == WorkPermitKind.Allowed && eval.RenewalWarningDays >= 1 && eval.RenewalWarningDays <= 5 && !WorkPermitService.StartupWarningShown)
+            if (eval.Kind == WorkPermitKind.Ok && eval.RenewalWarningDays >= 1 && eval.RenewalWarningDays <= 5 && !WorkPermitService.StartupWarningShown)
             {
                 WorkPermitService.StartupWarningShown = true;
                 WorkPermitLockForm.ShowAdvanceWarning(appSettings, eval.RenewalWarningDays);
@@ -816,7 +816,7 @@ namespace BrilaTro
 
             // Only an Allowed answer after payment passes directly. Anything else falls back to
             // the lock form.
-            if (pos != null && pos.Kind == WorkPermitKind.Allowed)
+            if (pos != null && pos.Kind == WorkPermitKind.Ok)
             {
                 WorkPermitService.ClearAuthoritativeDeny();
                 return true;
