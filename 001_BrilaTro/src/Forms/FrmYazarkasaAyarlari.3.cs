@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
-using BrilaTro.Devices;
-using BrilaTro.Repositories;
 using BrilaTro.Services;
 
 namespace BrilaTro.Forms;
