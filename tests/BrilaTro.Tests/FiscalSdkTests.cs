@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BrilaTro.Data;
+using BrilaTro.Services;
+using Xunit;
+
+namespace BrilaTro.Tests
+{
+    /// <summary>
+    /// One sale through each SDK-driven fiscal service (InPos, Paygo, Beko X30), on the SDK
+    /// stand-ins, with the active brand set in a test yazarkasa.ini. The basket is 2 × 12.50 and
+    /// 1.5 × 10.00 = 40.00.
+    /// </summary>
+    [Collection("LocalDb")]
+    public sealed class FiscalSdkTests
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "brilatro-fiscal-" + Guid.NewGuid().ToString("N"));
+
+        private void UseBrand(string brand)
+        {
+            LocalDbContext.ConfigureDatabasePath(Path.Combine(_dir, "pos.db"));
+            LocalDbInitializer.Initialize();
+            YazarkasaIniStore.ConfigureFilePathForTests(Path.Combine(_dir, "yazarkasa.ini"));
+            Assert.True(YazarkasaIniStore.TrySaveActiveBrand(brand, true, out _, out string error), error);
+        }
+
+        [Fact]
+        public void InPosCashSaleClosesTheReceiptWithTheSentItems()
+        {
+            UseBrand("INPOS");
+            var service = InPosFiscalService.Instance;
+            service.ApplySettings("AB1234567890", "127.0.0.1", 59000, 2000, 1);
+            Assert.True(service.ConnectAndLogin(true).Ok);
+
+            var lines = new List<InPosSaleLine>
+            {
+                new InPosSaleLine { ProductName = "ELMA", Quantity = 2, UnitPrice = 12.50m, Section = 1 },
+                new InPosSaleLine { ProductName = "ARMUT", Quantity = 1.5m, UnitPrice = 10m, Section = 2 }
+            };
+            InPosFiscalResult result = service.PrintFiscalReceipt(lines, 40m, 50m, 0m);
+
+            Assert.True(result.Success, result.Message);
+            Assert.True(result.SaleCompleted);
+            Assert.Equal("2800", result.StatusCode);
+            // The closed receipt on the register holds what the service sent, in kuruş.
+            var receipt = new Inpos.InposSaleReceipt();
+            var totals = new Inpos.InposEcrSaleTotals();
+            Assert.Equal(Inpos.InposExtError.InposNoError, Inpos.InposExt.ReceiptData(1000, ref receipt, ref totals));
+            Assert.True(receipt.receiptNo > 0);
+            Assert.Equal(4000UL, totals.totalAmount);
+            Assert.Equal(4000UL, totals.cashPaymentAmount);
+            Assert.Equal(0UL, totals.amountToPay);
+            service.Shutdown();
+        }
+
+        [Fact]
+        public void PaygoSplitSaleLeavesTheRestOpenThenSettles()
+        {
+            UseBrand("PAYGO");
+            var service = PaygoFiscalService.Instance;
+            // An unpaired register answers the connect with "pair first".
+            Assert.False(service.OpenTcpAndEcho("", "127.0.0.1", "41200").Ok);
+            Assert.True(service.Gmp3Pair().Ok);
+            Assert.True(service.OpenTcpAndEcho("", "127.0.0.1", "41200").Ok);
+            Assert.True(service.CashierLogin().Ok);
+
+            var lines = new List<PaygoSaleLine>
+            {
+                new PaygoSaleLine { ProductName = "ELMA", Quantity = 2, UnitPrice = 12.50m, VatRate = 1, Barcode = "8690000000001" },
+                new PaygoSaleLine { ProductName = "ARMUT", Quantity = 1.5m, UnitPrice = 10m, VatRate = 10 }
+            };
+            PaygoConnectResult first = service.PrintFiscalReceipt(false, lines, 15m, false);
+            Assert.True(first.Ok, first.Message);
+            Assert.Equal("2600", first.Status);
+            Assert.Equal(25m, first.RemainAmount);
+
+            PaygoConnectResult rest = service.PrintReceiptDoPayment(true, 25m);
+            Assert.True(rest.Ok, rest.Message);
+            Assert.Equal("2800", rest.Status);
+            Assert.Equal(25m, rest.PaidAmount);
+            Assert.Equal(0m, rest.RemainAmount);
+            service.CloseComm();
+        }
+
+        [Fact]
+        public void BekoX30SaleReturnsReceiptAndZNumbers()
+        {
+            UseBrand("BEKOX30");
+            var service = BekoX30FiscalService.Instance;
+            var lines = new List<BekoSaleLine>
+            {
+                new BekoSaleLine { ProductName = "ELMA", Quantity = 2, UnitPrice = 12.50m, VatRate = 1 },
+                new BekoSaleLine { ProductName = "ARMUT", Quantity = 1.5m, UnitPrice = 10m, VatRate = 10 }
+            };
+
+            BekoX30FiscalResult sale = service.SendSale(lines, 30m, 10m, 40m);
+            Assert.True(sale.Success, sale.Message);
+            Assert.Equal(0, sale.CallbackStatus);
+            Assert.False(string.IsNullOrEmpty(sale.ReceiptNo));
+            Assert.Equal("1", sale.ZNo);
+
+            // Payments below the basket total never reach the register as a sale.
+            BekoX30FiscalResult shortPaid = service.SendSale(lines, 10m, 0m, 40m);
+            Assert.False(shortPaid.Success);
+            service.Disconnect();
+        }
+    }
+}
