@@ -250,10 +250,10 @@ namespace BrilaTro
                 }
 
                 // The active brand-specific scale definition is tried before the generic parser.
-                // Matched or Invalid from it ends the scan, so the generic format is only reached
+                // Parsed or Invalid from it ends the scan, so the generic format is only reached
                 // when the brand definition is NotApplicable.
                 var scanResult = TryParseActiveBrandBarcode(barcode, out var brandScale);
-                if (scanResult == ScaleBrandParseStatus.Matched)
+                if (scanResult == ScaleBrandParseStatus.Parsed)
                 {
                     // If the brand's own product code is itself a known barcode, it replaces the
                     // parsed product barcode for the lookup in TryAddScaleBarcodeToCart.
@@ -475,7 +475,7 @@ namespace BrilaTro
                 }
             }
 
-            return AddProductToCart(product, false, weight, fromScannerInput: true, autoAdd: true);
+            return AddProductToCart(product, false, weight);
         }
 
         /// <summary>
@@ -526,6 +526,54 @@ namespace BrilaTro
             return null;
         }
 
+        /// <summary>
+        /// Rebuilds the index when the catalog was reloaded since the last build (a new load
+        /// token), or when products exist but the index is empty.
+        /// </summary>
+        private void EnsureBarcodeIndex()
+        {
+            if (_barcodeIndexCatalogVersion != Volatile.Read(ref _catalogLoadToken)
+                || (_barcodeIndex.Count == 0 && _products.Count > 0))
+                RebuildBarcodeIndex();
+        }
+
+        /// <summary>
+        /// Maps each product's main barcode, code and alternative barcodes to the product; a key
+        /// shared by several products lists all of them, in catalog order.
+        /// </summary>
+        private void RebuildBarcodeIndex()
+        {
+            _barcodeIndex.Clear();
+            void Index(string key, ProductDto p)
+            {
+                var k = NormalizeBarcode(key);
+                if (k.Length == 0) return;
+                if (!_barcodeIndex.TryGetValue(k, out var list))
+                    _barcodeIndex[k] = list = new List<ProductDto>();
+                if (!list.Contains(p)) list.Add(p);
+            }
+            foreach (var p in _products)
+            {
+                if (p == null) continue;
+                Index(p.Barcode, p);
+                Index(p.Code, p);
+                if (p.AlternativeBarcodes != null)
+                    foreach (var alt in p.AlternativeBarcodes)
+                        Index(alt, p);
+            }
+            _barcodeIndexCatalogVersion = Volatile.Read(ref _catalogLoadToken);
+        }
+
+        /// <summary>Trims the scanned text and drops spaces, tabs and line breaks a scanner may add.</summary>
+        private static string NormalizeBarcode(string barcode)
+        {
+            if (string.IsNullOrWhiteSpace(barcode)) return string.Empty;
+            var sb = new System.Text.StringBuilder(barcode.Length);
+            foreach (var ch in barcode.Trim())
+                if (!char.IsWhiteSpace(ch) && !char.IsControl(ch)) sb.Append(ch);
+            return sb.ToString();
+        }
+
         private void ClearBarcodeInputAndFocus()
         {
             if (txtBarcode == null)
@@ -559,7 +607,7 @@ namespace BrilaTro
                             return;
                         // A full catalog reload is needed so the newly created product appears in
                         // _products before it is looked up by its local id.
-                        ReloadBootstrapCatalogAndLockFlag(forceFullDownload: true);
+                        ReloadBootstrapCatalogAndLockFlag(rebuildProductGrid: true);
                         var created = _products.FirstOrDefault(x => x.LocalDbId == addForm.CreatedProductId);
                         if (created != null)
                             TryAddProductConsideringVariants(created, true);
@@ -778,6 +826,44 @@ namespace BrilaTro
             if (btnPayPartial != null) btnPayPartial.Enabled = enabled;
             if (btnPayCredit != null) btnPayCredit.Enabled = enabled;
             if (btnPayMeal != null) btnPayMeal.Enabled = enabled;
+        }
+
+        /// <summary>
+        /// Fiş İptal on Hugin: the document open on the device is looked up and, after the
+        /// cashier confirms, cancelled through the recovery path.
+        /// </summary>
+        private void RunHuginManualReceiptCancelFromSaleScreen()
+        {
+            HuginPcLinkOpenDocument.ProbeResult probe = null;
+            try
+            {
+                probe = RunHuginRecoveryWork("Hugin açık belge sorgulanıyor...", () => HuginPcLinkOpenDocument.Probe());
+            }
+            catch (Exception ex)
+            {
+                TortadorMessageBox.Show(this, "Hugin durum sorgusu başarısız." + Environment.NewLine + ex.Message, "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (probe == null || !probe.TransportOk)
+            {
+                TortadorMessageBox.Show(this, probe?.ErrorMessage ?? "Hugin durum sorgusu başarısız.", "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (!probe.HasOpenDocument || string.IsNullOrWhiteSpace(probe.DocumentId))
+            {
+                TortadorMessageBox.Show(this, "Hugin yazarkasada açık fiş bulunmuyor.", "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (!probe.CanCancelSafely)
+            {
+                TortadorMessageBox.Show(this, string.IsNullOrWhiteSpace(probe.BlockedReason) ? "Açık belgede tahsilat var veya sonuç belirsiz; fiş iptal edilmedi." : probe.BlockedReason,
+                    "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (TortadorMessageBox.Show(this, "Hugin yazarkasadaki açık fiş iptal edilsin mi?", "Fiş İptal",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                return;
+            FinishHuginCancel(probe.DocumentId, HuginPcLinkPending.Peek());
         }
 
         private void RunReceiptCancelInpos()
