@@ -50,8 +50,8 @@ namespace BrilaTro
             // The lookup matches only "2500017", so the full 13-digit code given here never
             // matches it.
             Func<string, bool> exact = static p => p == "2500017";
-            Assert(PosBarcodeScanResolver.Resolve("8697432340280", exactProductExists: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST1 exact");
-            Assert(PosBarcodeScanResolver.Resolve("8697432340280", exactProductExists: false, exact) == PosBarcodeScanKind.NotFound, "TEST1 miss is notfound");
+            Assert(PosBarcodeScanResolver.Resolve("8697432340280", tartiVarsayilan: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST1 exact");
+            Assert(PosBarcodeScanResolver.Resolve("8697432340280", tartiVarsayilan: false, exact) == PosBarcodeScanKind.NotFound, "TEST1 miss is notfound");
         }
 
         private static void Test2_ScaleLikeExactProductWins()
@@ -61,7 +61,7 @@ namespace BrilaTro
             Func<string, bool> exact = static p => p == "2500017";
             // The code also parses as a scale code. With the flag true, the expected result is
             // still ExactProduct.
-            Assert(PosBarcodeScanResolver.Resolve("2500017006654", exactProductExists: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST2 exact wins");
+            Assert(PosBarcodeScanResolver.Resolve("2500017006654", tartiVarsayilan: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST2 exact wins");
         }
 
         private static void Test3_RealScaleBarcodeParses()
@@ -75,26 +75,26 @@ namespace BrilaTro
 
             Func<string, bool> exactMiss = static p => p == "2500017";
             // With the flag false, the same code resolves as a scale barcode.
-            Assert(PosBarcodeScanResolver.Resolve("2500017006654", exactProductExists: false, exactMiss) == PosBarcodeScanKind.ScaleBarcode, "TEST3 kind");
+            Assert(PosBarcodeScanResolver.Resolve("2500017006654", tartiVarsayilan: false, exactMiss) == PosBarcodeScanKind.ScaleBarcode, "TEST3 kind");
         }
 
         private static void Test4_WeightedExactStaysExact()
         {
             Func<string, bool> exact = static p => p == "2500017";
-            Assert(PosBarcodeScanResolver.Resolve("8697432340280", exactProductExists: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST4 weighted exact");
+            Assert(PosBarcodeScanResolver.Resolve("8697432340280", tartiVarsayilan: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST4 weighted exact");
         }
 
         private static void Test5_AutoScaleExactStaysExact()
         {
             Func<string, bool> exact = static p => p == "2500017";
-            Assert(PosBarcodeScanResolver.Resolve("8697432340280", exactProductExists: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST5 autoscale exact");
-            Assert(PosBarcodeScanResolver.Resolve("2500017006654", exactProductExists: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST5 scale-like autoscale exact");
+            Assert(PosBarcodeScanResolver.Resolve("8697432340280", tartiVarsayilan: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST5 autoscale exact");
+            Assert(PosBarcodeScanResolver.Resolve("2500017006654", tartiVarsayilan: true, exact) == PosBarcodeScanKind.ExactProduct, "TEST5 scale-like autoscale exact");
         }
 
         private static void Test6_UnknownNormalEan13IsNotScaleError()
         {
             Func<string, bool> exact = static p => p == "2500017";
-            Assert(PosBarcodeScanResolver.Resolve("8697432340280", exactProductExists: false, exact) == PosBarcodeScanKind.NotFound, "TEST6 notfound");
+            Assert(PosBarcodeScanResolver.Resolve("8697432340280", tartiVarsayilan: false, exact) == PosBarcodeScanKind.NotFound, "TEST6 notfound");
             Assert(!ScaleBarcodeParser.TryParse("8697432340280", out var sc0), "TEST6 not scale");
             Assert(string.IsNullOrEmpty(sc0?.ErrorMessage), "TEST6 no terazi message");
         }
@@ -115,7 +115,7 @@ namespace BrilaTro
         private static void Test8_ScaleBarcodePrefix27()
         {
             Func<string, bool> exact = static p => p == "2700048";
-            Assert(PosBarcodeScanResolver.Resolve("2700048002469", exactProductExists: false, exact) == PosBarcodeScanKind.ScaleBarcode, "TEST8 resolver");
+            Assert(PosBarcodeScanResolver.Resolve("2700048002469", tartiVarsayilan: false, exact) == PosBarcodeScanKind.ScaleBarcode, "TEST8 resolver");
 
             // "00246" gives 246 g, which is 0.246 kg.
             Assert(ScaleBarcodeParser.TryParse("2700048002469", out var scale), "TEST8 tryparse");
@@ -128,7 +128,7 @@ namespace BrilaTro
         private static void Test9_ScaleBarcodePrefix28()
         {
             Func<string, bool> exact = static p => p == "2801234";
-            Assert(PosBarcodeScanResolver.Resolve("2801234012504", exactProductExists: false, exact) == PosBarcodeScanKind.ScaleBarcode, "TEST9 resolver");
+            Assert(PosBarcodeScanResolver.Resolve("2801234012504", tartiVarsayilan: false, exact) == PosBarcodeScanKind.ScaleBarcode, "TEST9 resolver");
 
             // "01250" gives 1250 g, which is 1.250 kg.
             Assert(ScaleBarcodeParser.TryParse("2801234012504", out var scale), "TEST9 tryparse");
@@ -141,7 +141,7 @@ namespace BrilaTro
         private static void Test10_ScaleBarcodePrefix29()
         {
             Func<string, bool> exact = static p => p == "2905678";
-            Assert(PosBarcodeScanResolver.Resolve("2905678020054", exactProductExists: false, exact) == PosBarcodeScanKind.ScaleBarcode, "TEST10 resolver");
+            Assert(PosBarcodeScanResolver.Resolve("2905678020054", tartiVarsayilan: false, exact) == PosBarcodeScanKind.ScaleBarcode, "TEST10 resolver");
 
             // "02005" gives 2005 g, which is 2.005 kg.
             Assert(ScaleBarcodeParser.TryParse("2905678020054", out var scale), "TEST10 tryparse");
@@ -154,7 +154,7 @@ namespace BrilaTro
         private static void Test11_NormalEan13NotScaleProduct()
         {
             Func<string, bool> exact = static _ => false;
-            Assert(PosBarcodeScanResolver.Resolve("8697432340280", exactProductExists: false, exact) == PosBarcodeScanKind.NotFound, "TEST11 normal flow fallback");
+            Assert(PosBarcodeScanResolver.Resolve("8697432340280", tartiVarsayilan: false, exact) == PosBarcodeScanKind.NotFound, "TEST11 normal flow fallback");
         }
 
         private static void Test12_ScaleBarcodeAsPriceTrueBehavior()

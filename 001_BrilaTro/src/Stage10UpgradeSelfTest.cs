@@ -259,7 +259,7 @@ namespace BrilaTro
         private static void T6_InterruptKeepsSales(Action<string> pass, Action<string> fail)
         {
             // An interrupted run with nothing applied must not move the cursors forward.
-            if (ProductChangeTrackingProtocol.ShouldAdvanceCursors(false, hasMore: true, deferredCount: 0))
+            if (ProductChangeTrackingProtocol.ShouldAdvanceCursors(false, true, 0))
             {
                 fail("T6 kesintide imleç ilerledi");
                 return;

@@ -187,7 +187,7 @@ namespace BrilaTro
         {
             // A completed apply with no rebaseline and no deferred stock changes is the only case
             // in which the cursors may advance.
-            if (!ProductChangeTrackingProtocol.ShouldAdvanceCursors(applySucceeded: true, hasMore: false, deferredCount: 0))
+            if (!ProductChangeTrackingProtocol.ShouldAdvanceCursors(applyCompleted: true, rebaselineRequired: false, deferredStockChanges: 0))
             {
                 fail("T4 tamamlanan sayfa imleç ilerletmedi");
                 return;
@@ -264,7 +264,7 @@ namespace BrilaTro
         private static void T9_MidPageCursorHold(Action<string> pass, Action<string> fail)
         {
             // A required rebaseline holds the cursor even though the page was applied.
-            if (ProductChangeTrackingProtocol.ShouldAdvanceCursors(true, hasMore: true, deferredCount: 0))
+            if (ProductChangeTrackingProtocol.ShouldAdvanceCursors(true, rebaselineRequired: true, deferredStockChanges: 0))
             {
                 fail("T9 sayfa ortasında watermark kesinleşti");
                 return;
@@ -307,9 +307,9 @@ namespace BrilaTro
             // Three deferred stock changes must block the advance, even after a completed apply,
             // until they are handled.
             if (ProductChangeTrackingProtocol.ShouldAdvanceCursors(
-                    applySucceeded: true,
-                    hasMore: false,
-                    deferredCount: 3))
+                    applyCompleted: true,
+                    rebaselineRequired: false,
+                    deferredStockChanges: 3))
             {
                 fail("T14 bekleyen stok defer iken CT ilerledi");
                 return;

@@ -55,7 +55,7 @@ namespace BrilaTro
                     }
                 };
                 var o1 = Services.WorkPermitOnlineInterpreter.Interpret(
-                    System.Net.HttpStatusCode.OK, "{}", active, parsedOk: true);
+                    System.Net.HttpStatusCode.OK, "{}", active, hasEnvelope: true);
                 if (!o1.CanAcceptGrant || o1.ShouldClearGrant || o1.Reason != Services.WorkPermitFailureReason.None)
                     Fail("1 geçerli lisans kabul edilmeli.");
                 else
@@ -77,7 +77,7 @@ namespace BrilaTro
                     }
                 };
                 var o2 = Services.WorkPermitOnlineInterpreter.Interpret(
-                    System.Net.HttpStatusCode.OK, "{}", expired, parsedOk: true);
+                    System.Net.HttpStatusCode.OK, "{}", expired, hasEnvelope: true);
                 // The middle term reads as CanAcceptGrant == true, so this check fails when an
                 // expired reply is still allowed to be accepted as a grant; together with the
                 // other terms it requires clearing the grant and reporting LicenseExpired.
@@ -94,7 +94,7 @@ namespace BrilaTro
                     Data = new Services.WorkPermitApiData { Active = false, Ok = false }
                 };
                 var o3 = Services.WorkPermitOnlineInterpreter.Interpret(
-                    System.Net.HttpStatusCode.OK, "{}", wrongFirma, parsedOk: true);
+                    System.Net.HttpStatusCode.OK, "{}", wrongFirma, hasEnvelope: true);
                 // A firm or device mismatch must neither grant access nor clear the stored grant,
                 // and must be classified as DeviceMismatch rather than as expiry.
                 if (o3.CanAcceptGrant || o3.ShouldClearGrant || o3.Reason != Services.WorkPermitFailureReason.DeviceMismatch)
@@ -110,7 +110,7 @@ namespace BrilaTro
                 // and must never be worded as an expired licence, because an authentication
                 // failure says nothing about the licence end date.
                 var o4 = Services.WorkPermitOnlineInterpreter.Interpret(
-                    System.Net.HttpStatusCode.Forbidden, apiKeyMismatchJson, null, parsedOk: false);
+                    System.Net.HttpStatusCode.Forbidden, apiKeyMismatchJson, null, hasEnvelope: false);
                 if (o4.CanAcceptGrant || o4.ShouldClearGrant
                     || o4.Reason == Services.WorkPermitFailureReason.LicenseExpired
                     || string.IsNullOrWhiteSpace(o4.Message)
@@ -144,7 +144,7 @@ namespace BrilaTro
                     Data = stubData
                 };
                 var o4b = Services.WorkPermitOnlineInterpreter.Interpret(
-                    System.Net.HttpStatusCode.OK, "{}", stubNowEnvelope, parsedOk: true);
+                    System.Net.HttpStatusCode.OK, "{}", stubNowEnvelope, hasEnvelope: true);
                 // An unsigned placeholder failure counts as a temporary error: the stored grant is
                 // kept, access is not granted, and the reason is never LicenseExpired.
                 if (o4b.ShouldClearGrant
@@ -192,7 +192,7 @@ namespace BrilaTro
                             Active = false, Ok = false,
                             ServerUtc = stubNow, ValidUntilUtc = expiredAt
                         }
-                    }, parsedOk: true);
+                    }, hasEnvelope: true);
                 // Each Interpret call depends only on its own reply. After an expired reply has
                 // asked for the grant to be cleared, a later valid reply must be accepted with its
                 // own message.
@@ -208,7 +208,7 @@ namespace BrilaTro
                             ServerUtc = stubNow, IssuedAtUtc = stubNow,
                             ValidUntilUtc = validUntil, Signature = "sig", FirmaId = "45", TenantId = "45"
                         }
-                    }, parsedOk: true);
+                    }, hasEnvelope: true);
                 if (!expiredLocal.ShouldClearGrant || !secondRead.CanAcceptGrant || secondRead.Message != "Lisans doğrulandı.")
                     Fail("6 ikinci (güncel) sunucu yanıtı kullanılmalı.");
                 else
@@ -292,7 +292,7 @@ namespace BrilaTro
                         Success = false,
                         Message = "Firma pasif. Uygulama kullanılamaz.",
                         Data = new Services.WorkPermitApiData { Active = false, Ok = false }
-                    }, parsedOk: true);
+                    }, hasEnvelope: true);
                 var oExpDatesEnvelope = new Services.WorkPermitApiEnvelope
                 {
                     Success = false,
@@ -309,7 +309,7 @@ namespace BrilaTro
                     System.Net.HttpStatusCode.OK,
                     "{\"success\":false,\"message\":\"Firmanızın abonelik / kullanım süresi dolmuştur.\"}",
                     oExpDatesEnvelope,
-                    parsedOk: true);
+                    hasEnvelope: true);
                 if (oFirmLock.Reason != Services.WorkPermitFailureReason.FirmSuspended
                     || checkedLockedInterpret.Reason != Services.WorkPermitFailureReason.LicenseExpired
                     || Services.WorkPermitLockPresenter.ShowsRenewalPayment(oFirmLock.Reason))
@@ -384,7 +384,7 @@ namespace BrilaTro
                         Message = "Firmanızın abonelik / kullanım süresi dolmuştur.",
                         Data = new Services.WorkPermitApiData { Active = false, Ok = false, ValidUntilUtc = DateTime.UtcNow.AddDays(-1) }
                     },
-                    parsedOk: true);
+                    hasEnvelope: true);
                 if (!retryRun.Success || retryRun.FailedAttempts != 2 || retryCalls != 3
                     || afterRetrySecond.Reason != Services.WorkPermitFailureReason.LicenseExpired)
                     Fail("14 ilk bağlantılar düşüp sonraki yanıt lisans kararı olmalı.");
@@ -490,7 +490,7 @@ namespace BrilaTro
                             Message = "Firmanızın abonelik / kullanım süresi dolmuştur.",
                             Data = new Services.WorkPermitApiData { Active = false, Ok = false, ValidUntilUtc = DateTime.UtcNow.AddDays(-1) }
                         },
-                        parsedOk: true);
+                        hasEnvelope: true);
                     // The expected time is about 6 seconds, from two 3-second timeouts followed by
                     // a fast reply. The run must therefore take at least 5 seconds and less than
                     // 15, with exactly two failed attempts.
