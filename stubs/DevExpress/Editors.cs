@@ -163,6 +163,7 @@ namespace DevExpress.XtraEditors
         }
         public override string Text { get => Box != null ? Box.Text : base.Text; set => EditValue = value; }
         public void SelectAll() => Box?.SelectAll();
+        public void WriteValue() { if (Box != null) SetValueFromUser(Properties.ParseValue(Box.Text)); }
         public void Select(int start, int length) => Box?.Select(start, length);
         public new void Select() => base.Select();
         public int SelectionStart { get => Box?.SelectionStart ?? 0; set { if (Box != null) Box.SelectionStart = value; } }
