@@ -1128,8 +1128,6 @@ namespace BrilaTro.Services
         public PaygoConnectResult Connect(bool serial, string serialPort, string serverAddr, string serverPort)
             => TryAutoConnect(serial, serialPort, serverAddr, serverPort);
 
-        public PaygoConnectResult Logout() => CashierLogout();
-
         public PaygoConnectResult Pair() => Gmp3Pair();
 
         /// <summary>

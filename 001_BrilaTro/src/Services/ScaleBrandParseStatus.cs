@@ -8,7 +8,4 @@ public enum ScaleBrandParseStatus
     Parsed = 0,
     NotApplicable = 1,
     Invalid = 2,
-
-    /// <summary>The name the sale screen uses for Parsed.</summary>
-    Matched = Parsed,
 }

@@ -27,8 +27,5 @@ public enum WorkPermitKind
 {
     Ok,
     WarningOffline,
-    Locked,
-
-    /// <summary>The name the startup code uses for Ok.</summary>
-    Allowed = Ok
+    Locked
 }
