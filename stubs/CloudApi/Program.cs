@@ -433,10 +433,25 @@ app.MapPost("/api/pos-sync/products/upsert", async (HttpContext ctx) =>
 
 object Menu(QuickMenu m) => new { exists = m.Exists, name = m.Name, revision = m.Revision, updatedAt = m.UpdatedAt, groups = m.Groups };
 
+// A test's own call: another device saves the menu right after this device's next read.
+bool menuEditAfterRead = false;
+app.MapPost("/admin/quick-menu/concurrent-edit", () => Results.Json(new { success = menuEditAfterRead = true }));
+
 app.MapGet("/api/pos-sync/quick-menu", () =>
 {
     lock (store.Sync)
-        return Results.Json(new { success = true, conflict = false, data = Menu(store.S.QuickMenu) });
+    {
+        QuickMenu m = store.S.QuickMenu;
+        object data = Menu(m);
+        if (menuEditAfterRead)
+        {
+            (menuEditAfterRead, m.Exists, m.UpdatedAt) = (false, true, DateTime.UtcNow);
+            m.Revision++;
+            store.Save();
+        }
+
+        return Results.Json(new { success = true, conflict = false, data });
+    }
 });
 
 // Optimistic revision: a write must name the revision it was based on, else 409 with the cloud copy.
@@ -579,7 +594,7 @@ app.MapPost("/api/pos-sync/customers", async (HttpContext ctx) =>
     {
         c = CustomerOf(b, "cloudCariId", dev);
         if (c == null)
-            store.S.Customers.Add(c = new Customer { Id = Guid.NewGuid(), LocalCustomerId = Str(b, "localCustomerId"), DeviceCode = dev });
+            store.S.Customers.Add(c = new Customer { Id = Gid(b, "cloudCariId") ?? Guid.NewGuid(), LocalCustomerId = Str(b, "localCustomerId"), DeviceCode = dev });
         c.CariAdi = name;
         c.CariKodu = Str(b, "cariKodu") ?? c.CariKodu ?? "PC" + (++store.S.DocSeq).ToString("D6");
         c.Telefon = Str(b, "phone");
