@@ -4,7 +4,7 @@
 // pseudo-terminal pair. Listens on loopback only. A port of 0 turns that device off.
 //   dotnet run --project stubs/Devices -- [--hugin 4443] [--pavo-https 4567] [--pavo-http 4568]
 //       [--propay-pair 3001] [--propay-wss 3002] [--inpos 2005] [--scale /dev/ttyS90]
-//       [--scale-format S|SELES|ISCALE] [--weight 1.234]
+//       [--scale-format S|SELES|ISCALE] [--weight 1.234] [--mono-trust 1]
 using System.Net;
 using System.Net.Sockets;
 using Devices;
@@ -12,7 +12,7 @@ using Devices;
 var opt = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
 {
     ["hugin"] = "4443", ["pavo-https"] = "4567", ["pavo-http"] = "4568", ["propay-pair"] = "3001",
-    ["propay-wss"] = "3002", ["inpos"] = "2005", ["scale"] = "/dev/ttyS90", ["scale-format"] = "S", ["weight"] = "1.234",
+    ["propay-wss"] = "3002", ["inpos"] = "2005", ["scale"] = "/dev/ttyS90", ["scale-format"] = "S", ["weight"] = "1.234", ["mono-trust"] = "1",
 };
 for (int i = 0; i + 1 < args.Length; i += 2)
     opt[args[i].TrimStart('-')] = args[i + 1];
@@ -59,5 +59,11 @@ Scale scale = opt["scale"].Length > 0 && opt["scale"] != "0" ? Scale.Start(opt["
 Console.WriteLine($"Device stand-ins on 127.0.0.1: Hugin https {opt["hugin"]}, Pavo https {opt["pavo-https"]} / http {opt["pavo-http"]}, " +
     $"ProPay pair ws {opt["propay-pair"]} / wss {opt["propay-wss"]}, InPos tcp {opt["inpos"]}");
 Console.WriteLine("TLS leaf SHA1 thumbprint (CERTTHUMBPRINT): " + certs.Leaf.Thumbprint);
-app.Lifetime.ApplicationStopping.Register(() => scale?.Dispose());
+string trusted = opt["mono-trust"] != "0" && OperatingSystem.IsLinux() && Port("propay-wss") > 0 ? certs.TrustForMono() : null;
+if (trusted != null) Console.WriteLine("Root CA in Mono's trust store until exit: " + trusted);
+app.Lifetime.ApplicationStopping.Register(() =>
+{
+    scale?.Dispose();
+    if (trusted != null) File.Delete(trusted);
+});
 app.Run();
