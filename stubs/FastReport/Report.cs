@@ -2,8 +2,9 @@
 // loads a report's .frx XML into pages, bands and objects (kept on the XML, so Save writes back what
 // was loaded plus what was changed), takes registered tables, and Prepare fills each text object's
 // [Source.Column] and [Parameter] expressions (a data band repeats per row, laid out in its columns,
-// pages break on the paper height). Export, Print and the preview/designer windows draw those texts
-// only: no scripts, no barcodes, shapes or formats. Written from the program's calls only.
+// pages break on the paper height; a "Number" format rounds to its digits). Export, Print and the
+// preview/designer windows draw those texts only: no scripts, visibility expressions, barcodes or
+// shapes. Written from the program's calls only.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -312,7 +313,7 @@ namespace FastReport
         }
 
         /// <summary>Fills [Source.Column] from the current row of that source (or its first row) and [Name] from the dictionary's parameters.</summary>
-        internal string Fill(string text, IDictionary<string, DataRow> rows)
+        internal string Fill(string text, IDictionary<string, DataRow> rows, string format = null, string digits = null)
         {
             return Expression.Replace(text ?? string.Empty, m =>
             {
@@ -325,7 +326,11 @@ namespace FastReport
                     if (t != null && t.Columns.Contains(column))
                     {
                         DataRow row = rows.TryGetValue(source, out DataRow r) ? r : t.Rows.Count > 0 ? t.Rows[0] : null;
-                        return row == null ? string.Empty : Convert.ToString(row[column], CultureInfo.CurrentCulture);
+                        object value = row == null ? null : row[column];
+                        bool number = value is decimal || value is double || value is float || value is int || value is long;
+                        if (number && (format == "Number" || format == "Currency"))
+                            return ((IFormattable)value).ToString((format == "Number" ? "N" : "C") + (digits ?? "2"), CultureInfo.CurrentCulture);
+                        return Convert.ToString(value, CultureInfo.CurrentCulture);
                     }
                 }
                 string parameter = Dictionary.Parameter(expr);
@@ -430,7 +435,7 @@ namespace FastReport
                     foreach (var a in o.Xml.Attributes()) copy.Xml.SetAttributeValue(a.Name, a.Value);
                     copy.Left = o.Left + x;
                     copy.Top = o.Top + _y;
-                    if (copy is TextObject t) t.Text = _report.Fill(t.Text, _rows);
+                    if (copy is TextObject t) t.Text = _report.Fill(t.Text, _rows, t.Get("Format"), t.Get("Format.DecimalDigits"));
                     _page.AddChild(copy);
                 }
             }
