@@ -17,7 +17,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using BrilaTro.Models;
 using BrilaTro.Services;
 using BrilaTro.Forms;
-using BrilaTro.Tools;
 
 namespace BrilaTro
 {
@@ -501,7 +500,7 @@ namespace BrilaTro
                     {
                         Task.Run(() =>
                         {
-                            try { paygo.Logout(); }
+                            try { paygo.CashierLogout(); }
                             catch { /* ignore */ }
                         }).ContinueWith(_ =>
                         {

@@ -11,17 +11,12 @@ using Microsoft.Web.WebView2.Core;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraLayout;
-using DevExpress.XtraLayout.Utils;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.Utils;
 using DevExpress.XtraGrid.Views.Base;
-using DevExpress.XtraGrid.Views.Layout;
-using DevExpress.XtraGrid.Views.Layout.ViewInfo;
 using DevExpress.XtraEditors.Repository;
-using DevExpress.XtraGrid.Localization;
-using BrilaTro.DataAccess;
 using BrilaTro.Services;
 using System.ComponentModel;
 using System.Threading;
@@ -295,6 +290,64 @@ namespace BrilaTro
             root.Enabled = enabled;
             foreach (Control c in root.Controls)
                 SetChildControlsEnabledRecursive(c, enabled);
+        }
+
+        private static void SetSaleButtonLockState(SimpleButton btn, ref bool locked)
+        {
+            if (btn != null)
+                btn.Enabled = !locked;
+        }
+
+        private void AddNumpadButton(TableLayoutPanel pad, int column, int row, string key)
+        {
+            SimpleButton button = CreateNumpadWhiteButton(key);
+            button.Click += (s, e) => KeyPress_Click(key);
+            pad.Controls.Add(button, column, row);
+        }
+
+        /// <summary>
+        /// Digits, "." and "00" go to the value being typed; DEL takes off the last character;
+        /// CLR leaves a discount, price or quantity entry, and in normal mode drops the pending
+        /// quantity and the barcode text.
+        /// </summary>
+        private void KeyPress_Click(string key)
+        {
+            if (IsSaleOperationsBlocked())
+                return;
+            switch (key)
+            {
+                case "DEL":
+                    NumpadBackspace();
+                    break;
+                case "CLR":
+                    if (_currentInputMode != InputMode.Normal)
+                    {
+                        InlineCancel();
+                        break;
+                    }
+                    DiscardPendingScanQuantity();
+                    ClearBarcodeInputAndFocus();
+                    break;
+                default:
+                    AppendBarcodeToken(key);
+                    break;
+            }
+        }
+
+        /// <summary>Enter applies an open discount, price or quantity entry; otherwise it commits the barcode box.</summary>
+        private void NumpadEnterClicked()
+        {
+            if (IsSaleOperationsBlocked())
+                return;
+            if (_currentInputMode != InputMode.Normal)
+            {
+                InlineApply();
+                return;
+            }
+            if (!string.IsNullOrWhiteSpace(txtBarcode?.Text))
+                TryCommitBarcodeScan(true);
+            else
+                FocusBarcodeInput();
         }
 
         /// <summary>

@@ -13,38 +13,10 @@ using DevExpress.XtraGrid.Views.Grid.ViewInfo;
 using DevExpress.Utils;
 using BrilaTro.Controls;
 using BrilaTro.Forms;
-using BrilaTro.Forms.Cari;
-using BrilaTro.Forms.Cari.carihesap;
-using BrilaTro.Services.Cari;
-using BrilaTro.Forms.Cari.e_faturalar;
-using BrilaTro.Forms.Cari.telsiz;
-using BrilaTro.Forms.Depo;
-using BrilaTro.Forms.Depo.Scanner;
-using BrilaTro.Forms.Musteri_Sadakat;
-using BrilaTro.Forms.Musteri_Sadakat.NakitGiris;
-using BrilaTro.Forms.PersonelTanim;
-using BrilaTro.CloudSync;
-using BrilaTro.Forms.PersonelTanim.Login;
-using BrilaTro.Forms.Radrasarim;
-using BrilaTro.Compliance.SaleEndorsements;
 using BrilaTro.Models;
 using BrilaTro.Services;
 using BrilaTro.Services.Pavo;
 using BrilaTro.Services.ProPay;
-using BrilaTro.Utils;
-using BrilaTro.Repositories;
-using BrilaTro.Services.CariSaha;
-using BrilaTro.Services.CariSaha.Caching;
-using BrilaTro.Services.CariSaha.Modules;
-using BrilaTro.Services.CariSaha.Validation;
-using BrilaTro.Services.Scanner;
-using BrilaTro.Services.Radrasarim;
-using BrilaTro.Services.ETA;
-using BrilaTro.Services.Load;
-using BrilaTro.Services.Sadakat;
-using BrilaTro.Services.PayTRResultReconciliation;
-using MelvotroPayPayTR.IframeCallback;
-using BrilaTro.Services.IntegrationHub;
 
 namespace BrilaTro
 {
@@ -568,6 +540,49 @@ namespace BrilaTro
             // Success or failure reported by the device itself is handled by the shared result
             // handler.
             return ApplyHuginDeviceSaleResult(res);
+        }
+
+        /// <summary>
+        /// The device already printed this very basket. When its local sale was saved too, only
+        /// the basket is cleared; otherwise the local save goes ahead without a second receipt.
+        /// </summary>
+        private bool FinishAlreadyFiscalizedHuginSale(string completeJson)
+        {
+            if (HuginPcLinkPending.HasLocalSaleSaved(completeJson))
+            {
+                ClearActiveBasketAfterSavedSale(HuginPcLinkPending.Peek()?.SaleId);
+                TortadorMessageBox.Show(this, "Bu satış yazarkasada ve bu bilgisayarda zaten kayıtlı. Sepet temizlendi.",
+                    "Hugin Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return false;
+            }
+            YazarkasaIniStore.SetFiscalOnline(true);
+            ApplyFiscalOnlineHeaderChrome();
+            return true;
+        }
+
+        /// <summary>
+        /// The local sale may be saved only when the device confirmed the receipt, or when a
+        /// paper-out stop was resumed to completion.
+        /// </summary>
+        private bool ApplyHuginDeviceSaleResult(HuginPcLinkCashSale.Result res)
+        {
+            if (res != null && res.Success)
+            {
+                YazarkasaIniStore.SetFiscalOnline(true);
+                ApplyFiscalOnlineHeaderChrome();
+                UpdateYazarkasaHeaderConnectedStatus("HUGIN");
+                return true;
+            }
+            if (res != null && res.NeedsResume)
+                return TryHuginPaperResumeUi(res.DocumentId, out var resumeDone) && resumeDone;
+
+            string message = res == null
+                ? "Hugin satış sonucu alınamadı. Satış kaydedilmedi."
+                : res.PaymentUncertain
+                    ? HuginPcLinkResume.UnverifiedMessage
+                    : !string.IsNullOrWhiteSpace(res.ErrorMessage) ? res.ErrorMessage : "Hugin satışı tamamlanamadı. Satış kaydedilmedi.";
+            TortadorMessageBox.Show(this, message, "Yazarkasa", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            return false;
         }
 
         private static int? ResolveHuginAcquirerBankId(PosAccountSelection posSelection)

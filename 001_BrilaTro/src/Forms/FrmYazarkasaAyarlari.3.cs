@@ -3,9 +3,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
-using DevExpress.XtraLayout.Utils;
-using BrilaTro.Devices;
-using BrilaTro.Repositories;
 using BrilaTro.Services;
 
 namespace BrilaTro.Forms;
@@ -155,7 +152,7 @@ public partial class FrmYazarkasaAyarlari : XtraForm
             string? closeError = null;
             try
             {
-                close = HuginPcLinkOpenDocument.CancelUnpaidOpenDocument(documentId, verboseLogging: true);
+                close = HuginPcLinkOpenDocument.CancelUnpaidOpenDocument(documentId);
             }
             catch (Exception ex)
             {
@@ -350,7 +347,7 @@ private void RunHuginChargeAccount()
     /// </summary>
     private static void PublishHuginFiscalOnline()
     {
-        YazarkasaIniStore.TrySaveActiveBrand("HUGIN", alsoActive: true, out _, out _);
+        YazarkasaIniStore.TrySaveActiveBrand("HUGIN", enabled: true, out _, out _);
         YazarkasaIniStore.SetFiscalOnline(true);
         try
         {

@@ -4,9 +4,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
-using DevExpress.XtraEditors.DXErrorProvider;
 using DevExpress.XtraEditors.Repository;
-using DevExpress.XtraEditors.ViewInfo;
 using DevExpress.XtraTab;
 using BrilaTro.Services;
 using BrilaTro.Services.Pavo;
@@ -266,8 +264,8 @@ namespace BrilaTro.Forms
             _btnPavoTestYemek.Click += (s, e) => RunPavoManualTest("YEMEK_KARTI");
             _btnPavoTestIptal.Click += (s, e) => RunPavoManualCancel();
             _btnPavoTestSorgula.Click += (s, e) => RunPavoSaleQuery();
-            _btnPavoCloudSuccess.Click += (s, e) => RunPavoManualResultCheck(isSuccess: true);
-            _btnPavoCloudFail.Click += (s, e) => RunPavoManualResultCheck(isSuccess: false);
+            _btnPavoCloudSuccess.Click += (s, e) => RunPavoManualResultCheck(wantSuccess: true);
+            _btnPavoCloudFail.Click += (s, e) => RunPavoManualResultCheck(wantSuccess: false);
 
             receiptGrid.Controls.Add(_btnPavoTestNakit, 0, 0);
             receiptGrid.Controls.Add(_btnPavoTestKart, 1, 0);

@@ -1,5 +1,3 @@
-using InposExt;
-using BrilaTro.Forms.Ops;
 using BrilaTro.Services.Pavo;
 using System;
 using System.Collections.Generic;
