@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using BrilaTro.Services;
+using BrilaTro.Services.Pavo;
+using BrilaTro.Services.ProPay;
+using Xunit;
+
+namespace BrilaTro.Tests
+{
+    /// <summary>
+    /// Starts the device stand-in (stubs/Devices, built by build.sh) on ports of its own, and points the
+    /// program's register settings (yazarkasa.ini, local data) at a temporary folder.
+    /// </summary>
+    public sealed class DeviceStandIn : IDisposable
+    {
+        public const int HuginPort = 24443, PavoPort = 24567, ProPayPairPort = 23001, ProPayWssPort = 23002;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "devices-" + Guid.NewGuid().ToString("N"));
+        private readonly string _oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private readonly StringBuilder _output = new StringBuilder();
+        private readonly Process _process;
+
+        public DeviceStandIn()
+        {
+            Directory.CreateDirectory(_dir);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+            string ini = Path.Combine(_dir, "yazarkasa.ini");
+            File.WriteAllText(ini,
+                "[Hugin]\nDEVICEIP=127.0.0.1\nPORT=" + HuginPort + "\nSOFTWAREID=1234567890\n" +
+                "[PAVO]\nDEVICEIP=127.0.0.1\nPORT=" + PavoPort + "\nUSEHTTPS=true\nSERIALNUMBER=PAVO-STUB-0001\n");
+            YazarkasaIniStore.ConfigureFilePathForTests(ini);
+
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (root != null && !Directory.Exists(Path.Combine(root, "stubs", "Devices")))
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            string dll = Path.Combine(root ?? ".", "stubs", "Devices", "bin", "Debug", "net10.0", "Devices.dll");
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" --hugin " + HuginPort + " --pavo-https " + PavoPort +
+                " --pavo-http 0 --propay-pair " + ProPayPairPort + " --propay-wss " + ProPayWssPort + " --inpos 0 --scale 0")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            _process = Process.Start(psi);
+            _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            foreach (int port in new[] { HuginPort, PavoPort, ProPayPairPort, ProPayWssPort })
+                WaitForPort(port);
+        }
+
+        private void WaitForPort(int port)
+        {
+            for (var sw = Stopwatch.StartNew(); sw.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(200))
+            {
+                if (_process.HasExited)
+                    break;
+                try { using (var c = new TcpClient()) { c.Connect("127.0.0.1", port); return; } }
+                catch (SocketException) { }
+            }
+            throw new InvalidOperationException("Device stand-in did not listen on " + port + ":\n" + Output);
+        }
+
+        public string Output { get { lock (_output) return _output.ToString(); } }
+
+        public void Dispose()
+        {
+            // SIGTERM lets the stand-in take its root CA out of Mono's trust store.
+            try { Process.Start("kill", _process.Id.ToString()).WaitForExit(); } catch { }
+            if (!_process.WaitForExit(10000))
+                _process.Kill();
+            YazarkasaIniStore.ConfigureFilePathForTests(null);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldDataHome);
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+    }
+
+    /// <summary>The program's register services against the device stand-in; one sale per register.</summary>
+    public class DeviceTests : IClassFixture<DeviceStandIn>
+    {
+        private readonly DeviceStandIn _devices;
+
+        public DeviceTests(DeviceStandIn devices)
+        {
+            _devices = devices;
+        }
+
+        private static HuginPcLinkCashSale.Result HuginCashSale(decimal vatRate)
+        {
+            var lines = new List<HuginPcLinkCashSale.ItemInput>
+            {
+                new HuginPcLinkCashSale.ItemInput { Name = "Elma", Quantity = 2m, LineTotal = 20m, VatRate = 1m },
+                new HuginPcLinkCashSale.ItemInput { Name = "Su", Quantity = 1m, LineTotal = 10m, VatRate = vatRate },
+            };
+            string json, error;
+            decimal payable;
+            Assert.True(HuginPcLinkCashSale.TryBuildCompleteBody(lines, 0m, out json, out payable, out error), error);
+            return HuginPcLinkCashSale.Execute(json, null);
+        }
+
+        [Fact]
+        public void Hugin_pairs_and_sells_for_cash()
+        {
+            string serial, message;
+            Assert.True(HuginPcLinkConnection.Pair(out serial, out message), message);
+            Assert.Equal("HUGIN-STUB-0001", HuginPcLinkSettings.Load().SerialNo);
+
+            var sale = HuginCashSale(20m);
+
+            Assert.True(sale.Success, sale.ErrorMessage + "\n" + _devices.Output);
+            Assert.Equal("1", sale.ReceiptNo);
+            Assert.Equal("30.00", sale.DocumentTotal);
+        }
+
+        [Fact]
+        public void Hugin_refusal_shows_device_error_and_the_unpaid_document_can_be_cancelled()
+        {
+            string serial, message;
+            Assert.True(HuginPcLinkConnection.Pair(out serial, out message), message);
+
+            var sale = HuginCashSale(18m);
+
+            Assert.False(sale.Success);
+            Assert.Equal("[ERR_INVALID_VAT] Geçersiz KDV oranı - %18 KDV oranı cihazda tanımlı değil.", sale.ErrorMessage);
+            var cancel = HuginPcLinkOpenDocument.CancelUnpaidOpenDocument(sale.DocumentId);
+            Assert.True(cancel.Success, cancel.ErrorMessage);
+            Assert.False(HuginPcLinkOpenDocument.Probe().HasOpenDocument);
+        }
+
+        private static PavoReceiptJson PavoReceipt(string order, int vat, decimal cheese)
+        {
+            return new PavoReceiptJson
+            {
+                siparisId = order,
+                odemeTipi = "NAKIT",
+                toplamTutar = 15m + cheese,
+                satirlar = new List<PavoReceiptItem>
+                {
+                    new PavoReceiptItem { urunAdi = "Ekmek", miktar = 2m, fiyat = 7.5m, toplam = 15m, kdvOrani = 1 },
+                    new PavoReceiptItem { urunAdi = "Peynir", miktar = 1m, fiyat = cheese, toplam = cheese, kdvOrani = vat },
+                },
+            };
+        }
+
+        [Fact]
+        public void Pavo_sells_for_cash()
+        {
+            using (var engine = new PavoRestSaleEngine())
+            {
+                var result = engine.RunSale(PavoReceipt("T-PAVO-1", 10, 10m));
+
+                Assert.True(result.Success, result.Message + "\n" + _devices.Output);
+                Assert.Equal("1", result.ReceiptNo);
+                Assert.Equal("SUCCESS", result.Phase);
+            }
+        }
+
+        [Fact]
+        public void Pavo_refusal_shows_device_error()
+        {
+            using (var engine = new PavoRestSaleEngine())
+            {
+                var result = engine.RunSale(PavoReceipt("T-PAVO-2", 18, 12m));
+
+                Assert.False(result.Success);
+                Assert.Equal("Vergi grubu cihazda tanımlı değil: KDV18", result.Message);
+                Assert.Equal("FAILED", result.Phase);
+            }
+        }
+
+        private static ProPaySaleService.ProPaySaleResult ProPaySale(int vat)
+        {
+            var pair = ProPayWebSocketClient.PairAsync("127.0.0.1", "KASA-1", "02:00:00:00:00:01", DeviceStandIn.ProPayPairPort).Result;
+            Assert.True(pair.IsSuccess, pair.ErrorMessage);
+            var items = new List<ProPaySaleService.CartItemInput>
+            {
+                new ProPaySaleService.CartItemInput { Name = "Çay", Quantity = 3m, UnitPrice = 5m, LineTotal = 15m, VatRate = 10 },
+                new ProPaySaleService.CartItemInput { Name = "Simit", Quantity = 1m, UnitPrice = 12.5m, LineTotal = 12.5m, VatRate = vat },
+            };
+            return ProPaySaleService.ExecuteSaleAsync(items, 20m, 7.5m).Result;
+        }
+
+        [Fact]
+        public void ProPay_pairs_and_sells_over_the_pinned_connection()
+        {
+            var sale = ProPaySale(1);
+
+            Assert.True(sale.Success, sale.ErrorMessage + "\n" + _devices.Output);
+            Assert.Equal("1", sale.FiscalReceiptNo);
+            Assert.Equal("1", sale.ZNo);
+        }
+
+        [Fact]
+        public void ProPay_refusal_shows_device_message()
+        {
+            var sale = ProPaySale(18);
+
+            Assert.False(sale.Success);
+            Assert.Equal("KDV oranı %18 cihazda tanımlı değil.", sale.ErrorMessage);
+        }
+
+        [Fact]
+        public void Scale_lines_of_each_brand_are_read_as_kilograms()
+        {
+            decimal kg;
+            Assert.True(ScaleService.TryParseStableKgLine("S  1.234 kg", out kg));
+            Assert.Equal(1.234m, kg);
+            Assert.False(ScaleService.TryParseStableKgLine("US 1.234 kg", out kg));
+            Assert.True(ScaleService.TryParseSelesLine("ST,GS,+1.234kg", out kg));
+            Assert.Equal(1.234m, kg);
+            Assert.True(ScaleService.TryParseSelesLine("\u0002ST,NT: +95 g\u0003", out kg));
+            Assert.Equal(0.095m, kg);
+            Assert.True(ScaleService.TryParseIScaleWeight("01234\r\n", out kg));
+            Assert.Equal(1.234m, kg);
+        }
+    }
+}
