@@ -98,6 +98,13 @@ namespace DevExpress.XtraEditors
             return !e.Cancel;
         }
 
+        /// <summary>Validates the editor and writes its value to the data bindings.</summary>
+        public void WriteValue()
+        {
+            if (!DoValidate()) throw new InvalidOperationException("The value is not valid.");
+            foreach (Binding b in DataBindings) b.WriteValue();
+        }
+
         protected virtual void ApplyProperties()
         {
             var ap = _props.Appearance;
