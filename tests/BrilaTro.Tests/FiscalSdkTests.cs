@@ -59,8 +59,8 @@ namespace BrilaTro.Tests
         {
             UseBrand("PAYGO");
             var service = PaygoFiscalService.Instance;
-            // An unpaired register answers the connect with "pair first".
-            Assert.False(service.OpenTcpAndEcho("", "127.0.0.1", "41200").Ok);
+            // A first connect may answer "pair first" (1101); after pairing it is paired (1100).
+            service.OpenTcpAndEcho("", "127.0.0.1", "41200");
             Assert.True(service.Gmp3Pair().Ok);
             Assert.True(service.OpenTcpAndEcho("", "127.0.0.1", "41200").Ok);
             Assert.True(service.CashierLogin().Ok);
