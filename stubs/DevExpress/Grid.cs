@@ -206,6 +206,8 @@ namespace DevExpress.XtraGrid.Views.Grid
             h.ColumnWidthChanged += (s, e) => { if (!_building && e.Column.Tag is GridColumn c && c != _selector) c.GetType(); };
             h.CurrentCellDirtyStateChanged += (s, e) => { if (h.CurrentCell is DataGridViewCheckBoxCell) h.CommitEdit(DataGridViewDataErrorContexts.Commit); };
             h.DataError += (s, e) => e.ThrowException = false;
+            h.CellMouseEnter += (s, e) => { _hotCell = (e.RowIndex, e.ColumnIndex); if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && h.Columns[e.ColumnIndex] is DataGridViewButtonColumn) h.InvalidateCell(e.ColumnIndex, e.RowIndex); };
+            h.CellMouseLeave += (s, e) => { _hotCell = (-1, -1); if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && h.Columns[e.ColumnIndex] is DataGridViewButtonColumn) h.InvalidateCell(e.ColumnIndex, e.RowIndex); };
             h.KeyDown += (s, e) => KeyDown?.Invoke(this, e);
             h.Click += (s, e) => Click?.Invoke(this, e);
             OnDataSourceChanged();
@@ -497,17 +499,27 @@ namespace DevExpress.XtraGrid.Views.Grid
             var item = EditorOf(e.RowIndex, c);
             if (CustomDrawCell != null)
             {
-                var ap = new AppearanceObject();
-                var args = new RowCellCustomDrawEventArgs(e.Graphics, e.CellBounds, e.RowIndex, c, CellValue(e.RowIndex, c), Convert.ToString(e.FormattedValue), ap);
+                var drawAp = new AppearanceObject();
+                var args = new RowCellCustomDrawEventArgs(e.Graphics, e.CellBounds, e.RowIndex, c, CellValue(e.RowIndex, c), Convert.ToString(e.FormattedValue), drawAp);
                 CustomDrawCell(this, args);
                 if (args.Handled) { e.Handled = true; return; }
             }
-            // A button column whose cell has a non-button editor (CustomRowCellEdit) is drawn as plain text.
-            if (Host.Columns[e.ColumnIndex] is DataGridViewButtonColumn && !(item is RepositoryItemButtonEdit))
-            {
-                e.PaintBackground(e.CellBounds, (e.State & DataGridViewElementStates.Selected) != 0);
-                e.Handled = true;
-            }
+            if (!(Host.Columns[e.ColumnIndex] is DataGridViewButtonColumn)) return;
+            // Button cells are drawn in the colours of their editor button; a cell whose editor
+            // (CustomRowCellEdit) is not a button shows only its background.
+            e.PaintBackground(e.CellBounds, (e.State & DataGridViewElementStates.Selected) != 0);
+            e.Handled = true;
+            if (!(item is RepositoryItemButtonEdit be) || be.Buttons.Count == 0) return;
+            var eb = be.Buttons[0];
+            bool hot = _hotCell == (e.RowIndex, e.ColumnIndex);
+            var ap = hot && eb.AppearanceHovered.Options.UseBackColor ? eb.AppearanceHovered : eb.Appearance;
+            var r = Rectangle.Inflate(e.CellBounds, -3, -3);
+            using (var b = new SolidBrush(ap.Options.UseBackColor ? ap.BackColor : SystemColors.Control)) e.Graphics.FillRectangle(b, r);
+            if (be.ButtonsStyle != BorderStyles.NoBorder) ControlPaint.DrawBorder(e.Graphics, r, SystemColors.ControlDark, ButtonBorderStyle.Solid);
+            var font = ap.Options.UseFont && ap.Font != null ? ap.Font : eb.Appearance.Options.UseFont && eb.Appearance.Font != null ? eb.Appearance.Font : Host.Font;
+            var fore = ap.Options.UseForeColor ? ap.ForeColor : eb.Appearance.Options.UseForeColor ? eb.Appearance.ForeColor : SystemColors.ControlText;
+            if (eb.Image != null) e.Graphics.DrawImage(eb.Image, r.X + (r.Width - eb.Image.Width) / 2, r.Y + (r.Height - eb.Image.Height) / 2);
+            else TextRenderer.DrawText(e.Graphics, eb.DisplayText, font, r, fore, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         }
 
         // ---- focus and selection ----
@@ -645,7 +657,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         public GridHitInfo CalcHitInfo(int x, int y) => CalcHitInfo(new Point(x, y));
 
         // ---- editing ----
-        private (int, int) _editing = (-1, -1);
+        private (int, int) _editing = (-1, -1), _hotCell = (-1, -1);
         private object _validated; private bool _hasValidated;
         private void OnCellBeginEdit(object sender, DataGridViewCellCancelEventArgs e)
         {
