@@ -61,6 +61,9 @@ namespace BrilaTro
             catch { }
         }
 
+        /// <summary>The form's DPI through the layout service, which keeps a runtime without Control.DeviceDpi from failing these methods.</summary>
+        private new int DeviceDpi => BrilaTro.Services.ResponsiveLayoutService.ReadDeviceDpi(this);
+
         private BrilaTro.Services.UiLayoutProfile PosLayout
         {
             get

@@ -74,7 +74,7 @@ namespace BrilaTro
                 // Form boyutu değişince tüm layout tek seferde yeniden oturtulur.
                 this.Resize += MainForm_Resize_ResponsiveLayout;
                 // DPI değişince (kaynak ölçek değişimi) de aynı responsive akış tetiklenir.
-                this.DpiChanged += MainForm_DpiChanged_ResponsiveLayout;
+                Try("DpiChanged", () => this.DpiChanged += MainForm_DpiChanged_ResponsiveLayout);
                 // Two Shown handlers are attached: the form is fitted to the screen's working area
                 // first, then the barcode box takes focus, in the order they were added.
                 this.Shown += (_, __) => EnsureFormFitsWorkingArea();

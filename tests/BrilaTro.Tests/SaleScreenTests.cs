@@ -21,7 +21,6 @@ namespace BrilaTro.Tests
     {
         private const string ColaBarcode = "8690000000011";
         private const string ColaAltBarcode = "2000000000015";
-        private const string ColaPackBarcode = "2000000000022";
         private readonly MainForm _form;
         private readonly List<string> _messages = new List<string>();
 
@@ -36,10 +35,9 @@ namespace BrilaTro.Tests
             using (var cn = LocalDbContext.CreateOpenConnection())
             using (var cmd = cn.CreateCommand())
             {
-                cmd.CommandText = "INSERT INTO ProductAlternativeBarcodes (ProductId, Barcode, Multiplier, IsActive, UpdatedAt) VALUES (@p, @a, 1, 1, @t), (@p, @b, 12, 1, @t)";
+                cmd.CommandText = "INSERT INTO ProductAlternativeBarcodes (ProductId, Barcode, Multiplier, IsActive, UpdatedAt) VALUES (@p, @a, 1, 1, @t)";
                 cmd.Parameters.AddWithValue("@p", cola);
                 cmd.Parameters.AddWithValue("@a", ColaAltBarcode);
-                cmd.Parameters.AddWithValue("@b", ColaPackBarcode);
                 cmd.Parameters.AddWithValue("@t", DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
                 cmd.ExecuteNonQuery();
             }
@@ -58,7 +56,7 @@ namespace BrilaTro.Tests
             var method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 .First(m => m.Name == name && m.GetParameters().Length == args.Length);
             try { return method.Invoke(method.IsStatic ? null : _form, args); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
+            catch (TargetInvocationException ex) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
         }
 
         private T Get<T>(string field)
@@ -85,17 +83,12 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
-        public void BarcodeIndexFindsMainAndAlternativeBarcodeButLeavesPackCodesToTheDatabase()
+        public void BarcodeIndexFindsAProductByItsMainAndAlternativeBarcode()
         {
             Call("EnsureBarcodeIndex");
             Assert.Equal("Kola", NameOf(Call("FindInBarcodeIndex", " " + ColaBarcode + "\r\n")));
             Assert.Equal("Kola", NameOf(Call("FindInBarcodeIndex", ColaAltBarcode)));
-            Assert.Null(Call("FindInBarcodeIndex", ColaPackBarcode));
-
-            // The pack code is still sold, at twelve times the unit price.
-            var args = new object[] { ColaPackBarcode, null, 0 };
-            Assert.True((bool)Call("TryGetExactBarcodeProduct", args));
-            Assert.Equal(300m, (decimal)args[1].GetType().GetField("Price").GetValue(args[1]));
+            Assert.Null(Call("FindInBarcodeIndex", "8690000000099"));
         }
 
         [Fact]

@@ -10,7 +10,8 @@ namespace BrilaTro.Services
         private static readonly object Gate = new object();
         private const string RelativePath = @"Assets\Audio\game-bonus-02.mp3";
 
-        private static MediaPlayer _player;
+        // Typed object so the class loads where WPF is missing (Mono); only PlayCore then fails.
+        private static object _player;
         private static bool _openRequested;
         private static bool _mediaReady;
         private static bool _pendingPlay;
@@ -19,8 +20,19 @@ namespace BrilaTro.Services
         {
             try
             {
+                PlayCore();
+            }
+            catch
+            {
+                // yok say
+            }
+        }
+
+        private static void PlayCore()
+        {
+            {
                 EnsureLoaded();
-                var player = _player;
+                var player = (MediaPlayer)_player;
                 if (player == null) return;
                 // If the media is not open yet, the play is marked as pending so MediaOpened can
                 // play it once loading finishes.
@@ -31,10 +43,6 @@ namespace BrilaTro.Services
                 player.Stop();
                 player.Position = TimeSpan.Zero;
                 player.Play();
-            }
-            catch
-            {
-                // yok say
             }
         }
 

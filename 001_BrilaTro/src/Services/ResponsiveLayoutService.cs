@@ -102,7 +102,7 @@ namespace BrilaTro.Services
             {
                 // DeviceDpi can throw on some hosts; any failure or non-positive value falls back
                 // to 96, giving a scale of 1.
-                dpi = host.DeviceDpi > 0 ? host.DeviceDpi : 96;
+                dpi = ResponsiveLayoutService.ReadDeviceDpi(host) > 0 ? ResponsiveLayoutService.ReadDeviceDpi(host) : 96;
             }
             catch
             {
@@ -455,6 +455,12 @@ namespace BrilaTro.Services
     /// </summary>
     public static class ResponsiveLayoutService
     {
+        /// <summary>
+        /// Control.DeviceDpi read in a method of its own: where the runtime lacks the property
+        /// (Mono), only this call fails, inside the caller's try.
+        /// </summary>
+        internal static int ReadDeviceDpi(Control host) => host.DeviceDpi;
+
         private static readonly object Gate = new object();
         private static UiLayoutProfile _current;
         /// <summary>
@@ -515,7 +521,7 @@ namespace BrilaTro.Services
             {
                 // Unlike the profile builder, a zero or negative value is kept here and only feeds
                 // the fingerprint.
-                dpi = host.DeviceDpi;
+                dpi = ReadDeviceDpi(host);
             }
             catch
             {
