@@ -7,39 +7,43 @@ using System.Collections.Generic;
 
 namespace Inpos
 {
+    /// <summary>The numbers follow the program's own checks (InPosCardFinalizer.ClassifyAddPayment, IsInposPaperOut): 2 connection, 3 null argument, 9 printer/paper.</summary>
     public enum InposExtError
     {
         InposNoError = 0,
         InposErrorConnection = 1,
         InposErrorCommunicationError = 2,
-        InposErrorLowLevelCommunication = 3,
-        InposErrorChecksumError = 4,
-        InposErrorInvalidCommand = 5,
+        InposErrorNullArgument = 3,
+        InposErrorInvalidCommand = 4,
+        InposErrorLowLevelCommunication = 5,
         InposErrorNotLogged = 6,
-        InposErrorNullArgument = 7,
-        InposErrorPrinter = 8,
-        InposErrorFiscalReceiptNotFinished = 9
+        InposErrorChecksumError = 7,
+        InposErrorFiscalReceiptNotFinished = 8,
+        InposErrorPrinter = 9
     }
 
     public enum InposExtErrorDetail { InposErrorDetailNone = 0 }
 
-    /// <summary>Register state. The ECR_* and short names are the same states under the other spellings the program uses.</summary>
+    /// <summary>
+    /// Register state. The ECR_* and short names are the same states under the other spellings the
+    /// program uses; InPosCardFinalizerSelfTest fixes which ones match (MainMenu is the idle ECR_IDLE,
+    /// WaitingForInput the open sale ECR_SALE_OPEN, NotUsable the paper-out state).
+    /// </summary>
     public enum InposEcrState
     {
         InposEcrNone = 0,
         InposEcrLogin = 1,
-        InposEcrIdle = 2, ECR_IDLE = InposEcrIdle,
-        InposEcrMainMenu = 3, MainMenu = InposEcrMainMenu,
-        InposEcrSaleStarted = 4, ECR_SALE_OPEN = InposEcrSaleStarted,
-        InposEcrPaymentSelect = 5, ECR_PAYMENT_OPEN = InposEcrPaymentSelect, WaitingForInput = InposEcrPaymentSelect,
+        InposEcrIdle = 2,
+        InposEcrMainMenu = 3, MainMenu = InposEcrMainMenu, ECR_IDLE = InposEcrMainMenu,
+        InposEcrSaleStarted = 4, ECR_SALE_OPEN = InposEcrSaleStarted, WaitingForInput = InposEcrSaleStarted,
+        InposEcrPaymentSelect = 5, ECR_PAYMENT_OPEN = InposEcrPaymentSelect,
         InposEcrWaitingForCard = 6, ECR_CARD = InposEcrWaitingForCard, CardOperation = InposEcrWaitingForCard,
         InposEcrBankConnection = 7, ECR_CARD_LOADING = InposEcrBankConnection,
         InposEcrPrintBank = 8,
         InposEcrPrintingMerchantSlip = 9, ECR_MERCHANT_RECEIPT = InposEcrPrintingMerchantSlip, PrintRecpept = InposEcrPrintingMerchantSlip,
         InposEcrSaleWithCardPaymentCanceled = 10, ECR_FAILED_TRS = InposEcrSaleWithCardPaymentCanceled, Cancelled = InposEcrSaleWithCardPaymentCanceled,
-        InposEcrPaperOut = 11,
+        InposEcrPaperOut = 11, ECR_NOTUSABLE = InposEcrPaperOut, NotUsable = InposEcrPaperOut,
         InposEcrReportPrinting = 12,
-        ECR_NOTUSABLE = 13, NotUsable = ECR_NOTUSABLE,
         ECR_PACKED_RECEIPT = 14,
         ECR_CANCELLING = 15
     }
