@@ -99,7 +99,14 @@ namespace DevExpress.XtraGrid
         public void BeginInit() => BeginUpdate();
         public void EndInit() => EndUpdate();
         internal void RaiseKeyDown(KeyEventArgs e) => OnKeyDown(e);
-        public void ForceInitialize() => (MainView as ColumnView)?.RefreshData();
+        /// <summary>Columns are populated from the data source once the grid is created or forced to initialize.</summary>
+        internal bool Initialized;
+        public void ForceInitialize() { Initialized = true; (MainView as ColumnView)?.OnInitialized(); }
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (!Initialized) { Initialized = true; (MainView as ColumnView)?.OnInitialized(); }
+        }
         public void RefreshDataSource() => (MainView as ColumnView)?.RefreshData();
     }
 }
@@ -125,6 +132,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public GridColumnCollection Columns { get; }
         internal abstract void OnColumnsChanged();
         internal abstract void OnDataSourceChanged();
+        internal abstract void OnInitialized();
         internal virtual void BestFitColumn(GridColumn column) { }
     }
 }
@@ -223,9 +231,14 @@ namespace DevExpress.XtraGrid.Views.Grid
             _rows = DataRows.ToList(GridControl.DataSource);
             _bound = _rows as IBindingList;
             if (_bound != null) _bound.ListChanged += OnListChanged;
-            if (Columns.Count == 0 && OptionsBehavior.AutoPopulateColumns && GridControl.DataSource != null) { _building = true; PopulateColumns(); _building = false; }
+            if (Columns.Count == 0 && OptionsBehavior.AutoPopulateColumns && GridControl.DataSource != null && GridControl.Initialized) { _building = true; PopulateColumns(); _building = false; }
             _selected.Clear();
             _focused = GridControl.InvalidRowHandle;
+            RefreshData();
+        }
+        internal override void OnInitialized()
+        {
+            if (Columns.Count == 0 && OptionsBehavior.AutoPopulateColumns && GridControl?.DataSource != null) PopulateColumns();
             RefreshData();
         }
         private void OnListChanged(object sender, ListChangedEventArgs e) { if (_update == 0) RefreshData(); }
