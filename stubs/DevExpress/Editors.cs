@@ -337,7 +337,7 @@ namespace DevExpress.XtraEditors
             base.ApplyProperties();
             var p = LookUpProperties;
             if (p.Buttons == null) return;
-            SetStyle(p.TextEditStyle);
+            SetStyle(this is SearchLookUpEdit ? p.TextEditStyle : TextEditStyles.DisableTextEditor);
             string members = p.DisplayMember + "|" + p.ValueMember;
             if (!ReferenceEquals(_filledFrom, p.DataSource) || members != _filledMembers || p.DataSource is IBindingList)
             {
