@@ -153,8 +153,8 @@ namespace BrilaTro.Services
             var dpi = 96;
             try
             {
-                if (form != null && form.DeviceDpi > 0)
-                    dpi = form.DeviceDpi;
+                if (form != null && ResponsiveLayoutService.ReadDeviceDpi(form) > 0)
+                    dpi = ResponsiveLayoutService.ReadDeviceDpi(form);
             }
             catch
             {

@@ -10,7 +10,9 @@ namespace BrilaTro.Services
         private static readonly object Gate = new object();
         private const string RelativePath = @"Assets\Audio\game-bonus-02.mp3";
 
-        private static MediaPlayer _player;
+        // Typed object and used only in PlayCore/EnsureLoaded, so a runtime without WPF (Mono)
+        // fails inside PlaySuccess's try rather than when this class loads.
+        private static object _player;
         private static bool _openRequested;
         private static bool _mediaReady;
         private static bool _pendingPlay;
@@ -19,8 +21,20 @@ namespace BrilaTro.Services
         {
             try
             {
+                PlayCore();
+            }
+            catch
+            {
+                // yok say
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void PlayCore()
+        {
+            {
                 EnsureLoaded();
-                var player = _player;
+                var player = (MediaPlayer)_player;
                 if (player == null) return;
                 // If the media is not open yet, the play is marked as pending so MediaOpened can
                 // play it once loading finishes.
@@ -32,12 +46,9 @@ namespace BrilaTro.Services
                 player.Position = TimeSpan.Zero;
                 player.Play();
             }
-            catch
-            {
-                // yok say
-            }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void EnsureLoaded()
         {
             // Double-checked lock: the file is opened only once. If the file is missing, the flag

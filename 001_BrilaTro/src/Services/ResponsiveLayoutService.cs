@@ -102,7 +102,8 @@ namespace BrilaTro.Services
             {
                 // DeviceDpi can throw on some hosts; any failure or non-positive value falls back
                 // to 96, giving a scale of 1.
-                dpi = host.DeviceDpi > 0 ? host.DeviceDpi : 96;
+                var deviceDpi = ResponsiveLayoutService.ReadDeviceDpi(host);
+                dpi = deviceDpi > 0 ? deviceDpi : 96;
             }
             catch
             {
@@ -455,6 +456,13 @@ namespace BrilaTro.Services
     /// </summary>
     public static class ResponsiveLayoutService
     {
+        /// <summary>
+        /// Control.DeviceDpi, read in a method of its own: on a runtime without it (Mono) the
+        /// failure then comes inside the caller's try instead of when the caller is compiled.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static int ReadDeviceDpi(Control control) => control.DeviceDpi;
+
         private static readonly object Gate = new object();
         private static UiLayoutProfile _current;
         /// <summary>
@@ -515,7 +523,7 @@ namespace BrilaTro.Services
             {
                 // Unlike the profile builder, a zero or negative value is kept here and only feeds
                 // the fingerprint.
-                dpi = host.DeviceDpi;
+                dpi = ReadDeviceDpi(host);
             }
             catch
             {
