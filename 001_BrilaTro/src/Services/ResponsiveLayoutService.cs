@@ -102,7 +102,8 @@ namespace BrilaTro.Services
             {
                 // DeviceDpi can throw on some hosts; any failure or non-positive value falls back
                 // to 96, giving a scale of 1.
-                dpi = ResponsiveLayoutService.ReadDeviceDpi(host) > 0 ? ResponsiveLayoutService.ReadDeviceDpi(host) : 96;
+                var deviceDpi = ResponsiveLayoutService.ReadDeviceDpi(host);
+                dpi = deviceDpi > 0 ? deviceDpi : 96;
             }
             catch
             {
@@ -456,10 +457,11 @@ namespace BrilaTro.Services
     public static class ResponsiveLayoutService
     {
         /// <summary>
-        /// Control.DeviceDpi read in a method of its own: where the runtime lacks the property
-        /// (Mono), only this call fails, inside the caller's try.
+        /// Control.DeviceDpi, read in a method of its own: on a runtime without it (Mono) the
+        /// failure then comes inside the caller's try instead of when the caller is compiled.
         /// </summary>
-        internal static int ReadDeviceDpi(Control host) => host.DeviceDpi;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static int ReadDeviceDpi(Control control) => control.DeviceDpi;
 
         private static readonly object Gate = new object();
         private static UiLayoutProfile _current;
