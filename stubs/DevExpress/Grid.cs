@@ -270,7 +270,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             {
                 h.RowCount = 0;
                 if (_rowHeight > 0) h.RowTemplate.Height = _rowHeight;
-                h.RowCount = _rows.Count;
+                if (h.Columns.Count > 0) h.RowCount = _rows.Count;
             }
             finally { _suppressFocus = false; }
             int target = _rows.Count == 0 ? GridControl.InvalidRowHandle : Math.Max(0, Math.Min(_focused < 0 ? 0 : _focused, _rows.Count - 1));
@@ -585,7 +585,11 @@ namespace DevExpress.XtraGrid.Views.Grid
             var h = Host; if (_suppressFocus || h.CurrentCell == null) return;
             var c = ColumnOf(h.CurrentCell.ColumnIndex);
             if (c != null && c != _selector && c != _focusedColumn) { _focusedColumn = c; FocusedColumnChanged?.Invoke(this, EventArgs.Empty); }
+            int before = _focused;
             ChangeFocus(h.CurrentCell.RowIndex, false);
+            // Moving with the keyboard in row multi-select mode moves the selection along.
+            if (before != _focused && OptionsSelection.MultiSelect && !CheckBoxMode && Control.MouseButtons == MouseButtons.None && Control.ModifierKeys == Keys.None)
+            { ClearSelection(); SelectRow(_focused); }
         }
         public void MakeRowVisible(int rowHandle)
         {
