@@ -57,7 +57,7 @@ namespace DevExpress.XtraEditors
                 if (Equals(_value, value)) return;
                 var ch = new ChangingEventArgs(_value, value);
                 EditValueChanging?.Invoke(this, ch);
-                if (ch.Cancel) { ShowValue(_value); return; }
+                if (ch.Cancel) { Redisplay(); return; }
                 _value = value;
                 _syncing = true;
                 try { ShowValue(value); } finally { _syncing = false; }
@@ -70,9 +70,17 @@ namespace DevExpress.XtraEditors
             if (_syncing || Equals(_value, value)) return;
             var ch = new ChangingEventArgs(_value, value);
             EditValueChanging?.Invoke(this, ch);
-            if (ch.Cancel) { _syncing = true; try { ShowValue(_value); } finally { _syncing = false; } return; }
+            if (ch.Cancel) { Redisplay(); return; }
             _value = value;
             OnEditValueChanged();
+        }
+        /// <summary>Shows the current value again without taking it back as a user change.</summary>
+        protected void Redisplay() => Quietly(null);
+        /// <summary>Runs a change of the hosted control (such as refilling its list) and shows the value again, all without user-change events.</summary>
+        protected void Quietly(Action change)
+        {
+            bool was = _syncing; _syncing = true;
+            try { change?.Invoke(); ShowValue(_value); } finally { _syncing = was; }
         }
         protected bool Syncing => _syncing;
         protected virtual void OnEditValueChanged()
@@ -111,7 +119,6 @@ namespace DevExpress.XtraEditors
             if (ap.Options.UseFont && ap.Font != null) Font = ap.Font;
             if (ap.Options.UseForeColor) Inner.ForeColor = ap.ForeColor;
             if (ap.Options.UseBackColor) { Inner.BackColor = ap.BackColor; BackColor = ap.BackColor; }
-            Inner.Enabled = true;
             PerformLayout();
         }
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Inner.Focus(); }
@@ -170,7 +177,6 @@ namespace DevExpress.XtraEditors
         }
         public override string Text { get => Box != null ? Box.Text : base.Text; set => EditValue = value; }
         public void SelectAll() => Box?.SelectAll();
-        public void WriteValue() { if (Box != null) SetValueFromUser(Properties.ParseValue(Box.Text)); }
         public void Select(int start, int length) => Box?.Select(start, length);
         public new void Select() => base.Select();
         public int SelectionStart { get => Box?.SelectionStart ?? 0; set { if (Box != null) Box.SelectionStart = value; } }
@@ -284,12 +290,13 @@ namespace DevExpress.XtraEditors
         public int SelectedIndex { get => Combo.SelectedIndex; set { Combo.SelectedIndex = value; } }
         protected void Fill(IEnumerable items)
         {
-            bool wasSync = Syncing;
-            Combo.BeginUpdate();
-            Combo.Items.Clear();
-            foreach (var i in items) Combo.Items.Add(i);
-            Combo.EndUpdate();
-            ShowValue(EditValue);
+            Quietly(() =>
+            {
+                Combo.BeginUpdate();
+                Combo.Items.Clear();
+                foreach (var i in items) Combo.Items.Add(i);
+                Combo.EndUpdate();
+            });
         }
         protected void SetStyle(TextEditStyles style)
         {
@@ -458,7 +465,7 @@ namespace DevExpress.XtraEditors
             base.ApplyProperties();
             if (Properties.Items == null) return;
             var t = (TableLayoutPanel)Inner;
-            t.SuspendLayout(); t.Controls.Clear(); t.ColumnStyles.Clear(); _radios.Clear();
+            t.SuspendLayout(); foreach (Control old in t.Controls.Cast<Control>().ToList()) old.Dispose(); t.Controls.Clear(); t.ColumnStyles.Clear(); _radios.Clear();
             int n = Properties.Items.Count, cols = Properties.Columns > 0 ? Properties.Columns : n;
             t.ColumnCount = Math.Max(1, cols); t.RowCount = Math.Max(1, (n + Math.Max(1, cols) - 1) / Math.Max(1, cols));
             for (int c = 0; c < t.ColumnCount; c++) t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / t.ColumnCount));
@@ -470,7 +477,7 @@ namespace DevExpress.XtraEditors
                 _radios.Add(rb); t.Controls.Add(rb);
             }
             t.ResumeLayout();
-            ShowValue(EditValue);
+            Redisplay();
         }
     }
 
