@@ -57,7 +57,8 @@ namespace DevExpress.Utils
         public event EventHandler Changed;
         public AppearanceOptions Options { get; } = new AppearanceOptions();
         public TextOptions TextOptions { get; }
-        public Font Font { get => _font; set { _font = value; Options.UseFont = value != null; OnChanged(); } }
+        /// <summary>The assigned font, or the default control font when none is assigned.</summary>
+        public Font Font { get => _font ?? Control.DefaultFont; set { _font = value; Options.UseFont = value != null; OnChanged(); } }
         public Color ForeColor { get => _fore; set { _fore = value; Options.UseForeColor = !value.IsEmpty; OnChanged(); } }
         public Color BackColor { get => _back; set { _back = value; Options.UseBackColor = !value.IsEmpty; OnChanged(); } }
         public Color BorderColor { get => _border; set { _border = value; Options.UseBorderColor = !value.IsEmpty; OnChanged(); } }

@@ -211,7 +211,6 @@ namespace DevExpress.XtraGrid.Views.Grid
             h.CellContentClick += OnCellContentClick;
             h.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) { var p = h.PointToClient(Control.MousePosition); DoubleClick?.Invoke(this, new DXMouseEventArgs(MouseButtons.Left, 2, p.X, p.Y, 0)); } };
             h.ColumnHeaderMouseClick += OnHeaderClick;
-            h.ColumnWidthChanged += (s, e) => { if (!_building && e.Column.Tag is GridColumn c && c != _selector) c.GetType(); };
             h.CurrentCellDirtyStateChanged += (s, e) => { if (h.CurrentCell is DataGridViewCheckBoxCell) h.CommitEdit(DataGridViewDataErrorContexts.Commit); };
             h.DataError += (s, e) => e.ThrowException = false;
             h.CellMouseEnter += (s, e) => { _hotCell = (e.RowIndex, e.ColumnIndex); if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && h.Columns[e.ColumnIndex] is DataGridViewButtonColumn) h.InvalidateCell(e.ColumnIndex, e.RowIndex); };
@@ -457,7 +456,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             h.CellBorderStyle = OptionsView.ShowVerticalLines == DefaultBoolean.False && OptionsView.ShowHorizontalLines == DefaultBoolean.False ? DataGridViewCellBorderStyle.None
                 : OptionsView.ShowVerticalLines == DefaultBoolean.False ? DataGridViewCellBorderStyle.SingleHorizontal
                 : OptionsView.ShowHorizontalLines == DefaultBoolean.False ? DataGridViewCellBorderStyle.SingleVertical : DataGridViewCellBorderStyle.Single;
-            var row = new DataGridViewCellStyle(h.DefaultCellStyle.Font == null ? new DataGridViewCellStyle() : new DataGridViewCellStyle { Font = h.Font });
+            var row = new DataGridViewCellStyle { Font = h.Font, Alignment = DataGridViewContentAlignment.MiddleLeft };
             row.BackColor = SystemColors.Window; row.ForeColor = SystemColors.ControlText;
             row.SelectionBackColor = SystemColors.Highlight; row.SelectionForeColor = SystemColors.HighlightText;
             Appearance.Row.ApplyTo(row);
