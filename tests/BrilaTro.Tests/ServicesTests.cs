@@ -67,6 +67,10 @@ VALUES (@id, '1', 'Test', 1, @net, 0, @net, 20, @at);";
             Assert.Equal(PosBarcodeScanKind.NotFound, PosBarcodeScanResolver.Resolve("8697432340280", tartiVarsayilan: false, isScale));
             Assert.Equal(PosBarcodeScanKind.ScaleBarcode, PosBarcodeScanResolver.Resolve("2500017006654", tartiVarsayilan: false, isScale));
             Assert.Equal(PosBarcodeScanKind.NotFound, PosBarcodeScanResolver.Resolve("2500018006654", tartiVarsayilan: false, isScale));
+            Assert.False(ScaleBarcodeParser.TryParse("8697432340280", out var retail));
+            Assert.Null(retail.ErrorMessage);
+            Assert.True(ScaleBarcodeParser.TryParse("2500017006654", out var weighed));
+            Assert.Equal(0.665m, weighed.WeightKg);
 
             Assert.True(PosQuantityPrefix.TrySplit("3*2500017006654", out var qty, out var body));
             Assert.Equal(3m, qty);

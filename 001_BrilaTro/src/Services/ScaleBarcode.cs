@@ -106,7 +106,8 @@ namespace BrilaTro.Services
         public static bool IsDefinedScaleFormat(string barcode)
         {
             string clean = (barcode ?? string.Empty).Trim();
-            return clean.Length == 13 && IsAllDigits(clean);
+            // Scale labels use the in-store prefixes 20-29; a retail EAN such as 869… is not one.
+            return clean.Length == 13 && IsAllDigits(clean) && clean[0] == '2';
         }
 
         /// <summary>
