@@ -302,8 +302,15 @@ namespace BrilaTro.Forms
                 ButtonText = b.Text,
                 HasIcon = b.ImageOptions.Image != null,
                 FormClientSize = ClientSize,
-                DeviceDpi = DeviceDpi
+                DeviceDpi = ReadDpi()
             };
+        }
+
+        /// <summary>96 where the runtime has no Control.DeviceDpi (Mono).</summary>
+        private int ReadDpi()
+        {
+            try { return ResponsiveLayoutService.ReadDeviceDpi(this); }
+            catch (MissingMethodException) { return 96; }
         }
 
         /// <summary>Saves a picture of the header row (title, new-customer button) as PNG.</summary>
