@@ -66,6 +66,7 @@ namespace BrilaTro.Forms
             NewCustomerButton.Appearance.Options.UseForeColor = true;
             NewCustomerButton.Appearance.Options.UseFont = true;
             NewCustomerButton.ImageOptions.Image = CreatePersonAddIcon();
+            NewCustomerButton.ImageOptions.ImageToTextAlignment = ImageAlignToText.LeftCenter;
             NewCustomerButton.Click += (_, __) => AddNewCustomer();
             panelHeader.Controls.Add(NewCustomerButton);
             panelHeader.Controls.Add(_lblSubtitle);

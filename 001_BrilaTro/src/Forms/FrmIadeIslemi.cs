@@ -205,6 +205,8 @@ namespace BrilaTro.Forms
                 return;
             }
             _onStockIncreased?.Invoke(result.StockIncreases);
+            _txtQty.Text = string.Empty;
+            _txtReason.Text = string.Empty;
             XtraMessageBox.Show(this, "İade kaydedildi." + Environment.NewLine + "Belge No: " + result.LocalDocumentNo +
                                       Environment.NewLine + "İade tutarı: ₺" + result.NetTotal.ToString("N2"),
                 Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
