@@ -27,7 +27,9 @@ namespace BrilaTro.Forms
             if (report == null)
                 throw new ArgumentNullException(nameof(report));
             Text = string.IsNullOrWhiteSpace(title) ? "Etiket Önizleme" : title;
-            StartPosition = FormStartPosition.CenterParent;
+            // The bounds cover the screen also where no window manager maximizes the window.
+            StartPosition = FormStartPosition.Manual;
+            Bounds = Screen.PrimaryScreen.WorkingArea;
             WindowState = FormWindowState.Maximized;
             ShowInTaskbar = false;
             KeyPreview = true;
