@@ -44,7 +44,7 @@ namespace BrilaTro.Forms
             AutoScaleDimensions = new SizeF(96F, 96F);
             Text = "Raporlar";
             StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new Size(1000, 640);
+            ClientSize = new Size(1080, 640);
             BackColor = Color.FromArgb(245, 246, 248);
             KeyPreview = true;
             KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) Close(); };
@@ -57,7 +57,7 @@ namespace BrilaTro.Forms
                 _cmbKind.Properties.Items.Add(new Item { Caption = KindLabel(k), Value = k });
             _cmbKind.SelectedIndex = 0;
 
-            _cmbPeriod = new ComboBoxEdit { Width = 260 };
+            _cmbPeriod = new ComboBoxEdit { Width = 220 };
             _cmbPeriod.Properties.TextEditStyle = TextEditStyles.HideTextEditor;
             _cmbPeriod.Properties.Items.Add(new Item { Caption = "Bugün", Value = "today" });
             _cmbPeriod.Properties.Items.Add(new Item { Caption = "Tarih aralığı", Value = "range" });
@@ -170,7 +170,7 @@ namespace BrilaTro.Forms
                 default:
                     var t = PosReportDataService.GetPaymentSummary(range, "Cash", "Card", "YemekCeki", "Credit", "Refund");
                     foreach (DataRow r in PosReportDataService.GetVatTotals(range).Rows)
-                        t.Rows.Add("KDV " + r["aciklama"], r["tutar"]);
+                        t.Rows.Add(r["aciklama"], r["tutar"]);
                     return t;
             }
         }
