@@ -217,8 +217,16 @@ namespace BrilaTro
         private int ProductHostViewportHeight()
             => panelProductHost == null ? 0 : Math.Max(0, panelProductHost.ClientSize.Height - panelProductHost.Padding.Vertical);
 
+        /// <summary>The wrapped cards' height at the given width: the panel's preferred size, or the lowest laid-out card when that is more.</summary>
         private int FlowProductsContentHeight(int width)
-            => flowProducts == null ? 0 : flowProducts.GetPreferredSize(new Size(Math.Max(1, width), 0)).Height;
+        {
+            if (flowProducts == null) return 0;
+            int height = flowProducts.GetPreferredSize(new Size(Math.Max(1, width), 0)).Height;
+            if (width == flowProducts.Width)
+                foreach (Control c in flowProducts.Controls)
+                    if (c.Visible) height = Math.Max(height, c.Bottom + c.Margin.Bottom + flowProducts.Padding.Bottom);
+            return height;
+        }
 
         /// <summary>
         /// The card panel is as tall as its wrapped cards, and never shorter than the host; the
@@ -263,6 +271,8 @@ namespace BrilaTro
                 flowProducts.Width = w;
                 SyncProductCardLayouts();
             }
+            // The card pool is filled with layout suspended; this is the one layout pass after it.
+            flowProducts.PerformLayout();
             RefreshFlowProductsHeight();
         }
 
@@ -804,6 +814,8 @@ namespace BrilaTro
                     if (!card.Visible)
                     {
                         card.Visible = true;
+                        // A card shown again needs the same relayout as a new one.
+                        added++;
                     }
                 }
 

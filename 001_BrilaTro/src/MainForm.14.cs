@@ -100,7 +100,8 @@ public partial class MainForm : XtraForm, IMessageFilter
 
         // Text search adds a product only when exactly one product matches. With zero matches or
         // several, the text is left in place so the user can refine it.
-        var visible = _products.Where(p => ProductMatchesSearchQuery(p, q)).ToList();
+        var qNorm = NormalizeForSearch(q);
+        var visible = _products.Where(p => ProductMatchesSearchQuery(p, qNorm)).ToList();
         if (visible.Count == 1)
         {
             TryAddProductConsideringVariants(visible[0], showMissingVariantsMessage: true);

@@ -564,8 +564,9 @@ namespace BrilaTro
         private void RegisterSalePayHotKeys()
         {
             // Registration happens on handle creation and again on every activation. The flag
-            // stops a second RegisterHotKey for the same ids on one handle.
-            if (!IsHandleCreated || IsDisposed || _payHotKeysRegistered)
+            // stops a second RegisterHotKey for the same ids on one handle. Off Windows there is
+            // no user32 hot key; the message filter still handles F5/F7/F9.
+            if (!IsHandleCreated || IsDisposed || _payHotKeysRegistered || Environment.OSVersion.Platform != PlatformID.Win32NT)
                 return;
 
             bool f5 = RegisterHotKey(Handle, HotKeyIdF5, ModNoRepeat, VkF5);
