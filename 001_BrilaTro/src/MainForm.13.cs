@@ -288,8 +288,9 @@ namespace BrilaTro
         {
             if (panelGroupScroll == null || flowGroups == null)
                 return;
-            int h = Math.Max(1, panelGroupScroll.ClientSize.Height);
-            int w = Math.Max(panelGroupScroll.ClientSize.Width, flowGroups.GetPreferredSize(new Size(0, h)).Width);
+            var margin = panelGroupScroll.AutoScrollMargin;
+            int h = Math.Max(1, panelGroupScroll.ClientSize.Height - margin.Height);
+            int w = Math.Max(panelGroupScroll.ClientSize.Width - margin.Width, flowGroups.GetPreferredSize(new Size(0, h)).Width);
             flowGroups.SetBounds(0, 0, w, h);
         }
 
