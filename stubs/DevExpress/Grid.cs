@@ -99,7 +99,14 @@ namespace DevExpress.XtraGrid
         public void BeginInit() => BeginUpdate();
         public void EndInit() => EndUpdate();
         internal void RaiseKeyDown(KeyEventArgs e) => OnKeyDown(e);
-        public void ForceInitialize() => (MainView as ColumnView)?.RefreshData();
+        /// <summary>Columns are populated from the data source once the grid is created or forced to initialize.</summary>
+        internal bool Initialized;
+        public void ForceInitialize() { Initialized = true; (MainView as ColumnView)?.OnInitialized(); }
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (!Initialized) { Initialized = true; (MainView as ColumnView)?.OnInitialized(); }
+        }
         public void RefreshDataSource() => (MainView as ColumnView)?.RefreshData();
     }
 }
@@ -125,6 +132,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public GridColumnCollection Columns { get; }
         internal abstract void OnColumnsChanged();
         internal abstract void OnDataSourceChanged();
+        internal abstract void OnInitialized();
         internal virtual void BestFitColumn(GridColumn column) { }
     }
 }
@@ -203,9 +211,10 @@ namespace DevExpress.XtraGrid.Views.Grid
             h.CellContentClick += OnCellContentClick;
             h.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) { var p = h.PointToClient(Control.MousePosition); DoubleClick?.Invoke(this, new DXMouseEventArgs(MouseButtons.Left, 2, p.X, p.Y, 0)); } };
             h.ColumnHeaderMouseClick += OnHeaderClick;
-            h.ColumnWidthChanged += (s, e) => { if (!_building && e.Column.Tag is GridColumn c && c != _selector) c.GetType(); };
             h.CurrentCellDirtyStateChanged += (s, e) => { if (h.CurrentCell is DataGridViewCheckBoxCell) h.CommitEdit(DataGridViewDataErrorContexts.Commit); };
             h.DataError += (s, e) => e.ThrowException = false;
+            h.CellMouseEnter += (s, e) => { _hotCell = (e.RowIndex, e.ColumnIndex); if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && h.Columns[e.ColumnIndex] is DataGridViewButtonColumn) h.InvalidateCell(e.ColumnIndex, e.RowIndex); };
+            h.CellMouseLeave += (s, e) => { _hotCell = (-1, -1); if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && h.Columns[e.ColumnIndex] is DataGridViewButtonColumn) h.InvalidateCell(e.ColumnIndex, e.RowIndex); };
             h.KeyDown += (s, e) => KeyDown?.Invoke(this, e);
             h.Click += (s, e) => Click?.Invoke(this, e);
             OnDataSourceChanged();
@@ -221,9 +230,14 @@ namespace DevExpress.XtraGrid.Views.Grid
             _rows = DataRows.ToList(GridControl.DataSource);
             _bound = _rows as IBindingList;
             if (_bound != null) _bound.ListChanged += OnListChanged;
-            if (Columns.Count == 0 && OptionsBehavior.AutoPopulateColumns && GridControl.DataSource != null) { _building = true; PopulateColumns(); _building = false; }
+            if (Columns.Count == 0 && OptionsBehavior.AutoPopulateColumns && GridControl.DataSource != null && GridControl.Initialized) { _building = true; PopulateColumns(); _building = false; }
             _selected.Clear();
             _focused = GridControl.InvalidRowHandle;
+            RefreshData();
+        }
+        internal override void OnInitialized()
+        {
+            if (Columns.Count == 0 && OptionsBehavior.AutoPopulateColumns && GridControl?.DataSource != null) PopulateColumns();
             RefreshData();
         }
         private void OnListChanged(object sender, ListChangedEventArgs e) { if (_update == 0) RefreshData(); }
@@ -255,7 +269,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             {
                 h.RowCount = 0;
                 if (_rowHeight > 0) h.RowTemplate.Height = _rowHeight;
-                h.RowCount = _rows.Count;
+                if (h.Columns.Count > 0) h.RowCount = _rows.Count;
             }
             finally { _suppressFocus = false; }
             int target = _rows.Count == 0 ? GridControl.InvalidRowHandle : Math.Max(0, Math.Min(_focused < 0 ? 0 : _focused, _rows.Count - 1));
@@ -442,7 +456,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             h.CellBorderStyle = OptionsView.ShowVerticalLines == DefaultBoolean.False && OptionsView.ShowHorizontalLines == DefaultBoolean.False ? DataGridViewCellBorderStyle.None
                 : OptionsView.ShowVerticalLines == DefaultBoolean.False ? DataGridViewCellBorderStyle.SingleHorizontal
                 : OptionsView.ShowHorizontalLines == DefaultBoolean.False ? DataGridViewCellBorderStyle.SingleVertical : DataGridViewCellBorderStyle.Single;
-            var row = new DataGridViewCellStyle(h.DefaultCellStyle.Font == null ? new DataGridViewCellStyle() : new DataGridViewCellStyle { Font = h.Font });
+            var row = new DataGridViewCellStyle { Font = h.Font, Alignment = DataGridViewContentAlignment.MiddleLeft };
             row.BackColor = SystemColors.Window; row.ForeColor = SystemColors.ControlText;
             row.SelectionBackColor = SystemColors.Highlight; row.SelectionForeColor = SystemColors.HighlightText;
             Appearance.Row.ApplyTo(row);
@@ -497,17 +511,27 @@ namespace DevExpress.XtraGrid.Views.Grid
             var item = EditorOf(e.RowIndex, c);
             if (CustomDrawCell != null)
             {
-                var ap = new AppearanceObject();
-                var args = new RowCellCustomDrawEventArgs(e.Graphics, e.CellBounds, e.RowIndex, c, CellValue(e.RowIndex, c), Convert.ToString(e.FormattedValue), ap);
+                var drawAp = new AppearanceObject();
+                var args = new RowCellCustomDrawEventArgs(e.Graphics, e.CellBounds, e.RowIndex, c, CellValue(e.RowIndex, c), Convert.ToString(e.FormattedValue), drawAp);
                 CustomDrawCell(this, args);
                 if (args.Handled) { e.Handled = true; return; }
             }
-            // A button column whose cell has a non-button editor (CustomRowCellEdit) is drawn as plain text.
-            if (Host.Columns[e.ColumnIndex] is DataGridViewButtonColumn && !(item is RepositoryItemButtonEdit))
-            {
-                e.PaintBackground(e.CellBounds, (e.State & DataGridViewElementStates.Selected) != 0);
-                e.Handled = true;
-            }
+            if (!(Host.Columns[e.ColumnIndex] is DataGridViewButtonColumn)) return;
+            // Button cells are drawn in the colours of their editor button; a cell whose editor
+            // (CustomRowCellEdit) is not a button shows only its background.
+            e.PaintBackground(e.CellBounds, (e.State & DataGridViewElementStates.Selected) != 0);
+            e.Handled = true;
+            if (!(item is RepositoryItemButtonEdit be) || be.Buttons.Count == 0) return;
+            var eb = be.Buttons[0];
+            bool hot = _hotCell == (e.RowIndex, e.ColumnIndex);
+            var ap = hot && eb.AppearanceHovered.Options.UseBackColor ? eb.AppearanceHovered : eb.Appearance;
+            var r = Rectangle.Inflate(e.CellBounds, -3, -3);
+            using (var b = new SolidBrush(ap.Options.UseBackColor ? ap.BackColor : SystemColors.Control)) e.Graphics.FillRectangle(b, r);
+            if (be.ButtonsStyle != BorderStyles.NoBorder) ControlPaint.DrawBorder(e.Graphics, r, SystemColors.ControlDark, ButtonBorderStyle.Solid);
+            var font = ap.Options.UseFont && ap.Font != null ? ap.Font : eb.Appearance.Options.UseFont && eb.Appearance.Font != null ? eb.Appearance.Font : Host.Font;
+            var fore = ap.Options.UseForeColor ? ap.ForeColor : eb.Appearance.Options.UseForeColor ? eb.Appearance.ForeColor : SystemColors.ControlText;
+            if (eb.Image != null) e.Graphics.DrawImage(eb.Image, r.X + (r.Width - eb.Image.Width) / 2, r.Y + (r.Height - eb.Image.Height) / 2);
+            else TextRenderer.DrawText(e.Graphics, eb.DisplayText, font, r, fore, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         }
 
         // ---- focus and selection ----
@@ -560,7 +584,11 @@ namespace DevExpress.XtraGrid.Views.Grid
             var h = Host; if (_suppressFocus || h.CurrentCell == null) return;
             var c = ColumnOf(h.CurrentCell.ColumnIndex);
             if (c != null && c != _selector && c != _focusedColumn) { _focusedColumn = c; FocusedColumnChanged?.Invoke(this, EventArgs.Empty); }
+            int before = _focused;
             ChangeFocus(h.CurrentCell.RowIndex, false);
+            // Moving with the keyboard in row multi-select mode moves the selection along.
+            if (before != _focused && OptionsSelection.MultiSelect && !CheckBoxMode && Control.MouseButtons == MouseButtons.None && Control.ModifierKeys == Keys.None)
+            { ClearSelection(); SelectRow(_focused); }
         }
         public void MakeRowVisible(int rowHandle)
         {
@@ -645,7 +673,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         public GridHitInfo CalcHitInfo(int x, int y) => CalcHitInfo(new Point(x, y));
 
         // ---- editing ----
-        private (int, int) _editing = (-1, -1);
+        private (int, int) _editing = (-1, -1), _hotCell = (-1, -1);
         private object _validated; private bool _hasValidated;
         private void OnCellBeginEdit(object sender, DataGridViewCellCancelEventArgs e)
         {

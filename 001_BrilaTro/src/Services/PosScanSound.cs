@@ -10,7 +10,8 @@ namespace BrilaTro.Services
         private static readonly object Gate = new object();
         private const string RelativePath = @"Assets\Audio\game-bonus-02.mp3";
 
-        // Typed object so the class loads where WPF is missing (Mono); only PlayCore then fails.
+        // Typed object and used only in PlayCore/EnsureLoaded, so a runtime without WPF (Mono)
+        // fails inside PlaySuccess's try rather than when this class loads.
         private static object _player;
         private static bool _openRequested;
         private static bool _mediaReady;
@@ -28,6 +29,7 @@ namespace BrilaTro.Services
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void PlayCore()
         {
             {
@@ -46,6 +48,7 @@ namespace BrilaTro.Services
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void EnsureLoaded()
         {
             // Double-checked lock: the file is opened only once. If the file is missing, the flag
