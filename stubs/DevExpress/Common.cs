@@ -23,7 +23,6 @@ namespace DevExpress.Utils
         public bool UseForeColor { get; set; }
         public bool UseBorderColor { get; set; }
         public bool UseTextOptions { get; set; }
-        public bool UseImage { get; set; }
     }
 
     public class TextOptions
@@ -62,7 +61,7 @@ namespace DevExpress.Utils
         public Color ForeColor { get => _fore; set { _fore = value; Options.UseForeColor = !value.IsEmpty; OnChanged(); } }
         public Color BackColor { get => _back; set { _back = value; Options.UseBackColor = !value.IsEmpty; OnChanged(); } }
         public Color BorderColor { get => _border; set { _border = value; Options.UseBorderColor = !value.IsEmpty; OnChanged(); } }
-        public Image Image { get => _image; set { _image = value; Options.UseImage = value != null; OnChanged(); } }
+        public Image Image { get => _image; set { _image = value; OnChanged(); } }
         protected void OnChanged() => Changed?.Invoke(this, EventArgs.Empty);
 
         /// <summary>Copies the set values onto a WinForms control.</summary>
@@ -89,7 +88,7 @@ namespace DevExpress.Utils
         public FormatType FormatType { get; set; }
         public string FormatString { get; set; } = "";
         public IFormatProvider Format { get; set; }
-        public string GetDisplayText(object value)
+        internal string GetDisplayText(object value)
         {
             if (value == null || value is DBNull) return "";
             if (FormatType != FormatType.None && !string.IsNullOrEmpty(FormatString))
@@ -137,14 +136,13 @@ namespace DevExpress.LookAndFeel
     /// <summary>Look-and-feel settings; the stand-in draws plain WinForms, so these are kept, not applied.</summary>
     public class UserLookAndFeel
     {
-        public static UserLookAndFeel Default { get; } = new UserLookAndFeel { SkinName = "Default" };
+        public static UserLookAndFeel Default { get; } = new UserLookAndFeel { _skin = "Default" };
         public LookAndFeelStyle Style { get; set; } = LookAndFeelStyle.Skin;
         public bool UseDefaultLookAndFeel { get; set; } = true;
         public UserLookAndFeel ParentLookAndFeel { get; set; }
-        public string SkinName { get; set; }
-        public string ActiveSkinName => !UseDefaultLookAndFeel || ParentLookAndFeel == null && this == Default ? SkinName : (ParentLookAndFeel ?? Default).ActiveSkinName;
+        private string _skin;
+        public string ActiveSkinName => !UseDefaultLookAndFeel || ParentLookAndFeel == null && this == Default ? _skin : (ParentLookAndFeel ?? Default).ActiveSkinName;
         public UserLookAndFeel ActiveLookAndFeel => UseDefaultLookAndFeel && this != Default ? (ParentLookAndFeel ?? Default).ActiveLookAndFeel : this;
-        public void SetSkinStyle(string skinName) { SkinName = skinName; UseDefaultLookAndFeel = false; }
     }
 
     public static class DXSkinColors

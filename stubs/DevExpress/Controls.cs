@@ -18,7 +18,6 @@ namespace DevExpress.XtraEditors
         public SvgImage SvgImage { get; set; }
         public Size SvgImageSize { get; set; }
         public ImageAlignToText ImageToTextAlignment { get => _align; set { _align = value; Changed?.Invoke(); } }
-        public ImageLocation Location { get; set; }
     }
 
     public class SimpleButton : Button
@@ -85,7 +84,6 @@ namespace DevExpress.XtraEditors
         public new AppearanceObject Appearance { get; } = new AppearanceObject();
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public IStyleController StyleController { get; set; }
-        public DefaultBoolean AllowHtmlString { get; set; }
         public string ToolTip { get => _tip; set { _tip = value; SimpleButton.Tips.SetToolTip(this, value); } }
         private string _tip;
         public LabelAutoSizeMode AutoSizeMode
@@ -129,12 +127,10 @@ namespace DevExpress.XtraEditors
     /// <summary>A panel with a caption strip along its top.</summary>
     public class GroupControl : PanelControl
     {
-        private bool _showCaption = true;
         public GroupControl() { AppearanceCaption.Changed += (s, e) => { PerformLayout(); Invalidate(); }; SetStyle(ControlStyles.ResizeRedraw, true); }
         public AppearanceObject AppearanceCaption { get; } = new AppearanceObject();
-        public bool ShowCaption { get => _showCaption; set { _showCaption = value; PerformLayout(); Invalidate(); } }
         private Font CaptionFont => AppearanceCaption.Options.UseFont && AppearanceCaption.Font != null ? AppearanceCaption.Font : Font;
-        private int CaptionHeight => _showCaption ? CaptionFont.Height + 8 : 0;
+        private int CaptionHeight => CaptionFont.Height + 8;
         public override Rectangle DisplayRectangle
         {
             get { var r = base.DisplayRectangle; return new Rectangle(r.X, r.Y + CaptionHeight, r.Width, Math.Max(0, r.Height - CaptionHeight)); }
@@ -143,7 +139,6 @@ namespace DevExpress.XtraEditors
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            if (!_showCaption) return;
             var r = new Rectangle(0, 0, ClientSize.Width, CaptionHeight);
             var back = AppearanceCaption.Options.UseBackColor ? AppearanceCaption.BackColor : ControlPaint.Light(BackColor);
             using (var b = new SolidBrush(back)) e.Graphics.FillRectangle(b, r);
@@ -179,8 +174,6 @@ namespace DevExpress.XtraEditors
         private readonly Form _form;
         internal FormIconOptions(Form form) { _form = form; }
         public bool ShowIcon { get => _form.ShowIcon; set => _form.ShowIcon = value; }
-        public Icon Icon { get => _form.Icon; set => _form.Icon = value; }
-        public Image Image { get; set; }
     }
 
     public class XtraForm : Form
@@ -195,19 +188,13 @@ namespace DevExpress.XtraEditors
         public AppearanceObject Appearance { get; } = new AppearanceObject();
     }
 
-    public class XtraUserControl : UserControl
-    {
-        public XtraUserControl() { Appearance.Changed += (s, e) => Appearance.ApplyTo(this); }
-        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-        public AppearanceObject Appearance { get; } = new AppearanceObject();
-    }
+    public class XtraUserControl : UserControl { }
 
     public class ListBoxControl : ListBox
     {
         public ListBoxControl() { Appearance.Changed += (s, e) => Appearance.ApplyTo(this); }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
         public AppearanceObject AppearanceDisabled { get; } = new AppearanceObject();
-        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public HighlightStyle HighlightedItemStyle { get; set; }
         public new BorderStyles BorderStyle { get => _border; set { _border = value; base.BorderStyle = value == BorderStyles.NoBorder ? System.Windows.Forms.BorderStyle.None : System.Windows.Forms.BorderStyle.FixedSingle; } }
         private BorderStyles _border;

@@ -43,13 +43,12 @@ namespace DevExpress.XtraEditors.Controls
         public EditorButton() : this(ButtonPredefines.Ellipsis) { }
         public EditorButton(ButtonPredefines kind) { Kind = kind; }
         public EditorButton(ButtonPredefines kind, string caption, int width, bool enabled, bool visible, bool isLeft, ImageLocation imageLocation, Image image)
-        { Kind = kind; Caption = caption; Width = width; Enabled = enabled; Visible = visible; IsLeft = isLeft; ImageLocation = imageLocation; Image = image; }
+        { Kind = kind; Caption = caption; Width = width; Enabled = enabled; Visible = visible; ImageLocation = imageLocation; Image = image; }
         public ButtonPredefines Kind { get; set; }
         public string Caption { get; set; } = "";
         public int Width { get; set; } = -1;
         public bool Enabled { get; set; } = true;
         public bool Visible { get; set; } = true;
-        public bool IsLeft { get; set; }
         public ImageLocation ImageLocation { get; set; }
         public Image Image { get; set; }
         public string ToolTip { get; set; }
@@ -96,7 +95,6 @@ namespace DevExpress.XtraEditors.Controls
         public BaseContainerValidateEditorEventArgs(object value) { Value = value; }
         public object Value { get; set; }
         public bool Valid { get; set; } = true;
-        public string ErrorText { get; set; }
     }
     public delegate void BaseContainerValidateEditorEventHandler(object sender, BaseContainerValidateEditorEventArgs e);
 
@@ -138,7 +136,6 @@ namespace DevExpress.XtraEditors.Mask
         public MaskType MaskType { get; set; }
         public string EditMask { get; set; } = "";
         public bool UseMaskAsDisplayFormat { get; set; }
-        public bool BeepOnError { get; set; }
     }
 }
 
@@ -151,7 +148,7 @@ namespace DevExpress.XtraEditors
     public enum SplitFixedPanel { None, Panel1, Panel2 }
 
     /// <summary>What a layout or style controller hands to the editors it styles.</summary>
-    public interface IStyleController { AppearanceObject Appearance { get; } }
+    public interface IStyleController { }
 
     /// <summary>Reads rows and their fields from a list, DataTable, DataView or BindingSource.</summary>
     internal static class DataRows

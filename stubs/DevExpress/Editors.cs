@@ -41,13 +41,11 @@ namespace DevExpress.XtraEditors
         protected abstract Control CreateInner();
         protected virtual RepositoryItem CreateProperties() => new RepositoryItemTextEdit();
         protected RepositoryItem PropertiesBase => _props;
-        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public IStyleController StyleController { get; set; }
         public new BorderStyles BorderStyle { get => _props.BorderStyle; set => _props.BorderStyle = value; }
         public bool ReadOnly { get => _props.ReadOnly; set => _props.ReadOnly = value; }
 
         public event EventHandler EditValueChanged;
-        public event ChangingEventHandler EditValueChanging;
 
         public object EditValue
         {
@@ -55,9 +53,6 @@ namespace DevExpress.XtraEditors
             set
             {
                 if (Equals(_value, value)) return;
-                var ch = new ChangingEventArgs(_value, value);
-                EditValueChanging?.Invoke(this, ch);
-                if (ch.Cancel) { Redisplay(); return; }
                 _value = value;
                 _syncing = true;
                 try { ShowValue(value); } finally { _syncing = false; }
@@ -68,9 +63,6 @@ namespace DevExpress.XtraEditors
         protected void SetValueFromUser(object value)
         {
             if (_syncing || Equals(_value, value)) return;
-            var ch = new ChangingEventArgs(_value, value);
-            EditValueChanging?.Invoke(this, ch);
-            if (ch.Cancel) { Redisplay(); return; }
             _value = value;
             OnEditValueChanged();
         }
@@ -136,14 +128,6 @@ namespace DevExpress.XtraEditors
         protected virtual void LayoutExtra(Rectangle area) { }
     }
 
-    public class ChangingEventArgs : CancelEventArgs
-    {
-        public ChangingEventArgs(object oldValue, object newValue) { OldValue = oldValue; NewValue = newValue; }
-        public object OldValue { get; }
-        public object NewValue { get; set; }
-    }
-    public delegate void ChangingEventHandler(object sender, ChangingEventArgs e);
-
     /// <summary>The text box a TextEdit hosts.</summary>
     public class TextBoxMaskBox : TextBox
     {
@@ -181,7 +165,6 @@ namespace DevExpress.XtraEditors
         public new void Select() => base.Select();
         public int SelectionStart { get => Box?.SelectionStart ?? 0; set { if (Box != null) Box.SelectionStart = value; } }
         public int SelectionLength { get => Box?.SelectionLength ?? 0; set { if (Box != null) Box.SelectionLength = value; } }
-        public string SelectedText { get => Box?.SelectedText ?? ""; set { if (Box != null) Box.SelectedText = value; } }
         protected override void ApplyProperties()
         {
             base.ApplyProperties();
@@ -191,7 +174,6 @@ namespace DevExpress.XtraEditors
             tb.MaxLength = p.MaxLength > 0 ? p.MaxLength : 32767;
             tb.UseSystemPasswordChar = p.UseSystemPasswordChar;
             tb.PasswordChar = p.PasswordChar;
-            tb.CharacterCasing = p.CharacterCasing;
             if (tb is TextBoxMaskBox mb && mb.Prompt != p.NullValuePrompt) { mb.Prompt = p.NullValuePrompt; mb.Invalidate(); }
             tb.BorderStyle = p.BorderStyle == BorderStyles.NoBorder ? System.Windows.Forms.BorderStyle.None : System.Windows.Forms.BorderStyle.FixedSingle;
             var h = p.Appearance.TextOptions.HAlignment;
@@ -204,7 +186,7 @@ namespace DevExpress.XtraEditors
         protected override Control CreateInner() => new TextBoxMaskBox { Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true };
         protected override RepositoryItem CreateProperties() => new RepositoryItemMemoEdit();
         public new RepositoryItemMemoEdit Properties => (RepositoryItemMemoEdit)PropertiesBase;
-        protected override void ApplyProperties() { base.ApplyProperties(); if (Inner is TextBox tb) { tb.ScrollBars = Properties.ScrollBars; tb.WordWrap = Properties.WordWrap; } }
+        protected override void ApplyProperties() { base.ApplyProperties(); if (Inner is TextBox tb) { tb.ScrollBars = Properties.ScrollBars; } }
     }
 
     public class ButtonEdit : TextEdit
@@ -259,8 +241,6 @@ namespace DevExpress.XtraEditors
         public new RepositoryItemPopupBase Properties => (RepositoryItemPopupBase)PropertiesBase;
         protected override int ReservedRight => 0;
         protected override void ApplyProperties() { base.ApplyProperties(); if (Inner is TextBox tb) tb.Visible = true; }
-        public virtual void ShowPopup() { if (Inner is ComboBox c) c.DroppedDown = true; }
-        public virtual void ClosePopup() { if (Inner is ComboBox c) c.DroppedDown = false; }
     }
 
     /// <summary>Shared base of the editors that show a list in a ComboBox.</summary>
@@ -353,10 +333,6 @@ namespace DevExpress.XtraEditors
                 Fill(DataRows.ToList(p.DataSource).Cast<object>().Select(r => new Entry { Row = r, Text = p.RowText(r) }).ToList());
             }
         }
-        /// <summary>The data row of the current value.</summary>
-        public object GetSelectedDataRow() => (Combo.SelectedItem as Entry)?.Row ?? LookUpProperties.FindRow(EditValue);
-        public object GetColumnValue(string fieldName) => DataRows.GetValue(GetSelectedDataRow(), fieldName);
-        public void RefreshEditValue() { _filledFrom = null; ApplyProperties(); }
     }
 
     public class LookUpEdit : LookUpEditBase
@@ -388,7 +364,6 @@ namespace DevExpress.XtraEditors
         public new RepositoryItemDateEdit Properties => (RepositoryItemDateEdit)PropertiesBase;
         protected override int ReservedRight => 0;
         protected override void ShowValue(object value) { if (value is DateTime dt) ((DateTimePicker)Inner).Value = dt; }
-        public DateTime DateTime { get => EditValue is DateTime d ? d : DateTime.MinValue; set => EditValue = value; }
     }
 
     public class SpinEdit : TextEdit
@@ -486,8 +461,8 @@ namespace DevExpress.XtraEditors
         private PictureBox Pic => (PictureBox)Inner;
         protected override Control CreateInner() => new PictureBox();
         protected override RepositoryItem CreateProperties() => new RepositoryItemPictureEdit();
-        public RepositoryItemPictureEdit Properties => (RepositoryItemPictureEdit)PropertiesBase;
         public Image Image { get => Pic.Image; set => EditValue = value; }
+        public RepositoryItemPictureEdit Properties => (RepositoryItemPictureEdit)PropertiesBase;
         protected override void ShowValue(object value)
             => Pic.Image = value is Image img ? img : value is byte[] b && b.Length > 0 ? Image.FromStream(new MemoryStream(b)) : null;
         protected override void OnLayout(LayoutEventArgs e) { Inner.Bounds = ClientRectangle; }

@@ -25,9 +25,7 @@ namespace DevExpress.XtraGrid.Columns
         public bool FixedWidth { get => _fixed; set { _fixed = value; Changed?.Invoke(); } }
         public bool AllowShowHide { get; set; } = true;
         public bool ShowInCustomizationForm { get; set; } = true;
-        public bool AllowSort { get; set; } = true;
         public bool AllowFocus { get; set; } = true;
-        public bool AllowSize { get; set; } = true;
     }
 
     public class GridColumn
@@ -42,12 +40,9 @@ namespace DevExpress.XtraGrid.Columns
         }
         internal ColumnView OwnerView { get; set; }
         private void Changed() => OwnerView?.OnColumnsChanged();
-        public ColumnView View => OwnerView;
         public string FieldName { get => _fieldName; set { _fieldName = value ?? ""; Changed(); } }
         public string Caption { get => _caption ?? _fieldName; set { _caption = value; Changed(); } }
         public string Name { get => _name; set => _name = value ?? ""; }
-        public string ToolTip { get; set; }
-        public object Tag { get; set; }
         public bool Visible
         {
             get => _visible;
@@ -75,9 +70,6 @@ namespace DevExpress.XtraGrid.Columns
         public OptionsColumn OptionsColumn { get; } = new OptionsColumn();
         public UnboundColumnType UnboundType { get => _unbound; set { _unbound = value; Changed(); } }
         public ShowButtonModeEnum ShowButtonMode { get; set; }
-        public int AbsoluteIndex => OwnerView?.Columns.IndexOf(this) ?? -1;
-        public ColumnSortOrder SortOrder { get; set; }
-        public void BestFit() => OwnerView?.BestFitColumn(this);
         public override string ToString() => Caption;
     }
 
@@ -86,13 +78,11 @@ namespace DevExpress.XtraGrid.Columns
         private readonly ColumnView _view;
         internal GridColumnCollection(ColumnView view) { _view = view; }
         public GridColumn this[string fieldName] => ColumnByFieldName(fieldName) ?? this.FirstOrDefault(c => c.Name == fieldName);
-        public GridColumn ColumnByFieldName(string fieldName) => this.FirstOrDefault(c => string.Equals(c.FieldName, fieldName, StringComparison.Ordinal));
-        public GridColumn ColumnByName(string name) => this.FirstOrDefault(c => c.Name == name);
+        internal GridColumn ColumnByFieldName(string fieldName) => this.FirstOrDefault(c => string.Equals(c.FieldName, fieldName, StringComparison.Ordinal));
         public GridColumn AddField(string fieldName) { var c = new GridColumn { FieldName = fieldName, Name = "col" + fieldName }; Add(c); return c; }
         public GridColumn AddVisible(string fieldName) { var c = AddField(fieldName); c.Visible = true; return c; }
         public GridColumn AddVisible(string fieldName, string caption) { var c = AddVisible(fieldName); c.Caption = caption; return c; }
         public void AddRange(GridColumn[] columns) { foreach (var c in columns) Add(c); }
-        public bool Contains(string fieldName) => ColumnByFieldName(fieldName) != null;
         protected override void InsertItem(int index, GridColumn item)
         {
             item.OwnerView = _view;
@@ -109,13 +99,12 @@ namespace DevExpress.XtraGrid.Columns
 namespace DevExpress.XtraGrid
 {
     public enum ColumnSortOrder { None, Ascending, Descending }
-
     public class GridColumnSortInfo
     {
-        public GridColumnSortInfo(GridColumn column, ColumnSortOrder order) { Column = column; SortOrder = order; }
-        public GridColumn Column { get; }
-        public ColumnSortOrder SortOrder { get; }
+        public GridColumn Column { get; set; }
+        public ColumnSortOrder SortOrder { get; set; }
     }
+    /// <summary>The sort columns; the stand-in grid keeps rows in data source order, so it stays empty.</summary>
     public class GridColumnSortInfoCollection : Collection<GridColumnSortInfo> { }
 
     public class RepositoryItemCollection : Collection<RepositoryItem>
@@ -135,8 +124,7 @@ namespace DevExpress.XtraGrid.Views.Base
 
     public class FocusedRowChangedEventArgs : EventArgs
     {
-        public FocusedRowChangedEventArgs(int prevFocusedRowHandle, int focusedRowHandle) { PrevFocusedRowHandle = prevFocusedRowHandle; FocusedRowHandle = focusedRowHandle; }
-        public int PrevFocusedRowHandle { get; }
+        public FocusedRowChangedEventArgs(int focusedRowHandle) { FocusedRowHandle = focusedRowHandle; }
         public int FocusedRowHandle { get; }
     }
     public delegate void FocusedRowChangedEventHandler(object sender, FocusedRowChangedEventArgs e);
@@ -152,23 +140,20 @@ namespace DevExpress.XtraGrid.Views.Base
 
     public class CustomColumnDataEventArgs : EventArgs
     {
-        internal CustomColumnDataEventArgs(GridColumn column, int listSourceRowIndex, object row, object value, bool isGet)
-        { Column = column; ListSourceRowIndex = listSourceRowIndex; Row = row; Value = value; IsGetData = isGet; }
+        internal CustomColumnDataEventArgs(GridColumn column, object row, object value, bool isGet)
+        { Column = column; Row = row; Value = value; IsGetData = isGet; }
         public GridColumn Column { get; }
-        public int ListSourceRowIndex { get; }
         public object Row { get; }
         public object Value { get; set; }
         public bool IsGetData { get; }
-        public bool IsSetData => !IsGetData;
     }
     public delegate void CustomColumnDataEventHandler(object sender, CustomColumnDataEventArgs e);
 
     public class CustomColumnDisplayTextEventArgs : EventArgs
     {
-        internal CustomColumnDisplayTextEventArgs(GridColumn column, int listSourceRowIndex, object value, string text)
-        { Column = column; ListSourceRowIndex = listSourceRowIndex; Value = value; DisplayText = text; }
+        internal CustomColumnDisplayTextEventArgs(GridColumn column, object value, string text)
+        { Column = column; Value = value; DisplayText = text; }
         public GridColumn Column { get; }
-        public int ListSourceRowIndex { get; }
         public object Value { get; }
         public string DisplayText { get; set; }
     }
@@ -199,18 +184,13 @@ namespace DevExpress.XtraGrid.Views.Grid
     {
         internal GridViewAppearances(Action changed)
         {
-            foreach (var a in new[] { Row, HeaderPanel, EvenRow, OddRow, FocusedRow, FocusedCell, SelectedRow, Empty, HideSelectionRow })
+            foreach (var a in new[] { Row, HeaderPanel, EvenRow, FocusedRow })
                 a.Changed += (s, e) => changed();
         }
         public AppearanceObject Row { get; } = new AppearanceObject();
         public AppearanceObject HeaderPanel { get; } = new AppearanceObject();
         public AppearanceObject EvenRow { get; } = new AppearanceObject();
-        public AppearanceObject OddRow { get; } = new AppearanceObject();
         public AppearanceObject FocusedRow { get; } = new AppearanceObject();
-        public AppearanceObject FocusedCell { get; } = new AppearanceObject();
-        public AppearanceObject SelectedRow { get; } = new AppearanceObject();
-        public AppearanceObject HideSelectionRow { get; } = new AppearanceObject();
-        public AppearanceObject Empty { get; } = new AppearanceObject();
     }
 
     /// <summary>Base of the option groups: tells the view to re-apply when a setting changes.</summary>
@@ -221,7 +201,7 @@ namespace DevExpress.XtraGrid.Views.Grid
     }
     public class GridOptionsView : ViewOptions
     {
-        private bool _groupPanel = true, _autoWidth = true, _indicator = true, _even, _odd, _rowAutoHeight, _headers = true; private DefaultBoolean _headerAutoHeight;
+        private bool _groupPanel = true, _autoWidth = true, _indicator = true, _even, _odd, _rowAutoHeight; private DefaultBoolean _headerAutoHeight;
         private DefaultBoolean _vLines, _hLines; private ShowButtonModeEnum _buttons;
         public bool ShowGroupPanel { get => _groupPanel; set => Set(ref _groupPanel, value); }
         public bool ColumnAutoWidth { get => _autoWidth; set => Set(ref _autoWidth, value); }
@@ -230,7 +210,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         public bool EnableAppearanceOddRow { get => _odd; set => Set(ref _odd, value); }
         public DefaultBoolean ColumnHeaderAutoHeight { get => _headerAutoHeight; set => Set(ref _headerAutoHeight, value); }
         public bool RowAutoHeight { get => _rowAutoHeight; set => Set(ref _rowAutoHeight, value); }
-        public bool ShowColumnHeaders { get => _headers; set => Set(ref _headers, value); }
         public DefaultBoolean ShowVerticalLines { get => _vLines; set => Set(ref _vLines, value); }
         public DefaultBoolean ShowHorizontalLines { get => _hLines; set => Set(ref _hLines, value); }
         public ShowButtonModeEnum ShowButtonMode { get => _buttons; set => Set(ref _buttons, value); }
@@ -307,15 +286,10 @@ namespace DevExpress.XtraGrid.Views.Grid.ViewInfo
 {
     public class GridHitInfo
     {
-        internal GridHitInfo(int rowHandle, GridColumn column, bool inRow, bool inColumnPanel, Point pt)
-        { RowHandle = rowHandle; Column = column; InRow = inRow; InColumnPanel = inColumnPanel; HitPoint = pt; }
+        internal GridHitInfo(int rowHandle, GridColumn column, bool inRow)
+        { RowHandle = rowHandle; Column = column; InRow = inRow; }
         public int RowHandle { get; }
         public GridColumn Column { get; }
         public bool InRow { get; }
-        public bool InRowCell => InRow && Column != null;
-        public bool InColumn => InColumnPanel && Column != null;
-        public bool InColumnPanel { get; }
-        public bool InDataRow => InRow && RowHandle >= 0;
-        public Point HitPoint { get; }
     }
 }

@@ -39,9 +39,7 @@ namespace DevExpress.XtraGrid
         {
             if ((keyData & Keys.KeyCode) != Keys.Enter || View == null) return base.ProcessDialogKey(keyData);
             if (IsCurrentCellInEditMode) { EndEdit(); return true; }
-            var e = new KeyEventArgs(keyData);
-            View.RaiseKeyDown(e);
-            if (!e.Handled) View.GridControl?.RaiseKeyDown(e);
+            View.GridControl?.RaiseKeyDown(new KeyEventArgs(keyData));
             return true;
         }
     }
@@ -74,7 +72,6 @@ namespace DevExpress.XtraGrid
             get => _dataSource;
             set { _dataSource = value; (MainView as ColumnView)?.OnDataSourceChanged(); DataSourceChanged?.Invoke(this, EventArgs.Empty); }
         }
-        public string DataMember { get; set; }
         public event EventHandler DataSourceChanged;
         public BaseView MainView
         {
@@ -91,7 +88,6 @@ namespace DevExpress.XtraGrid
         public ViewRepositoryCollection ViewCollection { get; } = new ViewRepositoryCollection();
         public RepositoryItemCollection RepositoryItems { get; } = new RepositoryItemCollection();
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-        public bool UseEmbeddedNavigator { get; set; }
         public override bool Focused => base.Focused || Host.Focused || (Host.EditingControl?.Focused ?? false);
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Host.Focus(); }
         public void BeginUpdate() { _update++; Host.SuspendLayout(); }
@@ -169,13 +165,10 @@ namespace DevExpress.XtraGrid.Views.Grid
         public int ColumnPanelRowHeight { get => _headerHeight; set { _headerHeight = value; ApplyLayout(); } }
 
         public event FocusedRowChangedEventHandler FocusedRowChanged;
-        public event EventHandler FocusedColumnChanged;
         public event RowCellClickEventHandler RowCellClick;
         public event RowClickEventHandler RowClick;
         public event EventHandler DoubleClick;
-        public event EventHandler Click;
         public event MouseEventHandler MouseDown;
-        public event KeyEventHandler KeyDown;
         public event CellValueChangedEventHandler CellValueChanged;
         public event CustomColumnDisplayTextEventHandler CustomColumnDisplayText;
         public event RowStyleEventHandler RowStyle;
@@ -215,12 +208,9 @@ namespace DevExpress.XtraGrid.Views.Grid
             h.DataError += (s, e) => e.ThrowException = false;
             h.CellMouseEnter += (s, e) => { _hotCell = (e.RowIndex, e.ColumnIndex); if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && h.Columns[e.ColumnIndex] is DataGridViewButtonColumn) h.InvalidateCell(e.ColumnIndex, e.RowIndex); };
             h.CellMouseLeave += (s, e) => { _hotCell = (-1, -1); if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && h.Columns[e.ColumnIndex] is DataGridViewButtonColumn) h.InvalidateCell(e.ColumnIndex, e.RowIndex); };
-            h.KeyDown += (s, e) => KeyDown?.Invoke(this, e);
-            h.Click += (s, e) => Click?.Invoke(this, e);
             OnDataSourceChanged();
         }
         internal void RaiseMouseDown(DXMouseEventArgs e) => MouseDown?.Invoke(this, e);
-        internal void RaiseKeyDown(KeyEventArgs e) => KeyDown?.Invoke(this, e);
 
         // ---- data ----
         internal override void OnDataSourceChanged()
@@ -279,25 +269,12 @@ namespace DevExpress.XtraGrid.Views.Grid
         }
         public void BeginDataUpdate() => _update++;
         public void EndDataUpdate() { if (_update > 0) _update--; if (_update == 0) RefreshData(); }
-        public void BeginUpdate() => BeginDataUpdate();
-        public void EndUpdate() => EndDataUpdate();
         public int RowCount => _rows.Count;
         public int DataRowCount => _rows.Count;
-        public bool IsDataRow(int rowHandle) => rowHandle >= 0 && rowHandle < _rows.Count;
-        public bool IsValidRowHandle(int rowHandle) => IsDataRow(rowHandle);
+        private bool IsDataRow(int rowHandle) => rowHandle >= 0 && rowHandle < _rows.Count;
         public object GetRow(int rowHandle) => IsDataRow(rowHandle) ? _rows[rowHandle] : null;
         public object GetFocusedRow() => GetRow(_focused);
         public int GetRowHandle(int dataSourceIndex) => dataSourceIndex >= 0 && dataSourceIndex < _rows.Count ? dataSourceIndex : GridControl.InvalidRowHandle;
-        public int GetDataSourceRowIndex(int rowHandle) => IsDataRow(rowHandle) ? rowHandle : -1;
-        public object GetRowCellValue(int rowHandle, GridColumn column) => CellValue(rowHandle, column);
-        public object GetRowCellValue(int rowHandle, string fieldName) => CellValue(rowHandle, Columns.ColumnByFieldName(fieldName) ?? new GridColumn { FieldName = fieldName });
-        public object GetFocusedRowCellValue(string fieldName) => GetRowCellValue(_focused, fieldName);
-        public object GetFocusedRowCellValue(GridColumn column) => GetRowCellValue(_focused, column);
-        public string GetRowCellDisplayText(int rowHandle, GridColumn column) => DisplayText(rowHandle, column, CellValue(rowHandle, column));
-        public string GetRowCellDisplayText(int rowHandle, string fieldName) => GetRowCellDisplayText(rowHandle, Columns.ColumnByFieldName(fieldName));
-        public void SetRowCellValue(int rowHandle, GridColumn column, object value) { if (StoreValue(rowHandle, column, value)) { RefreshRow(rowHandle); CellValueChanged?.Invoke(this, new CellValueChangedEventArgs(rowHandle, column, value)); } }
-        public void SetRowCellValue(int rowHandle, string fieldName, object value) => SetRowCellValue(rowHandle, Columns.ColumnByFieldName(fieldName), value);
-        public void SetFocusedRowCellValue(string fieldName, object value) => SetRowCellValue(_focused, fieldName, value);
 
         private bool IsUnbound(GridColumn c) => c.UnboundType != UnboundColumnType.Bound || (_rows.Count > 0 && !HasField(c.FieldName));
         private bool HasField(string name) => DataRows.Fields(_rows).Find(name, true) != null;
@@ -307,7 +284,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             if (c == _selector) return IsRowSelected(rowHandle);
             var row = _rows[rowHandle];
             if (!IsUnbound(c)) return DataRows.GetValue(row, c.FieldName);
-            var e = new CustomColumnDataEventArgs(c, rowHandle, row, null, true);
+            var e = new CustomColumnDataEventArgs(c, row, null, true);
             CustomUnboundColumnData?.Invoke(this, e);
             return e.Value;
         }
@@ -315,7 +292,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         {
             if (c == null || !IsDataRow(rowHandle)) return false;
             var row = _rows[rowHandle];
-            if (IsUnbound(c)) { CustomUnboundColumnData?.Invoke(this, new CustomColumnDataEventArgs(c, rowHandle, row, value, false)); return true; }
+            if (IsUnbound(c)) { CustomUnboundColumnData?.Invoke(this, new CustomColumnDataEventArgs(c, row, value, false)); return true; }
             return DataRows.SetValue(row, c.FieldName, value);
         }
         internal RepositoryItem EditorOf(int rowHandle, GridColumn c)
@@ -336,7 +313,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             string text = c.DisplayFormat.FormatType != FormatType.None ? c.DisplayFormat.GetDisplayText(value)
                 : item != null ? item.GetDisplayText(value) : value == null || value is DBNull ? "" : c.DisplayFormat.GetDisplayText(value);
             if (CustomColumnDisplayText == null) return text;
-            var e = new CustomColumnDisplayTextEventArgs(c, rowHandle, value, text);
+            var e = new CustomColumnDisplayTextEventArgs(c, value, text);
             CustomColumnDisplayText(this, e);
             return e.DisplayText;
         }
@@ -411,7 +388,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         }
         private void ApplyColumn(DataGridViewColumn dc, GridColumn c)
         {
-            dc.Name = c.Name; dc.HeaderText = c.Caption; dc.ToolTipText = c.ToolTip ?? "";
+            dc.Name = c.Name; dc.HeaderText = c.Caption;
             dc.SortMode = DataGridViewColumnSortMode.NotSortable;
             dc.MinimumWidth = Math.Max(2, c.MinWidth);
             int width = c == _selector ? OptionsSelection.CheckBoxSelectorColumnWidth : c.MaxWidth > 0 ? Math.Min(c.Width, c.MaxWidth) : c.Width;
@@ -446,7 +423,6 @@ namespace DevExpress.XtraGrid.Views.Grid
             var h = Host; if (h == null) return;
             h.RowHeadersVisible = OptionsView.ShowIndicator;
             h.RowHeadersWidth = 30;
-            h.ColumnHeadersVisible = OptionsView.ShowColumnHeaders;
             if (_headerHeight > 0) { h.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing; h.ColumnHeadersHeight = _headerHeight; }
             else h.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             h.AutoSizeColumnsMode = OptionsView.ColumnAutoWidth ? DataGridViewAutoSizeColumnsMode.Fill : DataGridViewAutoSizeColumnsMode.None;
@@ -501,7 +477,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             RowCellStyle?.Invoke(this, new RowCellStyleEventArgs(rh, c, CellValue(rh, c), ap));
             ap.ApplyTo(e.CellStyle);
             bool selected = _selected.Contains(_rows[rh]) && rh != _focused && OptionsSelection.MultiSelect;
-            if (selected && !high) { e.CellStyle.BackColor = Appearance.SelectedRow.Options.UseBackColor ? Appearance.SelectedRow.BackColor : ControlPaint.LightLight(SystemColors.Highlight); }
+            if (selected && !high) { e.CellStyle.BackColor = ControlPaint.LightLight(SystemColors.Highlight); }
             if (high) { if (ap.Options.UseBackColor) e.CellStyle.SelectionBackColor = ap.BackColor; if (ap.Options.UseForeColor) e.CellStyle.SelectionForeColor = ap.ForeColor; }
         }
         private void OnCellPainting(object sender, DataGridViewCellPaintingEventArgs e)
@@ -577,13 +553,13 @@ namespace DevExpress.XtraGrid.Views.Grid
                     SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(CollectionChangeAction.Refresh, handle));
                 }
             }
-            if (prev != handle) FocusedRowChanged?.Invoke(this, new FocusedRowChangedEventArgs(prev, handle));
+            if (prev != handle) FocusedRowChanged?.Invoke(this, new FocusedRowChangedEventArgs(handle));
         }
         private void OnCurrentCellChanged()
         {
             var h = Host; if (_suppressFocus || h.CurrentCell == null) return;
             var c = ColumnOf(h.CurrentCell.ColumnIndex);
-            if (c != null && c != _selector && c != _focusedColumn) { _focusedColumn = c; FocusedColumnChanged?.Invoke(this, EventArgs.Empty); }
+            if (c != null && c != _selector) _focusedColumn = c;
             int before = _focused;
             ChangeFocus(h.CurrentCell.RowIndex, false);
             // Moving with the keyboard in row multi-select mode moves the selection along.
@@ -597,18 +573,17 @@ namespace DevExpress.XtraGrid.Views.Grid
             if (rowHandle < h.FirstDisplayedScrollingRowIndex || rowHandle >= h.FirstDisplayedScrollingRowIndex + shown)
                 try { h.FirstDisplayedScrollingRowIndex = Math.Max(0, rowHandle - shown + 1); } catch (InvalidOperationException) { }
         }
-        public bool IsRowSelected(int rowHandle) => IsDataRow(rowHandle) && _selected.Contains(_rows[rowHandle]);
+        private bool IsRowSelected(int rowHandle) => IsDataRow(rowHandle) && _selected.Contains(_rows[rowHandle]);
         public int[] GetSelectedRows()
         {
             var r = new List<int>();
             for (int i = 0; i < _rows.Count; i++) if (_selected.Contains(_rows[i])) r.Add(i);
             return r.ToArray();
         }
-        public int SelectedRowsCount => _selected.Count;
         public void SelectRow(int rowHandle) { if (IsDataRow(rowHandle) && !_selected.Contains(_rows[rowHandle]) && Allow(CollectionChangeAction.Add, rowHandle)) { _selected.Add(_rows[rowHandle]); Selected(CollectionChangeAction.Add, rowHandle); } }
         public void UnselectRow(int rowHandle) { if (IsDataRow(rowHandle) && _selected.Contains(_rows[rowHandle]) && Allow(CollectionChangeAction.Remove, rowHandle)) { _selected.Remove(_rows[rowHandle]); Selected(CollectionChangeAction.Remove, rowHandle); } }
         public void ClearSelection() { if (_selected.Count == 0) return; _selected.Clear(); Selected(CollectionChangeAction.Refresh, GridControl.InvalidRowHandle); }
-        public void SelectAll()
+        private void SelectAll()
         {
             for (int i = 0; i < _rows.Count; i++) if (!_selected.Contains(_rows[i]) && Allow(CollectionChangeAction.Add, i)) _selected.Add(_rows[i]);
             Selected(CollectionChangeAction.Refresh, GridControl.InvalidRowHandle);
@@ -664,13 +639,12 @@ namespace DevExpress.XtraGrid.Views.Grid
         public GridHitInfo CalcHitInfo(Point pt)
         {
             var h = Host;
-            if (h == null) return new GridHitInfo(GridControl.InvalidRowHandle, null, false, false, pt);
+            if (h == null) return new GridHitInfo(GridControl.InvalidRowHandle, null, false);
             var hit = h.HitTest(pt.X, pt.Y);
             var c = ColumnOf(hit.ColumnIndex);
             bool inRow = hit.RowIndex >= 0 && (hit.Type == DataGridViewHitTestType.Cell || hit.Type == DataGridViewHitTestType.RowHeader);
-            return new GridHitInfo(inRow ? hit.RowIndex : GridControl.InvalidRowHandle, c, inRow, hit.Type == DataGridViewHitTestType.ColumnHeader, pt);
+            return new GridHitInfo(inRow ? hit.RowIndex : GridControl.InvalidRowHandle, c, inRow);
         }
-        public GridHitInfo CalcHitInfo(int x, int y) => CalcHitInfo(new Point(x, y));
 
         // ---- editing ----
         private (int, int) _editing = (-1, -1), _hotCell = (-1, -1);
@@ -701,8 +675,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             if (c == null || c == _selector) return;
             var args = new BaseContainerValidateEditorEventArgs(ParseInput(c, e.RowIndex, e.FormattedValue));
             ValidatingEditor(this, args);
-            if (!args.Valid) { e.Cancel = true; if (!string.IsNullOrEmpty(args.ErrorText)) h.Rows[e.RowIndex].ErrorText = args.ErrorText; return; }
-            h.Rows[e.RowIndex].ErrorText = "";
+            if (!args.Valid) { e.Cancel = true; return; }
             _validated = args.Value; _hasValidated = true;
         }
         private void OnCellValuePushed(object sender, DataGridViewCellValueEventArgs e)
@@ -721,12 +694,9 @@ namespace DevExpress.XtraGrid.Views.Grid
                 CellValueChanged?.Invoke(this, new CellValueChangedEventArgs(e.RowIndex, c, value));
             }
         }
-        public void ShowEditor() { if (Host?.CurrentCell != null) Host.BeginEdit(true); }
-        public void HideEditor() => Host?.CancelEdit();
         public void CloseEditor() { if (Host != null && Host.IsCurrentCellInEditMode) Host.EndEdit(); }
         public bool PostEditor() { if (Host != null && Host.IsCurrentCellInEditMode) return Host.CommitEdit(DataGridViewDataErrorContexts.Commit); return true; }
         public bool UpdateCurrentRow() { CloseEditor(); return true; }
-        public bool IsEditing => Host?.IsCurrentCellInEditMode ?? false;
         public void RefreshRow(int rowHandle) { if (Host != null && IsDataRow(rowHandle) && rowHandle < Host.RowCount) Host.InvalidateRow(rowHandle); }
     }
 }

@@ -16,7 +16,7 @@ namespace DevExpress.XtraEditors.Repository
         private bool _readOnly, _autoHeight = true; private BorderStyles _border; private string _nullText = "";
         public RepositoryItem()
         {
-            foreach (var a in new[] { Appearance, AppearanceFocused, AppearanceReadOnly, AppearanceDisabled, AppearanceDropDown })
+            foreach (var a in new[] { Appearance, AppearanceFocused, AppearanceDropDown })
                 a.Changed += (s, e) => OnChanged();
         }
         /// <summary>Raised when a setting changes so that the owning editor re-applies it.</summary>
@@ -30,8 +30,6 @@ namespace DevExpress.XtraEditors.Repository
 
         public AppearanceObject Appearance { get; } = new AppearanceObject();
         public AppearanceObject AppearanceFocused { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceReadOnly { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceDisabled { get; } = new AppearanceObject();
         public AppearanceObject AppearanceDropDown { get; } = new AppearanceObject();
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public bool ReadOnly { get => _readOnly; set { _readOnly = value; OnChanged(); } }
@@ -44,7 +42,6 @@ namespace DevExpress.XtraEditors.Repository
         private bool _autoWidth;
         public FormatInfo DisplayFormat { get; } = new FormatInfo();
         public FormatInfo EditFormat { get; } = new FormatInfo();
-        public string Name { get; set; }
 
         public event EventHandler EditValueChanged;
         public event CustomDisplayTextEventHandler CustomDisplayText;
@@ -76,13 +73,12 @@ namespace DevExpress.XtraEditors.Repository
 
     public class RepositoryItemTextEdit : RepositoryItem
     {
-        private int _maxLength; private char _pwd; private bool _sysPwd; private string _prompt = ""; private CharacterCasing _casing;
+        private int _maxLength; private char _pwd; private bool _sysPwd; private string _prompt = "";
         public int MaxLength { get => _maxLength; set { _maxLength = value; OnChanged(); } }
         public char PasswordChar { get => _pwd; set { _pwd = value; OnChanged(); } }
         public bool UseSystemPasswordChar { get => _sysPwd; set { _sysPwd = value; OnChanged(); } }
         public string NullValuePrompt { get => _prompt; set { _prompt = value ?? ""; OnChanged(); } }
         public bool NullValuePromptShowForEmptyValue { get; set; }
-        public CharacterCasing CharacterCasing { get => _casing; set { _casing = value; OnChanged(); } }
         public MaskProperties Mask { get; } = new MaskProperties();
         public string EditMask { get => Mask.EditMask; set => Mask.EditMask = value; }
     }
@@ -90,7 +86,6 @@ namespace DevExpress.XtraEditors.Repository
     public class RepositoryItemMemoEdit : RepositoryItemTextEdit
     {
         public ScrollBars ScrollBars { get; set; } = ScrollBars.Vertical;
-        public bool WordWrap { get; set; } = true;
     }
 
     public class RepositoryItemButtonEdit : RepositoryItemTextEdit
@@ -108,7 +103,6 @@ namespace DevExpress.XtraEditors.Repository
     {
         public RepositoryItemPopupBase() { Buttons.Clear(); Buttons.Add(new EditorButton(ButtonPredefines.Combo)); }
         public Size PopupFormMinSize { get; set; }
-        public Size PopupFormSize { get; set; }
     }
 
     public class RepositoryItemComboBox : RepositoryItemPopupBase
@@ -178,7 +172,6 @@ namespace DevExpress.XtraEditors.Repository
         public string Caption { get => _caption; set { _caption = value ?? ""; OnChanged(); } }
         public object ValueChecked { get; set; } = true;
         public object ValueUnchecked { get; set; } = false;
-        public object ValueGrayed { get; set; }
         internal bool IsChecked(object value) => value != null && (Equals(value, ValueChecked) || value is bool b && b && Equals(ValueChecked, true));
     }
 
