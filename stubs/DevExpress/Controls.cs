@@ -108,7 +108,9 @@ namespace DevExpress.XtraEditors
                 Height = TextRenderer.MeasureText(Text, Font, new Size(Width, int.MaxValue), TextFormatFlags.WordBreak).Height + Padding.Vertical;
         }
         protected override void OnTextChanged(EventArgs e) { base.OnTextChanged(e); FitHeight(); }
-        protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); if (_mode == LabelAutoSizeMode.Vertical) FitHeight(); }
+        // Refit only when the width changes: a parent that sets the height back would otherwise start the fit again, forever.
+        protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); if (_mode == LabelAutoSizeMode.Vertical && Width != _fitWidth) { _fitWidth = Width; FitHeight(); } }
+        private int _fitWidth = -1;
     }
 
     public class PanelControl : Panel, System.ComponentModel.ISupportInitialize
@@ -193,6 +195,11 @@ namespace DevExpress.XtraEditors
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public FormIconOptions IconOptions { get; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
+        /// <summary>Mono's Control has no DeviceDpi: the screen's DPI, 96 when it can't be read.</summary>
+        public new int DeviceDpi
+        {
+            get { try { using (var g = Graphics.FromHwnd(IntPtr.Zero)) return (int)Math.Round(g.DpiX); } catch (Exception) { return 96; } }
+        }
     }
 
     public class XtraUserControl : UserControl
