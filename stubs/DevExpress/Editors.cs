@@ -35,6 +35,9 @@ namespace DevExpress.XtraEditors
                 c.MouseUp += (s, e) => OnMouseUp(e);
             }
             _props.Changed += ApplyProperties;
+            Inner.GotFocus += (s, e) => Invalidate();
+            Inner.LostFocus += (s, e) => Invalidate();
+            SetStyle(ControlStyles.ResizeRedraw, true);
             Size = new Size(100, 20);
             ApplyProperties();
         }
@@ -114,15 +117,27 @@ namespace DevExpress.XtraEditors
             PerformLayout();
         }
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Inner.Focus(); }
+        /// <summary>Single-line text editors draw their own frame, so the whole editor height reads as one box.</summary>
+        protected virtual bool DrawsFrame => false;
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            if (!DrawsFrame) return;
+            var focused = _props.AppearanceFocused;
+            var color = Inner.Focused && focused.Options.UseBorderColor ? focused.BorderColor
+                : _props.Appearance.Options.UseBorderColor ? _props.Appearance.BorderColor : SystemColors.ControlDark;
+            ControlPaint.DrawBorder(e.Graphics, ClientRectangle, color, ButtonBorderStyle.Solid);
+        }
         protected override void OnLayout(LayoutEventArgs e)
         {
             base.OnLayout(e);
-            var r = ClientRectangle;
+            var r = DrawsFrame ? Rectangle.Inflate(ClientRectangle, -1, -1) : ClientRectangle;
             bool oneLine = (Inner is TextBoxBase tb && !tb.Multiline) || Inner is ComboBox || Inner is NumericUpDown || Inner is DateTimePicker;
             int h = oneLine ? Math.Min(r.Height, Math.Max(Inner.PreferredSize.Height, Inner.Font.Height + 7)) : r.Height;
             if (Inner is TextBoxBase t1 && !t1.Multiline) h = Math.Min(r.Height, t1.PreferredHeight);
-            Inner.SetBounds(r.X, r.Y + (r.Height - h) / 2, r.Width - ReservedRight, h);
-            LayoutExtra(new Rectangle(r.Right - ReservedRight, r.Y, ReservedRight, r.Height));
+            int pad = DrawsFrame ? 3 : 0;
+            Inner.SetBounds(r.X + pad, r.Y + (r.Height - h) / 2, r.Width - ReservedRight - 2 * pad, h);
+            LayoutExtra(new Rectangle(r.Right - Math.Min(ReservedRight, r.Width), r.Y, Math.Min(ReservedRight, r.Width), r.Height));
         }
         protected virtual int ReservedRight => 0;
         protected virtual void LayoutExtra(Rectangle area) { }
@@ -150,6 +165,7 @@ namespace DevExpress.XtraEditors
         protected override RepositoryItem CreateProperties() => new RepositoryItemTextEdit();
         public RepositoryItemTextEdit Properties => (RepositoryItemTextEdit)PropertiesBase;
         public TextBoxMaskBox MaskBox => Inner as TextBoxMaskBox;
+        protected override bool DrawsFrame => Inner is TextBox tb && !tb.Multiline && Properties.BorderStyle != BorderStyles.NoBorder;
         protected TextBoxBase Box => Inner as TextBoxBase;
         public TextEdit()
         {
@@ -175,7 +191,9 @@ namespace DevExpress.XtraEditors
             tb.UseSystemPasswordChar = p.UseSystemPasswordChar;
             tb.PasswordChar = p.PasswordChar;
             if (tb is TextBoxMaskBox mb && mb.Prompt != p.NullValuePrompt) { mb.Prompt = p.NullValuePrompt; mb.Invalidate(); }
-            tb.BorderStyle = p.BorderStyle == BorderStyles.NoBorder ? System.Windows.Forms.BorderStyle.None : System.Windows.Forms.BorderStyle.FixedSingle;
+            tb.BorderStyle = tb.Multiline && p.BorderStyle != BorderStyles.NoBorder ? System.Windows.Forms.BorderStyle.FixedSingle : System.Windows.Forms.BorderStyle.None;
+            tb.BackColor = base.BackColor = p.Appearance.Options.UseBackColor ? p.Appearance.BackColor : p.ReadOnly ? SystemColors.Control : SystemColors.Window;
+            Invalidate();
             var h = p.Appearance.TextOptions.HAlignment;
             tb.TextAlign = h == HorzAlignment.Far ? HorizontalAlignment.Right : h == HorzAlignment.Center ? HorizontalAlignment.Center : HorizontalAlignment.Left;
         }
