@@ -241,7 +241,6 @@ namespace DevExpress.XtraGrid.Views.Grid
                 var c = new GridColumn { FieldName = p.Name, Name = "col" + p.Name, Caption = p.DisplayName };
                 Columns.Add(c);
                 c.Visible = true;
-                if (p.PropertyType == typeof(bool) || p.PropertyType == typeof(bool?)) c.ColumnEdit = new RepositoryItemCheckEdit();
             }
             _building = false;
             OnColumnsChanged();
@@ -381,7 +380,10 @@ namespace DevExpress.XtraGrid.Views.Grid
         }
         private Type KindOf(GridColumn c)
         {
-            if (c == _selector || c.ColumnEdit is RepositoryItemCheckEdit) return typeof(DataGridViewCheckBoxColumn);
+            var field = c.ColumnEdit == null && c != _selector ? DataRows.Fields(_rows).Find(c.FieldName, true) : null;
+            // A bool field without an editor shows a check box, as the suite's grid does.
+            if (c == _selector || c.ColumnEdit is RepositoryItemCheckEdit || field != null && (field.PropertyType == typeof(bool) || field.PropertyType == typeof(bool?)))
+                return typeof(DataGridViewCheckBoxColumn);
             if (c.ColumnEdit is RepositoryItemButtonEdit b && !(b is RepositoryItemPopupBase) && !(b is RepositoryItemSpinEdit)) return typeof(DataGridViewButtonColumn);
             if (c.ColumnEdit is RepositoryItemComboBox || c.ColumnEdit is RepositoryItemLookUpEditBase) return typeof(DataGridViewComboBoxColumn);
             return typeof(DataGridViewTextBoxColumn);
@@ -465,7 +467,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             if (c == null || !IsDataRow(rh)) return;
             if (c == _selector) { e.Value = IsRowSelected(rh); e.FormattingApplied = true; return; }
             var item = EditorOf(rh, c);
-            if (item is RepositoryItemCheckEdit ch) { e.Value = ch.IsChecked(e.Value); e.FormattingApplied = true; }
+            if (Host.Columns[e.ColumnIndex] is DataGridViewCheckBoxColumn) { e.Value = item is RepositoryItemCheckEdit ch ? ch.IsChecked(e.Value) : e.Value is bool b && b; e.FormattingApplied = true; }
             else if (!(item is RepositoryItemButtonEdit b && !(b is RepositoryItemPopupBase) && !(b is RepositoryItemSpinEdit)))
             {
                 e.Value = _editing == (rh, e.ColumnIndex) && !(item is RepositoryItemLookUpEditBase) && !(item is RepositoryItemComboBox) ? Convert.ToString(e.Value) : DisplayText(rh, c, e.Value);
