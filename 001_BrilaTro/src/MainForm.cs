@@ -568,12 +568,19 @@ namespace BrilaTro
             if (!IsHandleCreated || IsDisposed || _payHotKeysRegistered)
                 return;
 
-            bool f5 = RegisterHotKey(Handle, HotKeyIdF5, ModNoRepeat, VkF5);
-            bool f7 = RegisterHotKey(Handle, HotKeyIdF7, ModNoRepeat, VkF7);
-            bool f9 = RegisterHotKey(Handle, HotKeyIdF9, ModNoRepeat, VkF9);
-            // Only one of the three keys needs to register for the flag to go true. Unregistering
-            // all three ids then still runs, and ids that never registered just fail quietly.
-            _payHotKeysRegistered = f5 | f7 | f9;
+            try
+            {
+                bool f5 = RegisterHotKey(Handle, HotKeyIdF5, ModNoRepeat, VkF5);
+                bool f7 = RegisterHotKey(Handle, HotKeyIdF7, ModNoRepeat, VkF7);
+                bool f9 = RegisterHotKey(Handle, HotKeyIdF9, ModNoRepeat, VkF9);
+                // Only one of the three keys needs to register for the flag to go true. Unregistering
+                // all three ids then still runs, and ids that never registered just fail quietly.
+                _payHotKeysRegistered = f5 | f7 | f9;
+            }
+            catch (EntryPointNotFoundException)
+            {
+                // No user32 hot keys under Mono; the message filter still takes F5/F7/F9.
+            }
         }
 
         private void UnregisterSalePayHotKeys()
