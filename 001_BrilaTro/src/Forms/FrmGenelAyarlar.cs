@@ -309,6 +309,9 @@ namespace BrilaTro.Forms
             _scroll.Controls.Add(panel);
         }
 
+        /// <summary>The form's DPI; a runtime without Control.DeviceDpi (Mono) reads 0, so 96 is used.</summary>
+        private new int DeviceDpi { get { try { return ResponsiveLayoutService.ReadDeviceDpi(this); } catch (MissingMethodException) { return 0; } } }
+
         /// <summary>
         /// Converts a layout value given at 96 DPI into device pixels, rounded and never below 1.
         /// For example, 22 logical px becomes 33 px at 144 DPI. A DeviceDpi of 0 falls back to 96.

@@ -444,6 +444,9 @@ namespace BrilaTro.Forms
             return sb.ToString();
         }
 
+        /// <summary>The form's DPI; a runtime without Control.DeviceDpi (Mono) reads 0, so 96 is used.</summary>
+        private new int DeviceDpi { get { try { return ResponsiveLayoutService.ReadDeviceDpi(this); } catch (MissingMethodException) { return 0; } } }
+
         /// <summary>
         /// Mantiksal 96 DPI ölçüsünü cihaz DPI’a göre genişletir; kart içi marj/taban yüksekliği buna bağlıdır.
         /// </summary>
