@@ -166,6 +166,8 @@ namespace BrilaTro.Forms
             this.WireOpenDiagnostics();
             // Forced because the fingerprint cache is still empty at this point.
             this.ApplyResponsiveChrome(true);
+            // Subscribed in a step of its own: a runtime without DpiChanged (Mono) fails only here.
+            try { new System.Action(() => this.DpiChanged += this.FrmUrunler_DpiChanged)(); } catch (System.Exception) { }
             // Must run after InitializeComponent because it reads btnAdd and adds to pnlBottom.
             this.WireClothingVariantButton();
             BrilaTro.Services.FormWorkingAreaFit.Attach(this);
@@ -323,10 +325,9 @@ namespace BrilaTro.Forms
             }
         }
 
-        protected override void OnDpiChanged(
+        private void FrmUrunler_DpiChanged(object sender,
             System.Windows.Forms.DpiChangedEventArgs e)
         {
-            base.OnDpiChanged(e);
             // The layout cache is cleared before the forced pass so the profile is resolved again
             // at the new DPI.
             BrilaTro.Services.ResponsiveLayoutService.InvalidateCache();
