@@ -568,9 +568,12 @@ namespace BrilaTro
             if (!IsHandleCreated || IsDisposed || _payHotKeysRegistered)
                 return;
 
-            bool f5 = RegisterHotKey(Handle, HotKeyIdF5, ModNoRepeat, VkF5);
-            bool f7 = RegisterHotKey(Handle, HotKeyIdF7, ModNoRepeat, VkF7);
-            bool f9 = RegisterHotKey(Handle, HotKeyIdF9, ModNoRepeat, VkF9);
+            bool f5, f7, f9;
+            // Mono has no user32 hot keys; the F keys then reach the form through PreFilterMessage.
+            try { f5 = RegisterHotKey(Handle, HotKeyIdF5, ModNoRepeat, VkF5); }
+            catch (EntryPointNotFoundException) { return; }
+            f7 = RegisterHotKey(Handle, HotKeyIdF7, ModNoRepeat, VkF7);
+            f9 = RegisterHotKey(Handle, HotKeyIdF9, ModNoRepeat, VkF9);
             // Only one of the three keys needs to register for the flag to go true. Unregistering
             // all three ids then still runs, and ids that never registered just fail quietly.
             _payHotKeysRegistered = f5 | f7 | f9;
