@@ -80,8 +80,8 @@ namespace BrilaTro.Services
                 var map = settings.GetAllEffective();
                 string printerName = map.ContainsKey("InvoicePrinterName") ? map["InvoicePrinterName"] : "";
                 string templatePath = ResolveTemplatePath();
-                // The template file is made sure of before checking whether it exists. PrintCore
-                // and OpenDesigner do not do this step.
+                // The template file is made sure of before checking whether it exists, here and
+                // in PrintCore; OpenDesigner does not do this step.
                 ReportDefinitionLocalService.EnsureTemplateFile("bilgi_fisi.frx");
                 if (!File.Exists(templatePath))
                 {
@@ -394,6 +394,7 @@ WHERE LocalSaleId = @SaleId;";
 
                 string printerName = map.ContainsKey("InvoicePrinterName") ? map["InvoicePrinterName"] : "";
                 string templatePath = ResolveTemplatePath();
+                ReportDefinitionLocalService.EnsureTemplateFile("bilgi_fisi.frx");
                 if (!File.Exists(templatePath))
                 {
                     FiscalDiagnosticLog.Error("TORTADOR", "INFO_RECEIPT", "FILE_NOT_FOUND", "Path=" + templatePath);
