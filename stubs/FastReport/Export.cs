@@ -219,9 +219,11 @@ namespace FastReport
                 {
                     if (next < pages.Count)
                     {
-                        e.Graphics.PageUnit = GraphicsUnit.Pixel;
+                        // Points (1/72 inch) rather than device pixels: Mono's printer graphics
+                        // drops text laid out in a rectangle under a pixel scale.
+                        e.Graphics.PageUnit = GraphicsUnit.Point;
                         e.Graphics.ResetTransform();
-                        e.Graphics.ScaleTransform(e.Graphics.DpiX / 96f, e.Graphics.DpiY / 96f);
+                        e.Graphics.ScaleTransform(72f / 96f, 72f / 96f);
                         DrawPage(e.Graphics, pages[next]);
                     }
                     e.HasMorePages = ++next < pages.Count;
