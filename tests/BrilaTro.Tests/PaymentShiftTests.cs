@@ -1,0 +1,162 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using BrilaTro.Data;
+using BrilaTro.Models;
+using BrilaTro.Services;
+using Xunit;
+
+namespace BrilaTro.Tests
+{
+    /// <summary>
+    /// The payments of the sale screen, the info receipt and the sales reset, through MainForm's
+    /// own sale methods and the services behind the payment, shift and reset screens.
+    /// </summary>
+    [Collection("LocalDb")]
+    public sealed class PaymentShiftTests : IDisposable
+    {
+        private readonly MainForm _form;
+
+        public PaymentShiftTests()
+        {
+            LocalDbContext.ConfigureDatabasePath(Path.Combine(Path.GetTempPath(), "brilatro-pay-" + Guid.NewGuid().ToString("N"), "pos.db"));
+            LocalDbInitializer.Initialize();
+            long group = new ProductGroupLocalService().InsertGroup("Genel", "G1", 0, true);
+            new ProductLocalService().InsertProduct("Kola", "8690000000011", group, 25m, 20m, true);
+            using (var cn = LocalDbContext.CreateOpenConnection())
+            using (var cmd = cn.CreateCommand())
+            {
+                cmd.CommandText = "INSERT INTO Customers (Id, FullName, Phone, Balance) VALUES (7, @n, '5550000000', 0)";
+                cmd.Parameters.AddWithValue("@n", "Ali Veli");
+                cmd.ExecuteNonQuery();
+            }
+            TortadorMessageBox.UiTestSink = _ => DialogResult.OK;
+            _form = new MainForm(string.Empty);
+        }
+
+        public void Dispose()
+        {
+            _form.Dispose();
+            TortadorMessageBox.UiTestSink = null;
+        }
+
+        private object Call(string name, params object[] args)
+        {
+            var method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
+                .First(m => m.Name == name && m.GetParameters().Length == args.Length);
+            try { return method.Invoke(_form, args); }
+            catch (TargetInvocationException ex) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
+        }
+
+        private void AddKola()
+        {
+            var product = ((IEnumerable)typeof(MainForm).GetField("_products", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_form)).Cast<object>().Single();
+            Assert.True((bool)Call("AddProductToCart", product, false, (decimal?)1m, false, false));
+        }
+
+        private static IList PaymentRows(params (string Type, decimal Amount, string Org)[] rows)
+        {
+            var rowType = typeof(MainForm).GetNestedType("PaymentRow", BindingFlags.NonPublic);
+            var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(rowType));
+            foreach (var r in rows)
+            {
+                object row = Activator.CreateInstance(rowType, true);
+                rowType.GetField("PaymentType").SetValue(row, r.Type);
+                rowType.GetField("Amount").SetValue(row, r.Amount);
+                rowType.GetField("MealVoucherOrganizationName").SetValue(row, r.Org);
+                rowType.GetField("CreatedAt").SetValue(row, PosReportDataService.FormatSaleDateTime(DateTime.Now));
+                list.Add(row);
+            }
+            return list;
+        }
+
+        private static List<string> Payments()
+        {
+            var result = new List<string>();
+            using (var cn = LocalDbContext.CreateOpenConnection())
+            using (var cmd = cn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT s.PaymentType, p.PaymentType, p.Amount, IFNULL(p.PosAccountName, ''), IFNULL(p.MealVoucherOrganizationName, '') FROM LocalSalePayments p JOIN LocalSales s ON s.LocalSaleId = p.LocalSaleId ORDER BY p.Id";
+                using (var r = cmd.ExecuteReader())
+                    while (r.Read())
+                        result.Add(string.Join("|", r.GetString(0), r.GetString(1), Convert.ToDecimal(r.GetValue(2)).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), r.GetString(3), r.GetString(4)));
+            }
+            return result;
+        }
+
+        [Fact]
+        public void CardMealVoucherAndPartialSales_KeepTheirPaymentRows()
+        {
+            AddKola();
+            Call("SaveLocalSale", "Card", null, null, new PosAccountSelection { PosAccountCloudId = "pa-1", PosAccountName = "Ziraat POS" }, null, null);
+            AddKola();
+            Call("SaveLocalSale", "Partial", (decimal?)25m, PaymentRows(("YemekCeki", 20m, "Sodexo"), ("Cash", 5m, null)), null, null, null);
+            AddKola();
+            Call("SaveLocalSalePartial", 10m, 15m, null, null, null);
+
+            Assert.Equal(new[]
+            {
+                "Card|Card|25|Ziraat POS|",
+                "Partial|YemekCeki|20||Sodexo", "Partial|Cash|5||",
+                "Partial|Cash|10||", "Partial|Card|15||",
+            }, Payments());
+        }
+
+        [Fact]
+        public void CreditSaleRaisesTheCustomersDebt_AndACollectionLowersIt()
+        {
+            typeof(MainForm).GetField("_selectedCustomer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(_form, new CustomerService().GetById(7));
+            AddKola();
+            Call("SaveLocalSale", "Credit", (decimal?)0m, null, null, null, null);
+            Assert.Equal(25m, CustomerService.GetOpenDebt(7));
+
+            CustomerCollectionService.RecordCollection(7, "Ali Veli", 10m, "Cash", null, "Kasiyer", null, null, null);
+            Assert.Equal(15m, CustomerService.GetOpenDebt(7));
+            Assert.Equal(15m, new CustomerService().GetById(7).Balance);
+        }
+
+        [Fact]
+        public void InfoReceiptAfterASale_WritesItsMissingTemplateAndBindsTheSale()
+        {
+            string template = ReportDefinitionLocalService.ResolveTemplatePath("bilgi_fisi.frx");
+            File.Delete(template);
+            new AppSettingsService().Upsert("PrintInfoReceiptEnabled", "True");
+            AddKola();
+            Call("SaveLocalSale", "Cash", null, null, null, null, null);
+
+            Assert.True(File.Exists(template));
+            string saleId;
+            using (var cn = LocalDbContext.CreateOpenConnection())
+            using (var cmd = cn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT LocalSaleId FROM LocalSales";
+                saleId = (string)cmd.ExecuteScalar();
+            }
+            var model = InfoReceiptPrintService.BuildModelForLocalSale(saleId);
+            Assert.Equal("Kola", model.Lines.Single().ProductName);
+            Assert.Equal(25m, model.Payments.Single().Amount);
+        }
+
+        [Fact]
+        public void SalesReset_NeedsItsPassword_AndClearsSalesShiftsAndCollections()
+        {
+            Assert.False(PosSalesResetService.IsAuthorizedResetPassword("112233 "));
+            Assert.True(PosSalesResetService.IsAuthorizedResetPassword("112233"));
+
+            var shift = PosShiftService.OpenShift("Kasiyer", 0m);
+            AddKola();
+            Call("SaveLocalSale", "Cash", null, null, null, null, null);
+            CustomerCollectionService.RecordCollection(7, "Ali Veli", 5m, "Cash", shift.Id, "Kasiyer", null, null, null);
+            Assert.Single(PosShiftService.ListShifts());
+
+            var result = PosSalesResetService.ClearAllSalesData();
+            Assert.Equal(1, result.SalesDeleted);
+            Assert.Empty(Payments());
+            Assert.Empty(PosShiftService.ListShifts());
+        }
+    }
+}
