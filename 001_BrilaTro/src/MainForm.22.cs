@@ -435,6 +435,10 @@ namespace BrilaTro
                         HuginMealDocumentKind.ChargeAccount);
                     HuginMealVoucherInfoSlip.PersistDocument(_lastCommittedLocalSaleId,
                         "Created", huginDecision.ReceiptNo, huginDecision.DocumentId);
+                    MealVoucherResultForm.ShowResult(this, HuginMealVoucherInfoSlip.Evaluate(true, huginDecision), new HuginMealSlipContext
+                    {
+                        LocalSaleId = _lastCommittedLocalSaleId, OrganizationName = orgName, MealAmount = pick.MealAmount, HuginActive = true, Route = huginDecision
+                    });
                 }
                 // This message also appears when no register is active, even though its text
                 // speaks of a Hugin slip.
