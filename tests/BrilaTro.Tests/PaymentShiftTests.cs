@@ -126,7 +126,7 @@ namespace BrilaTro.Tests
             File.Delete(template);
             new AppSettingsService().Upsert("PrintInfoReceiptEnabled", "True");
             AddKola();
-            Call("SaveLocalSale", "Cash", null, null, null, null, null);
+            Call("SaveLocalSale", "Cash", null, null, null, null, (bool?)false);
 
             Assert.True(File.Exists(template));
             string saleId;
