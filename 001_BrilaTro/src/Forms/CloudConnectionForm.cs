@@ -486,7 +486,12 @@ namespace BrilaTro.Forms
         /// Logical pixels are scaled to the device DPI with 96 as the base, so 28 becomes 42 at 144
         /// DPI. A DPI of zero falls back to a scale of 1.
         /// </summary>
-        private int DpiScale(int px) => (int)Math.Round(px * (DeviceDpi > 0 ? DeviceDpi / 96f : 1f));
+        private int DpiScale(int px)
+        {
+            int dpi;
+            try { dpi = ResponsiveLayoutService.ReadDeviceDpi(this); } catch { dpi = 0; }
+            return (int)Math.Round(px * (dpi > 0 ? dpi / 96f : 1f));
+        }
 
         private void EnsureCloudApiLayoutFitsDpi()
         {
