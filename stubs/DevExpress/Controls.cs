@@ -104,9 +104,12 @@ namespace DevExpress.XtraEditors
         /// <summary>In Vertical mode the label keeps its width and grows to fit its wrapped text.</summary>
         private void FitHeight()
         {
-            if (_mode == LabelAutoSizeMode.Vertical && Width > 0)
-                Height = TextRenderer.MeasureText(Text, Font, new Size(Width, int.MaxValue), TextFormatFlags.WordBreak).Height + Padding.Vertical;
+            if (_mode != LabelAutoSizeMode.Vertical || Width <= 0) return;
+            int h = TextRenderer.MeasureText(Text, Font, new Size(Width, int.MaxValue), TextFormatFlags.WordBreak).Height + Padding.Vertical;
+            // Set once per fitted height: a table cell that sizes the label back is not fought without end.
+            if (h != _fittedHeight) { _fittedHeight = h; Height = h; }
         }
+        private int _fittedHeight = -1;
         protected override void OnTextChanged(EventArgs e) { base.OnTextChanged(e); FitHeight(); }
         protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); if (_mode == LabelAutoSizeMode.Vertical) FitHeight(); }
     }
