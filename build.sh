@@ -15,6 +15,7 @@ done
 
 out=tests/BrilaTro.Tests/bin/Debug
 echo "== test"
+rm -f "$out/results.xml"
 set +e
 xvfb-run -a -s "-screen 0 1366x768x24" mono "$out/xunit.console.exe" "$out/BrilaTro.Tests.dll" -noshadow -parallel none -xml "$out/results.xml"
 rc=$?

@@ -120,17 +120,20 @@ namespace BrilaTro.Tests
                 : path.Contains("/check-status/") ? "{\"success\":true,\"status\":\"pending\",\"applied\":false,\"testMode\":false}"
                 : "{\"success\":true}"))
             {
-                DialogResult result;
-                using (Drive<PayTrPaymentForm>(form =>
+                var settings = cloud.Settings();
+                DialogResult result = OnThisThreadsQueue(() =>
                 {
-                    var pay = form.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>())
-                        .First(b => b.Text == WorkPermitLockPresenter.PayButtonText);
-                    if (cloud.Count("/create-session") == 0 && pay.Enabled) pay.PerformClick();
-                    return cloud.Count("/check-status/M1") >= 1;
-                }, form => form.Close()))
-                {
-                    result = PayTrPaymentForm.ShowRenewalModal(null, cloud.Settings(), "Lisans süresi doldu.");
-                }
+                    using (Drive<PayTrPaymentForm>(form =>
+                    {
+                        var pay = form.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>())
+                            .First(b => b.Text == WorkPermitLockPresenter.PayButtonText);
+                        if (cloud.Count("/create-session") == 0 && pay.Enabled) pay.PerformClick();
+                        return cloud.Count("/check-status/M1") >= 1;
+                    }, form => form.Close()))
+                    {
+                        return PayTrPaymentForm.ShowRenewalModal(null, settings, "Lisans süresi doldu.");
+                    }
+                });
 
                 Assert.NotEqual(DialogResult.OK, result);
                 Assert.Equal(1, cloud.Count("/create-session"));
@@ -148,6 +151,38 @@ namespace BrilaTro.Tests
             var other = Path.Combine(Path.GetTempPath(), "brilatro-db-switch-" + Guid.NewGuid().ToString("N") + ".db");
             apply.Invoke(null, new object[] { new[] { "/db:" + other } });
             Assert.Equal(Path.GetFullPath(other), LocalDbContext.DatabaseFilePath);
+        }
+
+        /// <summary>
+        /// Mono's WinForms context posts every continuation to the thread that first made it, which under
+        /// xunit may be another test's thread; the body runs with continuations posted to this thread's
+        /// own queue, as in the program's single UI thread.
+        /// </summary>
+        private static T OnThisThreadsQueue<T>(Func<T> body)
+        {
+            var previous = SynchronizationContext.Current;
+            bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+            using (var marshal = new Control())
+            {
+                marshal.CreateControl();
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new ControlQueueContext(marshal));
+                try { return body(); }
+                finally
+                {
+                    WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+                    SynchronizationContext.SetSynchronizationContext(previous);
+                }
+            }
+        }
+
+        private sealed class ControlQueueContext : SynchronizationContext
+        {
+            private readonly Control _marshal;
+            public ControlQueueContext(Control marshal) { _marshal = marshal; }
+            public override void Post(SendOrPostCallback d, object state) => _marshal.BeginInvoke(d, state);
+            public override void Send(SendOrPostCallback d, object state) => _marshal.Invoke(d, state);
+            public override SynchronizationContext CreateCopy() => this;
         }
 
         private static T Field<T>(object owner, string name) =>
