@@ -64,7 +64,8 @@ namespace BrilaTro.Forms
                 Location = new Point(18, 46)
             };
             var btnClose = MakeBtn("Kapat", 110);
-            btnClose.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            // Placed by the Resize handler below, not anchored: under Mono Resize comes before the
+            // header's docking, and an anchor would then push the button off the right edge.
             btnClose.Location = new Point(ClientSize.Width - 140, 14);
             btnClose.Click += (_, __) => Close();
             header.Controls.Add(title);
