@@ -518,14 +518,13 @@ namespace BrilaTro.Forms
             pnlGridFrame.Controls.Add(_grid);
             pnlFill.Controls.Add(pnlGridFrame);
 
-            // The fill panel is added first and the top and bottom panels are brought to the
-            // front. That way the docked edges are laid out before the fill takes the remaining
-            // space, and the grid is not covered.
+            // Docking runs from the back of the z-order, so the fill panel is brought to the
+            // front: the docked edges are laid out before the fill takes the remaining space, and
+            // the grid is not covered.
             Controls.Add(pnlFill);
             Controls.Add(pnlBottom);
             Controls.Add(pnlFilters);
-            pnlFilters.BringToFront();
-            pnlBottom.BringToFront();
+            pnlFill.BringToFront();
 
             _debounce = new System.Windows.Forms.Timer { Interval = 160 };
             _debounce.Tick += (_, __) =>
