@@ -564,23 +564,17 @@ namespace BrilaTro
         private void RegisterSalePayHotKeys()
         {
             // Registration happens on handle creation and again on every activation. The flag
-            // stops a second RegisterHotKey for the same ids on one handle.
-            if (!IsHandleCreated || IsDisposed || _payHotKeysRegistered)
+            // stops a second RegisterHotKey for the same ids on one handle. Off Windows there is
+            // no user32 hot key; the message filter still handles F5/F7/F9.
+            if (!IsHandleCreated || IsDisposed || _payHotKeysRegistered || Environment.OSVersion.Platform != PlatformID.Win32NT)
                 return;
 
-            try
-            {
-                bool f5 = RegisterHotKey(Handle, HotKeyIdF5, ModNoRepeat, VkF5);
-                bool f7 = RegisterHotKey(Handle, HotKeyIdF7, ModNoRepeat, VkF7);
-                bool f9 = RegisterHotKey(Handle, HotKeyIdF9, ModNoRepeat, VkF9);
-                // Only one of the three keys needs to register for the flag to go true. Unregistering
-                // all three ids then still runs, and ids that never registered just fail quietly.
-                _payHotKeysRegistered = f5 | f7 | f9;
-            }
-            catch (EntryPointNotFoundException)
-            {
-                // No user32 hot keys under Mono; the message filter still takes F5/F7/F9.
-            }
+            bool f5 = RegisterHotKey(Handle, HotKeyIdF5, ModNoRepeat, VkF5);
+            bool f7 = RegisterHotKey(Handle, HotKeyIdF7, ModNoRepeat, VkF7);
+            bool f9 = RegisterHotKey(Handle, HotKeyIdF9, ModNoRepeat, VkF9);
+            // Only one of the three keys needs to register for the flag to go true. Unregistering
+            // all three ids then still runs, and ids that never registered just fail quietly.
+            _payHotKeysRegistered = f5 | f7 | f9;
         }
 
         private void UnregisterSalePayHotKeys()

@@ -35,19 +35,20 @@ namespace DevExpress.XtraEditors
                 c.MouseUp += (s, e) => OnMouseUp(e);
             }
             _props.Changed += ApplyProperties;
+            Inner.GotFocus += (s, e) => Invalidate();
+            Inner.LostFocus += (s, e) => Invalidate();
+            SetStyle(ControlStyles.ResizeRedraw, true);
             Size = new Size(100, 20);
             ApplyProperties();
         }
         protected abstract Control CreateInner();
         protected virtual RepositoryItem CreateProperties() => new RepositoryItemTextEdit();
         protected RepositoryItem PropertiesBase => _props;
-        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public IStyleController StyleController { get; set; }
         public new BorderStyles BorderStyle { get => _props.BorderStyle; set => _props.BorderStyle = value; }
         public bool ReadOnly { get => _props.ReadOnly; set => _props.ReadOnly = value; }
 
         public event EventHandler EditValueChanged;
-        public event ChangingEventHandler EditValueChanging;
 
         public object EditValue
         {
@@ -55,9 +56,6 @@ namespace DevExpress.XtraEditors
             set
             {
                 if (Equals(_value, value)) return;
-                var ch = new ChangingEventArgs(_value, value);
-                EditValueChanging?.Invoke(this, ch);
-                if (ch.Cancel) { Redisplay(); return; }
                 _value = value;
                 _syncing = true;
                 try { ShowValue(value); } finally { _syncing = false; }
@@ -68,9 +66,6 @@ namespace DevExpress.XtraEditors
         protected void SetValueFromUser(object value)
         {
             if (_syncing || Equals(_value, value)) return;
-            var ch = new ChangingEventArgs(_value, value);
-            EditValueChanging?.Invoke(this, ch);
-            if (ch.Cancel) { Redisplay(); return; }
             _value = value;
             OnEditValueChanged();
         }
@@ -122,27 +117,31 @@ namespace DevExpress.XtraEditors
             PerformLayout();
         }
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Inner.Focus(); }
+        /// <summary>Single-line text editors draw their own frame, so the whole editor height reads as one box.</summary>
+        protected virtual bool DrawsFrame => false;
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            if (!DrawsFrame) return;
+            var focused = _props.AppearanceFocused;
+            var color = Inner.Focused && focused.Options.UseBorderColor ? focused.BorderColor
+                : _props.Appearance.Options.UseBorderColor ? _props.Appearance.BorderColor : SystemColors.ControlDark;
+            ControlPaint.DrawBorder(e.Graphics, ClientRectangle, color, ButtonBorderStyle.Solid);
+        }
         protected override void OnLayout(LayoutEventArgs e)
         {
             base.OnLayout(e);
-            var r = ClientRectangle;
+            var r = DrawsFrame ? Rectangle.Inflate(ClientRectangle, -1, -1) : ClientRectangle;
             bool oneLine = (Inner is TextBoxBase tb && !tb.Multiline) || Inner is ComboBox || Inner is NumericUpDown || Inner is DateTimePicker;
             int h = oneLine ? Math.Min(r.Height, Math.Max(Inner.PreferredSize.Height, Inner.Font.Height + 7)) : r.Height;
             if (Inner is TextBoxBase t1 && !t1.Multiline) h = Math.Min(r.Height, t1.PreferredHeight);
-            Inner.SetBounds(r.X, r.Y + (r.Height - h) / 2, r.Width - ReservedRight, h);
-            LayoutExtra(new Rectangle(r.Right - ReservedRight, r.Y, ReservedRight, r.Height));
+            int pad = DrawsFrame ? 3 : 0;
+            Inner.SetBounds(r.X + pad, r.Y + (r.Height - h) / 2, r.Width - ReservedRight - 2 * pad, h);
+            LayoutExtra(new Rectangle(r.Right - Math.Min(ReservedRight, r.Width), r.Y, Math.Min(ReservedRight, r.Width), r.Height));
         }
         protected virtual int ReservedRight => 0;
         protected virtual void LayoutExtra(Rectangle area) { }
     }
-
-    public class ChangingEventArgs : CancelEventArgs
-    {
-        public ChangingEventArgs(object oldValue, object newValue) { OldValue = oldValue; NewValue = newValue; }
-        public object OldValue { get; }
-        public object NewValue { get; set; }
-    }
-    public delegate void ChangingEventHandler(object sender, ChangingEventArgs e);
 
     /// <summary>The text box a TextEdit hosts.</summary>
     public class TextBoxMaskBox : TextBox
@@ -166,6 +165,7 @@ namespace DevExpress.XtraEditors
         protected override RepositoryItem CreateProperties() => new RepositoryItemTextEdit();
         public RepositoryItemTextEdit Properties => (RepositoryItemTextEdit)PropertiesBase;
         public TextBoxMaskBox MaskBox => Inner as TextBoxMaskBox;
+        protected override bool DrawsFrame => Inner is TextBox tb && !tb.Multiline && Properties.BorderStyle != BorderStyles.NoBorder;
         protected TextBoxBase Box => Inner as TextBoxBase;
         public TextEdit()
         {
@@ -181,7 +181,6 @@ namespace DevExpress.XtraEditors
         public new void Select() => base.Select();
         public int SelectionStart { get => Box?.SelectionStart ?? 0; set { if (Box != null) Box.SelectionStart = value; } }
         public int SelectionLength { get => Box?.SelectionLength ?? 0; set { if (Box != null) Box.SelectionLength = value; } }
-        public string SelectedText { get => Box?.SelectedText ?? ""; set { if (Box != null) Box.SelectedText = value; } }
         protected override void ApplyProperties()
         {
             base.ApplyProperties();
@@ -191,9 +190,10 @@ namespace DevExpress.XtraEditors
             tb.MaxLength = p.MaxLength > 0 ? p.MaxLength : 32767;
             tb.UseSystemPasswordChar = p.UseSystemPasswordChar;
             tb.PasswordChar = p.PasswordChar;
-            tb.CharacterCasing = p.CharacterCasing;
             if (tb is TextBoxMaskBox mb && mb.Prompt != p.NullValuePrompt) { mb.Prompt = p.NullValuePrompt; mb.Invalidate(); }
-            tb.BorderStyle = p.BorderStyle == BorderStyles.NoBorder ? System.Windows.Forms.BorderStyle.None : System.Windows.Forms.BorderStyle.FixedSingle;
+            tb.BorderStyle = tb.Multiline && p.BorderStyle != BorderStyles.NoBorder ? System.Windows.Forms.BorderStyle.FixedSingle : System.Windows.Forms.BorderStyle.None;
+            tb.BackColor = base.BackColor = p.Appearance.Options.UseBackColor ? p.Appearance.BackColor : p.ReadOnly ? SystemColors.Control : SystemColors.Window;
+            Invalidate();
             var h = p.Appearance.TextOptions.HAlignment;
             tb.TextAlign = h == HorzAlignment.Far ? HorizontalAlignment.Right : h == HorzAlignment.Center ? HorizontalAlignment.Center : HorizontalAlignment.Left;
         }
@@ -204,7 +204,7 @@ namespace DevExpress.XtraEditors
         protected override Control CreateInner() => new TextBoxMaskBox { Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true };
         protected override RepositoryItem CreateProperties() => new RepositoryItemMemoEdit();
         public new RepositoryItemMemoEdit Properties => (RepositoryItemMemoEdit)PropertiesBase;
-        protected override void ApplyProperties() { base.ApplyProperties(); if (Inner is TextBox tb) { tb.ScrollBars = Properties.ScrollBars; tb.WordWrap = Properties.WordWrap; } }
+        protected override void ApplyProperties() { base.ApplyProperties(); if (Inner is TextBox tb) { tb.ScrollBars = Properties.ScrollBars; } }
     }
 
     public class ButtonEdit : TextEdit
@@ -259,8 +259,6 @@ namespace DevExpress.XtraEditors
         public new RepositoryItemPopupBase Properties => (RepositoryItemPopupBase)PropertiesBase;
         protected override int ReservedRight => 0;
         protected override void ApplyProperties() { base.ApplyProperties(); if (Inner is TextBox tb) tb.Visible = true; }
-        public virtual void ShowPopup() { if (Inner is ComboBox c) c.DroppedDown = true; }
-        public virtual void ClosePopup() { if (Inner is ComboBox c) c.DroppedDown = false; }
     }
 
     /// <summary>Shared base of the editors that show a list in a ComboBox.</summary>
@@ -353,10 +351,6 @@ namespace DevExpress.XtraEditors
                 Fill(DataRows.ToList(p.DataSource).Cast<object>().Select(r => new Entry { Row = r, Text = p.RowText(r) }).ToList());
             }
         }
-        /// <summary>The data row of the current value.</summary>
-        public object GetSelectedDataRow() => (Combo.SelectedItem as Entry)?.Row ?? LookUpProperties.FindRow(EditValue);
-        public object GetColumnValue(string fieldName) => DataRows.GetValue(GetSelectedDataRow(), fieldName);
-        public void RefreshEditValue() { _filledFrom = null; ApplyProperties(); }
     }
 
     public class LookUpEdit : LookUpEditBase
@@ -388,7 +382,6 @@ namespace DevExpress.XtraEditors
         public new RepositoryItemDateEdit Properties => (RepositoryItemDateEdit)PropertiesBase;
         protected override int ReservedRight => 0;
         protected override void ShowValue(object value) { if (value is DateTime dt) ((DateTimePicker)Inner).Value = dt; }
-        public DateTime DateTime { get => EditValue is DateTime d ? d : DateTime.MinValue; set => EditValue = value; }
     }
 
     public class SpinEdit : TextEdit
@@ -486,8 +479,8 @@ namespace DevExpress.XtraEditors
         private PictureBox Pic => (PictureBox)Inner;
         protected override Control CreateInner() => new PictureBox();
         protected override RepositoryItem CreateProperties() => new RepositoryItemPictureEdit();
-        public RepositoryItemPictureEdit Properties => (RepositoryItemPictureEdit)PropertiesBase;
         public Image Image { get => Pic.Image; set => EditValue = value; }
+        public RepositoryItemPictureEdit Properties => (RepositoryItemPictureEdit)PropertiesBase;
         protected override void ShowValue(object value)
             => Pic.Image = value is Image img ? img : value is byte[] b && b.Length > 0 ? Image.FromStream(new MemoryStream(b)) : null;
         protected override void OnLayout(LayoutEventArgs e) { Inner.Bounds = ClientRectangle; }
