@@ -192,7 +192,10 @@ namespace DevExpress.XtraGrid.Views.Grid
             h.VirtualMode = true; h.AutoGenerateColumns = false; h.AllowUserToAddRows = false; h.AllowUserToDeleteRows = false;
             h.AllowUserToResizeRows = false; h.SelectionMode = DataGridViewSelectionMode.FullRowSelect; h.MultiSelect = false;
             h.BackgroundColor = SystemColors.Window; h.BorderStyle = BorderStyle.None; h.EditMode = DataGridViewEditMode.EditOnKeystrokeOrF2;
-            h.CellValueNeeded += (s, e) => e.Value = CellValue(e.RowIndex, ColumnOf(e.ColumnIndex));
+            // A drop-down cell being edited reads as its text: Mono's CommitEdit converts the picked text with the
+            // converter of the cell's current value and raises no CellParsing; the text is parsed when pushed.
+            h.CellValueNeeded += (s, e) => e.Value = _editing == (e.RowIndex, e.ColumnIndex) && h.Columns[e.ColumnIndex] is DataGridViewComboBoxColumn
+                ? DisplayText(e.RowIndex, ColumnOf(e.ColumnIndex), CellValue(e.RowIndex, ColumnOf(e.ColumnIndex))) : CellValue(e.RowIndex, ColumnOf(e.ColumnIndex));
             h.CellValuePushed += OnCellValuePushed;
             h.CellFormatting += OnCellFormatting;
             h.CellParsing += (s, e) => { e.Value = ParseInput(ColumnOf(e.ColumnIndex), e.RowIndex, e.Value); e.ParsingApplied = true; };
@@ -687,6 +690,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             if (c == null) return;
             if (c == _selector) { if (e.Value is bool b && b) SelectRow(e.RowIndex); else UnselectRow(e.RowIndex); return; }
             var value = _hasValidated ? _validated : e.Value;
+            if (value is string picked && Host.Columns[e.ColumnIndex] is DataGridViewComboBoxColumn) value = ParseInput(c, e.RowIndex, picked);
             _hasValidated = false;
             if (EditorOf(e.RowIndex, c) is RepositoryItemCheckEdit ch && value is bool bv) value = bv ? ch.ValueChecked : ch.ValueUnchecked;
             if (Equals(CellValue(e.RowIndex, c), value)) return;
