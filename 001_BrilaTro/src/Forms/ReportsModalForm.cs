@@ -233,7 +233,8 @@ namespace BrilaTro.Forms
                 long id = kind == PosReportKind.ZReport
                     ? PosZReportService.CloseCurrentPeriod(_userDisplayName, _shownRange, device)
                     : PosDayEndReportService.SaveAndEnqueue(_userDisplayName, _shownRange, device);
-                XtraMessageBox.Show(this, KindLabel(kind) + " kaydedildi (No " + id + ").", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                string pdf = PosFastReportService.ArchiveReportPdf((DataTable)_grid.DataSource, kind, KindLabel(kind));
+                XtraMessageBox.Show(this, KindLabel(kind) + " kaydedildi (No " + id + ").\n" + pdf, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 ShowReport();
             }
             catch (Exception ex)

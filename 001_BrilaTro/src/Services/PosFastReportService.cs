@@ -74,6 +74,35 @@ namespace BrilaTro.Services
             return pdfPath;
         }
 
+        /// <summary>
+        /// The day-end or Z table as the reports screen shows it (a caption and a value per row),
+        /// under a title, to a PDF in the archive (GunSonu_… or ZRaporu_…); returns its path.
+        /// </summary>
+        public static string ArchiveReportPdf(DataTable table, PosReportKind kind, string title)
+        {
+            string pdfPath = GunSonuArchiveService.ResolveUniquePdfPath(GunSonuArchiveService.EnsureArchiveFolder(),
+                GunSonuArchiveService.GetArchiveReportType(kind), DateTime.Now);
+            using (var report = new Report())
+            {
+                report.RegisterData(table, "Rapor");
+                report.GetDataSource("Rapor").Enabled = true;
+                var page = new ReportPage { PaperWidth = 80f, PaperHeight = 200f, LeftMargin = 4f, RightMargin = 4f, TopMargin = 4f, BottomMargin = 4f };
+                report.Pages.Add(page);
+                var head = new DataBand { Height = 34f };
+                head.Objects.Add(new TextObject { Bounds = new RectangleF(0f, 0f, 272f, 26f), Text = title, HorzAlign = HorzAlign.Center, Font = new Font("Arial", 11f, FontStyle.Bold) });
+                page.Bands.Add(head);
+                var band = new DataBand { DataSource = report.GetDataSource("Rapor"), Height = 24f };
+                band.Objects.Add(new TextObject { Bounds = new RectangleF(0f, 0f, 130f, 22f), Text = "[Rapor." + table.Columns[0].ColumnName + "]", Font = new Font("Arial", 9f) });
+                band.Objects.Add(new TextObject { Bounds = new RectangleF(130f, 0f, 142f, 22f), Text = "[Rapor." + table.Columns[1].ColumnName + "]", HorzAlign = HorzAlign.Right, Font = new Font("Arial", 9f, FontStyle.Bold) });
+                page.Bands.Add(band);
+                report.Prepare();
+                using (var pdf = new PDFExport { ShowProgress = false })
+                    report.Export(pdf, pdfPath);
+            }
+
+            return pdfPath;
+        }
+
         private static Report BuildReport(DataTable table)
         {
             var report = new Report();
