@@ -231,7 +231,9 @@ namespace BrilaTro
                 Height = 40,
                 ColumnCount = 2,
                 BackColor = Color.FromArgb(248, 245, 255),
-                Padding = new Padding(12, 8, 12, 8),
+                // 6 px above and below leave the 16 pt debt value its full line height; Mono draws
+                // no text at all in a label lower than its font.
+                Padding = new Padding(12, 6, 12, 6),
                 Margin = new Padding(0, 8, 0, 0),
                 Cursor = Cursors.Hand
             };
