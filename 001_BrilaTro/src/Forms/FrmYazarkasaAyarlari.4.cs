@@ -703,6 +703,9 @@ public partial class FrmYazarkasaAyarlari : XtraForm
         if (status == "SUCCESS")
         {
             PavoManualTestPlan.ClearHold(PavoManualHoldPath());
+            // A test receipt has no local sale to save; its success is consumed here, so the next
+            // test with the same lines is a new receipt rather than a replay of this one.
+            PavoSaleGuard.MarkLocalSaveConsumed();
             var finalNo = result == null ? "" : (result.SaleNumber ?? "").Trim();
             if (string.IsNullOrWhiteSpace(msg))
             {
