@@ -23,7 +23,8 @@ namespace BrilaTro
             int result = 0;
             // -1 attaches to the parent process's console, so a windowed executable can still
             // print to the terminal that launched it.
-            AttachConsole(-1);
+            // Mono has no kernel32 AttachConsole; output then goes to the process's own console.
+            try { AttachConsole(-1); } catch (EntryPointNotFoundException) { }
             string artifactsDir = @"C:\Users\devuser\.gemini\antigravity-ide\brain\b3d4a630-2e26-4b12-9622-7c005b80f003";
             string logPath = Path.Combine(artifactsDir, "fastsale_selftest.log");
             var sb = new System.Text.StringBuilder();
