@@ -104,7 +104,7 @@ namespace BrilaTro
                 // The pending layout and handle-creation messages are pumped so that ClientSize
                 // and DeviceDpi reflect the shown state.
                 Application.DoEvents();
-                Console.WriteLine("PROCESS DPI " + form.DeviceDpi.ToString(CultureInfo.InvariantCulture));
+                Console.WriteLine("PROCESS DPI " + BrilaTro.Services.ResponsiveLayoutService.ReadDeviceDpiOrZero(form).ToString(CultureInfo.InvariantCulture));
                 int previousProduct = 0;
                 foreach (int width in new int[] { 480, 640, 900, 1200 })
                 {

@@ -36,7 +36,7 @@ namespace BrilaTro
             // The DPI is printed only on success, from a throwaway form, to show which scale the
             // run actually used.
             using (Form dpiForm = new Form())
-                Console.WriteLine("PROCESS DPI=" + dpiForm.DeviceDpi.ToString(CultureInfo.InvariantCulture));
+                Console.WriteLine("PROCESS DPI=" + BrilaTro.Services.ResponsiveLayoutService.ReadDeviceDpiOrZero(dpiForm).ToString(CultureInfo.InvariantCulture));
             Console.WriteLine("NOT RUN: gercek 1366x768, 1600x900 ve 1920x1080 monitör görüntüsü. DPI %125 ve %150 ayri ekranda calistirilmadi.");
             return 0;
         }
@@ -90,7 +90,7 @@ namespace BrilaTro
                 form.Opacity = 1;
                 form.Show();
                 Application.DoEvents();
-                Console.WriteLine("FORM DPI=" + form.DeviceDpi.ToString(CultureInfo.InvariantCulture)
+                Console.WriteLine("FORM DPI=" + BrilaTro.Services.ResponsiveLayoutService.ReadDeviceDpiOrZero(form).ToString(CultureInfo.InvariantCulture)
                     + " client=" + form.ClientSize.Width + "x" + form.ClientSize.Height);
                 Control panel = Find(form, "flpCards");
                 failures += Check(panel != null, "kart alani var");

@@ -236,7 +236,7 @@ namespace BrilaTro.Services
                     fails += CheckSize(form, "1366x768", 1366, 768, L);
                     fails += CheckSize(form, "1600x900", 1600, 900, L);
                     fails += CheckSize(form, "1920x1080", 1920, 1080, L);
-                    var dpi = form.DeviceDpi;
+                    var dpi = ResponsiveLayoutService.ReadDeviceDpiOrZero(form);
                     // At 120 DPI this gives 125.
                     var pct = (int)Math.Round(dpi * 100.0 / 96.0);
                     L("DEVICE DPI: " + dpi + " (~" + pct + "%)");

@@ -463,6 +463,12 @@ namespace BrilaTro.Services
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static int ReadDeviceDpi(Control control) => control.DeviceDpi;
 
+        /// <summary>ReadDeviceDpi, or 0 on a runtime without Control.DeviceDpi.</summary>
+        public static int ReadDeviceDpiOrZero(Control control)
+        {
+            try { return ReadDeviceDpi(control); } catch (MissingMethodException) { return 0; }
+        }
+
         private static readonly object Gate = new object();
         private static UiLayoutProfile _current;
         /// <summary>
