@@ -24,6 +24,8 @@ namespace DevExpress.XtraEditors
     public class SimpleButton : Button
     {
         private bool _hover, _pressed, _allowFocus = true;
+        /// <summary>Raises Click as a press does (none while disabled); the register-connect self-test calls it by reflection.</summary>
+        private void FireClick() { if (Enabled) OnClick(EventArgs.Empty); }
         public SimpleButton()
         {
             foreach (var a in new[] { Appearance, AppearanceHovered, AppearancePressed, AppearanceDisabled }) a.Changed += (s, e) => ApplyAppearance();
