@@ -430,8 +430,9 @@ internal static class YazarkasaBaglanButtonSelfTest
     /// </summary>
     private static bool ButtonHasHandler(Control button, string methodName)
     {
-        var eventField = typeof(Control).GetField(
-            "EventClick", BindingFlags.Static | BindingFlags.NonPublic);
+        // Mono keeps the same key under the name ClickEvent.
+        var eventField = typeof(Control).GetField("EventClick", BindingFlags.Static | BindingFlags.NonPublic)
+                         ?? typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic);
         var eventsProperty = typeof(Component).GetProperty(
             "Events", BindingFlags.Instance | BindingFlags.NonPublic);
         if (eventField == null || eventsProperty == null)
