@@ -515,9 +515,11 @@ namespace BrilaTro
                 var altByProduct = new Dictionary<long, List<string>>();
                 try
                 {
+                    // Only codes sold as one unit of the product go into the scan index; a pack code
+                    // with a multiplier is resolved from the database so the pack price applies.
                     foreach (var alt in new ProductAlternativeBarcodeLocalService().GetAllActive() ?? new List<LocalProductAlternativeBarcode>())
                     {
-                        if (alt == null || string.IsNullOrWhiteSpace(alt.Barcode)) continue;
+                        if (alt == null || string.IsNullOrWhiteSpace(alt.Barcode) || alt.Multiplier > 1m) continue;
                         if (!altByProduct.TryGetValue(alt.ProductId, out var list))
                             altByProduct[alt.ProductId] = list = new List<string>();
                         list.Add(alt.Barcode.Trim());
