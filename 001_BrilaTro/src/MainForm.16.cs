@@ -337,7 +337,9 @@ namespace BrilaTro
             catch
             {
             }
-            if (localMatch != null)
+            // GetActiveByBarcode also answers for alternative barcodes; those go on to the
+            // alternative-barcode step, which keeps the pack unit and multiplier.
+            if (localMatch != null && string.Equals(NormalizeBarcode(localMatch.Barcode), normalized, StringComparison.OrdinalIgnoreCase))
             {
                 product = MapLocalProductToCartDto(localMatch);
                 if (product == null) return false;

@@ -89,6 +89,21 @@ namespace BrilaTro.Tests
             Assert.Equal("Kola", NameOf(Call("FindInBarcodeIndex", " " + ColaBarcode + "\r\n")));
             Assert.Equal("Kola", NameOf(Call("FindInBarcodeIndex", ColaAltBarcode)));
             Assert.Null(Call("FindInBarcodeIndex", "8690000000099"));
+
+            // A pack code stays out of the index; the scan resolves it with its unit and multiplier.
+            using (var cn = LocalDbContext.CreateOpenConnection())
+            using (var cmd = cn.CreateCommand())
+            {
+                cmd.CommandText = "INSERT INTO ProductAlternativeBarcodes (ProductId, Barcode, Unit, Multiplier, IsActive, UpdatedAt) SELECT Id, '2000000000060', 'KOLI', 6, 1, '' FROM Products WHERE Barcode = @b";
+                cmd.Parameters.AddWithValue("@b", ColaBarcode);
+                cmd.ExecuteNonQuery();
+            }
+            Call("RebuildBarcodeIndex");
+            Assert.Null(Call("FindInBarcodeIndex", "2000000000060"));
+            var args = new object[] { "2000000000060", null, 0 };
+            Assert.True((bool)typeof(MainForm).GetMethod("TryGetExactBarcodeProduct", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_form, args));
+            Assert.Equal(6m, (decimal)args[1].GetType().GetField("Multiplier").GetValue(args[1]));
+            Assert.Equal("KOLI", args[1].GetType().GetField("AltUnit").GetValue(args[1]));
         }
 
         [Fact]
