@@ -37,8 +37,6 @@ namespace DevExpress.XtraEditors
         public AppearanceObject AppearanceDisabled { get; } = new AppearanceObject();
         public SimpleButtonImageOptions ImageOptions { get; } = new SimpleButtonImageOptions();
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-        /// <summary>A click as the button raises it for a press: a disabled button raises none.</summary>
-        private void FireClick() { if (Enabled) OnClick(EventArgs.Empty); }
         public IStyleController StyleController { get; set; }
         public BorderStyles ButtonStyle { get; set; }
         public PaintStyles PaintStyle { get; set; }
