@@ -735,7 +735,7 @@ namespace BrilaTro
                 try
                 {
                     var sync = new PosSyncClientService(_appSettings);
-                    if (force || (NetworkService.IsOnline() && sync.CountPendingSales() > 0))
+                    if (force || (NetworkService.IsOnline() && sync.CountPendingSyncWake() > 0))
                         await sync.SyncPendingSalesAsync().ConfigureAwait(false);
                 }
                 catch (Exception ex)
