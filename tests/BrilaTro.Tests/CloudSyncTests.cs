@@ -3,6 +3,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -10,6 +11,7 @@ using System.Text;
 using System.Threading;
 using BrilaTro.Data;
 using BrilaTro.Services;
+using BrilaTro.Services.DesktopUpdate;
 using Dapper;
 using Xunit;
 
@@ -150,6 +152,24 @@ namespace BrilaTro.Tests
             Assert.Contains("409", live.Message);
             Assert.True(FastSaleMenuSyncState.HasOpenConflict(_settings, revision + 1));
             Assert.True(FastSaleMenuSyncState.IsDirty(_settings));
+        }
+
+        [Fact]
+        public void DesktopUpdate_OffersNewerPackage_AndTheDownloadMatchesItsHash()
+        {
+            string package = Path.Combine(_dir, "cloud", "updates", "BrilaTro-9.9.9.zip");
+            using (ZipArchive zip = ZipFile.Open(package, ZipArchiveMode.Create))
+                zip.CreateEntry("publish/BrilaTro.exe");
+            var client = new DesktopUpdateClient(_settings);
+            string downloaded = Path.Combine(_dir, "download.zip");
+
+            DesktopUpdateCheckResult offer = client.CheckAsync(CancellationToken.None).GetAwaiter().GetResult();
+            string error = client.DownloadAsync(offer, downloaded, null, CancellationToken.None).GetAwaiter().GetResult();
+
+            Assert.True(offer.UpdateAvailable, offer.FailureReason);
+            Assert.Equal("9.9.9", offer.Version);
+            Assert.Null(error);
+            Assert.True(DesktopUpdateClient.HashesMatch(DesktopUpdateClient.ComputeSha256Hex(downloaded), offer.Sha256));
         }
 
         private ProductBootstrapResult FullSync() =>
