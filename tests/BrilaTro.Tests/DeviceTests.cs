@@ -201,6 +201,19 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void Settings_form_report_buttons_run_the_chosen_brands_report()
+        {
+            string serial, message;
+            Assert.True(HuginPcLinkConnection.Pair(out serial, out message), message);
+
+            Assert.True(BrilaTro.Forms.FrmYazarkasaAyarlari.RunBrandReport("HUGIN", true, out message), message + "\n" + _devices.Output);
+            Assert.Equal("Z raporu yazarkasaya gönderildi.", message);
+            Assert.True(BrilaTro.Forms.FrmYazarkasaAyarlari.RunBrandReport("PAVO", false, out message), message + "\n" + _devices.Output);
+            Assert.Equal("X Raporu başarılı.", message);
+            Assert.False(BrilaTro.Forms.FrmYazarkasaAyarlari.RunBrandReport("BekoX30", true, out message));
+        }
+
+        [Fact]
         public void Scale_lines_of_each_brand_are_read_as_kilograms()
         {
             decimal kg;

@@ -195,6 +195,16 @@ namespace BrilaTro.Forms
         public FrmYazarkasaAyarlari()
         {
             InitializeComponent();
+            // X / Z raporu: formda seçili markanın yazarkasasında; Kapat'ın solunda, onun biçiminde.
+            foreach (bool isZ in new[] { false, true })
+            {
+                var report = new SimpleButton { Text = isZ ? "Z Raporu" : "X Raporu", Anchor = btnKapat.Anchor, Size = btnKapat.Size, Cursor = Cursors.Hand,
+                    Location = new Point(btnKapat.Left - (isZ ? 1 : 2) * (btnKapat.Width + 10), btnKapat.Top) };
+                report.Appearance.Font = btnKapat.Appearance.Font;
+                report.Appearance.Options.UseFont = true;
+                report.Click += delegate { RunFiscalReport(isZ); };
+                pnlTop.Controls.Add(report);
+            }
             // ================================
             // FOOTER BUTONLARINI GARANTİ EKRANA OTUR
             // ================================
@@ -217,6 +227,85 @@ namespace BrilaTro.Forms
             };
 
             FormWorkingAreaFit.Attach(this);
+        }
+
+        /// <summary>
+        /// Runs the X or Z report of the brand chosen in the form off the UI thread and shows its
+        /// result; a Z report closes the fiscal day, so it is confirmed first.
+        /// </summary>
+        private void RunFiscalReport(bool isZ)
+        {
+            string title = isZ ? "Z Raporu" : "X Raporu";
+            if (!chkYazarkasaEnabled.Checked)
+            {
+                XtraMessageBox.Show(this, title + " için önce \"Yazarkasa Kullanılıyor\" seçeneğini işaretleyin.", Text,
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            string brand = SelectedBrand();
+            if (isZ && XtraMessageBox.Show(this, "Z raporu alınsın mı? Mali gün kapanır; bu işlem geri alınamaz.", title,
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                return;
+
+            Enabled = false;
+            Task.Run(() =>
+            {
+                string message;
+                bool ok;
+                try { ok = RunBrandReport(brand, isZ, out message); }
+                catch (Exception ex) { ok = false; message = ex.Message; }
+                try
+                {
+                    BeginInvoke((Action)(() =>
+                    {
+                        if (IsDisposed) return;
+                        Enabled = true;
+                        XtraMessageBox.Show(this, message, title, MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+                    }));
+                }
+                catch { }
+            });
+        }
+
+        /// <summary>The X or Z report through the brand's own device service; false with the reason when it fails.</summary>
+        internal static bool RunBrandReport(string brand, bool isZ, out string message)
+        {
+            string sent = (isZ ? "Z" : "X") + " raporu yazarkasaya gönderildi.";
+            if (YazarkasaIniStore.IsHuginBrand(brand))
+            {
+                var r = isZ ? HuginPcLinkReports.PrintZ() : HuginPcLinkReports.PrintX();
+                message = r.Success ? sent : r.ErrorMessage;
+                return r.Success;
+            }
+            if (YazarkasaIniStore.IsPavoBrand(brand))
+            {
+                var r = PavoSaleHelper.ExecuteReport(isZ, PavoRestIniSettings.Load());
+                message = r.Message;
+                return r.Success;
+            }
+            if (YazarkasaIniStore.IsProPayBrand(brand))
+            {
+                var r = BrilaTro.Services.ProPay.ProPaySaleService.ExecuteReportAsync(isZ).GetAwaiter().GetResult();
+                message = r.Success ? sent : r.ErrorMessage;
+                return r.Success;
+            }
+            if (YazarkasaIniStore.IsPaygoBrand(brand))
+            {
+                var r = isZ ? PaygoFiscalService.Instance.PrintZReport() : PaygoFiscalService.Instance.PrintXReport();
+                PaygoFiscalService.Instance.RestoreSaleModeAfterReport();
+                message = r.Message;
+                return r.Ok;
+            }
+            if (YazarkasaIniStore.IsInposBrand(brand))
+            {
+                var r = isZ ? InPosFiscalService.Instance.PrintZReport() : InPosFiscalService.Instance.PrintXReport();
+                InPosFiscalService.Instance.RestoreSaleModeAfterReport();
+                message = r.Message;
+                return r.Ok;
+            }
+            message = "X/Z raporu için Marka Hugin, PAVO, ProPay, Paygo veya INPOS olmalıdır.";
+            return false;
         }
 
         private void LayoutFooterButtons()

@@ -315,7 +315,7 @@ namespace BrilaTro.Services.Pavo
             };
             string json = PavoRestJson.Serialize(root);
             bool https = cfg != null && cfg.UseHttps;
-            int port = https ? 4567 : 4568;
+            int port = cfg.Port > 0 ? cfg.Port : (https ? 4567 : 4568);
             string scheme = https ? "https" : "http";
             string url = scheme + "://" + (cfg.DeviceIp ?? "").Trim() + ":" + port.ToString(CultureInfo.InvariantCulture) + "/CreateReport";
 
