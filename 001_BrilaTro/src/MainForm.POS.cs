@@ -142,9 +142,10 @@ namespace BrilaTro
                 }
 
                 // An override is used only when it is positive. A null, zero or negative override
-                // falls back to the grand total shown on screen.
+                // falls back to the grand total shown on screen. The override is the amount handed
+                // over, so the device gets at most the grand total (the payments must equal it).
                 var cashAmount = cashOverride.HasValue && cashOverride.Value > 0m
-                    ? cashOverride.Value
+                    ? Math.Min(cashOverride.Value, ParseLabelMoney(lblGrandValue?.Text))
                     : ParseLabelMoney(lblGrandValue?.Text);
 
                 // Covers both an unparseable label and a zero total. Nothing is sent to the device

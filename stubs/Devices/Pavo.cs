@@ -145,7 +145,11 @@ sealed class Pavo
     {
         var payments = new JsonArray();
         foreach (var p in sale.Payments)
-            payments.Add(new JsonObject { ["Mediator"] = p.Mediator?.DeepClone(), ["PaymentAmount"] = p.Amount });
+            payments.Add(new JsonObject
+            {
+                ["Mediator"] = p.Mediator?.DeepClone(), ["PaymentAmount"] = p.Amount, ["StatusId"] = 2, // 2: approved
+                [J.Str(p.Mediator) == "1" ? "CashPayment" : "OnlinePayment"] = new JsonObject { ["Amount"] = p.Amount },
+            });
         var d = new JsonObject
         {
             ["SaleNumber"] = sale.SaleNumber, ["OrderNo"] = sale.OrderNo, ["ZNo"] = sale.ZNo,

@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using BrilaTro.Data;
 using BrilaTro.Services;
 using BrilaTro.Services.Pavo;
 using BrilaTro.Services.ProPay;
@@ -144,7 +147,7 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
-        public void Pavo_sells_for_cash()
+        public void Pavo_sells_for_cash_and_by_card_from_the_sale_screen()
         {
             using (var engine = new PavoRestSaleEngine())
             {
@@ -154,6 +157,17 @@ namespace BrilaTro.Tests
                 Assert.Equal("1", result.ReceiptNo);
                 Assert.Equal("SUCCESS", result.Phase);
             }
+
+            // The sale screen's card path: the device must list the card payment as approved.
+            var cfg = PavoRestIniSettings.Load();
+            var items = new List<PavoSaleHelper.ItemInput> { new PavoSaleHelper.ItemInput { Name = "Kola", Qty = 1m, UnitPrice = 45m, LineTotal = 45m, VatRate = 20 } };
+            var pays = new List<PavoSaleHelper.PaymentInput> { new PavoSaleHelper.PaymentInput { Amount = 45m, IsCard = true } };
+            string json, error;
+            decimal payable;
+            Assert.True(PavoSaleHelper.TryBuildCompleteBody(items, pays, cfg, out json, out payable, out error), error);
+            var card = PavoSaleHelper.ExecuteSale(json, cfg, true);
+            Assert.True(card.Success, card.Message + "\n" + _devices.Output);
+            Assert.Equal("2", card.ReceiptNo);
         }
 
         [Fact]
@@ -182,14 +196,43 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
-        public void ProPay_pairs_and_sells_over_the_pinned_connection()
+        public void ProPay_pairs_and_sells_over_the_pinned_connection_and_cash_with_change_from_the_sale_screen()
         {
             var sale = ProPaySale(1);
 
             Assert.True(sale.Success, sale.ErrorMessage + "\n" + _devices.Output);
             Assert.Equal("1", sale.FiscalReceiptNo);
             Assert.Equal("1", sale.ZNo);
+
+            // The sale screen's cash path with change: 100 handed over for a 10 sale sends 10.
+            LocalDbContext.ConfigureDatabasePath(Path.Combine(Path.GetTempPath(), "brilatro-propay-" + Guid.NewGuid().ToString("N"), "pos.db"));
+            LocalDbInitializer.Initialize();
+            new ProductLocalService().InsertProduct("Su", "8690000000028", new ProductGroupLocalService().InsertGroup("Genel", "G1", 0, true), 10m, 10m, true);
+            TortadorMessageBox.UiTestSink = text => { throw new Xunit.Sdk.XunitException(text); };
+            try
+            {
+                using (var form = new MainForm(string.Empty))
+                {
+                    var product = ((System.Collections.IEnumerable)Field(form, "_products")).Cast<object>().Single();
+                    Assert.True((bool)Call(form, "AddProductToCart", product, false, (decimal?)1m, false, false));
+                    var task = (System.Threading.Tasks.Task<bool>)Call(form, "TryProPayCashSaleBeforeLocalSave", (decimal?)100m);
+                    while (!task.IsCompleted)
+                        System.Windows.Forms.Application.DoEvents();
+                    Assert.True(task.Result);
+                }
+            }
+            finally
+            {
+                TortadorMessageBox.UiTestSink = null;
+            }
+            Assert.Contains("receipt 2 total 10.00", _devices.Output);
         }
+
+        private static object Field(object o, string name)
+            => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+
+        private static object Call(object o, string name, params object[] args)
+            => o.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
 
         [Fact]
         public void ProPay_refusal_shows_device_message()
