@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using BrilaTro.Data;
 using BrilaTro.Models;
 using BrilaTro.Services;
+using Dapper;
 using Xunit;
 
 namespace BrilaTro.Tests
@@ -87,6 +90,74 @@ namespace BrilaTro.Tests
             variants.ReplaceForProduct(shirt, new[] { red });
             Assert.Equal(new[] { "Kırmızı" }, variants.GetActiveByProduct(shirt).Select(v => v.Color).ToArray());
             Assert.Null(variants.FindActiveByBarcode("2000000000024"));
+        }
+
+        [Fact]
+        public void A_barcode_held_by_another_product_its_pack_or_its_variant_is_in_use()
+        {
+            long g = _groups.InsertGroup("İçecek", null, 0, true);
+            long su = _products.InsertProduct("Su 0,5 L", "8690000000011", g, 10m, 1m, true);
+            long shirt = _products.InsertProduct("Gömlek", "8690000000059", g, 300m, 10m, true);
+            using (var cn = LocalDbContext.CreateOpenConnection())
+                cn.Execute("INSERT INTO ProductAlternativeBarcodes (ProductId, Barcode, Unit, Multiplier, IsActive, UpdatedAt) VALUES (@su, '8690000000066', 'KOLI', 6, 1, '')", new { su });
+            var variants = new ProductVariantLocalService();
+            variants.ReplaceForProduct(shirt, new[] { new LocalProductVariant { ProductId = shirt, Color = "Mavi", Size = "L", Barcode = "2000000000024", IsActive = 1 } });
+            long blue = variants.GetActiveByProduct(shirt).Single().Id;
+
+            // The new-product form refuses a pack code or a variant barcode; the product's own pack code is its own.
+            Assert.True(_products.IsBarcodeInUse(" 8690000000066 "));
+            Assert.False(_products.IsBarcodeInUse("8690000000066", su));
+            Assert.True(_products.IsBarcodeInUse("2000000000024"));
+            // The variant form refuses another product's barcode, and keeps the row's own.
+            using (var cn = LocalDbContext.CreateOpenConnection())
+            {
+                Assert.True(ProductVariantLocalService.IsBarcodeInUse(cn, "8690000000011", shirt, blue));
+                Assert.False(ProductVariantLocalService.IsBarcodeInUse(cn, "2000000000024", shirt, blue));
+            }
+        }
+
+        [Fact]
+        public void A_product_with_one_variant_is_sold_as_that_variant()
+        {
+            long g = _groups.InsertGroup("Giyim", null, 0, true);
+            long shirt = _products.InsertProduct("Gömlek", "8690000000059", g, 300m, 10m, true);
+            new ProductVariantLocalService().ReplaceForProduct(shirt, new[] { new LocalProductVariant { ProductId = shirt, Color = "Kırmızı", Size = "M", Barcode = "2000000000017", IsActive = 1 } });
+            RetailSectorSettings.Save(RetailSectorType.Clothing);
+            TortadorMessageBox.UiTestSink = text => DialogResult.OK;
+            try
+            {
+                using (var form = new MainForm(string.Empty))
+                {
+                    object Call(string name, params object[] args) => typeof(MainForm)
+                        .GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == name && m.GetParameters().Length == args.Length)
+                        .Invoke(form, args);
+                    var catalog = (System.Collections.IEnumerable)typeof(MainForm).GetField("_products", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                    object dto = catalog.Cast<object>().Single(p => (long)p.GetType().GetField("LocalDbId").GetValue(p) == shirt);
+                    Assert.True((bool)Call("TryAddProductConsideringVariants", dto, false, false, false));
+                    Call("SaveLocalSale", "Cash", null, null, null, null, null);
+                }
+                using (var cn = LocalDbContext.CreateOpenConnection())
+                    Assert.Equal(("2000000000017", "Gömlek — Kırmızı / M"), cn.QuerySingle<(string, string)>("SELECT Barcode, ProductName FROM LocalSaleLines"));
+            }
+            finally
+            {
+                TortadorMessageBox.UiTestSink = null;
+                RetailSectorSettings.Save(RetailSectorType.StandardRetail);
+            }
+        }
+
+        [Fact]
+        public void Aligning_vat_to_the_group_sections_changes_only_products_whose_rate_differs()
+        {
+            long drinks = _groups.InsertGroup("İçecek", null, 0, true, 1, 20m);
+            long kola = _products.InsertProduct("Kola 1 L", "8690000000035", drinks, 45m, 20m, true);
+            _products.InsertProduct("Su 0,5 L", "8690000000011", drinks, 10m, 10m, true);
+
+            var result = _products.AlignProductVatRatesToGroups(new[] { (drinks, 10m) });
+
+            Assert.Equal((2, 1, 1), (result.Checked, result.Changed, result.Unchanged));
+            Assert.Equal(new[] { kola }, result.ChangedLocalIds.ToArray());
+            Assert.Equal(10m, _products.GetById(kola).VatRate);
         }
 
         [Fact]

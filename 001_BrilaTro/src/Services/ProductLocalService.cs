@@ -157,15 +157,18 @@ SELECT last_insert_rowid();";
         /// <summary>Barkod başka bir üründe (ana veya alternatif) kayıtlı mı.</summary>
         public bool IsBarcodeInUse(string barcode, long excludeProductId = 0)
         {
-            // A blank barcode is never treated as in use. The check is delegated to
-            // ProductVariantLocalService with the given excluded product id.
+            // A blank barcode is never treated as in use. Main and variant barcodes are checked by
+            // ProductVariantLocalService, active alternative barcodes here, with the given excluded
+            // product id.
             if (string.IsNullOrWhiteSpace(barcode))
                 return false;
             var bc = barcode.Trim();
             using var cn = LocalDbContext.CreateOpenConnection();
             if (ProductVariantLocalService.IsBarcodeInUse(cn, bc, excludeProductId: excludeProductId))
                 return true;
-            return false;
+            return cn.ExecuteScalar<int>(@"SELECT COUNT(1) FROM ProductAlternativeBarcodes
+WHERE COALESCE(IsActive, 1) != 0 AND LOWER(TRIM(Barcode)) = LOWER(@bc) AND (@excludeId <= 0 OR ProductId <> @excludeId);",
+                new { bc, excludeId = excludeProductId }) > 0;
         }
 
         /// <summary>
