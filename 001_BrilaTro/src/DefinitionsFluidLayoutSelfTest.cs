@@ -102,9 +102,9 @@ namespace BrilaTro
                     Application.DoEvents();
                     Console.WriteLine("SIZE " + size.Width + " actual=" + form.ClientSize.Width + "x" + form.ClientSize.Height);
                     List<Control> cards = VisibleCards(panel);
-                    // Thirteen visible cards is the expected count for this screen at every tested
-                    // size.
-                    failures += Check(cards.Count == 13, size.Width + " kart sayisi " + cards.Count);
+                    // Fourteen visible cards (eleven from the designer, three built in code) is the
+                    // expected count for this screen at every tested size.
+                    failures += Check(cards.Count == 14, size.Width + " kart sayisi " + cards.Count);
                     failures += CheckGrid(cards, panel, 3, size.Width.ToString(CultureInfo.InvariantCulture));
                     // The first row is expected to stay within 40 px of the panel top rather than
                     // being vertically centered.
@@ -130,7 +130,7 @@ namespace BrilaTro
                 form.ClientSize = new Size(1100, 720);
                 Application.DoEvents();
                 List<Control> shrunk = VisibleCards(panel);
-                failures += Check(shrunk.Count == 10, "gizli kartlar yer kaplamaz " + shrunk.Count);
+                failures += Check(shrunk.Count == 11, "gizli kartlar yer kaplamaz " + shrunk.Count);
                 failures += CheckGrid(shrunk, panel, 3, "10kart");
                 if (shrunk.Count >= 8)
                 {

@@ -221,8 +221,9 @@ namespace BrilaTro.Forms
             for (int pass = 0; pass < 2; pass++)
             {
                 // Clamped to 1 so a minimized or not yet sized panel never gives zero or negative
-                // widths to the planner.
-                int innerW = Math.Max(1, flpCards.ClientSize.Width);
+                // widths to the planner. Mono keeps a visible scroll bar inside ClientSize; the
+                // display rectangle (plus padding) leaves it out there and equals ClientSize on .NET.
+                int innerW = Math.Max(1, Math.Min(flpCards.ClientSize.Width, flpCards.DisplayRectangle.Width + flpCards.Padding.Horizontal));
                 int innerH = Math.Max(1, flpCards.ClientSize.Height);
                 bool hadScrollbar = flpCards.VerticalScroll.Visible;
 
