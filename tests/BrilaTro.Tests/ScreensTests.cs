@@ -117,5 +117,15 @@ namespace BrilaTro.Tests
             Assert.False(PosOperatorStore.TryValidate(item, "1234", out error));
             Assert.Equal("Pin hatalı.", error);
         }
+
+        [Fact]
+        public void An_InPos_card_piece_still_unpaid_after_the_card_transaction_is_declined_on_the_second_read()
+        {
+            var track = new InPosPartialTrack { CreditCard = true, AmountBefore = 100000, PayKurus = 60000, SawCardTransaction = true };
+            Func<InPosPartialTenderDecision> read = () => InPosPartialTender.Classify(track, Inpos.InposEcrState.ECR_SALE_OPEN,
+                Inpos.InposEcrSaleState.ECR_SALE_IN_PROGRESS, true, 100000, 0, 0);
+            Assert.Equal(InPosPartialTenderDecision.Continue, read());
+            Assert.Equal(InPosPartialTenderDecision.Declined, read());
+        }
     }
 }

@@ -515,10 +515,12 @@ namespace BrilaTro.Services
                 return InPosPartialTenderDecision.Continue;
             }
 
-            // Unpaid piece with open sale stays Continue.
+            // Unpaid card piece with open sale: after a card transaction, UnpaidConfirmPolls such
+            // reads in a row count as declined; before that polling continues.
             if (track.CreditCard)
             {
-                track.UnpaidStreak = 0;
+                if (track.SawCardTransaction && ++track.UnpaidStreak >= InPosPartialTrack.UnpaidConfirmPolls)
+                    return InPosPartialTenderDecision.Declined;
                 return InPosPartialTenderDecision.Continue;
             }
             return InPosPartialTenderDecision.Continue;
