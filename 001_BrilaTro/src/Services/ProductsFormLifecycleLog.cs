@@ -192,6 +192,9 @@ namespace BrilaTro.Services
                                     "FrmUrunler held open " + sw.ElapsedMilliseconds + "ms",
                                     nameof(ProductsFormLifecycleSelfTest));
                                 products.Close();
+                                // The owner closes once ShowDialog has returned: Mono's modal loop
+                                // swallows the quit that closing the main form posts from inside it.
+                                return;
                             }
                             else if (closedEarly)
                                 exitCode = 1;
@@ -203,6 +206,8 @@ namespace BrilaTro.Services
 
                         // Blocks here in a nested loop; the timer ticks inside it.
                         products.ShowDialog(owner);
+                        if (!holdTimer.Enabled)
+                            owner.Close();
                     }
                 }));
             };
