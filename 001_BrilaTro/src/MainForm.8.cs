@@ -475,7 +475,9 @@ namespace BrilaTro
             // FixedSize keeps the grid at 3x5; adding a control beyond those cells throws instead
             // of growing the table.
             pad.GrowStyle = TableLayoutPanelGrowStyle.FixedSize;
-            pad.Resize += (s, e) => { };
+            // The keys are placed by explicit bounds (FitNumpadKeyGrid), so they follow the table
+            // whenever its size changes; a fit made while it was still small left 8 px keys.
+            pad.Resize += (s, e) => FitNumpadKeyGrid();
 
             _tableLayoutPinPadCombined.Controls.Add(pad, 0, 1);
             panelRightNumpadHost.Controls.Add(_tableLayoutPinPadCombined);
