@@ -244,7 +244,17 @@ namespace BrilaTro
                 return;
             }
 
-            using (var form = new ReportsModalForm(CurrentUserDisplayName))
+            using (var form = new ReportsModalForm(CurrentUserDisplayName)
+            {
+                OpenShift = TryOpenShiftNow,
+                CloseShift = () =>
+                {
+                    var open = PosShiftService.GetOpenShift();
+                    if (open != null) return TryCloseShiftAndArchive(open);
+                    TortadorMessageBox.Show(this, "Açık vardiya yok.", "Vardiya Kapat", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return false;
+                },
+            })
                 form.ShowDialog(this);
 
             RefreshShiftStatusChrome();

@@ -37,6 +37,9 @@ namespace BrilaTro.Forms
         private readonly SimpleButton _btnClose;
         private PosReportDateRange _shownRange;
 
+        /// <summary>The sale screen's shift open and close (with its report), for the DesktopRapor shift permissions.</summary>
+        public Func<bool> OpenShift, CloseShift;
+
         public ReportsModalForm(string userDisplayName)
         {
             _userDisplayName = userDisplayName ?? string.Empty;
@@ -80,6 +83,22 @@ namespace BrilaTro.Forms
             _dtStart.Enabled = _dtEnd.Enabled = false;
             top.Controls.AddRange(new Control[] { _cmbKind, _cmbPeriod, _dtStart, _dtEnd, btnShow, _btnClose });
 
+            var shiftBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 48, Padding = new Padding(12, 4, 12, 4), WrapContents = false };
+            foreach (var (caption, key, action) in new (string, string, Action)[]
+            {
+                ("Vardiya Aç", DesktopPosPermissions.VardiyaAc, () => OpenShift?.Invoke()),
+                ("Vardiya Kapat", DesktopPosPermissions.VardiyaKapat, () => CloseShift?.Invoke()),
+                ("Vardiyalar", DesktopPosPermissions.Vardiyalar, () => { using (var f = new ShiftsListForm(_userDisplayName)) f.ShowDialog(this); }),
+            })
+            {
+                var b = MakeButton(caption, Color.FromArgb(38, 112, 42));
+                b.Click += (_, __) => { if (!DesktopPosPermissions.Deny(this, key, caption)) action(); };
+                shiftBar.Controls.Add(b);
+            }
+            var btnExit = MakeButton("Kapat", Color.FromArgb(100, 116, 139));
+            btnExit.Click += (_, __) => Close();
+            shiftBar.Controls.Add(btnExit);
+
             _lblInfo = new LabelControl { Dock = DockStyle.Top, Height = 28, AutoSizeMode = LabelAutoSizeMode.None, Padding = new Padding(14, 4, 0, 0) };
             _lblInfo.Appearance.Font = new Font("Segoe UI Semibold", 10F, FontStyle.Bold);
             _lblInfo.Appearance.Options.UseFont = true;
@@ -93,6 +112,7 @@ namespace BrilaTro.Forms
 
             Controls.Add(_grid);
             Controls.Add(_lblInfo);
+            Controls.Add(shiftBar);
             Controls.Add(top);
             UpdateCloseButton();
             Shown += (_, __) => ShowReport();
