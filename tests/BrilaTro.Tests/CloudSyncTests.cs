@@ -100,9 +100,12 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
-        public void PendingSale_IsSentAndMarkedSynced()
+        public void PendingSaleAndCustomerCollection_AreSentAndMarkedSynced()
         {
             LocalIntegrationProfile.SeedPendingSales();
+            using (var cn = LocalDbContext.CreateOpenConnection())
+                cn.Execute("INSERT INTO Customers (Id, FullName, Balance, CloudCariId) VALUES (7, 'Ahmet Yılmaz', 90, 'c3d4e5f6-0000-4000-8000-000000000001')");
+            CustomerCollectionService.RecordCollection(7, "Ahmet Yılmaz", 40m, "Cash", null, "Kasiyer", null, null, null);
 
             PosSyncRunResult run = new PosSyncClientService(_settings).SyncPendingSalesAsync().GetAwaiter().GetResult();
 
@@ -113,6 +116,8 @@ namespace BrilaTro.Tests
                 Assert.StartsWith("PSF", cn.ExecuteScalar<string>("SELECT CloudDocumentNo FROM LocalSales WHERE LocalSaleId = 'LOCAL-CASH-1'"));
             }
             Assert.Contains("LOCAL-CASH-1", Send("api/pos-sync/sales/changes?since=2000-01-01T00:00:00Z", null));
+            using (var cn = LocalDbContext.CreateOpenConnection())
+                Assert.Equal("Synced", cn.ExecuteScalar<string>("SELECT SyncStatus FROM CustomerCollections WHERE CustomerId = 7"));
         }
 
         [Fact]

@@ -8,6 +8,8 @@ using System.Windows.Forms;
 using BrilaTro.Data;
 using BrilaTro.Models;
 using BrilaTro.Services;
+using BrilaTro.Services.DesktopUpdate;
+using BrilaTro.UpdateShared;
 using Xunit;
 
 namespace BrilaTro.Tests
@@ -157,6 +159,37 @@ namespace BrilaTro.Tests
             Assert.Equal(1, result.SalesDeleted);
             Assert.Empty(Payments());
             Assert.Empty(PosShiftService.ListShifts());
+        }
+
+        [Fact]
+        public void ShiftOpenedFromReports_RefusesASecondOpen_HoldsItsSales_AndListsClosedAfterClosing()
+        {
+            var shift = PosShiftService.OpenShift("Kasiyer", 0m);
+            Assert.Throws<InvalidOperationException>(() => PosShiftService.OpenShift("Kasiyer", 0m));
+            AddKola();
+            Call("SaveLocalSale", "Cash", null, null, null, null, null);
+
+            Assert.Equal(25m, PosShiftService.GetShiftSales(shift.Id).Single().NetTotal);
+            Assert.Equal("Open", PosShiftService.ListShifts().Single().Status);
+            PosShiftService.CloseShift(shift.Id, "Kasiyer");
+            Assert.Equal("Closed", PosShiftService.ListShifts().Single().Status);
+        }
+
+        [Fact]
+        public void AStartAfterAnUpdate_AsksForTheWebShortcut_ButAStartAfterARollbackDoesNot()
+        {
+            try
+            {
+                DesktopUpdateCoordinator.NotifyStartupHealthIfNeeded(new[] { "--after-update", "--rollback-done" });
+                Assert.False(DesktopUpdateCoordinator.PromptWebShortcutAfterUpdate);
+                DesktopUpdateCoordinator.NotifyStartupHealthIfNeeded(new[] { "--after-update" });
+                Assert.True(DesktopUpdateCoordinator.PromptWebShortcutAfterUpdate);
+            }
+            finally
+            {
+                DesktopUpdateCoordinator.NotifyStartupHealthIfNeeded(new[] { "--after-update", "--rollback-done" });
+                File.Delete(UpdatePaths.HealthFile(AppVersionInfo.Canonical));
+            }
         }
     }
 }
