@@ -81,6 +81,9 @@ namespace BrilaTro.Forms
             _cmbKind.EditValueChanged += (_, __) => UpdateCloseButton();
             _cmbPeriod.EditValueChanged += (_, __) => _dtStart.Enabled = _dtEnd.Enabled = PeriodValue() as string == "range";
             _dtStart.Enabled = _dtEnd.Enabled = false;
+            // A changed kind, period or date leaves the shown rows and range behind: the close needs Göster again.
+            EventHandler stale = (_, __) => _shownRange = null;
+            _cmbKind.EditValueChanged += stale; _cmbPeriod.EditValueChanged += stale; _dtStart.ValueChanged += stale; _dtEnd.ValueChanged += stale;
             top.Controls.AddRange(new Control[] { _cmbKind, _cmbPeriod, _dtStart, _dtEnd, btnShow, _btnClose });
 
             var shiftBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 48, Padding = new Padding(12, 4, 12, 4), WrapContents = false };
