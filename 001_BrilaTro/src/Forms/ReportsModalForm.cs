@@ -146,6 +146,21 @@ namespace BrilaTro.Forms
             }
         }
 
+        /// <summary>The DesktopRapor permission each report kind is shown under.</summary>
+        private static string KindPermission(PosReportKind kind)
+        {
+            switch (kind)
+            {
+                case PosReportKind.ProductSales: return DesktopPosPermissions.UrunSatisRaporu;
+                case PosReportKind.DepartmentSales: return DesktopPosPermissions.DepartmanSatisRaporu;
+                case PosReportKind.CashRegister: return DesktopPosPermissions.KasaRaporu;
+                case PosReportKind.CancelledSales: return DesktopPosPermissions.IptalSatislar;
+                case PosReportKind.XReport: return DesktopPosPermissions.XRaporu;
+                case PosReportKind.ZReport: return DesktopPosPermissions.ZRaporu;
+                default: return DesktopPosPermissions.GunSonu;
+            }
+        }
+
         private PosReportKind SelectedKind => (PosReportKind)((Item)_cmbKind.SelectedItem).Value;
 
         private object PeriodValue() => (_cmbPeriod.SelectedItem as Item)?.Value;
@@ -214,6 +229,8 @@ namespace BrilaTro.Forms
         private void ShowReport()
         {
             var kind = SelectedKind;
+            if (DesktopPosPermissions.Deny(this, KindPermission(kind), KindLabel(kind)))
+                return;
             var range = BuildRange();
             if (range == null)
                 return;
