@@ -1,6 +1,7 @@
 // Stand-in for the commercial UI control suite: buttons, labels, panels, forms and message box,
 // each a thin layer over the Windows Forms control, written from the calls the program makes.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using DevExpress.LookAndFeel;
@@ -67,6 +68,17 @@ namespace DevExpress.XtraEditors
                     : a == ImageAlignToText.RightCenter ? TextImageRelation.TextBeforeImage : a == ImageAlignToText.TopCenter ? TextImageRelation.ImageAboveText
                     : a == ImageAlignToText.BottomCenter ? TextImageRelation.TextAboveImage : TextImageRelation.Overlay;
             }
+        }
+        /// <summary>With AllowHtmlDraw the button paints its face without the text, then the text without the tags.</summary>
+        public override string Text { get => _htmlPaint ? string.Empty : base.Text; set => base.Text = value; }
+        private bool _htmlPaint;
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            string html = AllowHtmlDraw == DefaultBoolean.True ? base.Text : null;
+            if (html == null || html.IndexOf('<') < 0) { base.OnPaint(e); return; }
+            _htmlPaint = true;
+            try { base.OnPaint(e); } finally { _htmlPaint = false; }
+            HtmlText.Draw(e.Graphics, html, Font, ForeColor, Rectangle.Inflate(ClientRectangle, -6, -6), TextAlign);
         }
         protected override void OnMouseEnter(EventArgs e) { _hover = true; ApplyAppearance(); base.OnMouseEnter(e); }
         protected override void OnMouseLeave(EventArgs e) { _hover = false; _pressed = false; ApplyAppearance(); base.OnMouseLeave(e); }
@@ -234,5 +246,54 @@ namespace DevExpress.XtraEditors
         public static void LoadApplicationSettings() { }
         public static void SetDPIAware() { }
         public static void SetPerMonitorDpiAware() { }
+    }
+}
+
+namespace DevExpress.Utils
+{
+    /// <summary>The suite's text markup (&lt;size=…&gt;, &lt;color=…&gt;, &lt;b&gt;) drawn plainly: each line in the style of its first letter, wrapped, the tags left out.</summary>
+    internal static class HtmlText
+    {
+        public static void Draw(Graphics g, string html, Font font, Color fore, Rectangle bounds, ContentAlignment align)
+        {
+            var lines = new List<(string Text, Font Font, Color Color)>();
+            var sizes = new Stack<float>(); var colors = new Stack<Color>();
+            float size = font.Size; Color color = fore; int bold = font.Bold ? 1 : 0;
+            foreach (string raw in html.Replace("\r\n", "\n").Split('\n'))
+            {
+                var text = new System.Text.StringBuilder(); Font f = null; Color c = color;
+                for (int i = 0; i <= raw.Length; i++)
+                {
+                    int end = i < raw.Length && raw[i] == '<' ? raw.IndexOf('>', i) : -1;
+                    if (end < 0)
+                    {
+                        if (f == null && (i == raw.Length || text.Length == 0)) { f = new Font(font.FontFamily, size, bold > 0 ? FontStyle.Bold : FontStyle.Regular); c = color; }
+                        if (i < raw.Length) text.Append(raw[i]);
+                        continue;
+                    }
+                    string tag = raw.Substring(i + 1, end - i - 1).Trim().ToLowerInvariant(); i = end;
+                    if (tag.StartsWith("size=")) { sizes.Push(size); string v = tag.Substring(5); float n; if (float.TryParse(v.TrimStart('+'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out n)) size = v[0] == '+' || v[0] == '-' ? size + n : n; }
+                    else if (tag == "/size" && sizes.Count > 0) size = sizes.Pop();
+                    else if (tag.StartsWith("color=")) { colors.Push(color); string v = tag.Substring(6); var p = v.Split(','); try { color = p.Length == 3 ? Color.FromArgb(int.Parse(p[0]), int.Parse(p[1]), int.Parse(p[2])) : ColorTranslator.FromHtml(v); } catch (Exception) { } }
+                    else if (tag == "/color" && colors.Count > 0) color = colors.Pop();
+                    else if (tag == "b") bold++;
+                    else if (tag == "/b" && bold > 0) bold--;
+                }
+                lines.Add((text.ToString(), f, c));
+            }
+            var flags = TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix
+                | (align == ContentAlignment.TopLeft || align == ContentAlignment.MiddleLeft || align == ContentAlignment.BottomLeft ? TextFormatFlags.Left
+                : align == ContentAlignment.TopRight || align == ContentAlignment.MiddleRight || align == ContentAlignment.BottomRight ? TextFormatFlags.Right : TextFormatFlags.HorizontalCenter);
+            var heights = lines.ConvertAll(l => TextRenderer.MeasureText(g, l.Text.Length == 0 ? " " : l.Text, l.Font, new Size(bounds.Width, int.MaxValue), flags).Height);
+            int total = 0; foreach (int h in heights) total += h;
+            int y = align == ContentAlignment.TopLeft || align == ContentAlignment.TopCenter || align == ContentAlignment.TopRight ? bounds.Top
+                : align == ContentAlignment.BottomLeft || align == ContentAlignment.BottomCenter || align == ContentAlignment.BottomRight ? bounds.Bottom - total : bounds.Top + (bounds.Height - total) / 2;
+            for (int k = 0; k < lines.Count; k++)
+            {
+                TextRenderer.DrawText(g, lines[k].Text, lines[k].Font, new Rectangle(bounds.Left, y, bounds.Width, heights[k]), lines[k].Color, flags);
+                y += heights[k];
+                lines[k].Font.Dispose();
+            }
+        }
     }
 }

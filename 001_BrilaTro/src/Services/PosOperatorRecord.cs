@@ -89,11 +89,11 @@ namespace BrilaTro.Services
             SetPermission(canonicalKey, value);
         }
 
-        public bool AuthKullaniciAyarlari { get => HasPermission("Ayarlar.Goruntule"); set => SetPermission("Ayarlar.Goruntule", value); }
-        public bool AuthTeraziAyarlari { get => HasPermission("AuthTeraziAyarlari"); set => SetPermission("AuthTeraziAyarlari", value); }
-        public bool AuthYaziciAyarlari { get => HasPermission("AuthYaziciAyarlari"); set => SetPermission("AuthYaziciAyarlari", value); }
-        public bool AuthYazarkasaAyarlari { get => HasPermission("AuthYazarkasaAyarlari"); set => SetPermission("AuthYazarkasaAyarlari", value); }
-        public bool AuthRaporGor { get => HasPermission("Raporlar.Goruntule"); set => SetPermission("Raporlar.Goruntule", value); }
+        public bool AuthKullaniciAyarlari { get => HasAnyPermission("DesktopTanim.KullaniciAyarlari", "Ayarlar.Goruntule"); set { SetPermission("DesktopTanim.KullaniciAyarlari", value); SetPermission("Ayarlar.Goruntule", value); } }
+        public bool AuthTeraziAyarlari { get => HasAnyPermission("DesktopTanim.TeraziAyarlari", "AuthTeraziAyarlari"); set { SetPermission("DesktopTanim.TeraziAyarlari", value); SetPermission("AuthTeraziAyarlari", value); } }
+        public bool AuthYaziciAyarlari { get => HasAnyPermission("DesktopTanim.YaziciAyarlari", "AuthYaziciAyarlari"); set { SetPermission("DesktopTanim.YaziciAyarlari", value); SetPermission("AuthYaziciAyarlari", value); } }
+        public bool AuthYazarkasaAyarlari { get => HasAnyPermission("DesktopTanim.YazarkasaAyarlari", "AuthYazarkasaAyarlari"); set { SetPermission("DesktopTanim.YazarkasaAyarlari", value); SetPermission("AuthYazarkasaAyarlari", value); } }
+        public bool AuthRaporGor { get => HasAnyPermission("DesktopMenu.Raporlar", "Raporlar.Goruntule"); set { SetPermission("DesktopMenu.Raporlar", value); SetPermission("Raporlar.Goruntule", value); } }
         public bool AuthSistemAyarlari { get => HasPermission("Ayarlar.Duzenle"); set => SetPermission("Ayarlar.Duzenle", value); }
 
         /// <summary>
@@ -102,21 +102,21 @@ namespace BrilaTro.Services
         /// </summary>
         public bool AuthUrunEkle { get => HasAnyPermission("Stok.Ekle", "Urunler.Ekle"); set => SetCanonicalPermission("Stok.Ekle", value, "Urunler.Ekle"); }
         public bool AuthUrunDuzenle { get => HasAnyPermission("Stok.Duzenle", "Urunler.Duzenle"); set => SetCanonicalPermission("Stok.Duzenle", value, "Urunler.Duzenle"); }
-        public bool AuthUrunSil { get => HasAnyPermission("Stok.Sil", "Urunler.Sil"); set => SetCanonicalPermission("Stok.Sil", value, "Urunler.Sil"); }
+        public bool AuthUrunSil { get => HasAnyPermission("DesktopUrun.Sil", "Stok.Sil", "Urunler.Sil"); set { SetPermission("DesktopUrun.Sil", value); SetCanonicalPermission("Stok.Sil", value, "Urunler.Sil"); } }
         public bool AuthUrunKarti { get => HasAnyPermission("Stok.Goruntule", "Urunler.Goruntule"); set => SetCanonicalPermission("Stok.Goruntule", value, "Urunler.Goruntule"); }
         public bool AuthStokGor { get => HasPermission("AuthStokGor"); set => SetPermission("AuthStokGor", value); }
         public bool AuthStokDuzelt { get => HasPermission("AuthStokDuzelt"); set => SetPermission("AuthStokDuzelt", value); }
 
         public bool AuthSatisYap { get => HasAnyPermission("Satis.SatisYap", "AuthSatisYap"); set => SetCanonicalPermission("Satis.SatisYap", value, "AuthSatisYap"); }
-        public bool AuthSepetSil { get => HasAnyPermission("Satis.SatisIptal", "Satis.SepetSil", "Satis.SepetTemizle"); set => SetCanonicalPermission("Satis.SatisIptal", value, "Satis.SepetSil", "Satis.SepetTemizle"); }
+        public bool AuthSepetSil { get => HasAnyPermission("DesktopSatis.SepetiTemizle", "Satis.SatisIptal", "Satis.SepetSil", "Satis.SepetTemizle"); set { SetPermission("DesktopSatis.SepetiTemizle", value); SetCanonicalPermission("Satis.SatisIptal", value, "Satis.SepetSil", "Satis.SepetTemizle"); } }
         /// <summary>
         /// The setter writes Satis.SatisYap, which also grants selling and the payment types below.
         /// Satis.SatisIptal still grants this flag after it is cleared.
         /// </summary>
-        public bool AuthSepetteUrunSil { get => HasAnyPermission("Satis.SatisYap", "Satis.SatisIptal", "Satis.SepetteUrunSil"); set => SetCanonicalPermission("Satis.SatisYap", value, "Satis.SepetteUrunSil"); }
-        public bool AuthIndirimYap { get => HasPermission("Satis.IndirimYap"); set => SetPermission("Satis.IndirimYap", value); }
+        public bool AuthSepetteUrunSil { get => HasAnyPermission("DesktopSatis.SatisIptal", "Satis.SatisYap", "Satis.SatisIptal", "Satis.SepetteUrunSil"); set { SetPermission("DesktopSatis.SatisIptal", value); SetCanonicalPermission("Satis.SatisYap", value, "Satis.SepetteUrunSil"); } }
+        public bool AuthIndirimYap { get => HasAnyPermission("DesktopSatis.GenelIndirim", "Satis.IndirimYap"); set { SetPermission("DesktopSatis.GenelIndirim", value); SetPermission("Satis.IndirimYap", value); } }
         public bool AuthManuelFiyat { get => HasPermission("AuthManuelFiyat"); set => SetPermission("AuthManuelFiyat", value); }
-        public bool AuthFiyatDegistir { get => HasAnyPermission("Satis.FiyatDegistir", "Urunler.FiyatDegistir"); set => SetCanonicalPermission("Satis.FiyatDegistir", value, "Urunler.FiyatDegistir"); }
+        public bool AuthFiyatDegistir { get => HasAnyPermission("DesktopSatis.FiyatDegistir", "Satis.FiyatDegistir", "Urunler.FiyatDegistir"); set { SetPermission("DesktopSatis.FiyatDegistir", value); SetCanonicalPermission("Satis.FiyatDegistir", value, "Urunler.FiyatDegistir"); } }
         public bool AuthSatisIptal { get => HasPermission("Satis.SatisIptal"); set => SetPermission("Satis.SatisIptal", value); }
         public bool AuthSepetMiktarDegistir { get => HasPermission("DesktopSatis.SepetMiktarDegistir"); set => SetPermission("DesktopSatis.SepetMiktarDegistir", value); }
         public bool AuthSepetFiyatDegistir { get => HasPermission("DesktopSatis.SepetFiyatDegistir"); set => SetPermission("DesktopSatis.SepetFiyatDegistir", value); }
@@ -124,11 +124,11 @@ namespace BrilaTro.Services
         /// Satis.SatisYap also grants this flag, so setting it to false has no effect while selling
         /// is allowed. The same holds for the next three flags.
         /// </summary>
-        public bool AuthNakitSatis { get => HasAnyPermission("AuthNakitSatis", "Satis.SatisYap"); set => SetPermission("AuthNakitSatis", value); }
-        public bool AuthKartliSatis { get => HasAnyPermission("AuthKartliSatis", "Satis.SatisYap"); set => SetPermission("AuthKartliSatis", value); }
-        public bool AuthParcaliOdeme { get => HasAnyPermission("AuthParcaliOdeme", "Satis.SatisYap"); set => SetPermission("AuthParcaliOdeme", value); }
-        public bool AuthVeresiyeSatis { get => HasAnyPermission("Satis.Veresiye", "AuthVeresiyeSatis", "Satis.SatisYap"); set => SetCanonicalPermission("Satis.Veresiye", value, "AuthVeresiyeSatis"); }
-        public bool AuthMusteriTahsilat { get => HasAnyPermission("Cari.Tahsilat", "Musteriler.Tahsilat"); set => SetCanonicalPermission("Cari.Tahsilat", value, "Musteriler.Tahsilat"); }
+        public bool AuthNakitSatis { get => HasAnyPermission("DesktopOdeme.Nakit", "AuthNakitSatis", "Satis.SatisYap"); set { SetPermission("DesktopOdeme.Nakit", value); SetPermission("AuthNakitSatis", value); } }
+        public bool AuthKartliSatis { get => HasAnyPermission("DesktopOdeme.KrediKarti", "AuthKartliSatis", "Satis.SatisYap"); set { SetPermission("DesktopOdeme.KrediKarti", value); SetPermission("AuthKartliSatis", value); } }
+        public bool AuthParcaliOdeme { get => HasAnyPermission("DesktopOdeme.Parcali", "AuthParcaliOdeme", "Satis.SatisYap"); set { SetPermission("DesktopOdeme.Parcali", value); SetPermission("AuthParcaliOdeme", value); } }
+        public bool AuthVeresiyeSatis { get => HasAnyPermission("DesktopOdeme.Veresiye", "Satis.Veresiye", "AuthVeresiyeSatis", "Satis.SatisYap"); set { SetPermission("DesktopOdeme.Veresiye", value); SetCanonicalPermission("Satis.Veresiye", value, "AuthVeresiyeSatis"); } }
+        public bool AuthMusteriTahsilat { get => HasAnyPermission("DesktopMenu.MusteriTahsilat", "Cari.Tahsilat", "Musteriler.Tahsilat"); set { SetPermission("DesktopMenu.MusteriTahsilat", value); SetCanonicalPermission("Cari.Tahsilat", value, "Musteriler.Tahsilat"); } }
         public bool AuthMusteriSec { get => HasAnyPermission("Cari.Goruntule", "Musteriler.Goruntule"); set => SetCanonicalPermission("Cari.Goruntule", value, "Musteriler.Goruntule"); }
         /// <summary>
         /// The setter removes no aliases, so Stok.Goruntule or Urunler.Goruntule still grant this
@@ -144,7 +144,7 @@ namespace BrilaTro.Services
         public bool AuthXRaporu { get => HasPermission("Kasa.XRaporu"); set => SetPermission("Kasa.XRaporu", value); }
         public bool AuthZRaporu { get => HasPermission("Kasa.ZRaporu"); set => SetPermission("Kasa.ZRaporu", value); }
 
-        public bool AuthFaturaKes { get => HasPermission("AuthFaturaKes"); set => SetPermission("AuthFaturaKes", value); }
+        public bool AuthFaturaKes { get => HasAnyPermission("DesktopOdeme.FaturaKes", "AuthFaturaKes"); set { SetPermission("DesktopOdeme.FaturaKes", value); SetPermission("AuthFaturaKes", value); } }
         public bool AuthEFatura { get => HasPermission("AuthEFatura"); set => SetPermission("AuthEFatura", value); }
         public bool AuthEArsiv { get => HasPermission("AuthEArsiv"); set => SetPermission("AuthEArsiv", value); }
 

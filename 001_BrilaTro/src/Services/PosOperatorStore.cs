@@ -970,12 +970,12 @@ ORDER BY DisplayName, Id
             // İşlemin kolay olması için yıkıp yeniden oluşturalım
             var delCmd = cn.CreateCommand();
             delCmd.Transaction = tx;
-            delCmd.CommandText = "DELETE FROM t_kullanici;";
+            delCmd.CommandText = "DELETE FROM PosOperatorPermissions;";
             delCmd.ExecuteNonQuery();
             
             var delOpCmd = cn.CreateCommand();
             delOpCmd.Transaction = tx;
-            delOpCmd.CommandText = "DELETE FROM PosOperatorPermissions;";
+            delOpCmd.CommandText = "DELETE FROM t_kullanici;";
             delOpCmd.ExecuteNonQuery();
 
             // Id, Auth*, Permissions ve IsAdmin dışındaki tüm PosOperatorRecord alanları yazılır.
