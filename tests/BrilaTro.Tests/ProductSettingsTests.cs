@@ -11,7 +11,7 @@ namespace BrilaTro.Tests
 {
     /// <summary>
     /// The jobs behind the product and definition screens (product list, groups, variants, general
-    /// settings, permissions, scale barcodes, report definitions, barcode labels) through the
+    /// settings, permissions, banks, scale settings and barcodes, report definitions, barcode labels) through the
     /// services those screens call, on a fresh local database.
     /// </summary>
     [Collection("LocalDb")]
@@ -105,7 +105,7 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
-        public void Permissions_ticked_for_a_user_are_read_back_from_the_store()
+        public void Permissions_ticked_for_a_user_are_read_back_and_a_cleared_one_denies_that_sale_screen_action()
         {
             var ops = PosOperatorStore.Load();
             var ali = new PosOperatorRecord { DisplayName = "Ali Kasa", UserCode = "ALI", Pin = "4321", AllowDesktopLogin = true };
@@ -119,6 +119,46 @@ namespace BrilaTro.Tests
             Assert.True(back.AuthRaporGor);
             Assert.False(back.AuthKartliSatis);
             Assert.True(back.HasPermission("Raporlar.Goruntule"));
+
+            // The users screen saves the whole list again (operators that already have permissions).
+            var all = PosOperatorStore.Load();
+            all.Single(o => o.UserCode == "ALI").AuthNakitSatis = false;
+            PosOperatorStore.Save(all);
+            // The sale screen asks DesktopPosPermissions.Allows, which checks these keys on the stored operator.
+            back = PosOperatorStore.Load().Single(o => o.UserCode == "ALI");
+            Assert.False(back.HasPermission(DesktopPosPermissions.Nakit));
+            Assert.True(back.HasPermission(DesktopPosPermissions.Raporlar));
+        }
+
+        [Fact]
+        public void Hugin_bank_mappings_are_kept_per_device_and_need_a_device_serial()
+        {
+            var ex = Assert.Throws<InvalidOperationException>(() => HuginBankMappingStore.ReplaceForDevice(" ", new List<HuginBankMapping>()));
+            Assert.StartsWith("Hugin SerialNo yok.", ex.Message);
+
+            HuginBankMappingStore.ReplaceForDevice("HUGIN-1", new[]
+            {
+                new HuginBankMapping { PosAccountCloudId = "acc-1", HuginBankId = 2, HuginBankName = "Banka 2", IsManual = true },
+                new HuginBankMapping { PosAccountCloudId = "acc-2", HuginBankId = 0 },
+            });
+            HuginBankMappingStore.ReplaceForDevice("HUGIN-2", new[] { new HuginBankMapping { PosAccountCloudId = "acc-1", HuginBankId = 1 } });
+
+            var first = HuginBankMappingStore.GetForDevice("HUGIN-1").Single();
+            Assert.Equal(("acc-1", 2, "Banka 2", true), (first.PosAccountCloudId, first.HuginBankId, first.HuginBankName, first.IsManual));
+            Assert.Equal(1, HuginBankMappingStore.GetForDevice("HUGIN-2").Single().HuginBankId);
+        }
+
+        [Fact]
+        public void Scale_settings_saved_off_or_without_a_port_are_reported_when_the_sale_screen_reads_a_weight()
+        {
+            var settings = new AppSettingsService();
+            settings.SaveMany(new KeyValuePair<string, string>("ScaleEnabled", "false"));
+            Assert.False(ScaleService.Instance.TryGetFreshStableWeightKg(out _, out var error));
+            Assert.StartsWith("Terazi ayarlarında 'Terazi Etkin' seçeneği işaretli değil.", error);
+
+            settings.SaveMany(new KeyValuePair<string, string>("ScaleEnabled", "true"), new KeyValuePair<string, string>("ScaleSerialPort", ""));
+            Assert.False(ScaleService.Instance.TryGetFreshStableWeightKg(out _, out error));
+            Assert.StartsWith("Terazi seri portu (COM) seçilmemiş.", error);
         }
 
         [Fact]
