@@ -391,6 +391,8 @@ namespace DevExpress.XtraEditors
         {
             var n = new NumericUpDown { Minimum = decimal.MinValue, Maximum = decimal.MaxValue };
             n.ValueChanged += (s, e) => SetValueFromUser(n.Value);
+            // Typed digits count at once: Mono's NumericUpDown takes typed text into Value only on its own validation, which a click on a button does not run.
+            n.TextChanged += (s, e) => { if (decimal.TryParse(n.Text, out var d)) SetValueFromUser(Clamp(d)); };
             return n;
         }
         protected override RepositoryItem CreateProperties() => new RepositoryItemSpinEdit();
