@@ -211,15 +211,18 @@ namespace BrilaTro.Tests
             TortadorMessageBox.UiTestSink = text => { throw new Xunit.Sdk.XunitException(text); };
             try
             {
-                using (var form = new MainForm(string.Empty))
+                Assert.True(StartTests.OnThisThreadsQueue(() =>
                 {
-                    var product = ((System.Collections.IEnumerable)Field(form, "_products")).Cast<object>().Single();
-                    Assert.True((bool)Call(form, "AddProductToCart", product, false, (decimal?)1m, false, false));
-                    var task = (System.Threading.Tasks.Task<bool>)Call(form, "TryProPayCashSaleBeforeLocalSave", (decimal?)100m);
-                    while (!task.IsCompleted)
-                        System.Windows.Forms.Application.DoEvents();
-                    Assert.True(task.Result);
-                }
+                    using (var form = new MainForm(string.Empty))
+                    {
+                        var product = ((System.Collections.IEnumerable)Field(form, "_products")).Cast<object>().Single();
+                        Assert.True((bool)Call(form, "AddProductToCart", product, false, (decimal?)1m, false, false));
+                        var task = (System.Threading.Tasks.Task<bool>)Call(form, "TryProPayCashSaleBeforeLocalSave", (decimal?)100m);
+                        while (!task.IsCompleted)
+                            System.Windows.Forms.Application.DoEvents();
+                        return task.Result;
+                    }
+                }));
             }
             finally
             {

@@ -158,7 +158,7 @@ namespace BrilaTro.Tests
         /// xunit may be another test's thread; the body runs with continuations posted to this thread's
         /// own queue, as in the program's single UI thread.
         /// </summary>
-        private static T OnThisThreadsQueue<T>(Func<T> body)
+        internal static T OnThisThreadsQueue<T>(Func<T> body)
         {
             var previous = SynchronizationContext.Current;
             bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
