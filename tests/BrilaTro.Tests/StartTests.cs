@@ -128,7 +128,9 @@ namespace BrilaTro.Tests
                         var pay = form.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>())
                             .First(b => b.Text == WorkPermitLockPresenter.PayButtonText);
                         if (cloud.Count("/create-session") == 0 && pay.Enabled) pay.PerformClick();
-                        return cloud.Count("/check-status/M1") >= 1;
+                        // Closed only once the status answer is handled: a check still in flight would post
+                        // its continuation to this test's queue after it is gone.
+                        return cloud.Count("/check-status/M1") >= 1 && !Field<bool>(form, "_checking");
                     }, form => form.Close()))
                     {
                         return PayTrPaymentForm.ShowRenewalModal(null, settings, "Lisans süresi doldu.");
@@ -225,13 +227,18 @@ namespace BrilaTro.Tests
                 {
                     while (_listener.IsListening)
                     {
-                        HttpListenerContext ctx;
-                        try { ctx = _listener.GetContext(); } catch { return; }
-                        lock (_paths) _paths.Add(ctx.Request.Url.AbsolutePath);
-                        var body = Encoding.UTF8.GetBytes(answer(ctx.Request.Url.AbsolutePath));
-                        ctx.Response.ContentType = "application/json";
-                        ctx.Response.OutputStream.Write(body, 0, body.Length);
-                        ctx.Response.Close();
+                        // A request that the program still sends while the test closes the listener is dropped;
+                        // the loop ends with the listener.
+                        try
+                        {
+                            HttpListenerContext ctx = _listener.GetContext();
+                            lock (_paths) _paths.Add(ctx.Request.Url.AbsolutePath);
+                            var body = Encoding.UTF8.GetBytes(answer(ctx.Request.Url.AbsolutePath));
+                            ctx.Response.ContentType = "application/json";
+                            ctx.Response.OutputStream.Write(body, 0, body.Length);
+                            ctx.Response.Close();
+                        }
+                        catch { }
                     }
                 }) { IsBackground = true }.Start();
             }
