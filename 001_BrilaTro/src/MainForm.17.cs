@@ -261,7 +261,7 @@ namespace BrilaTro
             ScheduleFocusBarcodeInput();
         }
 
-        private static string GetPosReportLabel(PosReportKind kind)
+        internal static string GetPosReportLabel(PosReportKind kind)
         {
             switch (kind)
             {

@@ -57,7 +57,7 @@ namespace BrilaTro.Forms
             _cmbKind.Properties.TextEditStyle = TextEditStyles.HideTextEditor;
             foreach (PosReportKind k in new[] { PosReportKind.DayEnd, PosReportKind.ProductSales, PosReportKind.DepartmentSales,
                          PosReportKind.CashRegister, PosReportKind.CancelledSales, PosReportKind.XReport, PosReportKind.ZReport })
-                _cmbKind.Properties.Items.Add(new Item { Caption = KindLabel(k), Value = k });
+                _cmbKind.Properties.Items.Add(new Item { Caption = MainForm.GetPosReportLabel(k), Value = k });
             _cmbKind.SelectedIndex = 0;
 
             _cmbPeriod = new ComboBoxEdit { Width = 220 };
@@ -129,21 +129,6 @@ namespace BrilaTro.Forms
             b.Appearance.Options.UseBackColor = true;
             b.Appearance.Options.UseForeColor = true;
             return b;
-        }
-
-        private static string KindLabel(PosReportKind kind)
-        {
-            switch (kind)
-            {
-                case PosReportKind.DayEnd: return "Gün sonu";
-                case PosReportKind.ProductSales: return "Ürün satış raporu";
-                case PosReportKind.DepartmentSales: return "Departman satış raporu";
-                case PosReportKind.CashRegister: return "Kasa raporu";
-                case PosReportKind.CancelledSales: return "İptal satışlar";
-                case PosReportKind.XReport: return "X raporu";
-                case PosReportKind.ZReport: return "Z raporu";
-                default: return "Rapor";
-            }
         }
 
         /// <summary>The DesktopRapor permission each report kind is shown under.</summary>
@@ -229,7 +214,7 @@ namespace BrilaTro.Forms
         private void ShowReport()
         {
             var kind = SelectedKind;
-            if (DesktopPosPermissions.Deny(this, KindPermission(kind), KindLabel(kind)))
+            if (DesktopPosPermissions.Deny(this, KindPermission(kind), MainForm.GetPosReportLabel(kind)))
                 return;
             var range = BuildRange();
             if (range == null)
@@ -242,7 +227,7 @@ namespace BrilaTro.Forms
                 _grid.DataSource = table;
                 _view.PopulateColumns();
                 _shownRange = range;
-                _lblInfo.Text = KindLabel(kind) + "  ·  " + range.Start.ToString("dd.MM.yyyy HH:mm") + " – " +
+                _lblInfo.Text = MainForm.GetPosReportLabel(kind) + "  ·  " + range.Start.ToString("dd.MM.yyyy HH:mm") + " – " +
                                 range.End.ToString("dd.MM.yyyy HH:mm") + (range.ZNo > 0 ? "  ·  Z No " + range.ZNo : "") +
                                 "  ·  " + table.Rows.Count + " satır";
             }
@@ -273,8 +258,8 @@ namespace BrilaTro.Forms
                 long id = kind == PosReportKind.ZReport
                     ? PosZReportService.CloseCurrentPeriod(_userDisplayName, _shownRange, device)
                     : PosDayEndReportService.SaveAndEnqueue(_userDisplayName, _shownRange, device);
-                string pdf = PosFastReportService.ArchiveReportPdf((DataTable)_grid.DataSource, kind, KindLabel(kind));
-                XtraMessageBox.Show(this, KindLabel(kind) + " kaydedildi (No " + id + ").\n" + pdf, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                string pdf = PosFastReportService.ArchiveReportPdf((DataTable)_grid.DataSource, kind, MainForm.GetPosReportLabel(kind));
+                XtraMessageBox.Show(this, MainForm.GetPosReportLabel(kind) + " kaydedildi (No " + id + ").\n" + pdf, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 ShowReport();
             }
             catch (Exception ex)
