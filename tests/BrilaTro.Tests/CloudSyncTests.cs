@@ -177,6 +177,27 @@ namespace BrilaTro.Tests
             Assert.True(DesktopUpdateClient.HashesMatch(DesktopUpdateClient.ComputeSha256Hex(downloaded), offer.Sha256));
         }
 
+        [Fact]
+        public void HubPersonnelChanged_BringsCloudStaffAndPermissionChangesToTheLoginStore()
+        {
+            new PosPersonnelSyncService(_settings).SyncAllFromCloudAsync().GetAwaiter().GetResult();
+            Assert.True(PosOperatorStore.ResolveLoginOperator("yonetici").HasPermission(DesktopPosPermissions.Nakit));
+            using (var live = new PosCatalogLiveSyncService(_settings))
+            {
+                live.Restart();
+                for (int i = 0; i < 100 && !live.IsHubConnected; i++)
+                    Thread.Sleep(100);
+                Send("admin/personnel", "[{\"cloudPersonelId\":\"9e8d7c6b-0000-4000-8000-000000000001\",\"kullaniciId\":1,\"fullName\":\"Yönetici Kullanıcı\",\"login\":\"yonetici\","
+                    + "\"rol\":\"Admin\",\"yetkiGrubuAdi\":\"Yönetici\",\"permissions\":[\"DesktopSatis.SatisYap\"]},"
+                    + "{\"fullName\":\"Kasiyer Mehmet\",\"login\":\"mehmet\",\"rol\":\"Kasiyer\",\"pin\":\"5678\",\"permissions\":[\"DesktopOdeme.Nakit\"]}]");
+                for (int i = 0; i < 100 && !PosOperatorStore.GetLoginUserItems().Exists(u => u.AdSoyad == "mehmet"); i++)
+                    Thread.Sleep(100);
+            }
+
+            Assert.Contains(PosOperatorStore.GetLoginUserItems(), u => u.AdSoyad == "mehmet");
+            Assert.False(PosOperatorStore.ResolveLoginOperator("yonetici").HasPermission(DesktopPosPermissions.Nakit));
+        }
+
         private ProductBootstrapResult FullSync() =>
             new ProductCatalogSyncService(_settings).SyncFromCloudAsync(true).GetAwaiter().GetResult();
 

@@ -412,7 +412,7 @@ namespace BrilaTro.Services
         public void HandlePersonnelChanged(string reason)
         {
             SyncPerfLog.Write("[PERMISSION-SIGNALR]", "PersonnelChanged received reason=" + (reason ?? "personnel"));
-            RequestSync("signalr:personnel:" + (reason ?? "personnel"));
+            PosPersonnelSyncRunner.RunInBackground(_settings, "signalr:personnel:" + (reason ?? "personnel"));
         }
 
         public void HandleQuickMenuChanged(string reason)
