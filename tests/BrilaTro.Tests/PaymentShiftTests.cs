@@ -1,15 +1,18 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using BrilaTro.Data;
+using BrilaTro.Forms;
 using BrilaTro.Models;
 using BrilaTro.Services;
 using BrilaTro.Services.DesktopUpdate;
 using BrilaTro.UpdateShared;
+using DevExpress.XtraEditors;
 using Xunit;
 
 namespace BrilaTro.Tests
@@ -159,6 +162,55 @@ namespace BrilaTro.Tests
             Assert.Equal(1, result.SalesDeleted);
             Assert.Empty(Payments());
             Assert.Empty(PosShiftService.ListShifts());
+        }
+
+        [Fact]
+        public void ReportsBackTheVatOutOfTheGross_InTheDepartmentReportAndTheXzView()
+        {
+            AddKola();
+            Call("SaveLocalSale", "Cash", null, null, null, null, null);
+
+            var department = PosReportDataService.GetDepartmentSales(PosReportDataService.GetTodayRange()).Rows.Cast<DataRow>().Single();
+            Assert.Equal(25d * 20 / 120, (double)department["kdv_tutari"], 6);
+            using (var reports = new ReportsModalForm("Kasiyer"))
+            {
+                var build = typeof(ReportsModalForm).GetMethod("BuildTable", BindingFlags.Instance | BindingFlags.NonPublic);
+                var x = (DataTable)build.Invoke(reports, new object[] { PosReportKind.XReport, PosZReportService.GetCurrentPeriodRange() });
+                Assert.Equal(4.17d, x.Select("aciklama = 'KDV %20'").Single()["tutar"]);
+            }
+        }
+
+        [Fact]
+        public void SalesResetOnTheReportsScreen_RefusesAWrongPassword_AndTheRightOneClearsTheSalesWithTheirCounts()
+        {
+            AddKola();
+            Call("SaveLocalSale", "Cash", null, null, null, null, null);
+            var messages = new List<string>();
+            TortadorMessageBox.UiTestSink = text => { messages.Add(text); return DialogResult.OK; };
+            using (var reports = new ReportsModalForm("Kasiyer"))
+            using (var timer = new Timer { Interval = 200 })
+            {
+                timer.Tick += (_, __) =>
+                {
+                    var dialog = Application.OpenForms.OfType<SalesResetPasswordForm>().FirstOrDefault(f => f.Visible);
+                    if (dialog == null) return;
+                    timer.Stop();
+                    var ok = dialog.Controls.OfType<SimpleButton>().Single(b => b.Text == "Devam");
+                    foreach (string password in new[] { "1234", "112233" })
+                    {
+                        dialog.Controls.OfType<TextEdit>().Single().Text = password;
+                        ok.PerformClick();
+                    }
+                };
+                reports.Show();
+                timer.Start();
+                reports.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<SimpleButton>())
+                    .Single(b => b.Text == "Satışları Sıfırla").PerformClick();
+            }
+
+            Assert.Contains("Şifre hatalı.", messages);
+            Assert.Contains(messages, m => m.Contains("• Satış: 1") && m.Contains("• Ödeme: 1"));
+            Assert.Empty(Payments());
         }
 
         [Fact]

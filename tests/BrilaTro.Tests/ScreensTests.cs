@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using BrilaTro.Data;
+using BrilaTro.Forms;
 using BrilaTro.Services;
+using DevExpress.XtraEditors;
 using Xunit;
 
 namespace BrilaTro.Tests
@@ -116,6 +119,20 @@ namespace BrilaTro.Tests
             Assert.True(PosOperatorStore.TryValidate(item, "4321", out var error), error);
             Assert.False(PosOperatorStore.TryValidate(item, "1234", out error));
             Assert.Equal("Pin hatalı.", error);
+        }
+
+        [Fact]
+        public void Rapor_Tanimlama_keeps_its_Kapat_button_on_the_form_and_it_closes_the_form()
+        {
+            using (var form = new FrmRaporTanimlama())
+            {
+                form.Show();
+                Application.DoEvents();
+                var close = form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<SimpleButton>()).Single(b => b.Text == "Kapat");
+                Assert.InRange(close.Right, close.Width, form.ClientSize.Width);
+                close.PerformClick();
+                Assert.True(form.IsDisposed);
+            }
         }
 
         [Fact]

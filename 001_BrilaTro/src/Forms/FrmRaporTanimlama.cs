@@ -53,9 +53,9 @@ namespace BrilaTro.Forms
                 Location = new Point(18, 46)
             };
             _btnClose = MakeBtn("Kapat", 110);
-            _btnClose.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             // 900 − 140 = 760, so the 110 px button leaves a 30 px right margin. The Resize
-            // handler below keeps that offset.
+            // handler below keeps that offset, not an anchor: under Mono Resize comes before the
+            // header's docking, and an anchor would then push the button off the right edge.
             _btnClose.Location = new Point(ClientSize.Width - 140, 14);
             _btnClose.Click += (_, __) => Close();
             header.Controls.Add(title);

@@ -98,6 +98,16 @@ namespace BrilaTro.Forms
                 b.Click += (_, __) => { if (!DesktopPosPermissions.Deny(this, key, caption)) action(); };
                 shiftBar.Controls.Add(b);
             }
+            // The sales reset runs only after TryAuthorizeReset's admin password check.
+            var btnReset = MakeButton("Satışları Sıfırla", Color.FromArgb(140, 48, 48));
+            btnReset.Click += (_, __) =>
+            {
+                if (!PosSalesResetService.TryAuthorizeReset(this))
+                    return;
+                TortadorMessageBox.Show(this, PosSalesResetService.ClearAllSalesData().ToSummaryText(), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                ShowReport();
+            };
+            shiftBar.Controls.Add(btnReset);
             var btnExit = MakeButton("Kapat", Color.FromArgb(100, 116, 139));
             btnExit.Click += (_, __) => Close();
             shiftBar.Controls.Add(btnExit);
@@ -193,7 +203,7 @@ namespace BrilaTro.Forms
                 default:
                     var t = PosReportDataService.GetPaymentSummary(range, "Cash", "Card", "YemekCeki", "Credit", "Refund");
                     foreach (DataRow r in PosReportDataService.GetVatTotals(range).Rows)
-                        t.Rows.Add(r["aciklama"], r["tutar"]);
+                        t.Rows.Add(r["aciklama"], r["kdv"]);
                     return t;
             }
         }

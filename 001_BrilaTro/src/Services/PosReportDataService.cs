@@ -775,7 +775,7 @@ SELECT COALESCE(g.Name, 'Genel') AS grup,
        CAST(strftime('%m', REPLACE(s.SaleDate, 'T', ' ')) AS INTEGER) AS ay,
        CAST(strftime('%Y', REPLACE(s.SaleDate, 'T', ' ')) AS INTEGER) AS yil,
        SUM(l.LineTotal) AS tutar,
-       SUM(l.LineTotal * l.VatRate / 100.0) AS kdv_tutari
+       SUM(l.LineTotal * l.VatRate / (100.0 + l.VatRate)) AS kdv_tutari
 FROM LocalSaleLines l
 INNER JOIN LocalSales s ON s.LocalSaleId = l.LocalSaleId
 LEFT JOIN Products p ON p.CloudId = l.ProductId OR CAST(p.Id AS TEXT) = l.ProductId
