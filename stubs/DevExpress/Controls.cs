@@ -26,6 +26,8 @@ namespace DevExpress.XtraEditors
         private bool _hover, _pressed, _allowFocus = true;
         /// <summary>Raises Click as a press does (none while disabled); the register-connect self-test calls it by reflection.</summary>
         private void FireClick() { if (Enabled) OnClick(EventArgs.Empty); }
+        /// <summary>Raises Click while enabled, also while the button is hidden (a plain Button's does nothing then).</summary>
+        public new void PerformClick() => FireClick();
         public SimpleButton()
         {
             foreach (var a in new[] { Appearance, AppearanceHovered, AppearancePressed, AppearanceDisabled }) a.Changed += (s, e) => ApplyAppearance();

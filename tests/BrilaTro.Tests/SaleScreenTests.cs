@@ -107,6 +107,31 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void AraButtonOpensTheProductSearchWithTheTypedText()
+        {
+            Get<DevExpress.XtraEditors.TextEdit>("txtBarcode").Text = "Kola";
+            string filter = null;
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var pick = Application.OpenForms.OfType<BrilaTro.Forms.ProductSearchPickForm>().FirstOrDefault(f => f.Visible);
+                    if (pick == null) return;
+                    timer.Stop();
+                    filter = ((Control)typeof(BrilaTro.Forms.ProductSearchPickForm).GetField("_txtSearch", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(pick)).Text;
+                    pick.Close();
+                };
+                timer.Start();
+                var ara = Descendants(_form).OfType<BrilaTro.Controls.PremiumSearchButton>().Single();
+                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ara, new object[] { EventArgs.Empty });
+            }
+            Assert.Equal("Kola", filter);
+        }
+
+        private static IEnumerable<Control> Descendants(Control root)
+            => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+        [Fact]
         public void CartTotalsApplyLineDiscountBasketDiscountAndServiceFee()
         {
             var settings = new AppSettingsService();
