@@ -131,17 +131,25 @@ namespace FastReport.Export.Image
 {
     public enum ImageExportFormat { Bmp, Png, Jpeg, Gif, Tiff, Metafile }
 
-    /// <summary>Draws the first selected page as an image at the given resolution.</summary>
+    /// <summary>Draws the first selected page as an image at the given resolution; with SeparateFiles off, all selected pages one below another, 10 px apart.</summary>
     public class ImageExport : Export.ExportBase
     {
         public ImageExportFormat ImageFormat { get; set; } = ImageExportFormat.Jpeg;
         public int Resolution { get; set; } = 96;
+        public bool SeparateFiles { get; set; } = true;
 
         internal override void Write(Report report, Stream stream)
         {
-            var page = Selected(report).FirstOrDefault() ?? new ReportPage();
-            using (var bmp = Drawing.Render(page, Resolution))
+            var pages = Selected(report).DefaultIfEmpty(new ReportPage()).Take(SeparateFiles ? 1 : int.MaxValue).Select(p => Drawing.Render(p, Resolution)).ToList();
+            using (var bmp = new Bitmap(pages.Max(p => p.Width), pages.Sum(p => p.Height + 10) - 10))
             {
+                bmp.SetResolution(96, 96);
+                using (var g = Graphics.FromImage(bmp))
+                {
+                    g.Clear(Color.Gray);
+                    int y = 0;
+                    foreach (var p in pages) { g.DrawImageUnscaled(p, 0, y); y += p.Height + 10; p.Dispose(); }
+                }
                 var format = ImageFormat == ImageExportFormat.Png ? System.Drawing.Imaging.ImageFormat.Png
                     : ImageFormat == ImageExportFormat.Bmp ? System.Drawing.Imaging.ImageFormat.Bmp
                     : ImageFormat == ImageExportFormat.Gif ? System.Drawing.Imaging.ImageFormat.Gif

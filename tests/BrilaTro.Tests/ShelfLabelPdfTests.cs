@@ -1,15 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using BrilaTro.Data;
+using BrilaTro.Forms;
 using BrilaTro.Models;
 using BrilaTro.Services;
 using Xunit;
 
 namespace BrilaTro.Tests
 {
-    /// <summary>The default shelf-label template, filled with two products and exported to PDF by the program's own service.</summary>
+    /// <summary>The default shelf-label template, filled by the program's own service and exported to PDF or shown in the full-screen preview.</summary>
     [Collection("LocalDb")]
     public sealed class ShelfLabelPdfTests
     {
@@ -35,6 +38,24 @@ namespace BrilaTro.Tests
             Assert.Contains("12,50", text);
             Assert.Contains("34,75", text);
             Assert.Contains("/Count 2", text);
+        }
+
+        [Fact]
+        public void FullScreenPreviewShowsEveryLabel()
+        {
+            LocalDbContext.ConfigureDatabasePath(Path.Combine(Path.GetTempPath(), "brilatro-labels-" + Guid.NewGuid().ToString("N"), "pos.db"));
+            LocalDbInitializer.Initialize();
+            int PictureHeight(int labels)
+            {
+                var items = new List<ShelfLabelItem>();
+                for (int i = 1; i <= labels; i++)
+                    items.Add(new ShelfLabelItem { Name = "URUN " + i, Barcode = "869000000000" + i, Price = i, Code = "A" + i, Quantity = 1 });
+                using (var report = ReportDefinitionLocalService.CreateBoundShelfLabelReport("Raf_Etiketi.frx", items))
+                using (var preview = new FrmRafEtiketiTamEkranOnizleme(report, "Önizleme"))
+                    return ((Image)typeof(FrmRafEtiketiTamEkranOnizleme).GetField("_image", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(preview)).Height;
+            }
+
+            Assert.True(PictureHeight(3) >= 3 * PictureHeight(1));
         }
     }
 }

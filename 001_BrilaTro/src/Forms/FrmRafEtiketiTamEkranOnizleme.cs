@@ -56,6 +56,7 @@ namespace BrilaTro.Forms
                 exporter.ImageFormat = ImageExportFormat.Png;
                 exporter.Resolution = 150;
                 exporter.ShowProgress = false;
+                exporter.SeparateFiles = false;
                 report.Export(exporter, ms);
                 ms.Position = 0;
                 using (var decoded = Image.FromStream(ms))
