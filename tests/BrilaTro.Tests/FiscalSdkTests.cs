@@ -105,5 +105,44 @@ namespace BrilaTro.Tests
             Assert.False(shortPaid.Success);
             service.Disconnect();
         }
+
+        [Fact]
+        public void BekoX30ConnectNamesTheDeviceKeepsItsIdAndReportsTheState()
+        {
+            UseBrand("BEKOX30");
+            var service = BekoX30FiscalService.Instance;
+            var states = new List<string>();
+            Action<bool, string> record = (connected, id) => { lock (states) states.Add(connected + " " + id); };
+            service.DeviceStateChanged += record;
+            try
+            {
+                Assert.True(service.Connect(out string message), message);
+                Assert.Equal("Beko bağlı. Cihaz: AV00000001", message);
+                // The hub's state callback raises the event on its own thread.
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => { lock (states) return states.Contains("True AV00000001"); }, 2000));
+                service.Disconnect();
+            }
+            finally
+            {
+                service.DeviceStateChanged -= record;
+            }
+
+            lock (states)
+                Assert.Equal("False ", states[states.Count - 1]);
+
+            // The settings form, with the device not connected (as after a restart), shows the id
+            // the connect saved in yazarkasa.ini.
+            Assert.Equal("AV00000001", StartTests.OnThisThreadsQueue(() =>
+            {
+                using (var form = new BrilaTro.Forms.FrmYazarkasaAyarlari())
+                {
+                    form.Show();
+                    System.Windows.Forms.Application.DoEvents();
+                    return ((DevExpress.XtraEditors.LabelControl)typeof(BrilaTro.Forms.FrmYazarkasaAyarlari)
+                        .GetField("_lblBekoDeviceId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                        .GetValue(form)).Text;
+                }
+            }));
+        }
     }
 }

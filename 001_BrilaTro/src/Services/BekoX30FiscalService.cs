@@ -180,7 +180,7 @@ namespace BrilaTro.Services
             }
 
             LastPhase = PhaseConnected;
-            message = "Beko baï¿½lï¿½. Cihaz: " + DisplayId();
+            message = "Beko bağlı. Cihaz: " + DisplayId();
             Log("BEKO CONNECT", "ok id=" + DisplayId());
             return true;
         }
@@ -1230,15 +1230,20 @@ namespace BrilaTro.Services
 
         private void PersistLastDeviceId()
         {
+            if (!string.IsNullOrWhiteSpace(DeviceId))
+            {
+                YazarkasaIniStore.SaveBekoLastDeviceId(DeviceId);
+            }
         }
 
         private string DisplayId()
         {
-            return "DEVICE_ID";
+            return DeviceId;
         }
 
-        private void RaiseDeviceState(object state1, object state2)
+        private void RaiseDeviceState(bool connected, string id)
         {
+            DeviceStateChanged?.Invoke(connected, id);
         }
 
         /// <summary>
