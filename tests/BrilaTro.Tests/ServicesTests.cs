@@ -141,6 +141,32 @@ VALUES (@id, '1', 'Test', 1, @net, 0, @net, 20, @at);";
         }
 
         [Fact]
+        public void CatalogChange_OlderThanTheLocalRow_DoesNotRevertIt()
+        {
+            var service = new ProductBootstrapService();
+            var id = Guid.NewGuid().ToString("D");
+            ProductChangeDto Change(decimal vat, string at) => new ProductChangeDto
+            {
+                ProductId = id, ProductName = "Ürün", SalePrice = 10m, VatRate = vat, StockQuantity = 1m, IsActive = true, UpdatedAt = at
+            };
+            double Vat()
+            {
+                using (var cn = LocalDbContext.CreateOpenConnection())
+                using (var cmd = cn.CreateCommand())
+                {
+                    cmd.CommandText = "SELECT VatRate FROM Products;";
+                    return Convert.ToDouble(cmd.ExecuteScalar());
+                }
+            }
+
+            service.ApplyProductChangesOnly(new[] { Change(10m, "2026-01-02T00:00:00Z") });
+            Assert.Equal(1, service.ApplyProductChangesOnly(new[] { Change(20m, "2026-01-01T00:00:00Z") }).ProductsSkippedUnchanged);
+            Assert.Equal(10d, Vat());
+            Assert.Equal(1, service.ApplyProductChangesOnly(new[] { Change(20m, "2026-01-03T00:00:00Z") }).ProductsUpdated);
+            Assert.Equal(20d, Vat());
+        }
+
+        [Fact]
         public void WorkPermitInterpreter_Refusals()
         {
             var suspended = WorkPermitOnlineInterpreter.Interpret(HttpStatusCode.Forbidden, "{\"errorCode\":\"FIRMA_PASSIVE\"}", null, hasEnvelope: false);

@@ -873,6 +873,16 @@ WHERE CloudId = @CloudId AND COALESCE(IsActive, 1) != 0;",
                             continue;
                         }
 
+                        // A change older than the local row (a later local edit) does not revert it.
+                        if (existing != null
+                            && DateTime.TryParse(p.UpdatedAt, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var cloudUtc)
+                            && DateTime.TryParse(existing.UpdatedAt, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var localUtc)
+                            && cloudUtc < localUtc)
+                        {
+                            metrics.ProductsSkippedUnchanged++;
+                            continue;
+                        }
+
                         var incomingCategoryId = NormalizeCloudId(p?.CategoryId);
                         long? groupId = null;
                         if (incomingCategoryId.Length > 0 && groupByCloud.TryGetValue(incomingCategoryId, out var gid) && gid > 0
