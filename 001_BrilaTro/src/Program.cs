@@ -334,7 +334,9 @@ namespace BrilaTro
             }
             if (args != null && args.Any(a => string.Equals(a, "/test-fast-sale-card-perf", StringComparison.OrdinalIgnoreCase)))
             {
-                Environment.Exit(FastSaleCardOpenPerfSelfTest.Run());
+                // Returning lets Mono abort the sale screen's sync threads, whose usings roll their
+                // transactions back; Environment.Exit left them open for the finalizers to close.
+                Environment.ExitCode = FastSaleCardOpenPerfSelfTest.Run();
                 return;
             }
             if (args != null && args.Any(a => string.Equals(a, "/test-urun-open-perf-warmup", StringComparison.OrdinalIgnoreCase)))
