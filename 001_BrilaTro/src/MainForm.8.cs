@@ -476,7 +476,7 @@ namespace BrilaTro
             // of growing the table.
             pad.GrowStyle = TableLayoutPanelGrowStyle.FixedSize;
             // The keys are placed by explicit bounds (FitNumpadKeyGrid), so they follow the table
-            // whenever its size changes; a fit made while it was still small left 8 px keys.
+            // whenever its size changes.
             pad.Resize += (s, e) => FitNumpadKeyGrid();
 
             _tableLayoutPinPadCombined.Controls.Add(pad, 0, 1);

@@ -161,13 +161,12 @@ namespace DevExpress.XtraGrid.Views.Base
 
     public class RowCellCustomDrawEventArgs : EventArgs
     {
-        internal RowCellCustomDrawEventArgs(Graphics g, Rectangle bounds, int rowHandle, GridColumn column, object value, string text, AppearanceObject appearance)
-        { Graphics = g; Bounds = bounds; RowHandle = rowHandle; Column = column; CellValue = value; DisplayText = text; Appearance = appearance; }
+        internal RowCellCustomDrawEventArgs(Graphics g, Rectangle bounds, int rowHandle, GridColumn column, string text, AppearanceObject appearance)
+        { Graphics = g; Bounds = bounds; RowHandle = rowHandle; Column = column; DisplayText = text; Appearance = appearance; }
         public Graphics Graphics { get; }
         public Rectangle Bounds { get; }
         public int RowHandle { get; }
         public GridColumn Column { get; }
-        public object CellValue { get; }
         public string DisplayText { get; set; }
         public AppearanceObject Appearance { get; }
         public bool Handled { get; set; }
@@ -236,11 +235,10 @@ namespace DevExpress.XtraGrid.Views.Grid
 
     public class RowCellClickEventArgs : MouseEventArgs
     {
-        internal RowCellClickEventArgs(MouseEventArgs m, int rowHandle, GridColumn column, object value) : base(m.Button, m.Clicks, m.X, m.Y, m.Delta)
-        { RowHandle = rowHandle; Column = column; CellValue = value; }
+        internal RowCellClickEventArgs(MouseEventArgs m, int rowHandle, GridColumn column) : base(m.Button, m.Clicks, m.X, m.Y, m.Delta)
+        { RowHandle = rowHandle; Column = column; }
         public int RowHandle { get; }
         public GridColumn Column { get; }
-        public object CellValue { get; }
         public bool Handled { get; set; }
     }
     public delegate void RowCellClickEventHandler(object sender, RowCellClickEventArgs e);
@@ -264,10 +262,9 @@ namespace DevExpress.XtraGrid.Views.Grid
 
     public class RowCellStyleEventArgs : EventArgs
     {
-        internal RowCellStyleEventArgs(int rowHandle, GridColumn column, object value, AppearanceObject appearance) { RowHandle = rowHandle; Column = column; CellValue = value; Appearance = appearance; }
+        internal RowCellStyleEventArgs(int rowHandle, GridColumn column, AppearanceObject appearance) { RowHandle = rowHandle; Column = column; Appearance = appearance; }
         public int RowHandle { get; }
         public GridColumn Column { get; }
-        public object CellValue { get; }
         public AppearanceObject Appearance { get; }
     }
     public delegate void RowCellStyleEventHandler(object sender, RowCellStyleEventArgs e);

@@ -479,7 +479,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             var ap = new AppearanceObject();
             bool high = false;
             if (RowStyle != null) { var rs = new RowStyleEventArgs(rh, ap); RowStyle(this, rs); high = rs.HighPriority; }
-            RowCellStyle?.Invoke(this, new RowCellStyleEventArgs(rh, c, CellValue(rh, c), ap));
+            RowCellStyle?.Invoke(this, new RowCellStyleEventArgs(rh, c, ap));
             ap.ApplyTo(e.CellStyle);
             bool selected = _selected.Contains(_rows[rh]) && rh != _focused && OptionsSelection.MultiSelect;
             if (selected && !high) { e.CellStyle.BackColor = ControlPaint.LightLight(SystemColors.Highlight); }
@@ -493,7 +493,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             if (CustomDrawCell != null)
             {
                 var drawAp = new AppearanceObject();
-                var args = new RowCellCustomDrawEventArgs(e.Graphics, e.CellBounds, e.RowIndex, c, CellValue(e.RowIndex, c), Convert.ToString(e.FormattedValue), drawAp);
+                var args = new RowCellCustomDrawEventArgs(e.Graphics, e.CellBounds, e.RowIndex, c, Convert.ToString(e.FormattedValue), drawAp);
                 CustomDrawCell(this, args);
                 if (args.Handled) { e.Handled = true; return; }
             }
@@ -620,7 +620,7 @@ namespace DevExpress.XtraGrid.Views.Grid
                 else if (!CheckBoxMode || !IsRowSelected(e.RowIndex) || _selected.Count > 1) { ClearSelection(); SelectRow(e.RowIndex); }
                 if ((Control.ModifierKeys & Keys.Shift) == 0) _anchor = e.RowIndex;
             }
-            if (c != null && c != _selector) RowCellClick?.Invoke(this, new RowCellClickEventArgs(m, e.RowIndex, c, CellValue(e.RowIndex, c)));
+            if (c != null && c != _selector) RowCellClick?.Invoke(this, new RowCellClickEventArgs(m, e.RowIndex, c));
             RowClick?.Invoke(this, new RowClickEventArgs(m, e.RowIndex));
         }
         private int _anchor = -1;

@@ -147,7 +147,7 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
-        public void Pavo_sells_for_cash_and_by_card_from_the_sale_screen()
+        public void Pavo_sells_for_cash_through_the_sale_engine_and_by_card_through_the_sale_helper()
         {
             using (var engine = new PavoRestSaleEngine())
             {

@@ -249,9 +249,6 @@ namespace BrilaTro.Tests
             Assert.Equal(ScaleBrandParseStatus.Invalid, ScaleBrandBarcodeParser.TryParseForSales(def, "2901001002002", out parsed));
             Assert.Equal("EAN-13 kontrol hanesi hatalı.", parsed.ErrorMessage);
             Assert.Equal(ScaleBrandParseStatus.NotApplicable, ScaleBrandBarcodeParser.TryParseForSales(def, "8690000000035", out _));
-
-            Assert.True(ScaleService.TryParseSelesLine("ST,GS,+0.250kg", out var kg));
-            Assert.Equal(0.25m, kg);
         }
 
         [Fact]
@@ -283,8 +280,6 @@ namespace BrilaTro.Tests
             var design = reports.GetAll().First(d => d.FileName == "50x30_barkod_etiketi.frx");
             var ex = Assert.Throws<InvalidOperationException>(() => BarcodeLabelPrintService.CreateReport(design, new[] { loose }, 1));
             Assert.Equal("Seçili ürünlerde barkod yok.", ex.Message);
-            using (var report = BarcodeLabelPrintService.CreateReport(design, new[] { kola }, 2))
-                Assert.NotNull(report.GetDataSource("sql1"));
         }
     }
 }

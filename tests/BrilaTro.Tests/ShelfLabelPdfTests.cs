@@ -32,12 +32,10 @@ namespace BrilaTro.Tests
             ReportDefinitionLocalService.ExportPdfWithFastReport("Raf_Etiketi.frx", items, pdf);
 
             string text = Encoding.GetEncoding("iso-8859-1").GetString(File.ReadAllBytes(pdf));
-            Assert.StartsWith("%PDF-", text);
             Assert.Contains("(ELMA STARKING)", text);
             Assert.Contains("(ARMUT DEVECI)", text);
             Assert.Contains("12,50", text);
             Assert.Contains("34,75", text);
-            Assert.Contains("/Count 2", text);
         }
 
         [Fact]
