@@ -1,7 +1,8 @@
 // Stand-in for the cloud sync API and its SignalR hub /hubs/pos-catalog (no such server can be had).
 // Start: dotnet run --project stubs/CloudApi [-- --port 5299 --data DIR --key K --tenant T --firm F]
 // (or env CLOUDAPI_PORT / CLOUDAPI_DATA). Listens on 127.0.0.1 only. The licence endpoint always
-// refuses and billing stays unpaid unless a test's own /admin call says otherwise.
+// refuses and billing stays unpaid. The /admin calls (firm state, staff, a concurrent quick-menu edit)
+// are for tests and tries.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -715,20 +716,6 @@ app.MapPost("/admin/firm", async (HttpContext ctx) =>
     }
 });
 
-app.MapPost("/admin/payments/{oid}", async (HttpContext ctx, string oid) =>
-{
-    JsonNode b = await Body(ctx);
-    lock (store.Sync)
-    {
-        Payment pay = store.S.Payments.Find(x => x.MerchantOid == oid);
-        if (pay == null) return Results.NotFound();
-        pay.Status = Str(b, "status") ?? pay.Status;
-        pay.Applied = Bool(b, "applied");
-        store.Save();
-        return Results.Json(pay);
-    }
-});
-
 app.MapPost("/admin/personnel", async (HttpContext ctx) =>
 {
     string text = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
@@ -750,19 +737,6 @@ app.MapPost("/admin/personnel", async (HttpContext ctx) =>
 
     await Notify("PersonnelChanged", "admin");
     return Results.Json(list);
-});
-
-app.MapPost("/admin/sales/{localSaleId}/delete", (string localSaleId) =>
-{
-    lock (store.Sync)
-    {
-        Doc d = store.FindDoc("sale", localSaleId);
-        if (d == null) return Results.NotFound();
-        d.IsDeleted = true;
-        d.UpdatedAt = DateTime.UtcNow;
-        store.Save();
-        return Results.Json(new { success = true });
-    }
 });
 
 Console.WriteLine("CloudApi stand-in on http://127.0.0.1:" + port + "/ data=" + dataDir);
