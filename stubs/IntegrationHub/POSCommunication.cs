@@ -63,6 +63,8 @@ namespace IntegrationHub
                     if (Hubs.TryGetValue(n, out var h) && h == this) Hubs.Remove(n);
             }
             SetConnected(false);
+            // A deleted communication reports no more states (a pending reconnect is dropped).
+            _state = null;
         }
 
         /// <summary>1 = taken for printing (the result follows on the serial-in callback); -1 = not connected or not a basket.</summary>
