@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Globalization;
+using System.Linq;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using BrilaTro.Models;
@@ -658,9 +659,16 @@ namespace BrilaTro
             if (string.IsNullOrWhiteSpace(raw))
                 return false;
             // The current culture is tried first, so input such as "1.234,56" parses under a
-            // Turkish culture. The invariant culture is the fallback for dot-decimal input.
+            // Turkish culture. Text with a dot but without the culture's decimal separator, where
+            // some dot is not followed by three digits, is read with the invariant culture first,
+            // so "12.5" stays twelve and a half while "1.250" stays 1250.
             // NumberStyles.Any also allows signs and currency symbols, and the caller rejects
             // values of zero or less.
+            string dec = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+            if (dec != "." && raw.Contains(".") && !raw.Contains(dec)
+                && raw.Split('.').Skip(1).Any(g => g.Length != 3))
+                return decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out value)
+                    || decimal.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out value);
             return decimal.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out value)
                 || decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
         }
