@@ -143,6 +143,35 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void The_start_merges_a_product_stored_twice_under_one_cloud_id_and_keeps_its_fast_sale_item()
+        {
+            // A database from before the unique index: one cloud product stored twice, the fast
+            // menu holding the later copy.
+            using (var cn = LocalDbContext.CreateOpenConnection())
+            using (var cmd = cn.CreateCommand())
+            {
+                cmd.CommandText = @"DROP INDEX IF EXISTS IX_Products_CloudId_uq; DROP INDEX IF EXISTS IX_Products_CloudId_uq_fallback;
+INSERT INTO ProductGroups(Name, UpdatedAt) VALUES('Genel', '');
+INSERT INTO Products(CloudId, ProductGroupId, Name, UpdatedAt) VALUES('c-1', (SELECT MAX(Id) FROM ProductGroups), 'Çay', '');
+INSERT INTO Products(CloudId, ProductGroupId, Name, UpdatedAt) VALUES('c-1', (SELECT MAX(Id) FROM ProductGroups), 'Çay', '');
+INSERT INTO FastSaleGroups(Name) VALUES('Sıcak');
+INSERT INTO FastSaleItems(FastSaleGroupId, ProductId) VALUES((SELECT MAX(Id) FROM FastSaleGroups), (SELECT MAX(Id) FROM Products));";
+                cmd.ExecuteNonQuery();
+            }
+
+            LocalDbInitializer.Initialize();
+
+            using (var cn = LocalDbContext.CreateOpenConnection())
+            using (var cmd = cn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT COUNT(*) FROM Products WHERE CloudId = 'c-1'";
+                Assert.Equal(1L, Convert.ToInt64(cmd.ExecuteScalar()));
+                cmd.CommandText = "SELECT COUNT(*) FROM FastSaleItems f JOIN Products p ON p.Id = f.ProductId WHERE p.CloudId = 'c-1'";
+                Assert.Equal(1L, Convert.ToInt64(cmd.ExecuteScalar()));
+            }
+        }
+
+        [Fact]
         public void The_db_switch_refuses_the_real_database_and_takes_another_path()
         {
             var apply = ProgramType.GetMethod("ApplyIsolatedTestDatabaseArgument", BindingFlags.NonPublic | BindingFlags.Static);

@@ -827,6 +827,35 @@ WHERE Id IN (
 
         private static void DeleteDuplicateProducts(SqliteCommand cmd)
         {
+            // Rows that reference a duplicate product are moved to the MIN(Id) row of the same
+            // CloudId, the row the delete below keeps.
+            const string duplicateProductIds = @"
+SELECT p1.Id
+FROM Products p1
+INNER JOIN (
+    SELECT CloudId, MIN(Id) AS keepId
+    FROM Products
+    WHERE CloudId IS NOT NULL AND length(trim(CloudId)) > 0
+    GROUP BY CloudId
+    HAVING COUNT(*) > 1
+) d ON d.CloudId = p1.CloudId AND p1.Id <> d.keepId";
+
+            foreach (string table in new[] { "ProductVariants", "ProductAlternativeBarcodes", "FastSaleItems" })
+            {
+                cmd.CommandText = "UPDATE OR IGNORE " + table + @"
+SET ProductId = (
+    SELECT MIN(p2.Id)
+    FROM Products p1
+    INNER JOIN Products p2 ON p2.CloudId = p1.CloudId
+    WHERE p1.Id = " + table + @".ProductId
+)
+WHERE ProductId IN (" + duplicateProductIds + ");";
+                cmd.ExecuteNonQuery();
+            }
+
+            // Fast-sale items still on a duplicate already exist for the kept product in the same group.
+            cmd.CommandText = "DELETE FROM FastSaleItems WHERE ProductId IN (" + duplicateProductIds + ");";
+            cmd.ExecuteNonQuery();
             cmd.CommandText = @"
 DELETE FROM Products
 WHERE Id IN (
