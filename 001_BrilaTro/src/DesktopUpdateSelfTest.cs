@@ -169,9 +169,9 @@ namespace BrilaTro
                 var outRoot = Path.Combine(tmp, "out");
                 var normRoot = SafeZipExtract.ExtractToDirectory(z, outRoot);
                 var leaked = File.Exists(Path.Combine(tmp, "evil.txt"));
-                // This fails only when the extractor returned null and the file also escaped; a
-                // non-null return counts as blocked.
-                if (normRoot == null && leaked) Fail("zip slip leaked"); else Pass("zip slip blocked");
+                // This fails whenever the file escaped the output folder, whatever the extractor
+                // returned.
+                if (leaked) Fail("zip slip leaked"); else Pass("zip slip blocked");
             }
             finally { try { Directory.Delete(tmp, true); } catch { } }
 
