@@ -60,10 +60,10 @@ namespace BrilaTro.Forms
             StartPosition = FormStartPosition.CenterScreen;
             KeyPreview = true;
             // Escape closes the dialog as Cancel even while focus is in an editor, because
-            // KeyPreview lets the form see the key first.
+            // KeyPreview lets the form see the key first. It does nothing while a save is running.
             KeyDown += (_, e) =>
             {
-                if (e.KeyCode == Keys.Escape)
+                if (e.KeyCode == Keys.Escape && !_saveBusy)
                 {
                     e.Handled = true;
                     DialogResult = DialogResult.Cancel;
