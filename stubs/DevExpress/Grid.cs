@@ -277,6 +277,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         public object GetRow(int rowHandle) => IsDataRow(rowHandle) ? _rows[rowHandle] : null;
         public object GetFocusedRow() => GetRow(_focused);
         public int GetRowHandle(int dataSourceIndex) => dataSourceIndex >= 0 && dataSourceIndex < _rows.Count ? dataSourceIndex : GridControl.InvalidRowHandle;
+        public int GetDataSourceRowIndex(int rowHandle) => IsDataRow(rowHandle) ? rowHandle : GridControl.InvalidRowHandle;
 
         private bool IsUnbound(GridColumn c) => c.UnboundType != UnboundColumnType.Bound || (_rows.Count > 0 && !HasField(c.FieldName));
         private bool HasField(string name) => DataRows.Fields(_rows).Find(name, true) != null;

@@ -1036,9 +1036,9 @@ namespace BrilaTro.Forms
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            // The code assumes the focused row handle equals the index in _fsAssignedRows. That
-            // only holds while the view shows the rows unsorted and unfiltered.
-            var hnd = _viewFsAssigned.FocusedRowHandle;
+            // The focused row handle is mapped to its index in _fsAssignedRows, so sorting or
+            // filtering the view does not change which row is removed.
+            var hnd = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
             if (hnd < 0 || hnd >= _fsAssignedRows.Count)
             {
                 XtraMessageBox.Show(this, "Silmek için bir satır seçin.", Text,
@@ -1053,7 +1053,7 @@ namespace BrilaTro.Forms
         {
             if (_viewFsAssigned == null || _fsAssignedRows == null || _fsAssignedRows.Count == 0)
                 return;
-            int hnd = _viewFsAssigned.FocusedRowHandle;
+            int hnd = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
             int j = hnd + delta;
             // Moving past either end does nothing. For example, "Yukarı" on the first row gives j
             // = -1 and returns.
@@ -1064,7 +1064,7 @@ namespace BrilaTro.Forms
             ResequenceFsAssignedRows();
             // Focus is set again after resequencing because the reset moves the focused row. This
             // keeps the moved item selected so it can be moved repeatedly.
-            _viewFsAssigned.FocusedRowHandle = j;
+            _viewFsAssigned.FocusedRowHandle = _viewFsAssigned.GetRowHandle(j);
         }
 
         /// <summary>
