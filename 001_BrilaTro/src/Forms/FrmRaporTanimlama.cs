@@ -199,12 +199,13 @@ namespace BrilaTro.Forms
             {
                 row.Id = _svc.Insert(row.DisplayName, row.FileName, row.IsActive);
                 var id = row.Id;
-                Reload();
-                row = _rows.FirstOrDefault(x => x.Id == id);
-                // Reload swaps _rows for a new list, so the row object held here is no longer in
-                // the grid. It is found again by the id Insert returned. If no row has that id,
-                // the designer is not opened.
-                if (row == null) return;
+                var stored = _svc.GetAllForEdit().FirstOrDefault(x => x.Id == id);
+                // The stored record is read by the id Insert returned, and its FileName is copied
+                // into the grid row so other rows in the list stay as they are. If no record has
+                // that id, the designer is not opened.
+                if (stored == null) return;
+                row.FileName = stored.FileName;
+                _grid.RefreshDataSource();
             }
             else
             {
