@@ -500,9 +500,9 @@ namespace BrilaTro.Forms
             _spnValueStart.Value = ClampPosition(def.ValueStart);
             _spnValueLength.Value = ClampPosition(def.ValueLength);
             _cmbValueType.EditValue = ScaleBarcodeValueTypes.Display(def.ValueType);
-            // Written with the invariant culture so it reads back through the divisor parser: 1000
-            // shows as "1000" and 0.5 as "0.5".
-            _txtDivisor.Text = def.Divisor.ToString("0.###", Inv);
+            // Written with the Turkish culture so it reads back through the divisor parser: 1000
+            // shows as "1000" and 0.5 as "0,5".
+            _txtDivisor.Text = def.Divisor.ToString("0.###", Tr);
             _chkCheckDigit.Checked = def.CheckDigitEnabled;
             _chkActive.Checked = def.IsActive;
             _txtExampleBarcode.Text = def.ExampleBarcode ?? string.Empty;
