@@ -371,7 +371,7 @@ namespace BrilaTro.Forms
             var barcode = (_txtBarcode.Text ?? string.Empty).Trim();
             // The duplicate check runs only for a non-empty barcode, so several products may have
             // no barcode.
-            if (barcode.Length > 0 && _productSvc.IsBarcodeInUse(barcode, 0))
+            if (barcode.Length > 0 && _productSvc.IsBarcodeInUse(barcode, CreatedProductId))
             {
                 XtraMessageBox.Show(this, "Bu barkod zaten başka bir üründe kullanılıyor.", Text,
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -401,6 +401,7 @@ namespace BrilaTro.Forms
             try
             {
                 var code = (_txtCode.Text ?? string.Empty).Trim();
+                if (CreatedProductId <= 0)
                 CreatedProductId = _productSvc.InsertProduct(
                     name,
                     string.IsNullOrWhiteSpace(barcode) ? null : barcode,
