@@ -911,7 +911,8 @@ namespace BrilaTro.Forms
             {
                 foreach (var row in cached)
                 {
-                    if (row == null || row.SectionNo != sectionNo)
+                    if (row == null || row.SectionNo != sectionNo
+                        || IsSectionPlaceholder(sectionNo, row.VatRate, row.DisplayText))
                         continue;
                     return ProductGroupLocalService.NormalizeGroupVatRate(
                         FiscalDepartmentProvider.ResolveVatRate(row.VatRate, row.DisplayText));
@@ -919,13 +920,21 @@ namespace BrilaTro.Forms
             }
 
             var lookup = _sectionItems.FirstOrDefault(x => x.SectionNo == sectionNo);
-            if (lookup != null)
+            if (lookup != null && !IsSectionPlaceholder(sectionNo, lookup.VatRate, lookup.DisplayText))
             {
                 return ProductGroupLocalService.NormalizeGroupVatRate(
                     FiscalDepartmentProvider.ResolveVatRate(lookup.VatRate, lookup.DisplayText));
             }
 
             return ProductGroupLocalService.NormalizeGroupVatRate(group?.VatRate ?? 0m);
+        }
+
+        private static bool IsSectionPlaceholder(int sectionNo, decimal vatRate, string displayText)
+        {
+            return vatRate == 0m && string.Equals(
+                displayText,
+                "Kısım " + sectionNo.ToString(CultureInfo.InvariantCulture),
+                StringComparison.Ordinal);
         }
 
         /// <summary>
