@@ -744,9 +744,10 @@ namespace BrilaTro.Forms
                 if (!byId.TryGetValue(row.Id, out up) || up == null) {
                     continue;
                 }
-                // Price2, Price3 and StockQuantity are not part of this comparison, so a change
-                // only there does not trigger a merge.
-                if (row.Price == up.Price && row.VatRate == up.VatRate
+                // StockQuantity is not part of this comparison, so a change only there does not
+                // trigger a merge.
+                if (row.Price == up.Price && row.Price2 == up.Price2 && row.Price3 == up.Price3
+                    && row.VatRate == up.VatRate
                     && row.IsActive == up.IsActive && row.IsScaleProduct == up.IsScaleProduct
                     && row.ProductGroupId == up.ProductGroupId
                     && string.Equals(row.Name ?? string.Empty, up.Name ?? string.Empty, System.StringComparison.Ordinal)
@@ -757,6 +758,8 @@ namespace BrilaTro.Forms
                 row.Barcode = up.Barcode;
                 row.ProductGroupId = up.ProductGroupId;
                 row.Price = up.Price;
+                row.Price2 = up.Price2;
+                row.Price3 = up.Price3;
                 row.VatRate = up.VatRate;
                 row.IsActive = up.IsActive;
                 row.IsScaleProduct = up.IsScaleProduct;
@@ -1141,9 +1144,12 @@ namespace BrilaTro.Forms
                 var batchTargets = priceTargets.ToList();
                 int changed = await System.Threading.Tasks.Task.Run(() =>
                     _productSvc.UpdateProductsForCloudSyncBatch(batchTargets)).ConfigureAwait(true);
-                // All snapshots are taken again, including rows whose non-price edits were just
-                // sent in the batch, so those rows no longer count as dirty.
-                CaptureSnapshots();
+                // Only the rows just sent in the batch are snapshotted again; other rows keep
+                // their baselines, so their unsaved edits still count as dirty.
+                foreach (var bt in batchTargets) {
+                    _priceSnapshot[bt.Id] = bt.Price;
+                    _rowSnapshot[bt.Id] = CaptureRow(bt);
+                }
                 BrilaTro.Services.ProductOutboundSyncService.RequestBackgroundSync(_settings);
                 DevExpress.XtraEditors.XtraMessageBox.Show(
                     this,
