@@ -116,6 +116,17 @@ namespace BrilaTro.Forms
                 string captured = c;
                 _flow.Controls.Add(MakeChoiceButton(captured, () => ShowSizes(captured)));
             }
+
+            foreach (var v in _variants.Where(x => string.IsNullOrWhiteSpace(x.Color)))
+            {
+                LocalProductVariant captured = v;
+                _flow.Controls.Add(MakeChoiceButton(string.IsNullOrWhiteSpace(v.Size) ? "Seç" : v.Size.Trim(), () =>
+                {
+                    Selected = captured;
+                    DialogResult = DialogResult.OK;
+                    Close();
+                }));
+            }
         }
 
         private void ShowSizes(string color)
@@ -137,6 +148,16 @@ namespace BrilaTro.Forms
             if (filtered.Count == 1)
             {
                 Selected = filtered[0];
+                if (!IsHandleCreated)
+                {
+                    // Reached from the constructor: the dialog closes as soon as it is shown.
+                    Shown += (_, __) =>
+                    {
+                        DialogResult = DialogResult.OK;
+                        Close();
+                    };
+                    return;
+                }
                 DialogResult = DialogResult.OK;
                 Close();
                 return;
