@@ -372,7 +372,7 @@ public partial class FrmYazarkasaAyarlari : XtraForm
                             : saleNumber;
                 if (wantSuccess)
                 {
-                    result.Status = definitiveCompleted ? "SUCCESS" : "FAILED";
+                    result.Status = definitiveCompleted ? "SUCCESS" : (query != null && query.Definitive && !query.Success ? "FAILED" : "UNKNOWN");
                     result.SaleNumber = finalNo;
                     result.Message = definitiveCompleted
                         ? "Cihaz doğruladı: işlem başarılı tamamlanmış. Fiş/Satış no: " + finalNo
