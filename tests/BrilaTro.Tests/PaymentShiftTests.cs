@@ -165,6 +165,32 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void CashTypedWithADotDecimal_IsTakenAsTyped_WhileAGroupedThousandStays()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try
+            {
+                decimal Received(string typed)
+                {
+                    using (var cash = new PaymentAmountForm(1m, false))
+                    {
+                        ((Control)typeof(PaymentAmountForm).GetField("_txtReceivedAmount", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cash)).Text = typed;
+                        typeof(PaymentAmountForm).GetMethod("Submit", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cash, null);
+                        return cash.ReceivedAmount;
+                    }
+                }
+
+                Assert.Equal(12.5m, Received("12.5"));
+                Assert.Equal(1250m, Received("1.250"));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void ReportsBackTheVatOutOfTheGross_InTheDepartmentReportAndTheXzView()
         {
             AddKola();

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using System.Globalization;
 using DevExpress.LookAndFeel;
@@ -508,7 +509,14 @@ namespace BrilaTro.Forms
             // 1234.50; the invariant culture is the fallback for text typed with a dot decimal
             // separator. NumberStyles.Any also accepts thousands separators, signs and currency
             // symbols.
-            if (decimal.TryParse(text, System.Globalization.NumberStyles.Any, CultureInfo.CurrentCulture, out decimal d))
+            // Group separators are only honoured when the culture's decimal separator is present
+            // or every dot is followed by three digits, so "12.5" is a dot decimal while "1.250",
+            // left by Sil from "1.250,00", stays 1250.
+            var styles = text.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
+                || text.Split('.').Skip(1).All(g => g.Length == 3)
+                ? System.Globalization.NumberStyles.Any
+                : System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands;
+            if (decimal.TryParse(text, styles, CultureInfo.CurrentCulture, out decimal d))
                 return d;
             if (decimal.TryParse(text, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out d))
                 return d;
