@@ -331,7 +331,7 @@ namespace BrilaTro
                     return false;
                 }
 
-                short delta = (short)((m.WParam.ToInt64() >> ProductCardCornerRadius) & 0xFFFF);
+                short delta = (short)((m.WParam.ToInt64() >> 16) & 0xFFFF);
                 _form.ApplyProductHostWheelDelta(delta);
                 // Returning true consumes the wheel message, so controls under the product area do
                 // not also scroll.
