@@ -933,9 +933,9 @@ public partial class MainForm
         decimal paymentAmount,
         bool openReceiptPaymentOnly)
     {
-        // Loops until a retry both succeeds and settles the remaining amount; there is no other
-        // exit, so cancel, exception and non-paper-out failure all lead back to the paper-out
-        // panel.
+        // Loops until a retry both succeeds and settles the remaining amount; a cancel or an
+        // exception leaves the loop without saving, and a non-paper-out failure leads back to the
+        // paper-out panel.
         while (true)
         {
             ShowPaygoPaperOutPanel(this);
@@ -961,10 +961,10 @@ public partial class MainForm
                     out var failure);
 
                 if (cancelled)
-                    continue;
+                    return false;
 
                 if (failure != null)
-                    continue;
+                    return false;
 
                 if (retryResult is { Ok: true, } &&
                     BrilaTro.Services.PaygoStatusCodes.IsRemainAmountSettled(retryResult.RemainAmount))
