@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
@@ -386,7 +387,7 @@ namespace BrilaTro
                 return;
             }
 
-            if (_inposMode && HasInposSuccessfulPiece() && GetRemaining() > 0.01m)
+            if (_inposMode && HasInposSuccessfulPiece() && (GetRemaining() > 0.01m || !_inposSaleCompleted))
             {
                 TortadorMessageBox.Show(
                     this,
@@ -1926,8 +1927,17 @@ namespace BrilaTro
 
             // The input is parsed with the current culture first, then with the invariant culture.
             // NumberStyles.Any accepts thousands separators and a currency sign. Under a Turkish
-            // culture, "1.250,50" parses as 1250.50. A value the current culture rejects, such as
-            // one typed with a dot decimal, gets a second chance through the invariant culture.
+            // culture, "1.250,50" parses as 1250.50. A value typed with a dot and without the
+            // current decimal separator, where some dot is not followed by three digits (such as
+            // "12.5"), is tried with the invariant culture first; "1.250" stays 1250.
+            var decimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+            if (decimalSeparator != "." && raw.Contains(".") && !raw.Contains(decimalSeparator)
+                && raw.Split('.').Skip(1).Any(g => g.Length != 3))
+            {
+                return decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value)
+                    || decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value);
+            }
+
             return decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value)
                 || decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
