@@ -197,5 +197,12 @@ VALUES (@id, '1', 'Test', 1, @net, 0, @net, 20, @at);";
             Assert.True(unreachable.IsTransient);
             Assert.Equal(WorkPermitFailureReason.ApiUnreachable, unreachable.Reason);
         }
+
+        [Fact]
+        public void UpdateCheck_OffersANewerTwoPartServerVersion()
+        {
+            Assert.True(BrilaTro.Services.DesktopUpdate.DesktopUpdateClient.ShouldInstall("1.1.2", "2.0"));
+            Assert.False(BrilaTro.Services.DesktopUpdate.DesktopUpdateClient.ShouldInstall("2.0.0", "2.0"));
+        }
     }
 }

@@ -101,8 +101,8 @@ namespace BrilaTro.Services
         /// <summary>Cloud veya yerel sürüm etiketini standart "1.1.2" biçimine çevirir.</summary>
         public static bool TryNormalize(string? raw, out string? canonical)
         {
-            // Example: "V.1.1.2+abc" becomes "1.1.2", "v2.0" becomes "2.0.-1"? No: a two-part
-            // value parses with Build = -1, giving "2.0.-1".
+            // Example: "V.1.1.2+abc" becomes "1.1.2", "v2.0" becomes "2.0.0". A two-part
+            // value parses with Build = -1, which is written as 0.
             canonical = null;
             if (string.IsNullOrWhiteSpace(raw))
             {
@@ -136,7 +136,7 @@ namespace BrilaTro.Services
                 return false;
             }
 
-            canonical = string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", parsed.Major, parsed.Minor, parsed.Build);
+            canonical = string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", parsed.Major, parsed.Minor, Math.Max(parsed.Build, 0));
             return true;
         }
     }
