@@ -1381,9 +1381,12 @@ namespace BrilaTro.Services
                             {
                                 if (parsed.ContainsKey("status") && parsed["status"] != null)
                                 {
-                                    // If TryParse fails, status is set to 0, not -1. This means a
-                                    // non-numeric status field would be read as success.
-                                    int.TryParse(parsed["status"].ToString(), out status);
+                                    // If TryParse fails, status is set back to -1, so a
+                                    // non-numeric status field counts as failure.
+                                    if (!int.TryParse(parsed["status"].ToString(), out status))
+                                    {
+                                        status = -1;
+                                    }
                                 }
                                 if (parsed.ContainsKey("message") && parsed["message"] != null)
                                 {
