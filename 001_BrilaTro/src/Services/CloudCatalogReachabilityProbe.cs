@@ -17,12 +17,23 @@ namespace BrilaTro.Services
             string root = CloudApiSettings.GetCloudBaseUrl(settings).TrimEnd('/');
             string url = root + "/api/product-categories";
 
-            using (HttpClient client = CloudHttpClientFactory.Create(System.TimeSpan.FromSeconds(12)))
+            try
             {
-                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
-                CloudApiSettings.ApplyAuthHeaders(request, settings);
-                using (HttpResponseMessage response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false))
-                    return response.StatusCode == HttpStatusCode.OK;
+                using (HttpClient client = CloudHttpClientFactory.Create(System.TimeSpan.FromSeconds(12)))
+                {
+                    HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
+                    CloudApiSettings.ApplyAuthHeaders(request, settings);
+                    using (HttpResponseMessage response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false))
+                        return response.StatusCode == HttpStatusCode.OK;
+                }
+            }
+            catch (HttpRequestException)
+            {
+                return false;
+            }
+            catch (System.OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                return false;
             }
         }
     }
