@@ -142,6 +142,19 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void GoLiveMovedWhileTheTillHadNoSales_LaterSalesSurviveTheNextStart()
+        {
+            _settings.Upsert("LastKnownGoLiveUtc", "2000-01-01T00:00:00Z");
+            var goLive = new FirmGoLiveLocalSyncService(_settings);
+            Assert.False(goLive.TryPurgeLocalSalesIfCloudGoLiveChangedAsync().GetAwaiter().GetResult());
+            LocalIntegrationProfile.SeedPendingSales();
+
+            Assert.False(goLive.TryPurgeLocalSalesIfCloudGoLiveChangedAsync().GetAwaiter().GetResult());
+            using (var cn = LocalDbContext.CreateOpenConnection())
+                Assert.Equal(1, cn.ExecuteScalar<int>("SELECT COUNT(1) FROM LocalSales WHERE LocalSaleId = 'LOCAL-CASH-1'"));
+        }
+
+        [Fact]
         public void QuickMenu_RevisionConflictKeepsLocalChanges()
         {
             Assert.True(FullSync().Success);

@@ -91,7 +91,7 @@ namespace BrilaTro.Services
                         // already holds sales; later changes are then judged against it.
                         if (!ShouldPurgeLocalSales(storedGoLive, cloudGoLive, localSales, env.Data.CloudSaleCount))
                         {
-                            if (string.IsNullOrEmpty(storedGoLive))
+                            if (string.IsNullOrEmpty(storedGoLive) || localSales <= 0)
                             {
                                 _settings.Upsert("LastKnownGoLiveUtc", cloudGoLive);
                             }
