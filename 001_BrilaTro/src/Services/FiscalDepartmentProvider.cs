@@ -392,7 +392,7 @@ namespace BrilaTro.Services
                     Name = displayName,
                     DisplayText = string.IsNullOrWhiteSpace(displayName)
                         ? null
-                        : displayName + " (%" + vatRate.ToString("G", CultureInfo.InvariantCulture) + ")",
+                        : displayName + " %" + vatRate.ToString("G", CultureInfo.InvariantCulture),
                     VatRate = vatRate
                 });
             }
