@@ -23,6 +23,8 @@ namespace BrilaTro.Services
 
         public const string StatusFailed = "Failed";
 
+        public const string StatusPending = "Pending";
+
         public sealed class Source
         {
             public string CollectionId;
@@ -242,7 +244,7 @@ namespace BrilaTro.Services
                     result.Error = "Hugin belge sonlandırma yanıtı alınamadı (zaman aşımı/iletişim hatası). Cihazdaki belge iptal edilmedi, durum beklemede bırakıldı.";
                     if (persistCollection)
                     {
-                        PersistOutcome(source.CollectionId, StatusFailed, result.DocumentId, null);
+                        PersistOutcome(source.CollectionId, StatusPending, result.DocumentId, null);
                     }
                     Log(complete, result);
                     return result;
@@ -459,11 +461,12 @@ LIMIT 30;";
 
                     foreach (Source candidate in candidates)
                     {
-                        // Both "Printed" and "SUCCESS" count as already sent, matching the NOT IN
-                        // list in PersistOutcome's UPDATE.
+                        // "Printed" and "SUCCESS" count as already sent, matching the NOT IN
+                        // list in PersistOutcome's UPDATE; "Pending" (outcome unknown) is not resent.
                         bool alreadyPrinted =
                             string.Equals(candidate.StatementCode, StatusPrinted, StringComparison.OrdinalIgnoreCase)
-                            || string.Equals(candidate.StatementCode, "SUCCESS", StringComparison.OrdinalIgnoreCase);
+                            || string.Equals(candidate.StatementCode, "SUCCESS", StringComparison.OrdinalIgnoreCase)
+                            || string.Equals(candidate.StatementCode, StatusPending, StringComparison.OrdinalIgnoreCase);
 
                         // StatementCode was borrowed to carry the stored status column (index 5);
                         // it is cleared right after the printed check so the status text can never
@@ -701,8 +704,14 @@ WHERE CollectionId = @CollectionId
             }
 
             DateTime d;
-            // Invariant round-trip parsing is tried first, e.g. "2024-03-05T10:00:00"; tr-TR
-            // parsing then accepts day-first text such as "05.03.2024".
+            // Day-first dotted text such as "05.03.2024" is parsed exactly first; invariant
+            // round-trip parsing then handles e.g. "2024-03-05T10:00:00", then general tr-TR.
+            if (DateTime.TryParseExact(raw.Trim(), new[] { "d.M.yyyy", "d.M.yyyy H:mm", "d.M.yyyy H:mm:ss" },
+                CultureInfo.GetCultureInfo("tr-TR"), DateTimeStyles.None, out d))
+            {
+                return d;
+            }
+
             if (DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out d))
             {
                 return d;
