@@ -160,10 +160,16 @@ namespace BrilaTro.Services
                 return result;
             }
 
-            // No open document is reported as success with AllowNewSale so the caller proceeds;
-            // nothing is sent to the device.
+            // No open document without a blocking reason is reported as success with AllowNewSale
+            // so the caller proceeds; nothing is sent to the device.
             if (!probe.HasOpenDocument)
             {
+                if (!string.IsNullOrWhiteSpace(probe.BlockedReason))
+                {
+                    result.ErrorMessage = probe.BlockedReason;
+                    result.DocumentId = probe.DocumentId;
+                    return result;
+                }
                 result.Success = true;
                 result.NoOpenDocument = true;
                 result.AllowNewSale = true;
@@ -508,6 +514,10 @@ namespace BrilaTro.Services
             if (knownPending && pending.IsNeedsResume)
             {
                 result.NeedsResume = true;
+                result.HasCapturedCard = parsed.ActiveDocumentHasEft || pending.HasCapturedCard;
+                result.PaymentUncertain = !result.HasCapturedCard
+                                          && (string.Equals(pending.PaymentStatus, "uncertain", StringComparison.OrdinalIgnoreCase)
+                                              || string.Equals(pending.PaymentStatus, "card_uncertain", StringComparison.OrdinalIgnoreCase));
                 result.CanCancelSafely = false;
                 result.CanCompleteAsCash = false;
                 return;
