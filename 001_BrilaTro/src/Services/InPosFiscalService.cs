@@ -1153,7 +1153,8 @@ namespace BrilaTro.Services
         {
             if (match == null)
                 return false;
-            for (int elapsed = 0; elapsed < timeoutMs; elapsed += 200)
+            var waitSw = Stopwatch.StartNew();
+            for (int elapsed = 0; elapsed < timeoutMs; elapsed = (int)waitSw.ElapsedMilliseconds)
             {
                 InposEcrState s;
                 string msg;
@@ -1973,6 +1974,7 @@ namespace BrilaTro.Services
                 if (_safeCancelRequested)
                 {
                     LogSale("Safe cancel requested by user confirmed in open sale loop");
+                    _safeCancelRequested = false;
                     collected = OpenSaleCollect.Declined;
                     return false;
                 }
@@ -3708,7 +3710,8 @@ namespace BrilaTro.Services
                         if (creditCard)
                         {
                             // After card activity, 3 rounds or 1.5 s, the state is checked once
-                            // more after 1 s. Anything that is not closed counts as a decline.
+                            // more after 1 s. Card work still in progress keeps the wait going;
+                            // anything else that is not closed counts as a decline.
                             if (cardWorkSeen || waitLoopCount >= 3 || (cardTurSw != null && cardTurSw.ElapsedMilliseconds > 1500))
                             {
                                 // Kart sonucu belirsizse kısa bekleme sonrası son durum teyit edilir.
@@ -3717,11 +3720,25 @@ namespace BrilaTro.Services
                                 InposEcrState finalEcr;
                                 InposEcrSaleState finalSale;
                                 InposExt.EcrSaleState(1000, out finalEcr, out finalSale);
+                                if (finalSale == InposEcrSaleState.InposSaleWaitingForTransactionCompleted ||
+                                    finalEcr == InposEcrState.InposEcrWaitingForCard || finalEcr == InposEcrState.InposEcrBankConnection)
+                                {
+                                    cardWorkSeen = true;
+                                    continue;
+                                }
                                 if (finalEcr == InposEcrState.InposEcrMainMenu || finalSale == InposEcrSaleState.InposSaleIdle ||
                                     finalSale == InposEcrSaleState.InposSaleWaitingForReceiptReceive)
                                 {
-                                    LogCardTrace(string.Format("[TUR #{0}] -> Teyit sonrası İŞLEM BAŞARILI (ECR={1}, Sale={2}). FinishSingleSuccess çağrılıyor.", waitLoopCount, finalEcr, finalSale));
-                                    return FinishSingleSuccess(result, fingerprint, creditCard, receiptWaitSeen);
+                                    InposEcrSaleTotals confirmTotals;
+                                    InposEcrSaleState confirmSale;
+                                    bool confirmCovered = TryReadSaleTotals(1000, out confirmSale, out confirmTotals) &&
+                                        (confirmTotals.creditCardPaymentAmount > cardBefore ||
+                                         OfficialPaymentsCoverTotal(confirmTotals));
+                                    if (confirmCovered || finalEcr == InposEcrState.InposEcrMainMenu)
+                                    {
+                                        LogCardTrace(string.Format("[TUR #{0}] -> Teyit sonrası İŞLEM BAŞARILI (ECR={1}, Sale={2}). FinishSingleSuccess çağrılıyor.", waitLoopCount, finalEcr, finalSale));
+                                        return FinishSingleSuccess(result, fingerprint, creditCard, receiptWaitSeen);
+                                    }
                                 }
                                 LogCardTrace(string.Format("[TUR #{0}] -> ExtTest KURALI GEREĞİ SATIŞ TAMAMLANMADI / KART REDDİ (ECR={1}, Sale={2}). FinishSingleDecline çağrılıyor.", waitLoopCount, finalEcr, finalSale));
                                 return FinishSingleDecline(result);
@@ -4048,16 +4065,15 @@ namespace BrilaTro.Services
         private InPosFiscalResult FinishCardUncertain(InPosFiscalResult result, string message)
         {
             if (result == null) result = new InPosFiscalResult();
-            InPosCardAttemptStore.Clear();
             result.Success = false;
             result.SaleCompleted = false;
             result.CardDeclined = false;
-            result.Uncertain = false;
+            result.Uncertain = true;
             result.StatusCode = "INPOS_EX";
             result.Message = string.IsNullOrWhiteSpace(message)
                 ? "Kart tahsilatının sonucu alınamadı."
                 : message;
-            LogSale("Card wait ended without lock: " + result.Message);
+            LogSale("Card result uncertain, lock kept: " + result.Message);
             return result;
         }
 
