@@ -194,8 +194,8 @@ LIMIT 1;";
                     CustomerName = string.IsNullOrWhiteSpace(customerName) ? (customer?.FullName ?? "") : customerName,
                     CashierName = cashierName ?? "",
                     SaleDate = saleDate,
-                    PaymentType = "Veresiye",
-                    IsCreditSale = true,
+                    PaymentType = string.IsNullOrWhiteSpace(paymentType) ? "Veresiye" : paymentType,
+                    IsCreditSale = string.IsNullOrWhiteSpace(paymentType) || FormatPaymentType(paymentType) == "Veresiye",
                     AmountDue = netTotal,
                     PaidTotal = paidTotal,
                     CreditSaleAmount = netTotal
