@@ -961,9 +961,14 @@ namespace BrilaTro.Services.Pavo
 
             PavoRestLogger.Write("CancelSale request");
             var result = Post("/CancelSale", PavoRestJson.Serialize(body), "CancelSale");
+            bool cancelOk = result.Success && !result.HasError;
+            string cancelMsg = result.Message;
             ApplySaleFields(result);
-            if (result.Success)
+            if (cancelOk)
             {
+                result.Success = true;
+                result.HasError = false;
+                result.Message = cancelMsg;
                 result.Phase = "CANCELLED";
                 SaveTxnPhase(orderNo, saleNumber, "CANCELLED", result);
             }
