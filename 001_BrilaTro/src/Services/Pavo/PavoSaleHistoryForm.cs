@@ -222,16 +222,25 @@ namespace BrilaTro.Services.Pavo
                     return;
                 }
 
-                BeginInvoke(new Action(() =>
+                try
                 {
-                    if (IsDisposed)
+                    BeginInvoke(new Action(() =>
                     {
-                        return;
-                    }
+                        if (IsDisposed)
+                        {
+                            return;
+                        }
 
-                    SetBusy(false);
-                    Bind(data, error, fromRefresh);
-                }));
+                        SetBusy(false);
+                        Bind(data, error, fromRefresh);
+                    }));
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+                catch (InvalidOperationException)
+                {
+                }
             });
         }
 
@@ -280,7 +289,7 @@ namespace BrilaTro.Services.Pavo
             {
                 text = data.Explanation + Environment.NewLine + data.ApiMessage;
             }
-            else if (fromRefresh && data != null && data.Rows.Count == 0)
+            else if (fromRefresh && data != null && (data.Rows == null || data.Rows.Count == 0))
             {
                 text = data.Explanation + Environment.NewLine + "Yenileme sonrası satır bulunamadı.";
             }
@@ -441,16 +450,25 @@ namespace BrilaTro.Services.Pavo
                     return;
                 }
 
-                BeginInvoke(new Action(() =>
+                try
                 {
-                    if (IsDisposed)
+                    BeginInvoke(new Action(() =>
                     {
-                        return;
-                    }
+                        if (IsDisposed)
+                        {
+                            return;
+                        }
 
-                    SetBusy(false);
-                    ShowCancelResult(invoiceNo, result, error);
-                }));
+                        SetBusy(false);
+                        ShowCancelResult(invoiceNo, result, error);
+                    }));
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+                catch (InvalidOperationException)
+                {
+                }
             });
         }
 
