@@ -183,6 +183,21 @@ namespace BrilaTro.Tests
             }
         }
 
+        [Fact]
+        public void Pavo_settings_saved_from_a_copy_read_before_sales_keep_the_transaction_sequence()
+        {
+            // The register refuses a sequence that goes back before it looks at the sale.
+            var readBefore = PavoRestIniSettings.Load();
+            using (var engine = new PavoRestSaleEngine())
+            {
+                engine.RunSale(PavoReceipt("T-PAVO-3", 18, 7m));
+                engine.RunSale(PavoReceipt("T-PAVO-4", 18, 8m));
+            }
+            PavoRestIniSettings.Save(readBefore);
+            using (var engine = new PavoRestSaleEngine())
+                Assert.Equal("Vergi grubu cihazda tanımlı değil: KDV18", engine.RunSale(PavoReceipt("T-PAVO-5", 18, 9m)).Message);
+        }
+
         private static ProPaySaleService.ProPaySaleResult ProPaySale(int vat)
         {
             var pair = ProPayWebSocketClient.PairAsync("127.0.0.1", "KASA-1", "02:00:00:00:00:01", DeviceStandIn.ProPayPairPort).Result;

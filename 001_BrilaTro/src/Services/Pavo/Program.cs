@@ -446,7 +446,7 @@ namespace BrilaTro.Services.Pavo
                 Password = !string.IsNullOrEmpty(source.Password) ? source.Password : current.Password,
                 Pin = !string.IsNullOrEmpty(source.Pin) ? source.Pin : current.Pin,
                 EnabledOtpVerification = source.EnabledOtpVerification,
-                TransactionSequence = source.TransactionSequence >= 0 ? source.TransactionSequence : current.TransactionSequence,
+                TransactionSequence = Math.Max(source.TransactionSequence, current.TransactionSequence),
                 LastTransactionDate = source.LastTransactionDate != null ? source.LastTransactionDate.Trim() : current.LastTransactionDate,
                 IsPaired = source.IsPaired,
                 MediatorNakit = source.MediatorNakit != null ? source.MediatorNakit.Trim() : current.MediatorNakit,
@@ -516,11 +516,10 @@ namespace BrilaTro.Services.Pavo
                 {
                     string t = lines[i].Trim();
                     if (t.StartsWith("[")) break;
-                    // Matches "KEY=" with no spaces, which is how this method writes keys. A
-                    // hand-edited "KEY = v" line would not match here, but the cleanup loop above
-                    // keeps it because its trimmed key is valid. The result would then be a second
-                    // line for the same key.
-                    if (t.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase))
+                    // Matches the trimmed key before '=', the same way Load and the cleanup loop
+                    // above read it, so a hand-edited "KEY = v" line is replaced in place.
+                    int eq = t.IndexOf('=');
+                    if (eq > 0 && t.Substring(0, eq).Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
                     {
                         lines[i] = key + "=" + value;
                         replaced = true;
