@@ -84,6 +84,14 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void PaygoAmountsWithADotOrAsKurusDigitsAreReadAsLira()
+        {
+            Assert.Equal(1.50m, PaygoFiscalService.ParsePaygoMoney("1.50"));
+            Assert.Equal(1.50m, PaygoFiscalService.ParsePaygoMoney("150"));
+            Assert.Equal(1.50m, PaygoFiscalService.ParsePaygoMoney("1,50"));
+        }
+
+        [Fact]
         public void BekoX30SaleReturnsReceiptAndZNumbers()
         {
             UseBrand("BEKOX30");

@@ -970,7 +970,7 @@ namespace BrilaTro.Services
 
             Match m = Regex.Match(
                 line,
-                @"^\s*(\d+)\.\s*(.+?)\s+\d+(?:[.,]\d+)?\s*%\s*(\d+(?:[.,]\d+)?)\s*$");
+                @"^\s*(\d+)\.\s*(.+?)\s+%\s*(\d+(?:[.,]\d+)?)\s+\d+(?:[.,]\d+)?\s*$");
             if (!m.Success)
                 return line;
 
@@ -1579,13 +1579,13 @@ namespace BrilaTro.Services
 
             CultureInfo tr = CultureInfo.GetCultureInfo("tr-TR");
             decimal d;
-            // tr-TR is tried first so "1,50" reads as 1.50. Invariant parsing would read it as
-            // 150. A plain "150" parses as 150 here, so the kuruş branch below only runs for digit
-            // strings neither culture accepts.
-            if (decimal.TryParse(s, NumberStyles.Number, tr, out d))
+            // tr-TR is tried for text with a comma, so "1,50" reads as 1.50. Invariant parsing is
+            // tried for text with a dot, so "1.50" reads as 1.50. A plain "150" goes to the kuruş
+            // branch below.
+            if (s.IndexOf(',') >= 0 && decimal.TryParse(s, NumberStyles.Number, tr, out d))
                 return d < 0 ? 0 : d;
 
-            if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
+            if (s.IndexOf('.') >= 0 && decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
                 return d < 0 ? 0 : d;
 
             bool digitsOnly = true;
@@ -1598,8 +1598,8 @@ namespace BrilaTro.Services
                 }
             }
 
-            // This branch treats a digit-only string as kuruş, so "150" would become 1.50. It is
-            // only reached when both culture parses have failed.
+            // This branch treats a digit-only string as kuruş, so "150" becomes 1.50. It is
+            // only reached when neither culture parse has succeeded.
             if (digitsOnly)
             {
                 long kurus;
