@@ -229,14 +229,14 @@ namespace BrilaTro.Services
 
                 case "VATRATES":
                 case "GETVATRATES":
-                    // Same "ends in 00" rule as reports, but without the 1700 exclusion.
-                    if (s.Length >= 2 && s.EndsWith("00", System.StringComparison.OrdinalIgnoreCase))
+                    // Same "ends in 00" rule as reports, including the 1700 exclusion.
+                    if (s.Length >= 2 && !NeedsCashierLogin(s) && s.EndsWith("00", System.StringComparison.OrdinalIgnoreCase))
                         return "KDV oranları alındı. (" + s + ")";
                     return "KDV oranları alınamadı. Durum: " + s;
 
                 case "SETDEP":
                 case "SETDEPLIST":
-                    if (s.Length >= 2 && s.EndsWith("00", System.StringComparison.OrdinalIgnoreCase))
+                    if (s.Length >= 2 && !NeedsCashierLogin(s) && s.EndsWith("00", System.StringComparison.OrdinalIgnoreCase))
                         return "Kısım yazarkasaya gönderildi. (" + s + ")";
                     return "Kısım gönderilemedi. Durum: " + s;
 
