@@ -208,7 +208,7 @@ namespace BrilaTro.Services
                     var saved = UpsertLocal(rows);
 
                     // The cursor advances to the newest UpdatedAt among all received rows,
-                    // inactive ones included, even though those are not stored.
+                    // inactive ones included, even though those are not inserted.
                     if (rows.Count > 0)
                     {
                         var nextSince = SyncCursor.FromMax(rows.Select(r => r.UpdatedAt));
@@ -292,8 +292,8 @@ ORDER BY BankName, AccountName;";
         }
 
         /// <summary>
-        /// Returns how many rows were written. Inactive rows are skipped rather than stored, so an
-        /// account switched off in the cloud keeps its existing local row and IsActive flag.
+        /// Returns how many rows were written. Inactive rows are not inserted; an account switched
+        /// off in the cloud has its existing local row marked inactive.
         /// </summary>
         private static int UpsertLocal(IEnumerable<PosAccountChangeDto> rows)
         {
@@ -307,7 +307,18 @@ ORDER BY BankName, AccountName;";
                     // hit the same CloudId conflict key.
                     if (row == null || string.IsNullOrWhiteSpace(row.Id)) continue;
                     var cloudId = row.Id.Trim();
-                    if (!row.IsActive) continue;
+                    if (!row.IsActive)
+                    {
+                        using (var deactivate = conn.CreateCommand())
+                        {
+                            deactivate.Transaction = tx;
+                            deactivate.CommandText = "UPDATE LocalPosAccounts SET IsActive = 0, UpdatedAt = @UpdatedAt WHERE CloudId = @CloudId;";
+                            deactivate.Parameters.AddWithValue("@CloudId", cloudId);
+                            deactivate.Parameters.AddWithValue("@UpdatedAt", row.UpdatedAt.ToString("o", CultureInfo.InvariantCulture));
+                            deactivate.ExecuteNonQuery();
+                        }
+                        continue;
+                    }
 
                     using (var cmd = conn.CreateCommand())
                     {
