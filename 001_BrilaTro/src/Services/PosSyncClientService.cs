@@ -688,7 +688,8 @@ WHERE q.EntityType = 'Sale'
             // are still picked up by the CloudCariId and SyncStatus clauses of the query.
             CustomerService.EnqueueAllPendingCustomers();
             var queueItems = LoadPendingCustomerItems(DateTime.UtcNow)
-                .FindAll(x => x == null || !CustomerService.IsDemoSeedCustomer(x.FullName, x.Phone, x.Email));
+                .FindAll(x => x == null || !CustomerService.IsDemoSeedCustomer(x.FullName, x.Phone, x.Email))
+                .Take(50).ToList();
             if (queueItems.Count == 0)
                 return;
 
@@ -1315,10 +1316,10 @@ WHERE EntityType = 'Shift'
         }
 
         /// <summary>
-        /// Selects up to 50 customers in Id order. A customer qualifies if it has no cloud id, has
+        /// Selects customers in Id order. A customer qualifies if it has no cloud id, has
         /// a Pending or Failed status (a null status counts as Pending), or has a due queue row.
-        /// The first two conditions ignore NextRetryAt, so such customers are selected on every
-        /// pass.
+        /// A customer whose open queue row has a NextRetryAt in the future is skipped until that
+        /// time.
         /// </summary>
         private static List<PendingCustomerItem> LoadPendingCustomerItems(DateTime utcNow)
         {
@@ -1337,7 +1338,7 @@ SELECT c.Id,
        c.CloudCariId,
        IFNULL(c.CariKodu,'') AS CariKodu
 FROM Customers c
-WHERE IFNULL(c.CloudCariId,'') = ''
+WHERE (IFNULL(c.CloudCariId,'') = ''
    OR IFNULL(c.SyncStatus,'Pending') IN ('Pending','Failed')
    OR EXISTS (
         SELECT 1 FROM SyncQueue q
@@ -1345,9 +1346,15 @@ WHERE IFNULL(c.CloudCariId,'') = ''
           AND q.EntityId = CAST(c.Id AS TEXT)
           AND q.Status IN ('Pending','Failed')
           AND (q.NextRetryAt IS NULL OR q.NextRetryAt = '' OR q.NextRetryAt <= @NowIso)
+      ))
+  AND NOT EXISTS (
+        SELECT 1 FROM SyncQueue w
+        WHERE w.EntityType = 'Customer'
+          AND w.EntityId = CAST(c.Id AS TEXT)
+          AND w.Status IN ('Pending','Failed')
+          AND w.NextRetryAt IS NOT NULL AND w.NextRetryAt <> '' AND w.NextRetryAt > @NowIso
       )
-ORDER BY c.Id
-LIMIT 50;";
+ORDER BY c.Id;";
                 return conn.Query<PendingCustomerItem>(sql, new { NowIso = utcNow.ToString("o", CultureInfo.InvariantCulture) }).ToList();
             }
         }
@@ -1501,8 +1508,8 @@ VALUES (NULL, 'Customer', @EntityId, 'Upsert', NULL, 'Failed', 1, @LastError, @U
         }
 
         /// <summary>
-        /// Moves refunds stuck in LocalOnly back to Pending, and makes every open SaleReturn queue
-        /// row for a refund due immediately. Errors are swallowed, so this never stops the returns
+        /// Moves refunds stuck in LocalOnly back to Pending, and makes the open SaleReturn queue
+        /// rows of those refunds due immediately. Errors are swallowed, so this never stops the returns
         /// push.
         /// </summary>
         private static void RequeueLocalOnlyReturns()
@@ -1513,16 +1520,16 @@ VALUES (NULL, 'Customer', @EntityId, 'Upsert', NULL, 'Failed', 1, @LastError, @U
                 using (var conn = LocalDbContext.CreateOpenConnection())
                 {
                     conn.Execute(@"
-UPDATE LocalSales
-SET SyncStatus = 'Pending', UpdatedAt = @UpdatedAt
-WHERE PaymentType = 'Refund' AND SyncStatus = 'LocalOnly';", new { UpdatedAt = utcNowIso });
-
-                    conn.Execute(@"
 UPDATE SyncQueue
 SET Status = 'Pending', NextRetryAt = NULL, UpdatedAt = @UpdatedAt
 WHERE EntityType = 'SaleReturn'
   AND Status IN ('Pending', 'Failed')
-  AND LocalSaleId IN (SELECT LocalSaleId FROM LocalSales WHERE PaymentType = 'Refund');", new { UpdatedAt = utcNowIso });
+  AND LocalSaleId IN (SELECT LocalSaleId FROM LocalSales WHERE PaymentType = 'Refund' AND SyncStatus = 'LocalOnly');", new { UpdatedAt = utcNowIso });
+
+                    conn.Execute(@"
+UPDATE LocalSales
+SET SyncStatus = 'Pending', UpdatedAt = @UpdatedAt
+WHERE PaymentType = 'Refund' AND SyncStatus = 'LocalOnly';", new { UpdatedAt = utcNowIso });
                 }
             }
             catch
