@@ -115,6 +115,20 @@ VALUES (@id, '1', 'Test', 1, @net, 0, @net, 20, @at);";
         }
 
         [Fact]
+        public void ZClose_ConfirmedAfterAFurtherSale_LeavesThatSaleToTheNextPeriod()
+        {
+            var shift = PosShiftService.OpenShift("Kasiyer", 0m);
+            var shown = PosZReportService.GetCurrentPeriodRange();
+            System.Threading.Thread.Sleep(1100);
+            InsertSale(shift.Id, "Cash", ("Cash", 25m));
+            System.Threading.Thread.Sleep(1100);
+            PosZReportService.CloseCurrentPeriod("Kasiyer", shown, "DEV1");
+
+            var next = PosZReportService.GetCurrentPeriodRange();
+            Assert.Equal("1", PosReportDataService.GetDayEndSummary(next, "Kasiyer").Rows[0]["satis_adedi"]);
+        }
+
+        [Fact]
         public void CatalogPage_IsPersistedAndCounted()
         {
             var service = new ProductBootstrapService();

@@ -56,10 +56,11 @@ CREATE TABLE IF NOT EXISTS PosZReports (
 
             PosZCloseRecord lastZ = GetLastClosed();
             // The first period ever starts at midnight today. After that, each period starts
-            // exactly at the previous close. For example, a last close at 23:10 yesterday and now
-            // 09:00 gives a range of 23:10 to 09:00, with ZNo set to the last ZNo + 1.
-            DateTime start = lastZ != null ? lastZ.ClosedAt : now.Date;
-            // A stored ClosedAt later than now would make Start later than End, so Start is
+            // exactly at the end of the previous closed range. For example, a last range ending at
+            // 23:10 yesterday and now 09:00 gives a range of 23:10 to 09:00, with ZNo set to the
+            // last ZNo + 1.
+            DateTime start = lastZ != null ? lastZ.PeriodEnd : now.Date;
+            // A stored period end later than now would make Start later than End, so Start is
             // clamped to now and the range is never negative.
             if (start > now)
             {
@@ -693,7 +694,7 @@ WHERE Id = @Id AND (DeviceCode IS NULL OR length(trim(DeviceCode)) = 0);";
             using (SqliteCommand cmd = conn.CreateCommand())
             {
                 cmd.CommandText = @"
-SELECT ZNo, ClosedAt
+SELECT ZNo, ClosedAt, COALESCE(NULLIF(PeriodEnd, ''), ClosedAt)
 FROM PosZReports
 ORDER BY Id DESC
 LIMIT 1;";
@@ -708,6 +709,7 @@ LIMIT 1;";
                     {
                         ZNo = Convert.ToInt32(reader.GetValue(0), CultureInfo.InvariantCulture),
                         ClosedAt = ParseDate(reader.GetString(1)),
+                        PeriodEnd = ParseDate(reader.GetString(2)),
                     };
                 }
             }
@@ -782,6 +784,8 @@ LIMIT 1;";
             public int ZNo { get; set; }
 
             public DateTime ClosedAt { get; set; }
+
+            public DateTime PeriodEnd { get; set; }
         }
 
         private sealed class LegacyRow
