@@ -169,13 +169,15 @@ namespace BrilaTro.Services.ProPay
                     // The cast works because "price" was always stored as a boxed long above;
                     // storing it as another numeric type would make this unboxing throw.
                     long currentPriceKurus = (long)targetItem["price"];
-                    // The difference is applied to the unit price, not the line total, so with
-                    // quantity above 1 the line total moves by diffKurus × quantity, not by
-                    // diffKurus alone.
-                    long newPriceKurus = currentPriceKurus + diffKurus;
-                    // A correction that would make the price zero or negative is refused instead
-                    // of sending a free or negative item.
-                    if (newPriceKurus > 0)
+                    // The unit price is chosen so that the line total (unit price × quantity)
+                    // moves by diffKurus; the resulting line total is checked below.
+                    decimal targetQty = (decimal)(double)targetItem["quantity"];
+                    long oldLineKurus = (long)Math.Round((decimal)currentPriceKurus * targetQty, 0, MidpointRounding.AwayFromZero);
+                    long newPriceKurus = (long)Math.Round((oldLineKurus + diffKurus) / targetQty, 0, MidpointRounding.AwayFromZero);
+                    long newLineKurus = (long)Math.Round((decimal)newPriceKurus * targetQty, 0, MidpointRounding.AwayFromZero);
+                    // A correction that would make the price zero or negative, or that cannot
+                    // make the line total match exactly, is refused.
+                    if (newPriceKurus > 0 && newLineKurus - oldLineKurus == diffKurus)
                     {
                         targetItem["price"] = newPriceKurus;
                     }
