@@ -77,11 +77,9 @@ namespace BrilaTro.Services.ProPay
                     var bytes = Encoding.UTF8.GetBytes(json);
                     await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, cts.Token);
 
-                    var buffer = new byte[8192];
-                    var result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token);
-                    var responseStr = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                    var responseStr = await ReadTextAsync(ws, cts.Token) ?? "";
 
-                    ProPayLogger.Log($"PAIR RESPONSE RECEIVED. Length: {result.Count}");
+                    ProPayLogger.Log($"PAIR RESPONSE RECEIVED. Length: {Encoding.UTF8.GetByteCount(responseStr)}");
 
                     var responseObj = ProPayJson.Deserialize(responseStr);
 
