@@ -80,7 +80,12 @@ namespace BrilaTro.Services
         {
             string p = (path ?? string.Empty).Trim();
             if (p.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
-                p = p.Substring(7);
+            {
+                if (Uri.TryCreate(p, UriKind.Absolute, out Uri fileUri) && fileUri.IsFile)
+                    p = fileUri.LocalPath;
+                else
+                    p = p.Substring(7);
+            }
             if (p.Length == 0 || !System.IO.File.Exists(p))
                 return null;
 
