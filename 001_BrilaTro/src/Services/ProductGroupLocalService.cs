@@ -682,6 +682,7 @@ LIMIT 1;", new { productId = productLocalId });
                     if (selected != null && selected.FiscalSectionNo != section)
                     {
                         UpdateGroup(selected.Id, selected.Name, selected.Code, selected.DisplayOrder, selected.IsActive, section, selected.VatRate);
+                        selected.FiscalSectionNo = section;
                     }
                 }
             }
