@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -19,6 +20,8 @@ namespace BrilaTro.Services
         /// opening more connections.
         /// </summary>
         private static readonly SemaphoreSlim DownloadGate = new SemaphoreSlim(4, 4);
+        private static readonly ConcurrentDictionary<string, SemaphoreSlim> TargetGates =
+            new ConcurrentDictionary<string, SemaphoreSlim>(StringComparer.OrdinalIgnoreCase);
         private static readonly object HttpLock = new object();
         private static readonly string CacheDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -130,7 +133,18 @@ namespace BrilaTro.Services
             if (string.IsNullOrWhiteSpace(targetJpeg))
                 return string.Empty;
 
-            await DownloadGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            // One caller per target file at a time, so the same URL never shares a temp or target.
+            SemaphoreSlim targetGate = TargetGates.GetOrAdd(targetJpeg, _ => new SemaphoreSlim(1, 1));
+            await targetGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await DownloadGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                targetGate.Release();
+                throw;
+            }
             try
             {
                 // Checked again after the gate because another caller may have finished the same
@@ -188,6 +202,7 @@ namespace BrilaTro.Services
                 // Released in an outer finally so every return inside the try still frees the
                 // slot.
                 DownloadGate.Release();
+                targetGate.Release();
             }
         }
 
