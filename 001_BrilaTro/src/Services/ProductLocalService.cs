@@ -479,7 +479,7 @@ SELECT " + ProductSelectColumns + @"
 FROM Products p
 WHERE COALESCE(p.IsActive, 1) != 0
   AND (
-    instr(replace(replace(lower(COALESCE(p.Name,'')), 'i', 'i'), 'ı', 'i'), @kw) > 0
+    instr(replace(replace(lower(COALESCE(p.Name,'')), 'İ', 'i'), 'ı', 'i'), @kw) > 0
     OR instr(lower(COALESCE(p.Barcode,'')), lower(@kw_orig)) > 0
     OR instr(lower(COALESCE(p.Code,'')), lower(@kw_orig)) > 0
   )
