@@ -25,6 +25,9 @@ namespace BrilaTro.Services
         private static int _syncGate;
         private static int _bgDrainRunning;
         private static int _bgNeedsRerun;
+        // Written under the sync gate just before a batch is loaded and read when its response
+        // is applied.
+        private static string _batchLoadedAt;
 
         public ProductOutboundSyncService(AppSettingsService settings = null)
         {
@@ -69,6 +72,7 @@ namespace BrilaTro.Services
                     return new ProductOutboundSyncResult { Skipped = true, Message = cfg.ValidationError ?? "Missing sync settings." };
                 }
 
+                _batchLoadedAt = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
                 var pending = LoadProductsNeedingOutbound();
                 if (pending.Count == 0)
                 {
@@ -222,7 +226,14 @@ VALUES (NULL, 'Product', @EntityId, 'Upsert', NULL, 'Pending', 0, @Now, @Now);";
                 foreach (var localId in distinct)
                 {
                     var entityId = localId.ToString(CultureInfo.InvariantCulture);
-                    if (pendingSet.Contains(entityId)) continue;
+                    if (pendingSet.Contains(entityId))
+                    {
+                        cn.Execute(@"
+UPDATE SyncQueue SET UpdatedAt=@Now
+WHERE EntityType='Product' AND EntityId=@EntityId AND Status IN ('Pending','Failed');",
+                            new { EntityId = entityId, Now = now }, tx);
+                        continue;
+                    }
                     pEntityId.Value = entityId;
                     pNow.Value = now;
                     cmd.ExecuteNonQuery();
@@ -627,14 +638,16 @@ UPDATE Products SET CloudId=@CloudId, UpdatedAt=@Now WHERE Id=@Id;", new
                         Id = localId
                     }, tx);
 
-                    // Every open queue row for this product is marked Synced, whether it is an
-                    // Upsert or a Delete.
+                    // Every open queue row for this product last written before the batch was
+                    // loaded is marked Synced, whether it is an Upsert or a Delete.
                     cn.Execute(@"
 UPDATE SyncQueue SET Status='Synced', UpdatedAt=@Now
-WHERE EntityType='Product' AND EntityId=@EntityId AND Status IN ('Pending','Failed');", new
+WHERE EntityType='Product' AND EntityId=@EntityId AND Status IN ('Pending','Failed')
+  AND UpdatedAt < @LoadedAt;", new
                     {
                         EntityId = localId.ToString(CultureInfo.InvariantCulture),
-                        Now = now
+                        Now = now,
+                        LoadedAt = _batchLoadedAt
                     }, tx);
                 }
 
