@@ -559,6 +559,8 @@ namespace BrilaTro.Services
                         portName = _activePortName;
                         baud = _activeBaud;
                         timeoutMs = _activeTimeoutMs > 0 ? _activeTimeoutMs : 3000;
+                        // A worker that has been replaced or stopped ends here, even if _stop was reset.
+                        if (!ReferenceEquals(_worker, Thread.CurrentThread)) break;
                     }
                     if (string.IsNullOrWhiteSpace(portName))
                     {
@@ -598,7 +600,11 @@ namespace BrilaTro.Services
 
                     // The port is published under _gate, so StopInternal can close it from another
                     // thread and end a blocked read.
-                    lock (_gate) _port = port;
+                    lock (_gate)
+                    {
+                        if (!ReferenceEquals(_worker, Thread.CurrentThread)) break;
+                        _port = port;
+                    }
                     _lastConnectionError = null;
                     SetConnected(true);
                     backoffMs = 500;
