@@ -218,5 +218,21 @@ VALUES (@id, '1', 'Test', 1, @net, 0, @net, 20, @at);";
             Assert.True(BrilaTro.Services.DesktopUpdate.DesktopUpdateClient.ShouldInstall("1.1.2", "2.0"));
             Assert.False(BrilaTro.Services.DesktopUpdate.DesktopUpdateClient.ShouldInstall("2.0.0", "2.0"));
         }
+
+        [Fact]
+        public void ServiceFee_TypedWithADecimalDot_UnderTurkishCulture()
+        {
+            var saved = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try
+            {
+                Assert.Equal(12.5m, ServiceFeeSettings.ParseValue("12.5"));
+                Assert.Equal(12.5m, ServiceFeeSettings.ParseValue("12,5"));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = saved;
+            }
+        }
     }
 }

@@ -127,16 +127,22 @@ namespace BrilaTro.Services
                 return 0m;
             }
 
-            // Strips the ₺ and % signs, then tries the current culture before the invariant one.
+            // Strips the ₺ and % signs, then tries the current culture without group separators,
+            // the invariant one, and finally the current culture with group separators.
             // Unparseable text gives 0.
             var s = raw.Trim().Replace("₺", "").Replace("%", "").Trim();
             decimal d;
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out d))
+            if (decimal.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out d))
             {
                 return d;
             }
 
             if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out d))
+            {
+                return d;
+            }
+
+            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out d))
             {
                 return d;
             }
