@@ -531,9 +531,17 @@ namespace BrilaTro.Services
             }
 
             // Spaces are removed first. tr-TR uses '.' for thousands and ',' for decimals, so
-            // "12.000" parses as 12000. Invariant culture is tried second, so "12000.50" also
-            // parses. Values of zero or less are rejected.
+            // "12.000" parses as 12000. With no ',' and a last '.' not followed by exactly three
+            // characters, invariant culture is tried first, so "12000.50" also parses. Values of
+            // zero or less are rejected.
             s = s.Replace(" ", string.Empty);
+            var lastDot = s.LastIndexOf('.');
+            if (s.IndexOf(',') < 0 && lastDot >= 0 && s.Length - lastDot - 1 != 3
+                && decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out limitTl) && limitTl > 0m)
+            {
+                return true;
+            }
+
             var tr = CultureInfo.GetCultureInfo("tr-TR");
             if (decimal.TryParse(s, NumberStyles.Number, tr, out limitTl) && limitTl > 0m)
             {
