@@ -221,6 +221,7 @@ namespace BrilaTro
             PosSyncClientService svc = new PosSyncClientService();
             // A 400 business-rule error counts as permanent; the retry has to be pushed at least
             // 60 minutes out so the worker does not resend the same rejected sale in a tight loop.
+            DateTime beforeUtc = DateTime.UtcNow;
             svc.RecordSaleSyncFailure(queueId, saleId, 0, "HTTP 400 BUSINESS_RULE | Urun bulunamadi");
 
             using (SqliteConnection cn = LocalDbContext.CreateOpenConnection())
@@ -239,9 +240,9 @@ namespace BrilaTro
                     return;
                 }
 
-                // The wait is measured against the current clock, so a slow test run makes it
-                // slightly shorter; the 60-minute bound leaves room for that.
-                TimeSpan wait = nextUtc.ToUniversalTime() - DateTime.UtcNow;
+                // The wait is measured against the clock read just before the failure was
+                // recorded, so a slow test run does not make it shorter than 60 minutes.
+                TimeSpan wait = nextUtc.ToUniversalTime() - beforeUtc;
                 if (wait.TotalMinutes < 60)
                 {
                     fail("permanent error retried too soon waitMin="
