@@ -95,11 +95,11 @@ namespace BrilaTro.Services
                 s = s.Substring(1).Trim();
 
             // Appending ".0" accepts a one-part input: "5" parses as 5.0. The Build of such a
-            // version is -1, so the result becomes "5.0.-1".
+            // version is -1, so it is written as 0 and the result becomes "5.0.0".
             if (!Version.TryParse(s, out var v) && !Version.TryParse(s + ".0", out v))
                 return false;
 
-            canonical = string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", v.Major, v.Minor, v.Build);
+            canonical = string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", v.Major, v.Minor, Math.Max(v.Build, 0));
             return true;
         }
     }
