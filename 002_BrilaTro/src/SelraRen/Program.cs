@@ -605,15 +605,15 @@ namespace SelraRen
                                      (!string.IsNullOrWhiteSpace(exeName) &&
                                       name.Equals(Path.GetFileNameWithoutExtension(exeName), StringComparison.OrdinalIgnoreCase));
                         // The module path check catches processes with other names running from
-                        // inside the target folder. It is a plain prefix match, so a sibling
-                        // folder whose name starts with the same text also matches.
+                        // inside the target folder. The prefix includes a trailing separator, so a
+                        // sibling folder whose name starts with the same text does not match.
                         if (!match && targetFull != null)
                         {
                             try
                             {
                                 string path = p.MainModule != null ? p.MainModule.FileName : null;
                                 if (!string.IsNullOrEmpty(path) &&
-                                    Path.GetFullPath(path).StartsWith(targetFull, StringComparison.OrdinalIgnoreCase))
+                                    Path.GetFullPath(path).StartsWith(targetFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                     match = true;
                             }
                             catch { }
