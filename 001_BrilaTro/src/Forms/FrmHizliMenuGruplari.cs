@@ -86,7 +86,7 @@ namespace BrilaTro.Forms
             _grid.RefreshDataSource();
             int idx = focusId.HasValue ? _groups.FindIndex(g => g.Id == focusId.Value) : -1;
             if (idx >= 0)
-                _view.FocusedRowHandle = idx;
+                _view.FocusedRowHandle = _view.GetRowHandle(idx);
         }
 
         private FastSaleGroup Focused() => _view.GetFocusedRow() as FastSaleGroup;
@@ -147,7 +147,7 @@ namespace BrilaTro.Forms
         /// <summary>Swaps the focused group with its neighbour and renumbers every group.</summary>
         private void Move(int delta)
         {
-            int i = _view.FocusedRowHandle;
+            int i = _view.GetDataSourceRowIndex(_view.FocusedRowHandle);
             int j = i + delta;
             if (i < 0 || j < 0 || j >= _groups.Count)
                 return;
