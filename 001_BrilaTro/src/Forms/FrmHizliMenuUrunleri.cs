@@ -113,7 +113,7 @@ namespace BrilaTro.Forms
             _grid.DataSource = _items.ToList();
             _grid.RefreshDataSource();
             if (focus >= 0 && focus < _items.Count)
-                _view.FocusedRowHandle = focus;
+                _view.FocusedRowHandle = _view.GetRowHandle(focus);
         }
 
         private void AddProducts()
@@ -148,7 +148,7 @@ namespace BrilaTro.Forms
 
         private void RemoveFocused()
         {
-            int i = _view.FocusedRowHandle;
+            int i = _view.GetDataSourceRowIndex(_view.FocusedRowHandle);
             if (i < 0 || i >= _items.Count)
                 return;
             _items.RemoveAt(i);
@@ -158,7 +158,7 @@ namespace BrilaTro.Forms
 
         private void Move(int delta)
         {
-            int i = _view.FocusedRowHandle;
+            int i = _view.GetDataSourceRowIndex(_view.FocusedRowHandle);
             int j = i + delta;
             if (i < 0 || j < 0 || j >= _items.Count)
                 return;
