@@ -458,8 +458,8 @@ namespace BrilaTro
 
         /// <summary>
         /// This keeps showing the paper-out message and retrying completion of the pending receipt.
-        /// The method only returns once the device reports Ok. A cancelled wait, an exception or a
-        /// timeout all loop back to the message.
+        /// It returns the result once the device reports Ok, and null after a cancelled wait or an
+        /// exception. A timeout loops back to the message.
         /// </summary>
         private PaygoConnectResult? TryCompletePaygoPaperOutUntilSettled(bool creditCard, decimal amount, bool isFirst)
         {
@@ -539,7 +539,7 @@ namespace BrilaTro
 
                 if (cancelled || fiscalError != null)
                 {
-                    continue;
+                    return null;
                 }
 
                 if (retry != null && retry.Ok)
