@@ -1043,9 +1043,14 @@ namespace BrilaTro.Services.Pavo
 
             PavoRestLogger.Write("AbandonSuspendedSale request");
             var result = Post("/AbandonSuspendedSale", PavoRestJson.Serialize(body), "AbandonSuspendedSale");
+            bool abandonOk = result.Success && !result.HasError;
+            string abandonMsg = result.Message;
             ApplySaleFields(result);
-            if (result.Success)
+            if (abandonOk)
             {
+                result.Success = true;
+                result.HasError = false;
+                result.Message = abandonMsg;
                 result.Phase = "CANCELLED";
                 SaveTxnPhase(orderNo, saleNumber, "CANCELLED", result);
             }
