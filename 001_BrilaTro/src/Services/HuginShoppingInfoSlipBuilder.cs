@@ -249,12 +249,18 @@ LIMIT 1;";
         }
 
         /// <summary>
-        /// Tries invariant round-trip parsing first, then Turkish culture. An unparseable value
-        /// becomes the current local time rather than an error.
+        /// Tries day-first dotted text exactly, then invariant round-trip parsing, then Turkish
+        /// culture. An unparseable value becomes the current local time rather than an error.
         /// </summary>
         private static DateTime ParseSaleTime(string value)
         {
-            if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime dt))
+            if (DateTime.TryParseExact((value ?? "").Trim(), new[] { "d.M.yyyy", "d.M.yyyy H:mm", "d.M.yyyy H:mm:ss" },
+                CultureInfo.GetCultureInfo("tr-TR"), DateTimeStyles.None, out DateTime dt))
+            {
+                return dt;
+            }
+
+            if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt))
             {
                 return dt;
             }
