@@ -175,13 +175,14 @@ ORDER BY CollectedAt;";
         }
 
         /// <summary>
-        /// Tries invariant round-trip, then tr-TR as local time, then the current culture; blank or
-        /// unparseable input gives MinValue.
+        /// Tries day-first dotted text exactly, then invariant round-trip, then tr-TR as local time,
+        /// then the current culture; blank or unparseable input gives MinValue.
         /// </summary>
         private static DateTime ParseDate(string? raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return DateTime.MinValue;
             DateTime r;
+            if (DateTime.TryParseExact(raw.Trim(), new[] { "d.M.yyyy", "d.M.yyyy H:mm", "d.M.yyyy H:mm:ss" }, CultureInfo.GetCultureInfo("tr-TR"), DateTimeStyles.AssumeLocal, out r)) return r;
             if (DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out r)) return r;
             if (DateTime.TryParse(raw, CultureInfo.GetCultureInfo("tr-TR"), DateTimeStyles.AssumeLocal, out r)) return r;
             if (DateTime.TryParse(raw, out r)) return r;
