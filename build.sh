@@ -17,7 +17,7 @@ out=tests/BrilaTro.Tests/bin/Debug
 echo "== test"
 rm -f "$out/results.xml"
 set +e
-xvfb-run -a -s "-screen 0 1366x768x24" mono "$out/xunit.console.exe" "$out/BrilaTro.Tests.dll" -noshadow -parallel none -xml "$out/results.xml"
+xvfb-run -a -s "-screen 0 1366x768x24" mono "$out/xunit.console.exe" "$out/BrilaTro.Tests.dll" -noshadow -noappdomain -parallel none -xml "$out/results.xml"
 rc=$?
 set -e
 python3 - "$out/results.xml" <<'PY'
