@@ -129,31 +129,31 @@ namespace BrilaTro
 
                 if (args.Any(a => string.Equals(a, "/verify-stage4-sync", StringComparison.OrdinalIgnoreCase)))
                 {
-                    Environment.Exit(Stage4SyncSelfTest.Run());
+                    Environment.Exit(OfflineSaleQueueSelfTest.Run());
                     return;
                 }
 
                 if (args.Any(a => string.Equals(a, "/verify-stage5-catalog", StringComparison.OrdinalIgnoreCase)))
                 {
-                    Environment.Exit(Stage5CatalogSelfTest.Run());
+                    Environment.Exit(CatalogPagingSelfTest.Run());
                     return;
                 }
 
                 if (args.Any(a => string.Equals(a, "/verify-stage6-signalr", StringComparison.OrdinalIgnoreCase)))
                 {
-                    Environment.Exit(Stage6SignalRSelfTest.Run());
+                    Environment.Exit(SignalRReconnectSelfTest.Run());
                     return;
                 }
 
                 if (args.Any(a => string.Equals(a, "/verify-change-tracking", StringComparison.OrdinalIgnoreCase)))
                 {
-                    Environment.Exit(Stage9ChangeTrackingSelfTest.Run());
+                    Environment.Exit(ChangeTrackingSelfTest.Run());
                     return;
                 }
 
                 if (args.Any(a => string.Equals(a, "/verify-upgrade", StringComparison.OrdinalIgnoreCase)))
                 {
-                    Environment.Exit(Stage10UpgradeSelfTest.Run());
+                    Environment.Exit(UpgradeSelfTest.Run());
                     return;
                 }
 

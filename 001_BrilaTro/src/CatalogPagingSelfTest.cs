@@ -12,9 +12,9 @@ using BrilaTro.Services;
 namespace BrilaTro
 {
     /// <summary>
-    /// Etap5: paging URL, cursor, prune after full pages, resume cursor, sqlite timing, rollback.
+    /// Paging URL, cursor, prune after full pages, resume cursor, sqlite timing, rollback.
     /// </summary>
-    internal static class Stage5CatalogSelfTest
+    internal static class CatalogPagingSelfTest
     {
         private const string GroupCloudId = "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeee00";
         private const string ProductA = "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeee01";
@@ -31,7 +31,7 @@ namespace BrilaTro
             SQLitePCL.Batteries_V2.Init();
             string tempDir = Path.Combine(
                 Path.GetTempPath(),
-                "TortadorStage5Catalog_" + Guid.NewGuid().ToString("N"));
+                "TortadorCatalogPaging_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tempDir);
             Report("Temp=" + tempDir);
 
@@ -60,10 +60,10 @@ namespace BrilaTro
 
             if (fails == 0)
             {
-                Report("Stage5CatalogSelfTest OK");
+                Report("CatalogPagingSelfTest OK");
                 return 0;
             }
-            Report("Stage5CatalogSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
+            Report("CatalogPagingSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
             return 1;
         }
 

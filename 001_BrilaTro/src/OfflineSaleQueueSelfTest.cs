@@ -10,7 +10,7 @@ using SQLitePCL;
 
 namespace BrilaTro
 {
-    internal static class Stage4SyncSelfTest
+    internal static class OfflineSaleQueueSelfTest
     {
         private const string CloudProductId = "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeeee1";
         private const string GroupCloudId = "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeeee0";
@@ -23,7 +23,7 @@ namespace BrilaTro
             Batteries_V2.Init();
             // A new GUID in the folder name keeps runs apart, so rows from an earlier run cannot
             // satisfy the count checks.
-            string temp = Path.Combine(Path.GetTempPath(), "TortadorStage4Sync_" + Guid.NewGuid().ToString("N"));
+            string temp = Path.Combine(Path.GetTempPath(), "TortadorOfflineSaleQueue_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(temp);
             Log("Temp=" + temp);
 
@@ -72,11 +72,11 @@ namespace BrilaTro
             // The exit code is 0 only when no check reported a failure.
             if (fails == 0)
             {
-                Log("Stage4SyncSelfTest OK");
+                Log("OfflineSaleQueueSelfTest OK");
                 return 0;
             }
 
-            Log("Stage4SyncSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
+            Log("OfflineSaleQueueSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
             return 1;
         }
 

@@ -15,7 +15,7 @@ namespace BrilaTro
     /// Runs ten upgrade checks against one fresh SQLite file. The checks share that database and
     /// its settings, so their order matters.
     /// </summary>
-    internal static class Stage10UpgradeSelfTest
+    internal static class UpgradeSelfTest
     {
         private const string GroupCloudId = "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeee00";
         private const string ProductA = "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeee01";
@@ -25,7 +25,7 @@ namespace BrilaTro
             // Picks the native SQLite provider. This must happen before any connection is opened.
             SQLitePCL.Batteries_V2.Init();
             // A new GUID folder per run, so repeated runs never open an earlier run's database.
-            string dir = Path.Combine(Path.GetTempPath(), "TortadorStage10Upg_" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "TortadorUpgrade_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             int fails = 0;
             void Pass(string msg) => Line("PASS " + msg);
@@ -68,11 +68,11 @@ namespace BrilaTro
             // The exit code is 0 only when no check failed, otherwise 1.
             if (fails == 0)
             {
-                Line("Stage10UpgradeSelfTest OK");
+                Line("UpgradeSelfTest OK");
                 return 0;
             }
 
-            Line("Stage10UpgradeSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
+            Line("UpgradeSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
             return 1;
         }
 

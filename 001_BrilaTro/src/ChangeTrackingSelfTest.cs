@@ -13,7 +13,7 @@ namespace BrilaTro
     /// Change Tracking / cursor ayrımı, kesinti, yeniden başlama.
     /// HTTP gerektiren iki-cihaz testleri LoadTestDesktopCt ile yapılır.
     /// </summary>
-    internal static class Stage9ChangeTrackingSelfTest
+    internal static class ChangeTrackingSelfTest
     {
         private const string GroupCloudId = "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeee00";
         private const string ProductA = "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeee01";
@@ -25,7 +25,7 @@ namespace BrilaTro
             Batteries_V2.Init();
             // A fresh folder per run keeps each run's database apart from earlier runs, so every
             // run starts from an empty schema.
-            string tmp = Path.Combine(Path.GetTempPath(), "TortadorStage9Ct_" + Guid.NewGuid().ToString("N"));
+            string tmp = Path.Combine(Path.GetTempPath(), "TortadorChangeTracking_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tmp);
             int fails = 0;
             // Every failure goes through this closure, so the count decides the exit code. A
@@ -76,11 +76,11 @@ namespace BrilaTro
             // The process exit code is 0 only when nothing failed, and 1 otherwise.
             if (fails == 0)
             {
-                Log("Stage9ChangeTrackingSelfTest OK");
+                Log("ChangeTrackingSelfTest OK");
                 return 0;
             }
 
-            Log("Stage9ChangeTrackingSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
+            Log("ChangeTrackingSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
             return 1;
         }
 

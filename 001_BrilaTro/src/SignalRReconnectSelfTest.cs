@@ -7,8 +7,8 @@ using BrilaTro.Services;
 
 namespace BrilaTro
 {
-    /// <summary>Etap6: reconnect jitter + SignalR auth headers (no live hub).</summary>
-    internal static class Stage6SignalRSelfTest
+    /// <summary>Reconnect jitter + SignalR auth headers (no live hub).</summary>
+    internal static class SignalRReconnectSelfTest
     {
         /// <summary>
         /// Returns 0 when all checks pass and 1 otherwise. An exception counts as a failure and
@@ -33,10 +33,10 @@ namespace BrilaTro
 
             if (fails == 0)
             {
-                Report("Stage6SignalRSelfTest OK");
+                Report("SignalRReconnectSelfTest OK");
                 return 0;
             }
-            Report("Stage6SignalRSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
+            Report("SignalRReconnectSelfTest FAILED count=" + fails.ToString(CultureInfo.InvariantCulture));
             return 1;
         }
 
