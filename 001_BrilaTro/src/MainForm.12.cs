@@ -286,7 +286,7 @@ namespace BrilaTro
             {
                 AutoSize = true,
                 Font = new Font("Segoe UI Semibold", 9.5f, FontStyle.Bold),
-                Margin = new Padding(0, 9, ProductCardCornerRadius, 0),
+                Margin = new Padding(0, 9, 16, 0),
                 TextAlign = ContentAlignment.MiddleLeft
             };
             flowHeaderMid.Controls.Add(_lblHeaderShift);

@@ -518,7 +518,7 @@ public partial class MainForm : XtraForm, IMessageFilter
             Name = "ColQty",
             HeaderText = "Miktar",
             Width = DpiPx(88),
-            MinimumWidth = DpiPx(FastSaleGroupChipMinW),
+            MinimumWidth = DpiPx(72),
             AutoSizeMode = DataGridViewAutoSizeColumnMode.None,
             ReadOnly = true
         };
@@ -537,7 +537,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         {
             Name = "ColUnit",
             HeaderText = "Birim",
-            Width = DpiPx(FastSaleGroupChipMinW),
+            Width = DpiPx(72),
             MinimumWidth = DpiPx(56),
             AutoSizeMode = DataGridViewAutoSizeColumnMode.None,
             ReadOnly = true

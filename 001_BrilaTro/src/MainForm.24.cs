@@ -206,8 +206,8 @@ namespace BrilaTro
                 int pillPad = Math.Max(8, pillHeight / 3);
                 // The widest usable pill is the tile width minus the chrome, the footer padding,
                 // the side margins on both sides and the text padding inside the pill. The value
-                // never drops below FastSaleGroupChipPadX.
-                int pillMaxWidth = Math.Max(FastSaleGroupChipPadX, tileW - chrome.Horizontal - innerPad.Horizontal - cardScale * 2 - pillPad * 2);
+                // never drops below 12 px.
+                int pillMaxWidth = Math.Max(12, tileW - chrome.Horizontal - innerPad.Horizontal - cardScale * 2 - pillPad * 2);
                 var priceMeasureFlags = System.Windows.Forms.TextFormatFlags.SingleLine | System.Windows.Forms.TextFormatFlags.NoPadding;
                 // The price font is reduced in 0.25 pt steps until the text, plus 6 px of slack,
                 // fits the widest pill the tile allows. It stops at 6 pt even if the text still
@@ -728,7 +728,7 @@ namespace BrilaTro
                 // is larger. The image is then scaled to fit inside both the inset width and that
                 // height.
                 int maxHeight = Math.Max(dest.Height, (int)Math.Round(dest.Width * 0.68));
-                int maxInsetY = Math.Max(4, maxHeight / FastSaleGroupChipPadX);
+                int maxInsetY = Math.Max(4, maxHeight / 12);
                 Rectangle fitRect = new Rectangle(
                     dest.X + maxInsetX,
                     dest.Y,
@@ -777,7 +777,7 @@ namespace BrilaTro
                 // sizes.
                 if (viewportW > 0 && viewportW < 1100)
                 {
-                    if (r.Width >= FastSaleGroupChipMinW)
+                    if (r.Width >= 72)
                     {
                         return 9;
                     }
@@ -826,7 +826,7 @@ namespace BrilaTro
 
                 var fontStyle = DrawingFontStyle.Regular;
 
-                int innerInset = Math.Max(4, r.Width / FastSaleGroupChipPadX);
+                int innerInset = Math.Max(4, r.Width / 12);
                 int topInset = r.Height >= 90
                     ? 10
                     : 6;

@@ -21,13 +21,13 @@ namespace BrilaTro
         /// <summary>Ürün kartı; görsel alanı önbellekten ya da arka planda indirilerek doldurulur.</summary>
         private sealed partial class PosProductCardControl : System.Windows.Forms.Panel
         {
-            /// <summary>Beyaz ürün adı yazısı için arka plan: parlaklık <see cref="MaxProductCardsOnScreen"/> üzeri (çok açık pastel) ise koyultulur.</summary>
+            /// <summary>Beyaz ürün adı yazısı için arka plan: parlaklık 150 üzeri (çok açık pastel) ise koyultulur.</summary>
             private static System.Drawing.Color EnsureContrastSwatchForWhiteText(System.Drawing.Color swatch)
             {
                 // Weighted luminance in 0..255; e.g. pure white gives
                 // (255*299+255*587+255*114)/1000 = 255 and pure black gives 0.
                 int lum = (swatch.R * 299 + swatch.G * 587 + swatch.B * 114) / 1000;
-                if (lum <= MaxProductCardsOnScreen)
+                if (lum <= 150)
                     return swatch;
                 // Each channel is scaled to 72%, e.g. R=240 becomes 172; alpha is kept.
                 const double factor = 0.72;

@@ -403,7 +403,7 @@ namespace BrilaTro
         {
             Color invN = Color.FromArgb(158, 158, 158);
             Color invHover = Color.FromArgb(176, 176, 176);
-            Color invDown = Color.FromArgb(ProductCardMaxWidth, ProductCardMaxWidth, ProductCardMaxWidth);
+            Color invDown = Color.FromArgb(130, 130, 130);
             Color invFore = Color.White;
             btn.Cursor = Cursors.Hand;
             btn.AllowFocus = false;
@@ -416,7 +416,7 @@ namespace BrilaTro
             btn.Appearance.Options.UseBorderColor = true;
             btn.AppearanceHovered.BackColor = invHover;
             btn.AppearanceHovered.ForeColor = invFore;
-            btn.AppearanceHovered.BorderColor = Color.FromArgb(ProductCardMaxWidth, ProductCardMaxWidth, ProductCardMaxWidth);
+            btn.AppearanceHovered.BorderColor = Color.FromArgb(130, 130, 130);
             btn.AppearanceHovered.Options.UseBackColor = true;
             btn.AppearanceHovered.Options.UseForeColor = true;
             btn.AppearanceHovered.Options.UseBorderColor = true;
@@ -460,13 +460,13 @@ namespace BrilaTro
             btn.AllowFocus = false;
             btn.TabStop = false;
             btn.AppearanceHovered.BackColor = Color.FromArgb(230, 236, 252);
-            btn.AppearanceHovered.ForeColor = Color.FromArgb(ProductCardCornerRadius, 20, 28);
+            btn.AppearanceHovered.ForeColor = Color.FromArgb(16, 20, 28);
             btn.AppearanceHovered.BorderColor = Color.FromArgb(118, 132, 168);
             btn.AppearanceHovered.Options.UseBackColor = true;
             btn.AppearanceHovered.Options.UseForeColor = true;
             btn.AppearanceHovered.Options.UseBorderColor = true;
             btn.AppearancePressed.BackColor = Color.FromArgb(188, 200, 232);
-            btn.AppearancePressed.ForeColor = Color.FromArgb(8, FastSaleGroupChipPadX, 20);
+            btn.AppearancePressed.ForeColor = Color.FromArgb(8, 12, 20);
             btn.AppearancePressed.BorderColor = Color.FromArgb(82, 94, 128);
             btn.AppearancePressed.Options.UseBackColor = true;
             btn.AppearancePressed.Options.UseForeColor = true;

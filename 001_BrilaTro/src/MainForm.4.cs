@@ -137,11 +137,11 @@ namespace BrilaTro
 
             var fgCaption = System.Drawing.Color.FromArgb(48, 54, 66);
             var fgAmountBlack = System.Drawing.Color.FromArgb(18, 22, 30);
-            var redTax = System.Drawing.Color.FromArgb(ProductCardCornerRadius, 70, 120);
-            var blueTax = System.Drawing.Color.FromArgb(10, 55, ProductCardMaxWidth);
+            var redTax = System.Drawing.Color.FromArgb(16, 70, 120);
+            var blueTax = System.Drawing.Color.FromArgb(10, 55, 130);
             var greenTaxTotal = System.Drawing.Color.FromArgb(228, 240, 255);
             var grandCaptionFg = System.Drawing.Color.FromArgb(32, 38, 48);
-            var grandValueFg = System.Drawing.Color.FromArgb(10, DigitalTotalPanelHeight, 40);
+            var grandValueFg = System.Drawing.Color.FromArgb(10, 96, 40);
             var fontCaption = new System.Drawing.Font("Segoe UI Semibold", 11F, System.Drawing.FontStyle.Bold);
             var fontAmount = new System.Drawing.Font("Segoe UI Semibold", 12.5F, System.Drawing.FontStyle.Bold);
             var fontTaxCaption = new System.Drawing.Font("Segoe UI Semibold", 11.5F, System.Drawing.FontStyle.Bold);
@@ -154,9 +154,9 @@ namespace BrilaTro
             tableLayoutTotals.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
             tableLayoutTotals.Dock = System.Windows.Forms.DockStyle.Top;
             tableLayoutTotals.Padding = new System.Windows.Forms.Padding(
-                FastSaleGroupChipPadX,
+                12,
                 10,
-                FastSaleGroupChipPadX,
+                12,
                 8);
             tableLayoutTotals.BackColor = System.Drawing.Color.FromArgb(246, 248, 252);
             tableLayoutTotals.Margin = System.Windows.Forms.Padding.Empty;
@@ -213,11 +213,11 @@ namespace BrilaTro
             if (cartTotalsDivider != null)
                 cartTotalsDivider.Visible = false;
             lblGrandCaption.Padding = new System.Windows.Forms.Padding(0, 4, 0, 2);
-            lblSubtotalValue.Padding = new System.Windows.Forms.Padding(0, 0, FastSaleGroupChipPadX, 0);
-            lblDiscountValue.Padding = new System.Windows.Forms.Padding(0, 0, FastSaleGroupChipPadX, 0);
+            lblSubtotalValue.Padding = new System.Windows.Forms.Padding(0, 0, 12, 0);
+            lblDiscountValue.Padding = new System.Windows.Forms.Padding(0, 0, 12, 0);
             if (lblServiceFeeValue != null)
-                lblServiceFeeValue.Padding = new System.Windows.Forms.Padding(0, 0, FastSaleGroupChipPadX, 0);
-            lblTaxValue.Padding = new System.Windows.Forms.Padding(0, 0, FastSaleGroupChipPadX, 0);
+                lblServiceFeeValue.Padding = new System.Windows.Forms.Padding(0, 0, 12, 0);
+            lblTaxValue.Padding = new System.Windows.Forms.Padding(0, 0, 12, 0);
             lblGrandValue.Padding = new System.Windows.Forms.Padding(0, 2, 14, 2);
             lblGrandValue.AutoEllipsis = false;
             lblGrandCaption.AutoEllipsis = true;
@@ -399,7 +399,7 @@ namespace BrilaTro
             var totalPad = very ? new System.Windows.Forms.Padding(4, 2, 4, 2) :
                 vShort ? new System.Windows.Forms.Padding(6, 4, 6, 4) :
                 shortH ? new System.Windows.Forms.Padding(8, 6, 8, 6) :
-                new System.Windows.Forms.Padding(FastSaleGroupChipPadX, 10, FastSaleGroupChipPadX, 8);
+                new System.Windows.Forms.Padding(12, 10, 12, 8);
             this.tableLayoutTotals.Padding = totalPad;
             int clearBtnH = PosLayout.ClearCartButtonHeight;
             if (this.tableLayoutCartFooterActions != null)

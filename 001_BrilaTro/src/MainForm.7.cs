@@ -96,7 +96,7 @@ namespace BrilaTro
                 btnHeaderPriceView.Click += btnPriceView_Click;
             }
             btnHeaderPriceView.GradientStart = Color.FromArgb(249, 115, 22);
-            btnHeaderPriceView.GradientEnd = Color.FromArgb(234, 88, FastSaleGroupChipPadX);
+            btnHeaderPriceView.GradientEnd = Color.FromArgb(234, 88, 12);
             tableLayoutRightQuick.ColumnCount = 2;
             // Column and row styles are trimmed or padded to exactly two 50% columns and one 100%
             // row, whatever the designer left.
@@ -298,7 +298,7 @@ namespace BrilaTro
                 return;
             bool veryCompact = IsVeryCompactPosLayout();
             bool compact = IsCompactPosLayout();
-            int radius = veryCompact ? FastSaleGroupChipPadX : compact ? 14 : ProductCardCornerRadius;
+            int radius = veryCompact ? 12 : compact ? 14 : 16;
             float fs = veryCompact ? 8.5f : 9f;
             foreach (Control c in flowGroups.Controls)
             {
@@ -319,7 +319,7 @@ namespace BrilaTro
             int innerPad = veryCompact ? 4 : compact ? 5 : 6;
             int hPad = veryCompact ? 6 : 8;
             int searchBoxH = veryCompact ? 28 : compact ? 32 : 40;
-            int searchMin = veryCompact ? ProductCardFooterPriceRowHeight : compact ? 30 : ProductCardFooterNameRowHeight;
+            int searchMin = veryCompact ? 26 : compact ? 30 : 36;
             int labelGap = veryCompact ? 2 : 4;
             float searchRowH = veryCompact ? 58f : compact ? 70f : 96f;
             int groupGap = veryCompact ? 2 : 4;

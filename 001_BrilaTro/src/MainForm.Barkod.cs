@@ -22,7 +22,7 @@ namespace BrilaTro
 
             btnServiceFee.Text = ServiceFeeSettings.IsPercent ? "Hizmet Bedeli %" : "Hizmet Bedeli ₺";
             var on = IsActiveBasketServiceFeeEnabled();
-            btnServiceFee.Appearance.BackColor = on ? Color.FromArgb(11, 107, DigitalTotalPanelHeight) : Color.FromArgb(13, ProductCardDesignHeight, 136);
+            btnServiceFee.Appearance.BackColor = on ? Color.FromArgb(11, 107, 96) : Color.FromArgb(13, 148, 136);
             btnServiceFee.Appearance.Font = new Font("Segoe UI Semibold", 9.5f, FontStyle.Bold);
             btnServiceFee.Appearance.ForeColor = Color.White;
             btnServiceFee.Appearance.Options.UseBackColor = true;
@@ -564,7 +564,7 @@ namespace BrilaTro
                 Cursor = Cursors.Hand
             };
 
-            _liveSearchGrid.RowTemplate.Height = ProductCardFooterNameRowHeight;
+            _liveSearchGrid.RowTemplate.Height = 36;
             _liveSearchGrid.DefaultCellStyle.Font = new Font("Segoe UI", 11F);
             _liveSearchGrid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(230, 240, 255);
             _liveSearchGrid.DefaultCellStyle.SelectionForeColor = Color.Black;
@@ -727,7 +727,7 @@ namespace BrilaTro
             }
 
             // Height fits the rows up to 280 pixels, after which the grid scrolls.
-            _liveSearchGrid.Height = Math.Min(results.Count * ProductCardFooterNameRowHeight + 2, 280);
+            _liveSearchGrid.Height = Math.Min(results.Count * 36 + 2, 280);
 
             _liveSearchGrid.BringToFront();
             _liveSearchGrid.Visible = true;

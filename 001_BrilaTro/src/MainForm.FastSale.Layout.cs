@@ -276,7 +276,7 @@ namespace BrilaTro
             _panelBootstrapStrip = new Panel
             {
                 Margin     = new Padding(0),
-                Padding    = new Padding(FastSaleGroupChipPadX, 6, FastSaleGroupChipPadX, 6),
+                Padding    = new Padding(12, 6, 12, 6),
                 BackColor  = Color.FromArgb(255, 243, 205),
                 Dock       = DockStyle.Fill,
                 Visible    = false
