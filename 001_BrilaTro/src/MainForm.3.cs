@@ -256,7 +256,7 @@ namespace BrilaTro
         private static int ProductCardCornerRadiusFor(int cardWidth)
         {
             int w = Math.Max(1, cardWidth);
-            int r = (int)Math.Round(16f * (w / ProductCardDesignWidth));
+            int r = (int)Math.Round(ProductCardCornerRadius * (w / ProductCardDesignWidth));
             if (r < 3) r = 3;
             if (r > 18) r = 18;
             int maxByWidth = Math.Max(3, w / 7);
@@ -293,16 +293,16 @@ namespace BrilaTro
         /// They are then reduced until each column still gets minWidth. For example, usable 600
         /// with defaults gives 604/116 = 5 columns, and 5*112 = 560 fits.
         /// </summary>
-        internal static int CalculateProductGridColumns(int usableWidth, int idealWidth = 112, int minWidth = 108)
+        internal static int CalculateProductGridColumns(int usableWidth, int idealWidth = ProductCardIdealWidth, int minWidth = ProductCardMinWidth)
         {
             if (usableWidth < 80)
-                return 2;
+                return ProductCardMinColumns;
             const int gap = 4;
             int stepIdeal = Math.Max(1, idealWidth + gap);
             int preferredFit = (usableWidth + gap) / stepIdeal;
-            if (preferredFit < 2) preferredFit = 2;
-            int chosenColumns = Math.Min(8, preferredFit);
-            while (chosenColumns > 2 && chosenColumns * (minWidth + gap) > usableWidth)
+            if (preferredFit < ProductCardMinColumns) preferredFit = ProductCardMinColumns;
+            int chosenColumns = Math.Min(ProductCardMaxColumns, preferredFit);
+            while (chosenColumns > ProductCardMinColumns && chosenColumns * (minWidth + gap) > usableWidth)
                 chosenColumns--;
             return chosenColumns;
         }
@@ -312,7 +312,7 @@ namespace BrilaTro
         /// to minWidth..maxWidth. For example, usable 600 with 5 columns gives (600-20)/5 = 116. A
         /// usable width under 40 is treated as columns*idealWidth.
         /// </summary>
-        internal static int CalculateProductCardWidth(int usableWidth, int columns, int minWidth = 108, int idealWidth = 112, int maxWidth = 130)
+        internal static int CalculateProductCardWidth(int usableWidth, int columns, int minWidth = ProductCardMinWidth, int idealWidth = ProductCardIdealWidth, int maxWidth = ProductCardMaxWidth)
         {
             int c = Math.Max(1, columns);
             const int gap = 4;
@@ -563,7 +563,7 @@ namespace BrilaTro
             // The total panel lands in row 0 and the 52 px strip in row 1, which pushes the
             // existing rows down to rows 2 to 4.
             tableLayoutCenter.RowCount = 5;
-            tableLayoutCenter.RowStyles.Insert(0, new RowStyle(SizeType.Absolute, DpiPx(52)));
+            tableLayoutCenter.RowStyles.Insert(0, new RowStyle(SizeType.Absolute, DpiPx(PosBasketStripHeight)));
             tableLayoutCenter.RowStyles.Insert(0, new RowStyle(SizeType.Absolute, DpiPx(DigitalTotalPanelHeight)));
             tableLayoutCenter.SetRow(panelBarcodeRow, 2);
             tableLayoutCenter.SetRow(gridCart, 3);
