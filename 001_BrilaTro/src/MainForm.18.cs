@@ -285,7 +285,7 @@ namespace BrilaTro
                         if (hcfg == null || string.IsNullOrWhiteSpace(hcfg.DeviceIp))
                             return false;
                         // A port of zero or less in the settings means the default 4443.
-                        int hport = hcfg.Port > 0 ? hcfg.Port : 4443;
+                        int hport = hcfg.Port > 0 ? hcfg.Port : Services.HuginPcLinkSettings.DefaultPort;
                         return QuickTcpPortCheck(hcfg.DeviceIp, hport, 1000);
 
                     case "PAYGO":
@@ -343,7 +343,7 @@ namespace BrilaTro
                             return false;
                         // Either the IP or the base URL can supply the host. The port defaults to
                         // 4567.
-                        int pavoPort = pv.Port > 0 ? pv.Port : 4567;
+                        int pavoPort = pv.Port > 0 ? pv.Port : Services.Pavo.PavoRestIniSettings.SuggestedHttpsPort;
                         return QuickTcpPortCheck(pavoHost, pavoPort, 1000);
 
                     case "PROPAY":
@@ -356,7 +356,7 @@ namespace BrilaTro
                         if (string.IsNullOrWhiteSpace(propayHost))
                             return false;
                         // The pairing port defaults to 3001 when it is unset.
-                        int propayPort = pp.PairPort > 0 ? pp.PairPort : 3001;
+                        int propayPort = pp.PairPort > 0 ? pp.PairPort : Services.ProPay.ProPayWebSocketClient.PairPort;
                         return QuickTcpPortCheck(propayHost, propayPort, 1000);
                 }
             }

@@ -85,8 +85,7 @@ namespace BrilaTro.Forms
             // The 52-label limit counts every printed label, not distinct products. Two products
             // with quantity 30 each exceed it even though only two rows exist.
             int currentTotal = _queue.Sum(x => x.Quantity);
-            const int maxTotal = 52;
-            if (currentTotal + additional <= maxTotal) return true;
+            if (currentTotal + additional <= ReportDefinitionLocalService.Bk2052LabelsPerPage) return true;
 
             XtraMessageBox.Show(this,
                 $"BK-2052 şablonunda bir A4 sayfasına en fazla 52 etiket yerleştirilebilir. Mevcut etiket sayısı: {currentTotal}. Eklenmek istenen: {additional}.",

@@ -122,7 +122,7 @@ namespace BrilaTro.Forms
             _txtHuginPort = NewHuginText(valueX, y, 90);
             // This default port only shows until LoadHuginSettingsToUi overwrites it with the
             // stored value.
-            _txtHuginPort.Text = 4443.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            _txtHuginPort.Text = HuginPcLinkSettings.DefaultPort.ToString(System.Globalization.CultureInfo.InvariantCulture);
             AddRow("Port", _txtHuginPort);
 
             _txtHuginSoftwareId = NewHuginText(valueX, y, 240);

@@ -401,7 +401,7 @@ namespace BrilaTro.Forms
             // order.
             var https = _cmbPavoScheme == null || _cmbPavoScheme.SelectedIndex != 1;
             cfg.UseHttps = https;
-            cfg.Port = https ? 4567 : 4568;
+            cfg.Port = https ? PavoRestIniSettings.SuggestedHttpsPort : PavoRestIniSettings.SuggestedHttpPort;
             cfg.Fingerprint = "dev";
             return cfg;
         }
@@ -449,7 +449,7 @@ namespace BrilaTro.Forms
                 var https = cfg == null || cfg.UseHttps;
                 // A stored port of zero or less falls back to the scheme's default, e.g. HTTP with
                 // port 0 is shown as "HTTP (4568)".
-                var port = cfg != null && cfg.Port > 0 ? cfg.Port : (https ? 4567 : 4568);
+                var port = cfg != null && cfg.Port > 0 ? cfg.Port : (https ? PavoRestIniSettings.SuggestedHttpsPort : PavoRestIniSettings.SuggestedHttpPort);
                 _lblPavoProtocolValue.Text = https
                     ? "HTTPS (" + port.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")"
                     : "HTTP (" + port.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")";
