@@ -50,7 +50,7 @@ namespace BrilaTro
             for (int i = 0; i < subject.Length; i++)
             {
                 char c = subject[i];
-                h = (h ^ (uint)c) * 16777619u;
+                h = (h ^ c) * 16777619u;
             }
 
             // Modulo the palette size of 14 gives an index from 0 to 13.

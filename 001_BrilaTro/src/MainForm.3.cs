@@ -143,8 +143,8 @@ namespace BrilaTro
         {
             if (this.IsWindows7OrOlder && this.DeviceDpi > 0 && this.DeviceDpi != 96)
             {
-                float scale = (float)this.DeviceDpi / 96f;
-                return Math.Max(1, (int)Math.Round((double)((float)designPx * scale)));
+                float scale = this.DeviceDpi / 96f;
+                return Math.Max(1, (int)Math.Round((float)designPx * scale));
             }
             return BrilaTro.Services.ResponsiveLayoutService.LogicalPx(designPx);
         }
@@ -153,8 +153,8 @@ namespace BrilaTro
         {
             if (this.IsWindows7OrOlder && this.DeviceDpi > 0 && this.DeviceDpi != 96)
             {
-                float scale = (float)this.DeviceDpi / 96f;
-                return Math.Max(1, (int)Math.Round((double)((float)designPx * scale)));
+                float scale = this.DeviceDpi / 96f;
+                return Math.Max(1, (int)Math.Round((float)designPx * scale));
             }
             return BrilaTro.Services.ResponsiveLayoutService.LogicalPx(designPx);
         }

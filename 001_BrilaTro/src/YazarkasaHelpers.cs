@@ -440,7 +440,7 @@ internal static class YazarkasaBaglanButtonSelfTest
             return false;
         }
         var events = eventsProperty.GetValue(button, null) as EventHandlerList;
-        var handler = events == null ? null : events[eventField.GetValue(null)] as Delegate;
+        var handler = events == null ? null : events[eventField.GetValue(null)];
         if (handler == null)
         {
             return false;

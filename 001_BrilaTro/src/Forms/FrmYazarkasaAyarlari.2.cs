@@ -27,7 +27,7 @@ namespace BrilaTro.Forms
                 return;
             }
 
-            var comboDisplay = System.Convert.ToString((object)cmbMarka.EditValue) ?? string.Empty;
+            var comboDisplay = System.Convert.ToString(cmbMarka.EditValue) ?? string.Empty;
             var idx = cmbMarka.SelectedIndex;
             YazarkasaIniStore.LogBrand(
                 "SAVE_UI",
