@@ -954,11 +954,11 @@ namespace BrilaTro.Forms
             // so the grid shows the new Seq values.
             if (_fsAssignedRows == null)
                 return;
-            var tmp = _fsAssignedRows.ToList();
+            var rows = _fsAssignedRows.ToList();
             _fsAssignedRows.Clear();
-            for (int i = 0; i < tmp.Count; i++)
+            for (int i = 0; i < rows.Count; i++)
             {
-                var r = tmp[i];
+                var r = rows[i];
                 r.Seq = i + 1;
                 _fsAssignedRows.Add(r);
             }

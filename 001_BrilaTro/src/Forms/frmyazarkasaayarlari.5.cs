@@ -310,7 +310,7 @@ namespace BrilaTro.Forms
             void addRow(string caption, Control box, ref int refTop)
             {
                 box.Location = new Point(valX, refTop);
-                var lbl = bkn(caption, font, capX, refTop, captionColor);
+                var lbl = NewProPayLabel(caption, font, capX, refTop, captionColor);
                 // Centres the caption vertically on the box. Math.Max keeps the caption from
                 // rising above the row when the label is taller than the box.
                 int cy = refTop + System.Math.Max(0, (box.Height - lbl.Height) / 2);
@@ -324,7 +324,7 @@ namespace BrilaTro.Forms
 
             void addPairLabel(string caption, LabelControl value, ref int refTop)
             {
-                var lbl = bkn(caption, fontSmall, capX, refTop, Color.Gray);
+                var lbl = NewProPayLabel(caption, fontSmall, capX, refTop, Color.Gray);
                 lbl.Location = new Point(capX, refTop);
                 value.Location = new Point(valX, refTop);
                 _tabProPay.Controls.Add(lbl);
@@ -352,16 +352,16 @@ namespace BrilaTro.Forms
 
             top += 8;
 
-            _lblProPayStatusValue = bkn("EŞLEŞMEMİŞ", fontValue, valX, top, Color.Red);
-            var lblStat = bkn("Eşleşme Durumu", font, capX, top, captionColor);
+            _lblProPayStatusValue = NewProPayLabel("EŞLEŞMEMİŞ", fontValue, valX, top, Color.Red);
+            var lblStat = NewProPayLabel("Eşleşme Durumu", font, capX, top, captionColor);
             _tabProPay.Controls.Add(lblStat);
             _tabProPay.Controls.Add(_lblProPayStatusValue);
             top += 32;
 
-            _lblProPaySerialValue = bkn("-", fontSmall, valX, top, Color.Black);
+            _lblProPaySerialValue = NewProPayLabel("-", fontSmall, valX, top, Color.Black);
             addPairLabel("Cihaz Seri No", _lblProPaySerialValue, ref top);
 
-            _lblProPayUrlValue = bkn("-", fontSmall, valX, top, Color.Black);
+            _lblProPayUrlValue = NewProPayLabel("-", fontSmall, valX, top, Color.Black);
             addPairLabel("Güvenli Bağlantı", _lblProPayUrlValue, ref top);
 
             top += 16;
@@ -609,7 +609,7 @@ namespace BrilaTro.Forms
         /// Creates a label with its font and colour set both directly and through Appearance, with
         /// the Use flags enabled so the skin does not override them.
         /// </summary>
-        private static LabelControl bkn(string text, Font f, int xLoc, int yLoc, Color color)
+        private static LabelControl NewProPayLabel(string text, Font f, int xLoc, int yLoc, Color color)
         {
             var l = new LabelControl { Text = text, Font = f, Location = new Point(xLoc, yLoc), ForeColor = color };
             l.Appearance.Font = f;
