@@ -348,7 +348,7 @@ namespace BrilaTro
                 fail("T16 ISO CT alanına yazılınca timestamp incremental'a düştü");
                 return;
             }
-            pass("T16 Aşama 2–7: sessiz timestamp incremental yok");
+            pass("T16 sessiz timestamp incremental yok");
         }
 
         /// <summary>
