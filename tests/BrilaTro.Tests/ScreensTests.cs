@@ -12,7 +12,7 @@ using Xunit;
 namespace BrilaTro.Tests
 {
     /// <summary>
-    /// The rules behind the screens of issue 7 (return, quick menu, operators), run through the
+    /// The rules behind the return, quick menu and operator screens, run through the
     /// services those screens use, on a fresh local database.
     /// </summary>
     [Collection("LocalDb")]
