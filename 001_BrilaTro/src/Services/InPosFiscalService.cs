@@ -2236,9 +2236,9 @@ namespace BrilaTro.Services
             _fiscalSaleRunning = true;
             try
             {
-                var ticket = System.Reflection.Assembly.GetExecutingAssembly();
-                LogPartial("START exe=" + ticket.Location + " build=" + 
-                    (ticket.GetName().Version == null ? "-" : ticket.GetName().Version.ToString()) +
+                var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+                LogPartial("START exe=" + assembly.Location + " build=" + 
+                    (assembly.GetName().Version == null ? "-" : assembly.GetName().Version.ToString()) +
                     " pay=" + (creditCard ? "CARD" : "CASH") + " amountKurus=" + TlToKurus(amountTl).ToString(CultureInfo.InvariantCulture));
 
                 InposEcrState currentEcr;
