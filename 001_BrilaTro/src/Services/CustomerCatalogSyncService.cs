@@ -48,10 +48,6 @@ namespace BrilaTro.Services
             if (string.IsNullOrWhiteSpace(baseUrl))
                 baseUrl = "https://api.pos-cloud.example";
 
-            var apiKey = CloudApiSettings.GetApiKey(_settings);
-            var tenantId = CloudApiSettings.GetTenantId(_settings);
-            var firmaId = CloudApiSettings.GetFirmaId(_settings);
-
             var url = baseUrl.TrimEnd('/') + "/api/customers";
             string json;
             try

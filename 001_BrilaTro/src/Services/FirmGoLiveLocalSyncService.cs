@@ -41,9 +41,6 @@ namespace BrilaTro.Services
                 baseUrl = "https://api.retail-cloud.example";
             }
 
-            var apiKey = CloudApiSettings.GetApiKey(_settings);
-            var tenantId = CloudApiSettings.GetTenantId(_settings);
-            var firmId = CloudApiSettings.GetFirmaId(_settings);
             var requestUrl = baseUrl.TrimEnd('/') + "/api/pos-sync/firm-state";
 
             try
