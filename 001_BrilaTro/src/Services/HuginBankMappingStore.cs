@@ -59,7 +59,7 @@ ON HuginBankMappings(HuginDeviceKey);";
                 return "Bağlı Hugin cihazı: ayar yok";
             string sn = (s.SerialNo ?? "").Trim();
             string ip = (s.DeviceIp ?? "").Trim();
-            int port = s.Port > 0 ? s.Port : 4443;
+            int port = s.Port > 0 ? s.Port : HuginPcLinkSettings.DefaultPort;
             // Serial number is the device key, so its absence is reported even when an IP is
             // configured.
             if (sn.Length == 0)

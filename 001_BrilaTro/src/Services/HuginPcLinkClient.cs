@@ -40,7 +40,7 @@ namespace BrilaTro.Services
             // connecting and the operation; zero or negative falls back to 90 seconds.
             int timeoutMs = Math.Max(_cfg.OperationTimeoutMs, _cfg.ConnectionTimeoutMs);
             if (timeoutMs <= 0)
-                timeoutMs = 90000;
+                timeoutMs = HuginPcLinkSettings.DefaultOperationTimeoutMs;
 
             _http = new HttpClient(handler, disposeHandler: true)
             {

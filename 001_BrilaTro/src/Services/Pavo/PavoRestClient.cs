@@ -45,7 +45,7 @@ namespace BrilaTro.Services.Pavo
             }
 
             int timeout = Math.Max(_cfg.OperationTimeoutMs, _cfg.ConnectionTimeoutMs);
-            if (timeout <= 0) timeout = 120000;
+            if (timeout <= 0) timeout = PavoRestIniSettings.DefaultOperationTimeoutMs;
 
             _http = new HttpClient(_handler, true);
             _http.BaseAddress = baseUri;

@@ -315,7 +315,7 @@ namespace BrilaTro.Services.Pavo
             };
             string json = PavoRestJson.Serialize(root);
             bool https = cfg != null && cfg.UseHttps;
-            int port = cfg.Port > 0 ? cfg.Port : (https ? 4567 : 4568);
+            int port = cfg.Port > 0 ? cfg.Port : (https ? PavoRestIniSettings.SuggestedHttpsPort : PavoRestIniSettings.SuggestedHttpPort);
             string scheme = https ? "https" : "http";
             string url = scheme + "://" + (cfg.DeviceIp ?? "").Trim() + ":" + port.ToString(CultureInfo.InvariantCulture) + "/CreateReport";
 
@@ -399,7 +399,7 @@ namespace BrilaTro.Services.Pavo
             }
 
             bool https = cfg != null && cfg.UseHttps;
-            int port = https ? 4567 : 4568;
+            int port = https ? PavoRestIniSettings.SuggestedHttpsPort : PavoRestIniSettings.SuggestedHttpPort;
             string scheme = https ? "https" : "http";
             string url = scheme + "://" + (cfg.DeviceIp ?? "").Trim() + ":" + port.ToString(CultureInfo.InvariantCulture) + "/CheckPendingSale";
             var root = new Dictionary<string, object>
@@ -475,7 +475,7 @@ namespace BrilaTro.Services.Pavo
             LogDiagnostic("[PAVO ExecuteSale] Request JSON: " + jsonBody);
 
             bool https = cfg != null && cfg.UseHttps;
-            int port = https ? 4567 : 4568;
+            int port = https ? PavoRestIniSettings.SuggestedHttpsPort : PavoRestIniSettings.SuggestedHttpPort;
             string scheme = https ? "https" : "http";
             string url = scheme + "://" + (cfg.DeviceIp ?? "").Trim() + ":" + port.ToString(CultureInfo.InvariantCulture) + "/CompleteSale";
 
