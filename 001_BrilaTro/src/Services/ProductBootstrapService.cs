@@ -129,7 +129,7 @@ namespace BrilaTro.Services
                 // Cancellation is checked only between pages. A page that is already being
                 // persisted always completes its own transaction.
                 cancellationToken.ThrowIfCancellationRequested();
-                var pageUrl = ProductCatalogPaging.BuildFullCatalogUrl(baseUrl, limit: 500, cursor: cursor);
+                var pageUrl = ProductCatalogPaging.BuildFullCatalogUrl(baseUrl, limit: ProductCatalogPaging.DefaultPageSize, cursor: cursor);
 
                 string prodJson;
                 try
@@ -384,7 +384,7 @@ namespace BrilaTro.Services
                 while (true)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    var url = ProductCatalogPaging.BuildFullCatalogUrl(cfg.BaseUrl, 500, cursor);
+                    var url = ProductCatalogPaging.BuildFullCatalogUrl(cfg.BaseUrl, ProductCatalogPaging.DefaultPageSize, cursor);
                     var json = await GetJsonAsync(http, httpHandler, url, cfg, false, cancellationToken).ConfigureAwait(false);
                     if (!TryDeserialize<CloudListResponseProducts>(json, "reconcile products", out var resp) || resp == null || !resp.Success)
                     {
