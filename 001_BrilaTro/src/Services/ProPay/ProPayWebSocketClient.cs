@@ -490,7 +490,7 @@ namespace BrilaTro.Services.ProPay
         // Sertifika tanılama logu.
         private static void LogCert(string label, X509Certificate2 cert)
         {
-            ProPayLogger.Log(label + " subject=" + cert.Subject + " issuer=" + cert.Issuer + " sha256=" + Sha256(cert) + " ca=" + IsCertificateAuthority(cert));
+            ProPayLogger.Log(label + " subject=" + cert.Subject + " issuer=" + cert.Issuer + " sha256=" + Sha256(cert) + " ca=" + DescribeCertificateAuthority(cert));
         }
 
         private static string Sha256(X509Certificate2 cert)
@@ -501,7 +501,7 @@ namespace BrilaTro.Services.ProPay
             }
         }
 
-        private static string IsCertificateAuthority(X509Certificate2 cert)
+        private static string DescribeCertificateAuthority(X509Certificate2 cert)
         {
             foreach (var ext in cert.Extensions)
             {
