@@ -63,7 +63,7 @@ VALUES (
                         cmd.Parameters.AddWithValue("@Amount", (double)amount);
                         cmd.Parameters.AddWithValue("@PaymentType", pt);
                         cmd.Parameters.AddWithValue("@CollectedAt", nowSql);
-                        cmd.Parameters.AddWithValue("@ShiftId", shiftId.HasValue ? (object)shiftId.Value : (object)DBNull.Value);
+                        cmd.Parameters.AddWithValue("@ShiftId", shiftId.HasValue ? (object)shiftId.Value : DBNull.Value);
                         cmd.Parameters.AddWithValue("@CollectedBy", collectedBy ?? string.Empty);
                         cmd.Parameters.AddWithValue("@CreatedAt", nowSql);
                         cmd.Parameters.AddWithValue(

@@ -422,7 +422,7 @@ WHERE Id=@Id;",
                             Divisor = (double)def.Divisor,
                             CheckDigitEnabled = def.CheckDigitEnabled ? 1 : 0,
                             IsActive = def.IsActive ? 1 : 0,
-                            ExampleBarcode = string.IsNullOrWhiteSpace(def.ExampleBarcode) ? (string)null : def.ExampleBarcode.Trim(),
+                            ExampleBarcode = string.IsNullOrWhiteSpace(def.ExampleBarcode) ? null : def.ExampleBarcode.Trim(),
                             def.UpdatedAt
                         }, tx);
                 }
@@ -447,7 +447,7 @@ SELECT last_insert_rowid();",
                             Divisor = (double)def.Divisor,
                             CheckDigitEnabled = def.CheckDigitEnabled ? 1 : 0,
                             IsActive = def.IsActive ? 1 : 0,
-                            ExampleBarcode = string.IsNullOrWhiteSpace(def.ExampleBarcode) ? (string)null : def.ExampleBarcode.Trim(),
+                            ExampleBarcode = string.IsNullOrWhiteSpace(def.ExampleBarcode) ? null : def.ExampleBarcode.Trim(),
                             def.UpdatedAt
                         }, tx);
                 }
