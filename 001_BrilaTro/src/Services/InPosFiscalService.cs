@@ -1175,8 +1175,8 @@ namespace BrilaTro.Services
             Thread.Sleep(800);
             Pump();
             WaitForEcrState(delegate(InposEcrState s) { return s == InposEcrState.InposEcrReportPrinting || s == InposEcrState.InposEcrPrintingMerchantSlip; }, 4000);
-            int showedBaskiyor = isZ ? 180000 : 90000;
-            bool done = WaitForEcrState(IsReportPrintFinished, showedBaskiyor);
+            int printTimeoutMs = isZ ? 180000 : 90000;
+            bool done = WaitForEcrState(IsReportPrintFinished, printTimeoutMs);
             FiscalDiagnosticLog.Info("INPOS", (isZ ? "Z_REPORT" : "X_REPORT"), done ? "PRINT_DONE" : "PRINT_WAIT_TIMEOUT", this.InPosDeviceData());
         }
 
