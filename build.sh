@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
-for proj in 001_BrilaTro/src/BrilaTro.csproj 002_BrilaTro/src/SelraRen/SelraRen.csproj stubs/*/*.csproj tests/BrilaTro.Tests/BrilaTro.Tests.csproj; do
+for proj in BrilaTro/BrilaTro.csproj SelraRen/SelraRen.csproj stubs/*/*.csproj tests/BrilaTro.Tests/BrilaTro.Tests.csproj; do
   [ -f "$proj" ] || continue
   echo "== build $proj"
   dotnet build "$proj" -v q -nologo -clp:NoSummary
