@@ -1518,15 +1518,14 @@ namespace BrilaTro.Services
         public static string MapVatToDepartId(decimal vatRate)
         {
             // Codes are chosen by the rounded whole percent, so 0.6 rounds to 1 and maps to "01".
-            // Any rate other than 1, 10 or 20 also falls back to "01". The values returned for 10
-            // and 20 are the strings "02" and "03", which happen to equal the ECR mode constants.
+            // Any rate other than 1, 10 or 20 also falls back to "01".
             decimal vr = Math.Round(vatRate, 0);
             if (vr == 1m)
                 return "01";
             if (vr == 10m)
-                return EcrModeSale;
+                return "02";
             if (vr == 20m)
-                return EcrModeAdmin;
+                return "03";
 
             return "01";
         }
