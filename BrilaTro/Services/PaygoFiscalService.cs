@@ -518,7 +518,7 @@ namespace BrilaTro.Services
                 Rate = string.Empty,
                 ItemName = string.Empty,
                 TranId = string.Empty,
-                CollectionId = DefaultCashierId,
+                CollectionId = "00",
                 freeTextReqPrms = new PAYGO_OKC.PAYGO_OKC.FreeTextReqParams
                 {
                     FreeText_Format = "01",
@@ -890,9 +890,8 @@ namespace BrilaTro.Services
         private static bool IsInternalOk(string internalErrNum, string lastStatus)
         {
             string err = (internalErrNum ?? string.Empty).Trim();
-            // "0", "00" and "4100" count as success. "00" is compared through DefaultCashierId,
-            // which has the same text. 4100 is treated as ok per its inline name.
-            if (err == "0" || err == DefaultCashierId || err == "4100")
+            // "0", "00" and "4100" count as success. 4100 is treated as ok per its inline name.
+            if (err == "0" || err == "00" || err == "4100")
                 return true;
 
             uint code;
@@ -905,7 +904,7 @@ namespace BrilaTro.Services
             // As a fallback, a normalized status ending in "00" counts as success unless it
             // signals that a cashier login is needed.
             string w = PaygoStatusCodes.Normalize(lastStatus);
-            return w.Length >= 2 && w.EndsWith(DefaultCashierId, StringComparison.OrdinalIgnoreCase)
+            return w.Length >= 2 && w.EndsWith("00", StringComparison.OrdinalIgnoreCase)
                    && !PaygoStatusCodes.NeedsCashierLogin(w);
         }
 
@@ -1409,7 +1408,7 @@ namespace BrilaTro.Services
             return new PAYGO_OKC.PAYGO_OKC.DoPaymentReqParams
             {
                 PaymentType = creditCard ? PaymentTypeCreditCard : PaymentTypeCash,
-                CurrencyIndex = DefaultCashierId,
+                CurrencyIndex = "00",
                 ExcRate = string.Empty,
                 CurrencyFlag_value = "0",
                 Amount = payKurus.ToString(CultureInfo.InvariantCulture)
