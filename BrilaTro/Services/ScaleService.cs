@@ -915,14 +915,14 @@ namespace BrilaTro.Services
                                     // see what the scale actually sent.
                                     if (string.IsNullOrEmpty(rawSeen)) rawSeen = line;
 
-                                    var ok2 = string.Equals(brand, "SELES", StringComparison.OrdinalIgnoreCase)
-                                              || string.Equals(brand, "Ası Seles", StringComparison.OrdinalIgnoreCase)
-                                        ? TryParseSelesLine(line, out var k2)
-                                        : TryParseStableKgLine(line, out k2);
-                                    if (!ok2) continue;
+                                    var lineParsed = string.Equals(brand, "SELES", StringComparison.OrdinalIgnoreCase)
+                                                     || string.Equals(brand, "Ası Seles", StringComparison.OrdinalIgnoreCase)
+                                        ? TryParseSelesLine(line, out var lineKg)
+                                        : TryParseStableKgLine(line, out lineKg);
+                                    if (!lineParsed) continue;
 
                                     rawReceived = line;
-                                    parsedKg = k2;
+                                    parsedKg = lineKg;
                                     message = "Bağlantı kuruldu ve stabil tartım verisi başarıyla alındı.";
                                     return true;
                                 }
