@@ -1304,9 +1304,9 @@ ORDER BY DisplayName, Id
                 new { id = op.Id });
             foreach (var k in list)
             {
-                var kk = (k ?? string.Empty).Trim();
-                if (kk.Length > 0)
-                    op.Permissions.Add(kk);
+                var permissionKey = (k ?? string.Empty).Trim();
+                if (permissionKey.Length > 0)
+                    op.Permissions.Add(permissionKey);
             }
         }
         catch
