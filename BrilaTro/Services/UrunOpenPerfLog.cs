@@ -11,7 +11,7 @@ namespace BrilaTro.Services
     {
         private static readonly object Gate = new object();
         private static Stopwatch _session;
-        private static string _phasePrefix = "OPEN";
+        private static string _sessionLabel = "OPEN";
         private static int _openOrdinal;
 
         private static string LogPath
@@ -27,9 +27,9 @@ namespace BrilaTro.Services
         public static void BeginOpenSession(string label)
         {
             _openOrdinal++;
-            _phasePrefix = string.IsNullOrWhiteSpace(label) ? "OPEN#" + _openOrdinal : label;
+            _sessionLabel = string.IsNullOrWhiteSpace(label) ? "OPEN#" + _openOrdinal : label;
             _session = Stopwatch.StartNew();
-            Write("SESSION START " + _phasePrefix);
+            Write("SESSION START " + _sessionLabel);
         }
 
         public static long ElapsedMs
@@ -42,7 +42,7 @@ namespace BrilaTro.Services
             long ms = ElapsedMs;
             string line = "[URUN-OPEN] " + phase + " = " + ms.ToString(CultureInfo.InvariantCulture)
                 + " ms" + (string.IsNullOrWhiteSpace(detail) ? string.Empty : " | " + detail)
-                + " | session=" + _phasePrefix;
+                + " | session=" + _sessionLabel;
             Write(line);
 #if DEBUG
             try { System.Diagnostics.Debug.WriteLine(line); } catch { }
@@ -54,7 +54,7 @@ namespace BrilaTro.Services
         {
             string line = "[URUN-OPEN] " + phase + " = " + deltaMs.ToString(CultureInfo.InvariantCulture)
                 + " ms" + (string.IsNullOrWhiteSpace(detail) ? string.Empty : " | " + detail)
-                + " | session=" + _phasePrefix + " | total=" + ElapsedMs.ToString(CultureInfo.InvariantCulture) + " ms";
+                + " | session=" + _sessionLabel + " | total=" + ElapsedMs.ToString(CultureInfo.InvariantCulture) + " ms";
             Write(line);
 #if DEBUG
             try { System.Diagnostics.Debug.WriteLine(line); } catch { }
