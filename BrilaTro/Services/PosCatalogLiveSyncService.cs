@@ -632,11 +632,11 @@ namespace BrilaTro.Services
         private bool IsOwnOutboundEcho(string reason)
         {
             if (string.IsNullOrWhiteSpace(reason)) return false;
-            const string prefix = "pos-upsert:";
-            var i = reason.IndexOf(prefix, StringComparison.OrdinalIgnoreCase);
+            const string upsertPrefix = "pos-upsert:";
+            var i = reason.IndexOf(upsertPrefix, StringComparison.OrdinalIgnoreCase);
             if (i >= 0)
             {
-                var start = i + prefix.Length;
+                var start = i + upsertPrefix.Length;
                 var rest = reason.Substring(start).Trim();
                 var end = rest.IndexOfAny(new[] { ' ', ';', '|', ',' });
                 var originId = (end >= 0 ? rest.Substring(0, end) : rest).Trim();
@@ -653,11 +653,11 @@ namespace BrilaTro.Services
                 return false;
             }
 
-            const string prefix2 = "pos-sale-stock:";
-            var j = reason.IndexOf(prefix2, StringComparison.OrdinalIgnoreCase);
+            const string saleStockPrefix = "pos-sale-stock:";
+            var j = reason.IndexOf(saleStockPrefix, StringComparison.OrdinalIgnoreCase);
             if (j >= 0)
             {
-                var start = j + prefix2.Length;
+                var start = j + saleStockPrefix.Length;
                 var rest = reason.Substring(start).Trim();
                 var end = rest.IndexOfAny(new[] { ' ', ';', '|', ',' });
                 var origin = (end >= 0 ? rest.Substring(0, end) : rest).Trim();
