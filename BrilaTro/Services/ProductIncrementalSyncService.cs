@@ -97,7 +97,7 @@ namespace BrilaTro.Services
             var combined = new CatalogPersistMetrics();
             int mappedTotal = 0;
             int pages = 0;
-            const int limit = 500;
+            const int limit = ProductCatalogPaging.DefaultPageSize;
             var bootstrap = new ProductBootstrapService();
 
             using (HttpClient http = CloudHttpClientFactory.Create(TimeSpan.FromSeconds(90)))
@@ -481,7 +481,7 @@ namespace BrilaTro.Services
             var bootstrap = new ProductBootstrapService();
             int mappedTotal = 0;
             int pages = 0;
-            const int limit = 500;
+            const int limit = ProductCatalogPaging.DefaultPageSize;
 
             using (HttpClient http = CloudHttpClientFactory.Create(TimeSpan.FromSeconds(90)))
             {
