@@ -881,7 +881,7 @@ namespace BrilaTro.Services
                 using (SqliteCommand cmd = c.CreateCommand())
                 {
                     cmd.CommandText = "SELECT COUNT(1) FROM Products;";
-                    return Convert.ToInt32(cmd.ExecuteScalar() ?? (object)0);
+                    return Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
                 }
             }
             catch
