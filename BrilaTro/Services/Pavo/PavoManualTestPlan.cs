@@ -37,13 +37,13 @@ namespace BrilaTro.Services.Pavo
         }
 
         /// <summary>Gives the three test lines the first three known groups, repeating from the start when fewer are known.</summary>
-        public static void AssignTaxGroups(IList<string> groups, out string a, out string b, out string c)
+        public static void AssignTaxGroups(IList<string> groups, out string taxGroupA, out string taxGroupB, out string taxGroupC)
         {
             if (groups == null || groups.Count == 0)
                 throw new ArgumentException("No tax group.", nameof(groups));
-            a = groups[0];
-            b = groups[1 % groups.Count];
-            c = groups[2 % groups.Count];
+            taxGroupA = groups[0];
+            taxGroupB = groups[1 % groups.Count];
+            taxGroupC = groups[2 % groups.Count];
         }
 
         /// <summary>
