@@ -1163,8 +1163,8 @@ namespace BrilaTro.Services.Pavo
                     }
                     else
                     {
-                        var p2 = operation == "StartSaleWithItems" ? "STARTED" : "PAYMENT";
-                        SaveTxnPhase(orderNo, result.SaleNumber ?? saleNumber, p2, result);
+                        var phase = operation == "StartSaleWithItems" ? "STARTED" : "PAYMENT";
+                        SaveTxnPhase(orderNo, result.SaleNumber ?? saleNumber, phase, result);
                     }
                 }
                 else
