@@ -460,17 +460,17 @@ namespace BrilaTro.Services
             var s = raw.Trim();
             // Dots are removed and the remaining integer is read as grams. For example, "01234"
             // becomes 1.234 kg and "12.345" becomes 12345, which is 12.345 kg.
-            if (decimal.TryParse(s.Replace(".", "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var raw1))
+            if (decimal.TryParse(s.Replace(".", "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var grams))
             {
-                weightKg = Math.Round(raw1 / 1000m, 3, MidpointRounding.AwayFromZero);
+                weightKg = Math.Round(grams / 1000m, 3, MidpointRounding.AwayFromZero);
                 return true;
             }
             // If the whole string is not a number, the first number inside it is used with the
             // same dot-removal and /1000 rule.
             var match = System.Text.RegularExpressions.Regex.Match(s, @"[+-]?\d+(?:\.\d+)?");
-            if (match.Success && decimal.TryParse(match.Value.Replace(".", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out var raw2))
+            if (match.Success && decimal.TryParse(match.Value.Replace(".", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out var firstNumberGrams))
             {
-                weightKg = Math.Round(raw2 / 1000m, 3, MidpointRounding.AwayFromZero);
+                weightKg = Math.Round(firstNumberGrams / 1000m, 3, MidpointRounding.AwayFromZero);
                 return true;
             }
             return false;
