@@ -1357,17 +1357,17 @@ namespace BrilaTro.Services.Pavo
                     if (ap == null) continue;
                     int? apStatus = PavoRestJson.GetInt(ap, "StatusId");
                     var op = PavoRestJson.AsDictionary(PavoRestJson.Get(ap, "OnlinePayment"));
-                    string assetOpCode = op != null ? PavoRestJson.GetString(op, "ResponseCode") : null;
-                    string assetDesc = op != null ? PavoRestJson.GetString(op, "ResponseDescription") : null;
+                    string responseCode = op != null ? PavoRestJson.GetString(op, "ResponseCode") : null;
+                    string responseDescription = op != null ? PavoRestJson.GetString(op, "ResponseDescription") : null;
                     // StatusId 3 veya onaysız yanıt kodu: ödeme reddedildi; açıklamanın son satırı mesaja alınır
-                    if (apStatus == 3 || (!string.IsNullOrEmpty(assetOpCode) && assetOpCode != "00" && assetOpCode != "0"))
+                    if (apStatus == 3 || (!string.IsNullOrEmpty(responseCode) && responseCode != "00" && responseCode != "0"))
                     {
                         addedPaymentDeclined = true;
-                        if (!string.IsNullOrWhiteSpace(assetDesc))
+                        if (!string.IsNullOrWhiteSpace(responseDescription))
                         {
-                            var descLines = assetDesc.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                            var descLines = responseDescription.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                             var finalLine = descLines.Length > 0 ? descLines[descLines.Length - 1].Trim() : "";
-                            paymentDeclineDetail = !string.IsNullOrWhiteSpace(finalLine) ? finalLine : assetDesc.Trim();
+                            paymentDeclineDetail = !string.IsNullOrWhiteSpace(finalLine) ? finalLine : responseDescription.Trim();
                         }
                     }
                 }
@@ -1489,8 +1489,8 @@ namespace BrilaTro.Services.Pavo
                 // of the paid sum; null means nothing countable was found.
                 if (statusId.HasValue && statusId.Value == 3) continue; // rejected / declined
                 var online = PavoRestJson.AsDictionary(PavoRestJson.Get(ap, "OnlinePayment"));
-                string assetCode = online != null ? PavoRestJson.GetString(online, "ResponseCode") : null;
-                if (!string.IsNullOrEmpty(assetCode) && assetCode != "00" && assetCode != "0") continue;
+                string responseCode = online != null ? PavoRestJson.GetString(online, "ResponseCode") : null;
+                if (!string.IsNullOrEmpty(responseCode) && responseCode != "00" && responseCode != "0") continue;
                 decimal paid;
                 // Amount is read from PaymentAmount, falling back to Amount; entries whose amount
                 // does not parse are skipped.
