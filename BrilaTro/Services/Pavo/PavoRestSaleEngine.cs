@@ -16,7 +16,7 @@ namespace BrilaTro.Services.Pavo
     {
         // Cihaza giden tüm istekler: non-reentrant
         private static readonly SemaphoreSlim _globalPavoLock = new SemaphoreSlim(1, 1);
-        // v1.1.121: mali işlem sürerken/slip yazdırılırken Ping/GetDeviceInfo yasak (race)
+        // Mali işlem sürerken/slip yazdırılırken Ping/GetDeviceInfo yasak (race)
         private static volatile bool _fiscalBusy;
         private static DateTime _lastFiscalEndUtc = DateTime.MinValue;
         private const int PostSalePingSkipSeconds = 45;
@@ -661,7 +661,7 @@ namespace BrilaTro.Services.Pavo
         }
 
         /// <summary>
-        /// v1.1.108: POS akışı hazır CompleteSale JSON + orderNo ile tek çağrı.
+        /// POS akışı hazır CompleteSale JSON + orderNo ile tek çağrı.
         /// </summary>
         public PavoOperationResult CompletePreparedSale(string completeJson, string orderNo, string fingerprint, decimal total, string odemeTipi, bool checkCardApproval)
         {
