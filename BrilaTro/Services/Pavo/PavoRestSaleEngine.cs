@@ -541,25 +541,25 @@ namespace BrilaTro.Services.Pavo
             try
             {
             PavoRestLogger.Write("Recovery GetSaleResult orderNo=" + orderNo);
-            var a = GetSaleResult(orderNo, saleNumber);
+            var saleResult = GetSaleResult(orderNo, saleNumber);
             // Recovery order: GetSaleResult by reference first, then the device's last processed
             // sale, used only when it matches this order or sale number, then CheckPendingSale
             // when a sale number is known.
-            if (a.Definitive) return a;
+            if (saleResult.Definitive) return saleResult;
             PavoRestLogger.Write("Recovery LastProcessedSale");
-            var b = LastProcessedSale();
+            var lastProcessed = LastProcessedSale();
             // LastProcessedSale may return some other sale, so its answer is used only when the
             // OrderNo or SaleNumber matches.
-            if (b.Definitive && MatchesRef(b, orderNo, saleNumber)) return b;
+            if (lastProcessed.Definitive && MatchesRef(lastProcessed, orderNo, saleNumber)) return lastProcessed;
             if (!string.IsNullOrWhiteSpace(saleNumber))
             {
                 PavoRestLogger.Write("Recovery CheckPendingSale");
-                var c = CheckPendingSale(saleNumber);
-                if (c.Definitive) return c;
+                var pendingCheck = CheckPendingSale(saleNumber);
+                if (pendingCheck.Definitive) return pendingCheck;
             }
             // When no lookup is conclusive, the first answer is reused as the result and marked
             // UNKNOWN with recovery required; nothing is sent again.
-            var lastResort = a;
+            var lastResort = saleResult;
             lastResort.Success = false;
             lastResort.Definitive = false;
             lastResort.RecoveryRequired = true;
