@@ -245,9 +245,9 @@ namespace BrilaTro.Services
         /// </summary>
         public static string ReadSerialPortFromCommConfigFile()
         {
-            string pos = ReadIniKey(CommConfigExePath, "SERIALPORT");
-            if (!string.IsNullOrWhiteSpace(pos))
-                return pos.Trim();
+            string serialPort = ReadIniKey(CommConfigExePath, "SERIALPORT");
+            if (!string.IsNullOrWhiteSpace(serialPort))
+                return serialPort.Trim();
 
             return string.Empty;
         }
