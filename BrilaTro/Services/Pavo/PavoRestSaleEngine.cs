@@ -16,7 +16,7 @@ namespace BrilaTro.Services.Pavo
     {
         // Cihaza giden tüm istekler: non-reentrant
         private static readonly SemaphoreSlim _globalPavoLock = new SemaphoreSlim(1, 1);
-        // v1.1.121: mali işlem sürerken/slip yazdırılırken Ping/GetDeviceInfo yasak (race)
+        // Mali işlem sürerken/slip yazdırılırken Ping/GetDeviceInfo yasak (race)
         private static volatile bool _fiscalBusy;
         private static DateTime _lastFiscalEndUtc = DateTime.MinValue;
         private const int PostSalePingSkipSeconds = 45;
@@ -541,25 +541,25 @@ namespace BrilaTro.Services.Pavo
             try
             {
             PavoRestLogger.Write("Recovery GetSaleResult orderNo=" + orderNo);
-            var a = GetSaleResult(orderNo, saleNumber);
+            var saleResult = GetSaleResult(orderNo, saleNumber);
             // Recovery order: GetSaleResult by reference first, then the device's last processed
             // sale, used only when it matches this order or sale number, then CheckPendingSale
             // when a sale number is known.
-            if (a.Definitive) return a;
+            if (saleResult.Definitive) return saleResult;
             PavoRestLogger.Write("Recovery LastProcessedSale");
-            var b = LastProcessedSale();
+            var lastProcessed = LastProcessedSale();
             // LastProcessedSale may return some other sale, so its answer is used only when the
             // OrderNo or SaleNumber matches.
-            if (b.Definitive && MatchesRef(b, orderNo, saleNumber)) return b;
+            if (lastProcessed.Definitive && MatchesRef(lastProcessed, orderNo, saleNumber)) return lastProcessed;
             if (!string.IsNullOrWhiteSpace(saleNumber))
             {
                 PavoRestLogger.Write("Recovery CheckPendingSale");
-                var c = CheckPendingSale(saleNumber);
-                if (c.Definitive) return c;
+                var pendingCheck = CheckPendingSale(saleNumber);
+                if (pendingCheck.Definitive) return pendingCheck;
             }
             // When no lookup is conclusive, the first answer is reused as the result and marked
             // UNKNOWN with recovery required; nothing is sent again.
-            var lastResort = a;
+            var lastResort = saleResult;
             lastResort.Success = false;
             lastResort.Definitive = false;
             lastResort.RecoveryRequired = true;
@@ -661,7 +661,7 @@ namespace BrilaTro.Services.Pavo
         }
 
         /// <summary>
-        /// v1.1.108: POS akışı hazır CompleteSale JSON + orderNo ile tek çağrı.
+        /// POS akışı hazır CompleteSale JSON + orderNo ile tek çağrı.
         /// </summary>
         public PavoOperationResult CompletePreparedSale(string completeJson, string orderNo, string fingerprint, decimal total, string odemeTipi, bool checkCardApproval)
         {
@@ -1163,8 +1163,8 @@ namespace BrilaTro.Services.Pavo
                     }
                     else
                     {
-                        var p2 = operation == "StartSaleWithItems" ? "STARTED" : "PAYMENT";
-                        SaveTxnPhase(orderNo, result.SaleNumber ?? saleNumber, p2, result);
+                        var phase = operation == "StartSaleWithItems" ? "STARTED" : "PAYMENT";
+                        SaveTxnPhase(orderNo, result.SaleNumber ?? saleNumber, phase, result);
                     }
                 }
                 else
@@ -1357,17 +1357,17 @@ namespace BrilaTro.Services.Pavo
                     if (ap == null) continue;
                     int? apStatus = PavoRestJson.GetInt(ap, "StatusId");
                     var op = PavoRestJson.AsDictionary(PavoRestJson.Get(ap, "OnlinePayment"));
-                    string assetOpCode = op != null ? PavoRestJson.GetString(op, "ResponseCode") : null;
-                    string assetDesc = op != null ? PavoRestJson.GetString(op, "ResponseDescription") : null;
+                    string responseCode = op != null ? PavoRestJson.GetString(op, "ResponseCode") : null;
+                    string responseDescription = op != null ? PavoRestJson.GetString(op, "ResponseDescription") : null;
                     // StatusId 3 veya onaysız yanıt kodu: ödeme reddedildi; açıklamanın son satırı mesaja alınır
-                    if (apStatus == 3 || (!string.IsNullOrEmpty(assetOpCode) && assetOpCode != "00" && assetOpCode != "0"))
+                    if (apStatus == 3 || (!string.IsNullOrEmpty(responseCode) && responseCode != "00" && responseCode != "0"))
                     {
                         addedPaymentDeclined = true;
-                        if (!string.IsNullOrWhiteSpace(assetDesc))
+                        if (!string.IsNullOrWhiteSpace(responseDescription))
                         {
-                            var descLines = assetDesc.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                            var descLines = responseDescription.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                             var finalLine = descLines.Length > 0 ? descLines[descLines.Length - 1].Trim() : "";
-                            paymentDeclineDetail = !string.IsNullOrWhiteSpace(finalLine) ? finalLine : assetDesc.Trim();
+                            paymentDeclineDetail = !string.IsNullOrWhiteSpace(finalLine) ? finalLine : responseDescription.Trim();
                         }
                     }
                 }
@@ -1489,8 +1489,8 @@ namespace BrilaTro.Services.Pavo
                 // of the paid sum; null means nothing countable was found.
                 if (statusId.HasValue && statusId.Value == 3) continue; // rejected / declined
                 var online = PavoRestJson.AsDictionary(PavoRestJson.Get(ap, "OnlinePayment"));
-                string assetCode = online != null ? PavoRestJson.GetString(online, "ResponseCode") : null;
-                if (!string.IsNullOrEmpty(assetCode) && assetCode != "00" && assetCode != "0") continue;
+                string responseCode = online != null ? PavoRestJson.GetString(online, "ResponseCode") : null;
+                if (!string.IsNullOrEmpty(responseCode) && responseCode != "00" && responseCode != "0") continue;
                 decimal paid;
                 // Amount is read from PaymentAmount, falling back to Amount; entries whose amount
                 // does not parse are skipped.
