@@ -7,7 +7,7 @@ namespace BrilaTro.Services
 {
     /// <summary>
     /// Hugin yemek çeki backend zarf kararından genel, nötr slip üretir.
-    /// Warning/Code gösterilmez; status diagnostic alanına bir kez yazılır (C19).
+    /// Warning/Code gösterilmez; status diagnostic alanına bir kez yazılır.
     /// </summary>
     internal static class HuginMealVoucherInfoSlip
     {
@@ -44,7 +44,7 @@ namespace BrilaTro.Services
             return HuginMealSlipKind.Partial;
         }
 
-        /// <summary>KURAL-C19-HUGIN-NEUTRAL-OPERATOR-SLIP-01.</summary>
+        /// <summary>Operatöre gösterilen nötr slip açıklaması.</summary>
         public static string BuildDescription(string organizationName)
         {
             // Null or whitespace-only names fall back to the bare description, so the slip never
@@ -65,7 +65,7 @@ namespace BrilaTro.Services
             switch (kind)
             {
                 case HuginMealSlipKind.Success:
-                    // Genel kullanıcı mesajı: belge adı gösterme (C19 nötr slip).
+                    // Genel kullanıcı mesajı: belge adı gösterme (nötr slip).
                     if (ctx != null && ctx.Route != null && ctx.Route.ApiSuccess)
                         return "Satış Kaydedildi – Hugin Fişi Oluşturuldu";
                     return "Yemek Çeki Tahsilatı Kaydedildi";
@@ -79,7 +79,7 @@ namespace BrilaTro.Services
         }
 
         /// <summary>
-        /// KURAL-C19-HUGIN-MEAL-SLIP-DOCUMENT-MATRIX-01 — belge tipine göre gövde.
+        /// Belge tipine göre gövde.
         /// </summary>
         public static string Body(HuginMealSlipKind kind, HuginMealSlipContext ctx)
         {
@@ -121,7 +121,7 @@ namespace BrilaTro.Services
             }
         }
 
-        /// <summary>Yöneticiye gösterilen belge özeti (C19 KURAL-C19-IDEMPOTENT-DISPLAY-01).</summary>
+        /// <summary>Yöneticiye gösterilen belge özeti.</summary>
         private static string FormatDocument(HuginMealDocumentDecision route)
         {
             string receipt = route != null && !string.IsNullOrWhiteSpace(route.ReceiptNo)
