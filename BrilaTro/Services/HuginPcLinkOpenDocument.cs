@@ -56,28 +56,28 @@ namespace BrilaTro.Services
         public static ProbeResult Probe()
         {
             HuginPcLinkClient client;
-            var out0 = new ProbeResult();
+            var result = new ProbeResult();
             string reason;
             if (!TryCreateClient(out client, out reason))
             {
-                out0.ErrorMessage = reason;
-                return out0;
+                result.ErrorMessage = reason;
+                return result;
             }
 
             using (client)
             {
                 HuginHttpResult http;
                 try { http = RunSync(work: ct => client.GetStatusAsync(ct)); }
-                catch (Exception ex) { out0.ErrorMessage = ex.Message; return out0; }
+                catch (Exception ex) { result.ErrorMessage = ex.Message; return result; }
 
                 Log("GET", "/v1/status", http, null, null);
-                if (!IsTransportOk(http, out0)) return out0;
+                if (!IsTransportOk(http, result)) return result;
 
                 var status = HuginPcLinkJson.ParseStatus(http);
                 HuginPcLinkConnection.NoteObservedStatus(status.State, status.ActiveDocumentId);
-                out0.DeviceState = status.State;
-                    out0.DocumentId = (status.ActiveDocumentId ?? "").Trim();
-                    out0.HasOpenDocument = status.HasOpenDocument;
+                result.DeviceState = status.State;
+                    result.DocumentId = (status.ActiveDocumentId ?? "").Trim();
+                    result.HasOpenDocument = status.HasOpenDocument;
 
                 // With no open document, a pending sale needing resume is settled from the
                 // device's last-document record: completed clears it, cancelled blocks, otherwise
@@ -88,41 +88,41 @@ namespace BrilaTro.Services
                     var pending = HuginPcLinkPending.Load();
                     if (pending != null && pending.IsNeedsResume)
                     {
-                        out0.SaleId = pending.SaleId;
-                        out0.SaleFingerprint = pending.SaleFingerprint;
-                        out0.DocumentId = pending.DocumentId;
+                        result.SaleId = pending.SaleId;
+                        result.SaleFingerprint = pending.SaleFingerprint;
+                        result.DocumentId = pending.DocumentId;
                         var last = HuginPcLinkJson.FindLastDocument(http, pending.DocumentId);
                         // A completed fiscal status means the receipt was printed, so the pending
                         // record is closed with its receipt number instead of being resent.
                         if (last != null && HuginPcLinkJson.IsFiscalCompletedStatus(last.DocumentStatus))
                         {
-                            out0.ReceiptNo = last.ReceiptNo;
-                            out0.ResumeResolvedComplete = true;
+                            result.ReceiptNo = last.ReceiptNo;
+                            result.ResumeResolvedComplete = true;
                             HuginPcLinkPending.NoteCompleted(last.ReceiptNo);
                         }
                         else if (last != null && HuginPcLinkJson.IsFiscalCancelledStatus(last.DocumentStatus))
                         {
-                            out0.PaymentUncertain = true;
-                            out0.BlockedReason = "Önceki Hugin belgesi iptal durumunda. Yeni satış gönderilmedi.";
+                            result.PaymentUncertain = true;
+                            result.BlockedReason = "Önceki Hugin belgesi iptal durumunda. Yeni satış gönderilmedi.";
                         }
                         else if (pending.LocalSaleSaved)
                         {
                             // Cihaz positive receipt/status veremediyse: yerel kayıt biliniyorsa yeniden gönderme.
-                            out0.ResumeResolvedComplete = true;
+                            result.ResumeResolvedComplete = true;
                         }
                         else
                         {
-                            out0.ResumeUncertain = true;
-                            out0.BlockedReason = "Yazarkasa fişi yazdırdı ancak işlem sonucu uygulama tarafından henüz doğrulanamadı. Lütfen aynı satışı yeniden göndermeyin.";
+                            result.ResumeUncertain = true;
+                            result.BlockedReason = "Yazarkasa fişi yazdırdı ancak işlem sonucu uygulama tarafından henüz doğrulanamadı. Lütfen aynı satışı yeniden göndermeyin.";
                         }
                     }
-                    return out0;
+                    return result;
                 }
 
                 // Classify also reloads the pending record, so pending fields set above are not
                 // used on this path.
-                Classify(status, out0);
-                return out0;
+                Classify(status, result);
+                return result;
             }
         }
 
