@@ -276,11 +276,11 @@ namespace BrilaTro.Services
 
                 if (!dirty)
                 {
-                    var inc = ApplyCloudDocument(cloud, replaceMappedItems: true, deleteMissingMapped: true, keepLocalOnlyProducts: true, updateMappedMetadata: true);
-                    FastSaleMenuSyncState.SaveUnmatched(_settings, inc);
+                    var unmatched = ApplyCloudDocument(cloud, replaceMappedItems: true, deleteMissingMapped: true, keepLocalOnlyProducts: true, updateMappedMetadata: true);
+                    FastSaleMenuSyncState.SaveUnmatched(_settings, unmatched);
                     FastSaleMenuSyncState.MarkSynced(_settings, cloud.Revision, true);
                     RaiseLocalApplied();
-                    FastSaleMenuSyncLog.Info($"live-applied revision={cloud.Revision} unmatched={inc.Count}");
+                    FastSaleMenuSyncLog.Info($"live-applied revision={cloud.Revision} unmatched={unmatched.Count}");
                     return FastSaleMenuSyncResult.Ok("Bulut hızlı menü yerelde uygulandı.", "live-pull", true);
                 }
 
