@@ -326,15 +326,15 @@ namespace BrilaTro.Services
             string[] parts = raw.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 4)
                 return raw;
-            string[] out4 = new string[4];
+            string[] paddedOctets = new string[4];
             for (int i = 0; i < 4; i++)
             {
                 int octet;
                 if (!int.TryParse(parts[i], out octet) || octet < 0 || octet > 255)
                     return raw;
-                out4[i] = octet.ToString("000");
+                paddedOctets[i] = octet.ToString("000");
             }
-            return string.Join(".", out4);
+            return string.Join(".", paddedOctets);
         }
 
         /// <summary>Bekleme penceresi kapandiginda baglantiyi iptal et.</summary>
