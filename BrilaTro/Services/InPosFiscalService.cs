@@ -2268,11 +2268,11 @@ namespace BrilaTro.Services
                 }
 
                 InposEcrSaleState saleStateBefore;
-                InposEcrSaleTotals t2;
+                InposEcrSaleTotals saleTotals;
                 // SaleState is preferred for the baseline when it can be read, because ReceiptData
                 // totals may lag behind.
-                if (TryReadSaleTotals(_cfg.TimeoutMs, out saleStateBefore, out t2))
-                    totals = t2;
+                if (TryReadSaleTotals(_cfg.TimeoutMs, out saleStateBefore, out saleTotals))
+                    totals = saleTotals;
 
                 ulong cashBefore = totals.cashPaymentAmount;
                 cardBefore = totals.creditCardPaymentAmount;
@@ -4105,15 +4105,15 @@ namespace BrilaTro.Services
             }
             if (ecr == InposEcrState.InposEcrSaleStarted || ecr == InposEcrState.InposEcrPaymentSelect)
             {
-                InposEcrSaleState st2;
-                InposEcrSaleTotals t2;
-                string msg2;
-                if (QuerySaleState(out st2, out t2, out msg2))
+                InposEcrSaleState saleState;
+                InposEcrSaleTotals saleTotals;
+                string queryMessage;
+                if (QuerySaleState(out saleState, out saleTotals, out queryMessage))
                 {
-                    sample.Sale = st2;
+                    sample.Sale = saleState;
                     sample.SaleTotalsKnown = true;
-                    sample.AmountToPay = t2.amountToPay;
-                    sample.CardAmount = t2.creditCardPaymentAmount;
+                    sample.AmountToPay = saleTotals.amountToPay;
+                    sample.CardAmount = saleTotals.creditCardPaymentAmount;
                 }
             }
             if (receiptProbe && _receipt.receiptNo > 0)
