@@ -442,7 +442,7 @@ namespace BrilaTro.Services.DesktopUpdate
                 return MarkLaunchFailed(release, zipPath, "Kurulum klasörü bulunamadı.");
 
             UpdatePaths.EnsureDirectories();
-            var runtimeUpdater = Path.Combine(UpdatePaths.UpdaterRuntimeDirectory, "PelvaZaUpdater.exe");
+            var runtimeUpdater = Path.Combine(UpdatePaths.UpdaterRuntimeDirectory, AppExeNames.UpdaterExeName);
 
             // An updater inside the package is preferred, so the new release can bring its own
             // updater. The installed copy is the fallback. It runs from a separate runtime
@@ -450,9 +450,9 @@ namespace BrilaTro.Services.DesktopUpdate
             var stagedFromZip = TryStageUpdaterFromZip(zipPath, runtimeUpdater);
             if (!stagedFromZip)
             {
-                var sourceUpdater = Path.Combine(targetDir, "PelvaZaUpdater.exe");
+                var sourceUpdater = Path.Combine(targetDir, AppExeNames.UpdaterExeName);
                 if (!File.Exists(sourceUpdater))
-                    sourceUpdater = Path.Combine(targetDir, "SelraRen.exe");
+                    sourceUpdater = Path.Combine(targetDir, AppExeNames.LegacyUpdaterExeName);
                 if (!File.Exists(sourceUpdater))
                     return MarkLaunchFailed(release, zipPath, "Güncelleyici bulunamadı.");
 
@@ -592,9 +592,9 @@ namespace BrilaTro.Services.DesktopUpdate
         private static int UpdaterEntryPriority(ZipArchiveEntry entry)
         {
             var name = Path.GetFileName(((entry != null ? entry.FullName : null) ?? string.Empty).Replace('/', '\\'));
-            if (string.Equals(name, "PelvaZaUpdater.exe", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(name, AppExeNames.UpdaterExeName, StringComparison.OrdinalIgnoreCase))
                 return 0;
-            if (string.Equals(name, "SelraRen.exe", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(name, AppExeNames.LegacyUpdaterExeName, StringComparison.OrdinalIgnoreCase))
                 return 1;
             return 2;
         }
