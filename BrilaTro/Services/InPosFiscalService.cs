@@ -361,8 +361,7 @@ namespace BrilaTro.Services
                 result = CancelCurrentSaleCore();
                 return true;
             });
-            var last = result;
-            return last ?? new InPosFiscalResult { Success = false, Message = "INPOS iptal sonucu alınamadı.", StatusCode = "INPOS_EX" };
+            return result ?? new InPosFiscalResult { Success = false, Message = "INPOS iptal sonucu alınamadı.", StatusCode = "INPOS_EX" };
         }
 
         /// <summary>
