@@ -1049,7 +1049,7 @@ WHERE LocalSaleId = @SaleId;";
 
                 // Three line heights plus 1.5 units of slack, so small rounding in CalcHeight does
                 // not reject a name that really fits in three lines.
-                float maxHeight = (oneLineHeight * 3f) + 1.5f;
+                float maxHeight = (oneLineHeight * ReceiptProductNameMaxLines) + 1.5f;
                 box.Text = name;
                 if (box.CalcHeight() <= maxHeight)
                     return name;
