@@ -3688,11 +3688,11 @@ namespace BrilaTro.Services
                         {
                             if (creditCard)
                             {
-                                InposEcrSaleTotals finalTenTotals;
-                                InposEcrSaleState finalTenSale;
-                                bool cardCovered = TryReadSaleTotals(1000, out finalTenSale, out finalTenTotals) &&
-                                    (finalTenTotals.creditCardPaymentAmount > cardBefore ||
-                                     OfficialPaymentsCoverTotal(finalTenTotals));
+                                InposEcrSaleTotals coverTotals;
+                                InposEcrSaleState coverSale;
+                                bool cardCovered = TryReadSaleTotals(1000, out coverSale, out coverTotals) &&
+                                    (coverTotals.creditCardPaymentAmount > cardBefore ||
+                                     OfficialPaymentsCoverTotal(coverTotals));
                                 if (cardCovered || finEcr == InposEcrState.InposEcrMainMenu)
                                 {
                                     LogCardTrace(string.Format("[TUR #{0}] -> İŞLEM BAŞARILI TESPİT EDİLDİ (ECR={1}, Sale={2}, cardCovered={3}). FinishSingleSuccess çağrılıyor.", waitLoopCount, finEcr, finSale, cardCovered));
