@@ -899,9 +899,9 @@ WHERE NOT EXISTS (
                     groupLocalCount++;
                     localProductCount++;
                     Guid cloudProductId;
-                    var hasCloudStr = Guid.TryParse((link.CloudId ?? string.Empty).Trim(), out cloudProductId);
+                    var hasCloudId = Guid.TryParse((link.CloudId ?? string.Empty).Trim(), out cloudProductId);
 
-                    if (!hasCloudStr || cloudProductId == Guid.Empty)
+                    if (!hasCloudId || cloudProductId == Guid.Empty)
                     {
                         cloudProductId = ResolveUniqueCloudId(link, barcodeMap, codeMap);
                         if (cloudProductId != Guid.Empty)
