@@ -36,10 +36,10 @@ namespace BrilaTro.Services
         public static PrintResult TryPrint(string localSaleId)
         {
             PrintResult result = new PrintResult { Blocked = true, Status = "NotPrinted" };
-            string load;
-            if (!HuginShoppingInfoSlipBuilder.TryLoad(localSaleId, out HuginShoppingInfoSlipContent content, out load))
+            string loadError;
+            if (!HuginShoppingInfoSlipBuilder.TryLoad(localSaleId, out HuginShoppingInfoSlipContent content, out loadError))
             {
-                result.Error = load;
+                result.Error = loadError;
                 result.Status = "Failed";
                 return result;
             }
