@@ -33,8 +33,8 @@ namespace BrilaTro.Services
                 return false;
             }
 
-            StringBuilder items = new StringBuilder();
-            items.Append("{\"items\":[");
+            StringBuilder body = new StringBuilder();
+            body.Append("{\"items\":[");
             for (int i = 0; i < content.Lines.Count; i++)
             {
                 HuginShoppingInfoSlipLine ln = content.Lines[i];
@@ -46,7 +46,7 @@ namespace BrilaTro.Services
 
                 if (i > 0)
                 {
-                    items.Append(',');
+                    body.Append(',');
                 }
 
                 // A zero or negative quantity is sent as 1; the line total is still sent
@@ -60,27 +60,27 @@ namespace BrilaTro.Services
                     vatPercent = 0;
                 }
 
-                items.Append("{\"name\":").Append(HuginPcLinkJson.Quote(ln.ProductName.Trim()));
-                items.Append(",\"amount\":").Append(HuginPcLinkJson.Quote(Money(ln.LineTotal)));
-                items.Append(",\"vatRate\":").Append(vatPercent.ToString(CultureInfo.InvariantCulture));
-                items.Append(",\"quantity\":").Append(HuginPcLinkJson.Quote(qty.ToString("0.###", CultureInfo.InvariantCulture)));
-                items.Append(",\"unitPrice\":").Append(HuginPcLinkJson.Quote(Money(ln.UnitPrice)));
-                items.Append('}');
+                body.Append("{\"name\":").Append(HuginPcLinkJson.Quote(ln.ProductName.Trim()));
+                body.Append(",\"amount\":").Append(HuginPcLinkJson.Quote(Money(ln.LineTotal)));
+                body.Append(",\"vatRate\":").Append(vatPercent.ToString(CultureInfo.InvariantCulture));
+                body.Append(",\"quantity\":").Append(HuginPcLinkJson.Quote(qty.ToString("0.###", CultureInfo.InvariantCulture)));
+                body.Append(",\"unitPrice\":").Append(HuginPcLinkJson.Quote(Money(ln.UnitPrice)));
+                body.Append('}');
             }
 
-            items.Append("],\"payments\":[{\"type\":").Append(HuginPcLinkJson.Quote("VOUCHER"));
-            items.Append(",\"amount\":").Append(HuginPcLinkJson.Quote(Money(content.MealAmount)));
-            items.Append('}');
+            body.Append("],\"payments\":[{\"type\":").Append(HuginPcLinkJson.Quote("VOUCHER"));
+            body.Append(",\"amount\":").Append(HuginPcLinkJson.Quote(Money(content.MealAmount)));
+            body.Append('}');
             // Cash under 0.01 is left out of payments, so a 0.005 remainder does not add a CASH
             // entry.
             if (content.CashAmount > 0.009m)
             {
-                items.Append(",{\"type\":").Append(HuginPcLinkJson.Quote("CASH"));
-                items.Append(",\"amount\":").Append(HuginPcLinkJson.Quote(Money(content.CashAmount)));
-                items.Append('}');
+                body.Append(",{\"type\":").Append(HuginPcLinkJson.Quote("CASH"));
+                body.Append(",\"amount\":").Append(HuginPcLinkJson.Quote(Money(content.CashAmount)));
+                body.Append('}');
             }
 
-            items.Append("]}");
+            body.Append("]}");
 
             // Null lines cannot reach this point, since the loop above already returned on them.
             decimal lineSum = 0m;
@@ -102,7 +102,7 @@ namespace BrilaTro.Services
                 return false;
             }
 
-            json = items.ToString();
+            json = body.ToString();
             return true;
         }
 
