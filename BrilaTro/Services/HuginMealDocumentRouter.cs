@@ -23,10 +23,10 @@ namespace BrilaTro.Services
 
             // On load failure the decision keeps Kind None and AutoSend false, so ExecuteForSale
             // only records the route.
-            string load;
-            if (!HuginShoppingInfoSlipBuilder.TryLoad(localSaleId, out HuginShoppingInfoSlipContent content, out load))
+            string loadError;
+            if (!HuginShoppingInfoSlipBuilder.TryLoad(localSaleId, out HuginShoppingInfoSlipContent content, out loadError))
             {
-                decision.Reason = load ?? "Satış okunamadı.";
+                decision.Reason = loadError ?? "Satış okunamadı.";
                 return decision;
             }
 
