@@ -248,20 +248,20 @@ namespace BrilaTro.Services
                 if (!File.Exists(path))
                     ReportDefinitionLocalService.EnsureTemplateFile(design.FileName);
 
-                DataTable dataForDesn = BuildDataTable(products, copiesPerProduct);
+                DataTable designData = BuildDataTable(products, copiesPerProduct);
                 // With no usable products the designer would have no rows to render barcodes from,
                 // so one sample product is bound instead.
-                if (dataForDesn.Rows.Count == 0)
+                if (designData.Rows.Count == 0)
                 {
                     // Ürün seçilmemişse bile barkod görseli tasarlanabilmesi için örnek veri bas
                     var sample = new LocalProduct { Name = "ÖRNEK ÜRÜN", Barcode = "8690000000000", Price = 99.90m, Code = "0001", Unit = "Adet" };
-                    dataForDesn = BuildDataTable(new[] { sample }, 1);
+                    designData = BuildDataTable(new[] { sample }, 1);
                 }
 
                 using (var report = new Report())
                 {
                     report.Load(path);
-                    report.RegisterData(dataForDesn, "sql1");
+                    report.RegisterData(designData, "sql1");
                     var ds = report.GetDataSource("sql1");
                     if (ds != null)
                         ds.Enabled = true;
