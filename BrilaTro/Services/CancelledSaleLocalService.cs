@@ -293,7 +293,7 @@ VALUES
                     }
                 }
             }
-            catch (SqliteException ex) when (ex.SqliteErrorCode == 19)
+            catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
             {
                 LogAudit("IDEMPOTENT_RACE", cancelledSaleId, input, ex.Message);
                 return true;
