@@ -168,11 +168,11 @@ WHERE q.EntityType = 'Customer'
 
                 // Customers referenced by any local sale or collection. These rows are only
                 // soft-deleted, never physically deleted, so history rows keep a valid CustomerId.
-                var cloudOnlyIds = new HashSet<int>();
+                var idsWithHistory = new HashSet<int>();
                 foreach (var id in cn.Query<int>("SELECT DISTINCT CustomerId FROM LocalSales WHERE CustomerId IS NOT NULL;", transaction: tx))
-                    cloudOnlyIds.Add(id);
+                    idsWithHistory.Add(id);
                 foreach (var id in cn.Query<int>("SELECT DISTINCT CustomerId FROM CustomerCollections WHERE CustomerId IS NOT NULL;", transaction: tx))
-                    cloudOnlyIds.Add(id);
+                    idsWithHistory.Add(id);
 
                 // Per-customer ledger totals: all credit sales, credit sales already in the cloud,
                 // all collections, collections already in the cloud. The difference between each
@@ -309,7 +309,7 @@ WHERE Id = @Id;", BuildFinanceParams(local.Id, cloud, localSales, inCloudSales, 
                     // soft-deleted instead.
                     if (CustomerService.IsDemoSeedCustomer(local.FullName, local.Phone, local.Email))
                     {
-                        if (!cloudOnlyIds.Contains(local.Id))
+                        if (!idsWithHistory.Contains(local.Id))
                         {
                             cn.Execute("DELETE FROM Customers WHERE Id = @Id;", new { Id = local.Id }, transaction: tx);
                         }
@@ -354,7 +354,7 @@ WHERE Id = @Id;", new { Id = local.Id }, transaction: tx);
                     // refers to it; otherwise it stays as is.
                     if (local.IsDeleted != 0)
                     {
-                        if (!cloudOnlyIds.Contains(local.Id))
+                        if (!idsWithHistory.Contains(local.Id))
                         {
                             cn.Execute("DELETE FROM Customers WHERE Id = @Id;", new { Id = local.Id }, transaction: tx);
                             metrics.Deactivated++;
@@ -368,7 +368,7 @@ WHERE Id = @Id;", new { Id = local.Id }, transaction: tx);
 
                     // Row absent from the cloud: soft-delete it when history references it,
                     // otherwise delete it outright. Both cases count as Deactivated.
-                    if (cloudOnlyIds.Contains(local.Id))
+                    if (idsWithHistory.Contains(local.Id))
                     {
                         cn.Execute(@"
 UPDATE Customers
