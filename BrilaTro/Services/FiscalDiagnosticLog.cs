@@ -507,11 +507,11 @@ namespace BrilaTro.Services
                     var m = FileNameRx.Match(f.Name);
                     if (!m.Success)
                         continue;
-                    DateTime filDate;
+                    DateTime fileDate;
                     if (!DateTime.TryParseExact(m.Groups[1].Value, "yyyy-MM-dd",
-                            CultureInfo.InvariantCulture, DateTimeStyles.None, out filDate))
+                            CultureInfo.InvariantCulture, DateTimeStyles.None, out fileDate))
                         continue;
-                    if (filDate.Date < cutoff)
+                    if (fileDate.Date < cutoff)
                         f.Delete();
                 }
                 catch
