@@ -106,11 +106,11 @@ namespace BrilaTro.Services
                     return description + "\r\n" + amountText + "\r\n\r\n" + reason
                         + "\r\n\r\nSatış bir kez kaydedildi. Yeni belge otomatik tekrarlanmayacak.";
                 case HuginMealSlipKind.Uncertain:
-                    string unc = route != null && !string.IsNullOrWhiteSpace(route.Reason)
+                    string uncertainReason = route != null && !string.IsNullOrWhiteSpace(route.Reason)
                         ? route.Reason
                         : "Hugin sonucu doğrulanamadı.";
                     return description + "\r\n" + amountText + "\r\n\r\n" + FormatDocument(route)
-                        + "\r\n" + unc + " Yeni mali belge başlatılmadı.";
+                        + "\r\n" + uncertainReason + " Yeni mali belge başlatılmadı.";
                 // Failed and any unlisted kind land here; the amount and description are left out
                 // on purpose, and the reason line is dropped when it is blank.
                 default:
