@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 namespace BrilaTro.Services
 {
     /// <summary>
-    /// 1.1.48 Hugin PC-Link nakit satış mali akışı.
+    /// Hugin PC-Link nakit satış mali akışı.
     /// </summary>
     internal static class HuginPcLinkCashSale
     {
@@ -70,7 +70,7 @@ namespace BrilaTro.Services
         }
 
         /// <summary>
-        /// 1.1.52 Parçalı ödeme: complete gövdesi aynı items; payments Hugin PaymentValidation ile eşleşmeli
+        /// Parçalı ödeme: complete gövdesi aynı items; payments Hugin PaymentValidation ile eşleşmeli
         /// (nakit + EFT_POS toplamı = items amount toplamı).
         /// </summary>
         public static bool TryBuildPaymentsBody(IList<ItemInput> lines, decimal globalDiscount, IList<PaymentInput> payments,
@@ -340,7 +340,7 @@ namespace BrilaTro.Services
                 }
                 catch (Exception ex)
                 {
-                    // 1.1.77: HttpClient timeout / boş yanıt — Hugin yanıt gönderildikten sonra takılmış olabilir.
+                    // HttpClient timeout / boş yanıt — Hugin yanıt gönderildikten sonra takılmış olabilir.
                     NotePendingOutcome("uncertain", null);
                     result.ErrorMessage = ex.Message;
                     return result;
@@ -386,9 +386,9 @@ namespace BrilaTro.Services
         }
 
         /// <summary>
-        /// 1.1.53 Kart / EFT_POS mali akışı.
+        /// Kart / EFT_POS mali akışı.
         /// Başlat → (opsiyonel acquirerBankId: ayrı EFT_POS ödeme adımı) → complete.
-        /// 1.1.82: complete timeout sonrası kart tutarı aynı belgede tekrar EFT_POS gönderilmez.
+        /// Complete timeout sonrası kart tutarı aynı belgede tekrar EFT_POS gönderilmez.
         /// </summary>
         /// <param name="onCardWaiting">PUT sırasında (kullanıcı kartı çekince) özet.</param>
         /// <param name="acquirerBankId">Verilirse kart tutarı bu bankId ile PUT öncesi ayrı gönderilir; null ise kart PUT içinde kalır.</param>
@@ -538,7 +538,7 @@ namespace BrilaTro.Services
                 }
                 catch (Exception ex)
                 {
-                    // 1.1.77 / 1.1.82: kart çekildi ama yanıt okunamadı — aynı kartı tekrar tahsil etme.
+                    // Kart çekildi ama yanıt okunamadı — aynı kartı tekrar tahsil etme.
                     NotePendingOutcome("uncertain", null);
                     result.ErrorMessage = ex.Message;
                     result.PaymentUncertain = true;
@@ -586,7 +586,7 @@ namespace BrilaTro.Services
         }
 
         /// <summary>
-        /// 1.1.52 Parçalı ödeme: nakit + kart veya iki kart. Gerekirse EFT_POS tutarları PUT öncesi
+        /// Parçalı ödeme: nakit + kart veya iki kart. Gerekirse EFT_POS tutarları PUT öncesi
         /// ayrı POST edilir; çekilen kartlar hata mesajına eklenir. <paramref name="progress"/> ile durum bildirilir.
         /// </summary>
         public static Result ExecutePartial(string completeJson, IList<PaymentInput> payments, Action<string> progress)
@@ -827,7 +827,7 @@ namespace BrilaTro.Services
         }
 
         /// <summary>
-        /// 1.1.78: Açık Hugin belgesini yerel kayıttaki gövdeyle PUT ile sonlandırmaya devam eder.
+        /// Açık Hugin belgesini yerel kayıttaki gövdeyle PUT ile sonlandırmaya devam eder.
         /// Gerekirse önce çekilmemiş kayıtlı EFT_POS ödemeleri gönderilir — sonra PUT.
         /// </summary>
         public static Result Resume(HuginPcLinkPending.Record pending)
@@ -1037,7 +1037,7 @@ namespace BrilaTro.Services
         }
 
         /// <summary>
-        /// 1.1.77: PUT sonucu yerel kayda yazılmadan önce (ForgetPending / DB uzlaşması öncesi).
+        /// PUT sonucu yerel kayda yazılmadan önce (ForgetPending / DB uzlaşması öncesi).
         /// HTTP / transport hata sınıflandırması.
         /// </summary>
         private static void NotePendingFromPut(HuginHttpResult done, Result result)
@@ -1140,7 +1140,7 @@ namespace BrilaTro.Services
         }
 
         /// <summary>
-        /// 1.1.82: 2+ EFT_POS (tam / parçalı) veya acquirerBankId → kart tutarı önce POST,
+        /// 2+ EFT_POS (tam / parçalı) veya acquirerBankId → kart tutarı önce POST,
         /// sonra PUT. Tek EFT_POS + bankId yoksa kart PUT içinde kalır.
         /// </summary>
         private static bool ShouldPostEftPosBeforeComplete(IList<PaymentInput> payments)
