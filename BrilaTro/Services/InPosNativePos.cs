@@ -386,13 +386,13 @@ namespace BrilaTro.Services
             }
             else
             {
-                bool cashPay = cashAmount > cashBefore
+                bool cashRose = cashAmount > cashBefore
                     && cashAmount - cashBefore + 1 >= payKurus;
                 // For cash, a drop in the remaining amount counts as payment even when the cash
                 // total moved less, as long as the cash total did not shrink.
-                bool remaining = amountBefore - amountToPay + 1 >= payKurus
+                bool remainingDropped = amountBefore - amountToPay + 1 >= payKurus
                     && cashAmount >= cashBefore;
-                if (!cashPay && !remaining)
+                if (!cashRose && !remainingDropped)
                 {
                     return false;
                 }
