@@ -1241,7 +1241,7 @@ namespace BrilaTro.Services
         private static string BuildCompleteJson(IList<PreparedItem> items, decimal payable, string paymentType)
         {
             // Any payment type other than EFT_POS, including null, is sent as CASH.
-            bool cmdType = string.Equals(paymentType, "EFT_POS", StringComparison.OrdinalIgnoreCase);
+            bool isEftPos = string.Equals(paymentType, "EFT_POS", StringComparison.OrdinalIgnoreCase);
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append("{\"items\":[");
             for (int i = 0; i < items.Count; i++)
@@ -1252,12 +1252,12 @@ namespace BrilaTro.Services
             }
 
             sb.Append("],\"payments\":[{\"type\":");
-            sb.Append(HuginPcLinkJson.Quote(cmdType ? "EFT_POS" : "CASH"));
+            sb.Append(HuginPcLinkJson.Quote(isEftPos ? "EFT_POS" : "CASH"));
             sb.Append(",\"amount\":");
             sb.Append(HuginPcLinkJson.Quote(FormatMoney(payable)));
             // detailedResponse is requested only for card payments, so the reply includes
             // eftPayment data that ReadReceiptFields can read.
-            if (cmdType)
+            if (isEftPos)
                 sb.Append(",\"detailedResponse\":true");
             sb.Append("}]}");
             return sb.ToString();
@@ -1280,10 +1280,10 @@ namespace BrilaTro.Services
                 if (i > 0)
                     sb.Append(',');
                 PaymentInput p = payments[i];
-                bool cmdType = string.Equals(p.Type, "EFT_POS", StringComparison.OrdinalIgnoreCase);
-                sb.Append("{\"type\":").Append(HuginPcLinkJson.Quote(cmdType ? "EFT_POS" : "CASH"));
+                bool isEftPos = string.Equals(p.Type, "EFT_POS", StringComparison.OrdinalIgnoreCase);
+                sb.Append("{\"type\":").Append(HuginPcLinkJson.Quote(isEftPos ? "EFT_POS" : "CASH"));
                 sb.Append(",\"amount\":").Append(HuginPcLinkJson.Quote(FormatMoney(p.Amount)));
-                if (cmdType)
+                if (isEftPos)
                     sb.Append(",\"detailedResponse\":true");
                 sb.Append('}');
             }
