@@ -276,11 +276,11 @@ namespace BrilaTro.Services
 
                 if (!dirty)
                 {
-                    var inc = ApplyCloudDocument(cloud, replaceMappedItems: true, deleteMissingMapped: true, keepLocalOnlyProducts: true, updateMappedMetadata: true);
-                    FastSaleMenuSyncState.SaveUnmatched(_settings, inc);
+                    var unmatched = ApplyCloudDocument(cloud, replaceMappedItems: true, deleteMissingMapped: true, keepLocalOnlyProducts: true, updateMappedMetadata: true);
+                    FastSaleMenuSyncState.SaveUnmatched(_settings, unmatched);
                     FastSaleMenuSyncState.MarkSynced(_settings, cloud.Revision, true);
                     RaiseLocalApplied();
-                    FastSaleMenuSyncLog.Info($"live-applied revision={cloud.Revision} unmatched={inc.Count}");
+                    FastSaleMenuSyncLog.Info($"live-applied revision={cloud.Revision} unmatched={unmatched.Count}");
                     return FastSaleMenuSyncResult.Ok("Bulut hızlı menü yerelde uygulandı.", "live-pull", true);
                 }
 
@@ -899,9 +899,9 @@ WHERE NOT EXISTS (
                     groupLocalCount++;
                     localProductCount++;
                     Guid cloudProductId;
-                    var hasCloudStr = Guid.TryParse((link.CloudId ?? string.Empty).Trim(), out cloudProductId);
+                    var hasCloudId = Guid.TryParse((link.CloudId ?? string.Empty).Trim(), out cloudProductId);
 
-                    if (!hasCloudStr || cloudProductId == Guid.Empty)
+                    if (!hasCloudId || cloudProductId == Guid.Empty)
                     {
                         cloudProductId = ResolveUniqueCloudId(link, barcodeMap, codeMap);
                         if (cloudProductId != Guid.Empty)

@@ -326,15 +326,15 @@ namespace BrilaTro.Services
             string[] parts = raw.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 4)
                 return raw;
-            string[] out4 = new string[4];
+            string[] paddedOctets = new string[4];
             for (int i = 0; i < 4; i++)
             {
                 int octet;
                 if (!int.TryParse(parts[i], out octet) || octet < 0 || octet > 255)
                     return raw;
-                out4[i] = octet.ToString("000");
+                paddedOctets[i] = octet.ToString("000");
             }
-            return string.Join(".", out4);
+            return string.Join(".", paddedOctets);
         }
 
         /// <summary>Bekleme penceresi kapandiginda baglantiyi iptal et.</summary>
@@ -361,8 +361,7 @@ namespace BrilaTro.Services
                 result = CancelCurrentSaleCore();
                 return true;
             });
-            var last = result;
-            return last ?? new InPosFiscalResult { Success = false, Message = "INPOS iptal sonucu alınamadı.", StatusCode = "INPOS_EX" };
+            return result ?? new InPosFiscalResult { Success = false, Message = "INPOS iptal sonucu alınamadı.", StatusCode = "INPOS_EX" };
         }
 
         /// <summary>
@@ -2268,11 +2267,11 @@ namespace BrilaTro.Services
                 }
 
                 InposEcrSaleState saleStateBefore;
-                InposEcrSaleTotals t2;
+                InposEcrSaleTotals saleTotals;
                 // SaleState is preferred for the baseline when it can be read, because ReceiptData
                 // totals may lag behind.
-                if (TryReadSaleTotals(_cfg.TimeoutMs, out saleStateBefore, out t2))
-                    totals = t2;
+                if (TryReadSaleTotals(_cfg.TimeoutMs, out saleStateBefore, out saleTotals))
+                    totals = saleTotals;
 
                 ulong cashBefore = totals.cashPaymentAmount;
                 cardBefore = totals.creditCardPaymentAmount;
@@ -3689,11 +3688,11 @@ namespace BrilaTro.Services
                         {
                             if (creditCard)
                             {
-                                InposEcrSaleTotals finalTenTotals;
-                                InposEcrSaleState finalTenSale;
-                                bool cardCovered = TryReadSaleTotals(1000, out finalTenSale, out finalTenTotals) &&
-                                    (finalTenTotals.creditCardPaymentAmount > cardBefore ||
-                                     OfficialPaymentsCoverTotal(finalTenTotals));
+                                InposEcrSaleTotals coverTotals;
+                                InposEcrSaleState coverSale;
+                                bool cardCovered = TryReadSaleTotals(1000, out coverSale, out coverTotals) &&
+                                    (coverTotals.creditCardPaymentAmount > cardBefore ||
+                                     OfficialPaymentsCoverTotal(coverTotals));
                                 if (cardCovered || finEcr == InposEcrState.InposEcrMainMenu)
                                 {
                                     LogCardTrace(string.Format("[TUR #{0}] -> İŞLEM BAŞARILI TESPİT EDİLDİ (ECR={1}, Sale={2}, cardCovered={3}). FinishSingleSuccess çağrılıyor.", waitLoopCount, finEcr, finSale, cardCovered));
@@ -4105,15 +4104,15 @@ namespace BrilaTro.Services
             }
             if (ecr == InposEcrState.InposEcrSaleStarted || ecr == InposEcrState.InposEcrPaymentSelect)
             {
-                InposEcrSaleState st2;
-                InposEcrSaleTotals t2;
-                string msg2;
-                if (QuerySaleState(out st2, out t2, out msg2))
+                InposEcrSaleState saleState;
+                InposEcrSaleTotals saleTotals;
+                string queryMessage;
+                if (QuerySaleState(out saleState, out saleTotals, out queryMessage))
                 {
-                    sample.Sale = st2;
+                    sample.Sale = saleState;
                     sample.SaleTotalsKnown = true;
-                    sample.AmountToPay = t2.amountToPay;
-                    sample.CardAmount = t2.creditCardPaymentAmount;
+                    sample.AmountToPay = saleTotals.amountToPay;
+                    sample.CardAmount = saleTotals.creditCardPaymentAmount;
                 }
             }
             if (receiptProbe && _receipt.receiptNo > 0)
