@@ -767,7 +767,7 @@ VALUES
                     return result;
                 }
                 catch (SqliteException ex)
-                    when (ex.SqliteErrorCode == 19 ||
+                    when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT ||
                           (ex.Message ?? string.Empty).IndexOf("UNIQUE", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // Rollback can itself throw when the transaction is already gone; that must
