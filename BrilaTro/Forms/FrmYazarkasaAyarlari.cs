@@ -564,8 +564,8 @@ namespace BrilaTro.Forms
 
             // Brand comes only from the INI. An empty value leaves the combo unselected, so the
             // brand guards block device actions until staff choose one.
-            string ini1 = ini.Read("General", "ActiveBrand", "");
-            YazarkasaIniStore.LogBrand("LOAD", ini1, ini1,
+            string activeBrand = ini.Read("General", "ActiveBrand", "");
+            YazarkasaIniStore.LogBrand("LOAD", activeBrand, activeBrand,
                 "file=" + YazarkasaIniStore.FilePath + " key=General.ActiveBrand enabled=" + ini.Read("General", "Enabled", ""));
             // A missing Enabled value counts as "false", so the register stays off until
             // explicitly turned on.
@@ -573,14 +573,14 @@ namespace BrilaTro.Forms
                 ini.Read("General", "Enabled", ""), "false"));
             chkYazarkasaEnabled.EditValue = chkYazarkasaEnabled.Checked;
             // Marka alanı tamamen INI'den; boş = hiçbiri seçili (INPOS/PAYGO varsayılanı yok)
-            if (string.IsNullOrWhiteSpace(ini1))
+            if (string.IsNullOrWhiteSpace(activeBrand))
             {
                 cmbMarka.EditValue = null;
                 cmbMarka.SelectedIndex = -1;
             }
             else
             {
-                SelectBrandCombo(ini1);
+                SelectBrandCombo(activeBrand);
             }
 
             // Each field takes the first non-empty of INI, app setting and built-in default. "COM"
