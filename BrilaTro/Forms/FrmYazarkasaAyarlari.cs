@@ -310,15 +310,15 @@ namespace BrilaTro.Forms
 
         private void LayoutFooterButtons()
         {
-            int total = pnlMainFooter.ClientSize.Height;
-            int total2 = pnlMainFooter.ClientSize.Width;
+            int footerHeight = pnlMainFooter.ClientSize.Height;
+            int footerWidth = pnlMainFooter.ClientSize.Width;
 
             // Skips layout while the footer has no width yet, such as during early construction or
             // while minimised.
-            if (total2 <= 0)
+            if (footerWidth <= 0)
                 return;
 
-            btnSave.SetBounds(0, 0, total2, total);
+            btnSave.SetBounds(0, 0, footerWidth, footerHeight);
         }
 
         private void RefreshActiveTabScroll()
