@@ -1038,14 +1038,14 @@ namespace BrilaTro.Forms
             }
             // The focused row handle is mapped to its index in _fsAssignedRows, so sorting or
             // filtering the view does not change which row is removed.
-            var hnd = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
-            if (hnd < 0 || hnd >= _fsAssignedRows.Count)
+            var rowIndex = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
+            if (rowIndex < 0 || rowIndex >= _fsAssignedRows.Count)
             {
                 XtraMessageBox.Show(this, "Silmek için bir satır seçin.", Text,
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            _fsAssignedRows.RemoveAt(hnd);
+            _fsAssignedRows.RemoveAt(rowIndex);
             ResequenceFsAssignedRows();
         }
 
@@ -1053,13 +1053,13 @@ namespace BrilaTro.Forms
         {
             if (_viewFsAssigned == null || _fsAssignedRows == null || _fsAssignedRows.Count == 0)
                 return;
-            int hnd = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
-            int j = hnd + delta;
+            int rowIndex = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
+            int j = rowIndex + delta;
             // Moving past either end does nothing. For example, "Yukarı" on the first row gives j
             // = -1 and returns.
-            if (hnd < 0 || j < 0 || j >= _fsAssignedRows.Count) return;
-            var t = _fsAssignedRows[hnd];
-            _fsAssignedRows.RemoveAt(hnd);
+            if (rowIndex < 0 || j < 0 || j >= _fsAssignedRows.Count) return;
+            var t = _fsAssignedRows[rowIndex];
+            _fsAssignedRows.RemoveAt(rowIndex);
             _fsAssignedRows.Insert(j, t);
             ResequenceFsAssignedRows();
             // Focus is set again after resequencing because the reset moves the focused row. This
