@@ -160,9 +160,9 @@ namespace BrilaTro.Forms
 
         private void btnTest_Click(object sender, EventArgs e)
         {
-            string markType = cboScaleBrand.Text?.Trim();
-            if (string.Equals(markType, "Ası Seles", StringComparison.OrdinalIgnoreCase))
-                markType = "SELES";
+            string brand = cboScaleBrand.Text?.Trim();
+            if (string.Equals(brand, "Ası Seles", StringComparison.OrdinalIgnoreCase))
+                brand = "SELES";
                 
             string port = txtScalePort.Text?.Trim();
             string baudStr = txtScaleBaud.Text?.Trim();
@@ -179,7 +179,7 @@ namespace BrilaTro.Forms
             if (timeout <= 0) timeout = 3000;
 
             // Test başlıyor bilgisi yaz
-            txtTestResult.Text = $"[{DateTime.Now:HH:mm:ss}] Test başlatılıyor...\r\nMarka: {markType} | Port: {port} | Baud: {baud} | Timeout: {timeout} ms\r\nLütfen teraziden veri akışı beklenirken bekleyiniz...";
+            txtTestResult.Text = $"[{DateTime.Now:HH:mm:ss}] Test başlatılıyor...\r\nMarka: {brand} | Port: {port} | Baud: {baud} | Timeout: {timeout} ms\r\nLütfen teraziden veri akışı beklenirken bekleyiniz...";
             // Pumps messages so the start text is painted before TestConnection runs on the UI
             // thread.
             Application.DoEvents();
@@ -189,7 +189,7 @@ namespace BrilaTro.Forms
             btnTest.Enabled = false;
             try
             {
-                bool success = ScaleService.TestConnection(markType, port, baud, timeout, out string message, out string rawData, out decimal weight);
+                bool success = ScaleService.TestConnection(brand, port, baud, timeout, out string message, out string rawData, out decimal weight);
                 
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine($"[{DateTime.Now:HH:mm:ss}] Sonuç: {(success ? "BAŞARILI ✓" : "BAŞARISIZ ✗")}");
