@@ -110,25 +110,25 @@ namespace BrilaTro.Forms
 
         private void btnSave_Click(object sender, EventArgs e)
         {
-            string b = txtScaleBaud.Text?.Trim() ?? string.Empty;
-            if (!string.IsNullOrEmpty(b))
+            string baudText = txtScaleBaud.Text?.Trim() ?? string.Empty;
+            if (!string.IsNullOrEmpty(baudText))
             {
                 int x;
                 // An empty baud is accepted and replaced by the stored default on save. Otherwise
                 // it must be an integer from 300 to 921600.
-                if (!int.TryParse(b, NumberStyles.Integer, CultureInfo.InvariantCulture, out x) || x < 300 || x > 921600)
+                if (!int.TryParse(baudText, NumberStyles.Integer, CultureInfo.InvariantCulture, out x) || x < 300 || x > 921600)
                 {
                     XtraMessageBox.Show(this, "BaudRate 300 ile 921600 arasında olmalıdır (veya boş).", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
             }
-            string to = txtScaleTimeout.Text?.Trim() ?? string.Empty;
-            if (!string.IsNullOrEmpty(to))
+            string timeoutText = txtScaleTimeout.Text?.Trim() ?? string.Empty;
+            if (!string.IsNullOrEmpty(timeoutText))
             {
                 int x;
                 // An empty timeout is accepted the same way. Otherwise it must be from 100 to
                 // 120000 ms.
-                if (!int.TryParse(to, NumberStyles.Integer, CultureInfo.InvariantCulture, out x) || x < 100 || x > 120000)
+                if (!int.TryParse(timeoutText, NumberStyles.Integer, CultureInfo.InvariantCulture, out x) || x < 100 || x > 120000)
                 {
                     XtraMessageBox.Show(this, "Timeout 100 ile 120000 ms arasında olmalıdır (veya boş).", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
@@ -136,8 +136,8 @@ namespace BrilaTro.Forms
             }
             // Parsing cannot fail here because the checks above passed. Round-tripping normalises
             // the text, e.g. "+09600" is saved as "9600".
-            string baudSave = string.IsNullOrEmpty(b) ? AppSettingsService.DefaultValues["ScaleBaudRate"] : int.Parse(b, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
-            string toSave = string.IsNullOrEmpty(to) ? AppSettingsService.DefaultValues["ScaleTimeoutMs"] : int.Parse(to, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
+            string baudSave = string.IsNullOrEmpty(baudText) ? AppSettingsService.DefaultValues["ScaleBaudRate"] : int.Parse(baudText, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
+            string timeoutSave = string.IsNullOrEmpty(timeoutText) ? AppSettingsService.DefaultValues["ScaleTimeoutMs"] : int.Parse(timeoutText, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
 
             string brandSave = cboScaleBrand.Text?.Trim();
             // An empty brand or the legacy alias is stored as "SELES".
@@ -150,7 +150,7 @@ namespace BrilaTro.Forms
                 new KeyValuePair<string, string>("ScaleBrand", brandSave),
                 new KeyValuePair<string, string>("ScaleSerialPort", txtScalePort.Text?.Trim() ?? string.Empty),
                 new KeyValuePair<string, string>("ScaleBaudRate", baudSave),
-                new KeyValuePair<string, string>("ScaleTimeoutMs", toSave)
+                new KeyValuePair<string, string>("ScaleTimeoutMs", timeoutSave)
             });
             // The values are already written by SaveMany, so they stay stored even if applying
             // them to the running service throws.
