@@ -294,8 +294,8 @@ namespace BrilaTro.Forms
             SetVisibleIndex(_mapView, "HuginBankIdText", 2);
             SetVisibleIndex(_mapView, "Status", 3);
 
-            var name = _mapView.Columns["HuginBankName"];
-            var id = _mapView.Columns["HuginBankId"];
+            var nameCol = _mapView.Columns["HuginBankName"];
+            var idCol = _mapView.Columns["HuginBankId"];
             // The grid stays read-only until a successful query, because the lookup only has
             // choices after BindLookup has run.
             if (_queried)
@@ -303,24 +303,24 @@ namespace BrilaTro.Forms
                 _mapView.OptionsBehavior.ReadOnly = false;
                 _mapView.OptionsBehavior.Editable = true;
 
-                if (name != null)
+                if (nameCol != null)
                 {
                     // The text column is hidden and loses its editor while the lookup edits
                     // HuginBankId directly, so a manual choice writes the id and CellValueChanged
                     // fills in the name.
-                    name.Visible = false;
-                    name.ColumnEdit = null;
+                    nameCol.Visible = false;
+                    nameCol.ColumnEdit = null;
                 }
 
-                if (id != null)
+                if (idCol != null)
                 {
-                    id.Visible = true;
-                    id.VisibleIndex = 1;
-                    id.Caption = "Hugin Banka Adı";
-                    id.Width = 220;
-                    id.ColumnEdit = _huginLookup;
-                    id.OptionsColumn.AllowEdit = true;
-                    id.OptionsColumn.ReadOnly = false;
+                    idCol.Visible = true;
+                    idCol.VisibleIndex = 1;
+                    idCol.Caption = "Hugin Banka Adı";
+                    idCol.Width = 220;
+                    idCol.ColumnEdit = _huginLookup;
+                    idCol.OptionsColumn.AllowEdit = true;
+                    idCol.OptionsColumn.ReadOnly = false;
                 }
             }
             else
@@ -330,21 +330,21 @@ namespace BrilaTro.Forms
                 // Before any query there is no app list to pick from, so the id column is hidden
                 // and the stored name is shown read-only instead; the grid is also made
                 // non-editable.
-                if (id != null)
+                if (idCol != null)
                 {
-                    id.Visible = false;
-                    id.ColumnEdit = null;
+                    idCol.Visible = false;
+                    idCol.ColumnEdit = null;
                 }
 
-                if (name != null)
+                if (nameCol != null)
                 {
-                    name.Visible = true;
-                    name.VisibleIndex = 1;
-                    name.Caption = "Hugin Banka Adı";
-                    name.Width = 220;
-                    name.ColumnEdit = null;
-                    name.OptionsColumn.AllowEdit = false;
-                    name.OptionsColumn.ReadOnly = true;
+                    nameCol.Visible = true;
+                    nameCol.VisibleIndex = 1;
+                    nameCol.Caption = "Hugin Banka Adı";
+                    nameCol.Width = 220;
+                    nameCol.ColumnEdit = null;
+                    nameCol.OptionsColumn.AllowEdit = false;
+                    nameCol.OptionsColumn.ReadOnly = true;
                 }
             }
         }
