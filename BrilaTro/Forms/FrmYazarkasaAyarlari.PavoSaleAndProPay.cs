@@ -433,7 +433,7 @@ namespace BrilaTro.Forms
             // An invalid port falls back to 3001. The error box has already been shown by
             // TryReadProPayPairPort.
             if (!TryReadProPayPairPort(out int pairPort))
-                pairPort = 3001;
+                pairPort = ProPayWebSocketClient.PairPort;
             string ip = _txtProPayIp.Text?.Trim() ?? "";
             string deviceName = _txtProPayDeviceName.Text?.Trim() ?? "OblaLia";
             string mac = _txtProPayMac.Text?.Trim() ?? "";
@@ -595,7 +595,7 @@ namespace BrilaTro.Forms
         /// </summary>
         private bool TryReadProPayPairPort(out int pairPort)
         {
-            pairPort = 3001;
+            pairPort = ProPayWebSocketClient.PairPort;
             int.TryParse(_txtProPayPort == null ? "" : _txtProPayPort.Text.Trim(), out pairPort);
             if (pairPort < 1 || pairPort > 65535)
             {
