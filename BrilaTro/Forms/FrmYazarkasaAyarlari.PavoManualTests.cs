@@ -454,23 +454,23 @@ public partial class FrmYazarkasaAyarlari : XtraForm
                 return;
             }
 
-            string a, b, c;
+            string taxGroupA, taxGroupB, taxGroupC;
             // With no known tax group, the configured 10 percent group, or "KDV10" when that is
             // blank, fills all three line slots so the draft can still be built.
             if (tgs == null || tgs.Count == 0)
             {
                 var tg0 = string.IsNullOrWhiteSpace(cfg.TaxGroup10) ? "KDV10" : cfg.TaxGroup10.Trim();
                 tgs = new System.Collections.Generic.List<string> { tg0 };
-                a = tg0;
-                b = tg0;
-                c = tg0;
+                taxGroupA = tg0;
+                taxGroupB = tg0;
+                taxGroupC = tg0;
             }
             else
             {
-                PavoManualTestPlan.AssignTaxGroups(tgs, out a, out b, out c);
+                PavoManualTestPlan.AssignTaxGroups(tgs, out taxGroupA, out taxGroupB, out taxGroupC);
             }
 
-            var draft = PavoManualTestPlan.Build(kind, a, b, c, tgs, cash, card, meal);
+            var draft = PavoManualTestPlan.Build(kind, taxGroupA, taxGroupB, taxGroupC, tgs, cash, card, meal);
             if (draft == null || !draft.WillSend)
             {
                 XtraMessageBox.Show(this, draft == null ? "Test fişi hazırlanamadı." : draft.Error, "PAVO Mali Test",
@@ -625,23 +625,23 @@ public partial class FrmYazarkasaAyarlari : XtraForm
             mealId = PavoRestSaleMapper.ResolveMediator("YEMEK_KARTI", cfg, null);
         }
 
-        string av, bv, cv;
+        string taxGroupA, taxGroupB, taxGroupC;
         // Same fallback as in RunPavoManualTest: one tax group used for every line when none are
         // known.
         if (tgs == null || tgs.Count == 0)
         {
             var tg0 = string.IsNullOrWhiteSpace(cfg.TaxGroup10) ? "KDV10" : cfg.TaxGroup10.Trim();
             tgs = new System.Collections.Generic.List<string> { tg0 };
-            av = tg0;
-            bv = tg0;
-            cv = tg0;
+            taxGroupA = tg0;
+            taxGroupB = tg0;
+            taxGroupC = tg0;
         }
         else
         {
-            PavoManualTestPlan.AssignTaxGroups(tgs, out av, out bv, out cv);
+            PavoManualTestPlan.AssignTaxGroups(tgs, out taxGroupA, out taxGroupB, out taxGroupC);
         }
 
-        var draft = PavoManualTestPlan.Build(kind, av, bv, cv, tgs, cash, card, mealId);
+        var draft = PavoManualTestPlan.Build(kind, taxGroupA, taxGroupB, taxGroupC, tgs, cash, card, mealId);
         if (draft == null || !draft.WillSend)
         {
             return new PavoManualUiResult { Status = "FAILED", Message = draft == null ? "Test fişi hazırlanamadı." : draft.Error };
