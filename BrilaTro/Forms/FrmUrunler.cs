@@ -154,15 +154,15 @@ namespace BrilaTro.Forms
             // Called before InitializeComponent so the warmup is asked to stop before this form
             // starts building its own DevExpress controls.
             BrilaTro.Services.DevExpressUrunWarmup.RequestAbortForProductsForm();
-            System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            System.Diagnostics.Stopwatch constructorStopwatch = System.Diagnostics.Stopwatch.StartNew();
             BrilaTro.Services.UrunOpenPerfLog.Mark("ctor start");
             BrilaTro.Services.UrunOpenPerfLog.Write("[URUN-OPEN] warmupState=" + BrilaTro.Services.DevExpressUrunWarmup.StateLabel);
-            System.Diagnostics.Stopwatch stopwatch2 = System.Diagnostics.Stopwatch.StartNew();
+            System.Diagnostics.Stopwatch initializeComponentStopwatch = System.Diagnostics.Stopwatch.StartNew();
             // Every later step in the constructor reads the designer controls, so they must exist
             // first.
             this.InitializeComponent();
             BrilaTro.Services.DevExpressUrunWarmup.NotifyProductsFormInitialized();
-            BrilaTro.Services.UrunOpenPerfLog.MarkDelta("InitializeComponent", stopwatch2.ElapsedMilliseconds);
+            BrilaTro.Services.UrunOpenPerfLog.MarkDelta("InitializeComponent", initializeComponentStopwatch.ElapsedMilliseconds);
             this.WireOpenDiagnostics();
             // Forced because the fingerprint cache is still empty at this point.
             this.ApplyResponsiveChrome(true);
@@ -172,7 +172,7 @@ namespace BrilaTro.Forms
             this.WireClothingVariantButton();
             BrilaTro.Services.FormWorkingAreaFit.Attach(this);
             BrilaTro.Services.ProductsFormLifecycleLog.LogFormEvent(this, "Constructor", this._lifecycleCaller);
-            BrilaTro.Services.UrunOpenPerfLog.MarkDelta("Constructor total", stopwatch.ElapsedMilliseconds);
+            BrilaTro.Services.UrunOpenPerfLog.MarkDelta("Constructor total", constructorStopwatch.ElapsedMilliseconds);
         }
 
         /// <summary>
