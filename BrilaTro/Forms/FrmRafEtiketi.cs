@@ -324,7 +324,7 @@ namespace BrilaTro.Forms
             float rightRatio = 0.42f;
             // 42 % of the initial 1220 px client width is 512 px. Math.Max then keeps at least 470
             // px, which holds the preview and settings.
-            int initRightWidth = (int)Math.Round((double)(this.ClientSize.Width * rightRatio));
+            int initRightWidth = (int)Math.Round(this.ClientSize.Width * rightRatio);
             _pnlRight.Width = Math.Max(470, initRightWidth);
 
             // The right panel must have its width before its children are built, since they lay
