@@ -187,16 +187,16 @@ namespace BrilaTro.Data
             if (cn == null) return;
             try
             {
-                using (var p1 = cn.CreateCommand())
+                using (var synchronousCmd = cn.CreateCommand())
                 {
-                    p1.CommandText = "PRAGMA synchronous=NORMAL;";
-                    p1.ExecuteNonQuery();
+                    synchronousCmd.CommandText = "PRAGMA synchronous=NORMAL;";
+                    synchronousCmd.ExecuteNonQuery();
                 }
-                using (var p2 = cn.CreateCommand())
+                using (var busyTimeoutCmd = cn.CreateCommand())
                 {
                     // Per-connection busy_timeout matching DefaultTimeout in ConnectionString.
-                    p2.CommandText = "PRAGMA busy_timeout=5000;";
-                    p2.ExecuteNonQuery();
+                    busyTimeoutCmd.CommandText = "PRAGMA busy_timeout=5000;";
+                    busyTimeoutCmd.ExecuteNonQuery();
                 }
             }
             catch (Exception ex)
