@@ -1434,17 +1434,17 @@ namespace BrilaTro.Forms
             txtPrinterInfo.Text = eff["PrinterInfoSlip"];
             txtPrinterReport.Text = eff["PrinterReport"];
             // Fiş / ÖKC — kayıtlı değer liste dışındaysa ilk öğe
-            string vb = (eff["FiscalBrand"] ?? string.Empty).Trim();
-            if (!string.IsNullOrEmpty(vb) && comboFiscalBrand.Properties.Items.Contains(vb))
-                comboFiscalBrand.SelectedItem = vb;
+            string fiscalBrand = (eff["FiscalBrand"] ?? string.Empty).Trim();
+            if (!string.IsNullOrEmpty(fiscalBrand) && comboFiscalBrand.Properties.Items.Contains(fiscalBrand))
+                comboFiscalBrand.SelectedItem = fiscalBrand;
             else if (comboFiscalBrand.Properties.Items.Count > 0)
                 comboFiscalBrand.SelectedIndex = 0;
             txtFiscalPort.Text = eff["FiscalComPort"];
             // The connection type follows the same rule: a value not in the list selects the first
             // choice.
-            string vc = (eff["FiscalConnectionType"] ?? string.Empty).Trim();
-            if (!string.IsNullOrEmpty(vc) && comboFiscalConn.Properties.Items.Contains(vc))
-                comboFiscalConn.SelectedItem = vc;
+            string fiscalConnectionType = (eff["FiscalConnectionType"] ?? string.Empty).Trim();
+            if (!string.IsNullOrEmpty(fiscalConnectionType) && comboFiscalConn.Properties.Items.Contains(fiscalConnectionType))
+                comboFiscalConn.SelectedItem = fiscalConnectionType;
             else if (comboFiscalConn.Properties.Items.Count > 0)
                 comboFiscalConn.SelectedIndex = 0;
             txtFiscalModel.Text = eff["FiscalModel"];
