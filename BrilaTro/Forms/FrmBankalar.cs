@@ -178,8 +178,8 @@ namespace BrilaTro.Forms
             // Buttons are placed right to left, with 28 px kept as a margin. Their minimum x
             // values of 460 and 280 stop them from sliding over the device label on narrow
             // windows. The label then takes the space that is left, but never less than 160 px.
-            int wa = ClientSize.Width - 28;
-            _btnSave.Location = new Point(Math.Max(460, wa - _btnSave.Width), 8);
+            int rightEdge = ClientSize.Width - 28;
+            _btnSave.Location = new Point(Math.Max(460, rightEdge - _btnSave.Width), 8);
             _btnQuery.Location = new Point(Math.Max(280, _btnSave.Left - 12 - _btnQuery.Width), 8);
             _lblDevice.Width = Math.Max(160, _btnQuery.Left - 24);
         }
