@@ -579,11 +579,10 @@ namespace BrilaTro.Forms
         }
 
         /// <summary>
-        /// Despite the name, this runs synchronously. Only active, non-null products are kept, and
-        /// a duplicate Id keeps its first occurrence. On failure the catalog becomes empty, not
-        /// null, so lookups simply find no product.
+        /// Only active, non-null products are kept, and a duplicate Id keeps its first occurrence.
+        /// On failure the catalog becomes empty, not null, so lookups simply find no product.
         /// </summary>
-        private void LoadCatalogAsync()
+        private void LoadCatalog()
         {
             try
             {

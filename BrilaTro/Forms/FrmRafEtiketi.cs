@@ -197,7 +197,7 @@ namespace BrilaTro.Forms
                 // RestoreSavedShelfLabelSettings can pick the saved printer and design. The
                 // summary and preview then reflect whatever the constructor queued.
                 LoadPrinters();
-                LoadCatalogAsync();
+                LoadCatalog();
                 LoadTemplates(null);
                 RestoreSavedShelfLabelSettings();
                 UpdateQueueSummary();
