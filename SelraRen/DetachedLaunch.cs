@@ -22,7 +22,7 @@ namespace SelraRen
 
         /// <summary>
         /// Breakaway only succeeds when the parent job allows it. Otherwise CreateProcess fails and
-        /// TrySpawnAndExit returns false.
+        /// TrySpawnDetachedCopy returns false.
         /// </summary>
         private const uint CreateBreakawayFromJob = 0x01000000;
         private const uint DetachedProcess = 0x00000008;
@@ -59,10 +59,10 @@ namespace SelraRen
 
         /// <summary>
         /// Returns true only when the detached copy was started, and the caller is expected to exit
-        /// then. When it returns false the caller stays in the current process. Despite the name,
-        /// this method never exits.
+        /// then. When it returns false the caller stays in the current process. This method never
+        /// exits itself.
         /// </summary>
-        public static bool TrySpawnAndExit(string[] args)
+        public static bool TrySpawnDetachedCopy(string[] args)
         {
             try
             {

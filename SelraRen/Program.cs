@@ -18,7 +18,7 @@ namespace SelraRen
                 // A detached copy is spawned first and this instance exits with 0. Only the copy
                 // that sees itself as already detached goes on to install, which keeps the
                 // installer out of the parent's process lifetime.
-                if (!DetachedLaunch.AlreadyDetached(args) && DetachedLaunch.TrySpawnAndExit(args))
+                if (!DetachedLaunch.AlreadyDetached(args) && DetachedLaunch.TrySpawnDetachedCopy(args))
                     return 0;
 
                 UpdaterLog.Write("UPDATE_INSTALL_START entry pid=" + Process.GetCurrentProcess().Id +
