@@ -298,18 +298,18 @@ namespace BrilaTro.Forms
             if (!string.IsNullOrEmpty(lastRaw) && DateTime.TryParse(lastRaw, null, DateTimeStyles.RoundtripKind, out var dt))
                 lastDisplay = (dt.Kind == DateTimeKind.Utc ? dt.ToLocalTime() : dt).ToString("g", CultureInfo.CurrentCulture);
             _lblCatalogLastSync.Text = $"Son senkron zamanı: {lastDisplay}";
-            var st = (_settings.GetValue("CatalogLastBootstrapStatus", null) ?? string.Empty).Trim();
+            var storedStatus = (_settings.GetValue("CatalogLastBootstrapStatus", null) ?? string.Empty).Trim();
             string statusUi;
             // Success and Failed are matched without regard to case. Any other stored status is
             // shown exactly as stored.
-            if (string.IsNullOrEmpty(st))
+            if (string.IsNullOrEmpty(storedStatus))
                 statusUi = "Henüz çalıştırılmadı";
-            else if (string.Equals(st, "Success", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(storedStatus, "Success", StringComparison.OrdinalIgnoreCase))
                 statusUi = "Başarılı";
-            else if (string.Equals(st, "Failed", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(storedStatus, "Failed", StringComparison.OrdinalIgnoreCase))
                 statusUi = "Başarısız";
             else
-                statusUi = st;
+                statusUi = storedStatus;
             _lblCatalogStatus.Text = $"Senkron durumu: {statusUi}";
         }
 
@@ -628,12 +628,12 @@ namespace BrilaTro.Forms
 
                 if (tenantChanged)
                 {
-                    var cf = XtraMessageBox.Show(this,
+                    var confirm = XtraMessageBox.Show(this,
                         LocalCatalogScopeGuard.TenantChangeConfirmationText() + Environment.NewLine + Environment.NewLine + "Devam etmek istiyor musunuz?",
                         "Firma bağlantısı",
                         MessageBoxButtons.YesNo,
                         MessageBoxIcon.Warning);
-                    if (cf != DialogResult.Yes)
+                    if (confirm != DialogResult.Yes)
                         return;
 
                     // The local database is cleared only after the user answers Yes and before
