@@ -59,8 +59,8 @@ namespace BrilaTro.Forms
             var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(10, 8, 10, 8), WrapContents = false };
             bottom.Controls.AddRange(new Control[]
             {
-                MakeButton("Yukarı", () => Move(-1)),
-                MakeButton("Aşağı", () => Move(1)),
+                MakeButton("Yukarı", () => MoveFocused(-1)),
+                MakeButton("Aşağı", () => MoveFocused(1)),
                 MakeButton("Aktif / Pasif", ToggleActive),
                 MakeButton("Sil", DeleteGroup),
                 MakeButton("Kapat", Close)
@@ -89,7 +89,7 @@ namespace BrilaTro.Forms
                 _view.FocusedRowHandle = _view.GetRowHandle(idx);
         }
 
-        private FastSaleGroup Focused() => _view.GetFocusedRow() as FastSaleGroup;
+        private FastSaleGroup FocusedGroup() => _view.GetFocusedRow() as FastSaleGroup;
 
         private string ReadName()
         {
@@ -115,7 +115,7 @@ namespace BrilaTro.Forms
 
         private void RenameGroup()
         {
-            var g = Focused();
+            var g = FocusedGroup();
             string name = g == null ? null : ReadName();
             if (name == null)
                 return;
@@ -125,7 +125,7 @@ namespace BrilaTro.Forms
 
         private void ToggleActive()
         {
-            var g = Focused();
+            var g = FocusedGroup();
             if (g == null)
                 return;
             _service.UpdateGroup(g.Id, g.Name, g.DisplayOrder, !g.IsActive);
@@ -134,7 +134,7 @@ namespace BrilaTro.Forms
 
         private void DeleteGroup()
         {
-            var g = Focused();
+            var g = FocusedGroup();
             if (g == null)
                 return;
             if (XtraMessageBox.Show(this, "'" + g.Name + "' grubu ve içindeki hızlı menü ürünleri silinsin mi?", Text,
@@ -145,7 +145,7 @@ namespace BrilaTro.Forms
         }
 
         /// <summary>Swaps the focused group with its neighbour and renumbers every group.</summary>
-        private void Move(int delta)
+        private void MoveFocused(int delta)
         {
             int i = _view.GetDataSourceRowIndex(_view.FocusedRowHandle);
             int j = i + delta;

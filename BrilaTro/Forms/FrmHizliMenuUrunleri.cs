@@ -69,8 +69,8 @@ namespace BrilaTro.Forms
             var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(10, 8, 10, 8), WrapContents = false };
             bottom.Controls.AddRange(new Control[]
             {
-                MakeButton("Yukarı", () => Move(-1)),
-                MakeButton("Aşağı", () => Move(1)),
+                MakeButton("Yukarı", () => MoveFocused(-1)),
+                MakeButton("Aşağı", () => MoveFocused(1)),
                 MakeButton("Çıkar", RemoveFocused),
                 MakeButton("Kaydet", Save),
                 MakeButton("Kapat", Close)
@@ -156,7 +156,7 @@ namespace BrilaTro.Forms
             Bind(Math.Min(i, _items.Count - 1));
         }
 
-        private void Move(int delta)
+        private void MoveFocused(int delta)
         {
             int i = _view.GetDataSourceRowIndex(_view.FocusedRowHandle);
             int j = i + delta;
