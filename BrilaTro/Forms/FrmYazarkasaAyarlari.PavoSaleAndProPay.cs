@@ -50,12 +50,12 @@ namespace BrilaTro.Forms
                     // instead of sending a new receipt.
                     if (!(dev != null && PavoManualTestPlan.IsCompletedSale(dev.HasError, dev.IsSuspendedSale, dev.RemainingAmount, dev.SaleNumber, dev.ReceiptNo)))
                     {
-                        string device = dev != null ? (dev.ErrorKind ?? "") : "";
+                        string errorKind = dev != null ? (dev.ErrorKind ?? "") : "";
                         // Transport-level failures such as timeouts, connection and TLS errors, or
                         // no answer at all, leave the device state unknown. Only these cases set a
                         // hold. Any other error means the device answered and the sale is still
                         // open.
-                        bool unknown = dev == null || device == "timeout" || device == "connection" || device == "tls" || device == "connection_refused";
+                        bool unknown = dev == null || errorKind == "timeout" || errorKind == "connection" || errorKind == "tls" || errorKind == "connection_refused";
                         outcome.Status = unknown ? "UNKNOWN" : "OPEN";
                         outcome.HoldWritten = unknown;
                         // The device's sale number is preferred over the stored one. The stored
