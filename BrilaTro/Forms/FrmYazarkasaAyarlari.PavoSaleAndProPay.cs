@@ -63,7 +63,7 @@ namespace BrilaTro.Forms
                         outcome.SaleNumber = dev != null && !string.IsNullOrWhiteSpace(dev.SaleNumber) ? dev.SaleNumber.Trim() : (knownSale.SaleNumber ?? "").Trim();
                         outcome.Message = unknown
                             ? "Sonuç UNKNOWN. Aynı işlemle ikinci fiş gönderilmedi. Yeni mali test, cihaz sonucu doğrulanmadan başlamaz."
-                            : PavoManualTestPlan.OpenSaleMessage(outcome.SaleNumber, dev != null ? dev.PaidAmount : null, dev == null ? (decimal?)knownSale.Remaining : dev.RemainingAmount);
+                            : PavoManualTestPlan.OpenSaleMessage(outcome.SaleNumber, dev != null ? dev.PaidAmount : null, dev == null ? knownSale.Remaining : dev.RemainingAmount);
                         return outcome;
                     }
                 }
