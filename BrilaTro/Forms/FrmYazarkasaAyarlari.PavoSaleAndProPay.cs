@@ -453,10 +453,10 @@ namespace BrilaTro.Forms
             if (!string.IsNullOrWhiteSpace(s.PairingId)) ini.Write("PROPAY", "PAIRING_ID", s.PairingId);
             if (!string.IsNullOrWhiteSpace(s.DeviceSerial)) ini.Write("PROPAY", "DEVICE_SERIAL", s.DeviceSerial);
             if (!string.IsNullOrWhiteSpace(s.RootCaEnc)) ini.Write("PROPAY", "ROOT_CA_ENC", s.RootCaEnc);
-            string rec = s.ReconnectUrl ?? "";
-            if (!string.IsNullOrWhiteSpace(ip) && !string.IsNullOrWhiteSpace(rec))
-                rec = ProPayIniSettings.SynchronizeReconnectUrlHost(rec, ip);
-            if (!string.IsNullOrWhiteSpace(rec)) ini.Write("PROPAY", "RECONNECT_URL", rec);
+            string reconnectUrl = s.ReconnectUrl ?? "";
+            if (!string.IsNullOrWhiteSpace(ip) && !string.IsNullOrWhiteSpace(reconnectUrl))
+                reconnectUrl = ProPayIniSettings.SynchronizeReconnectUrlHost(reconnectUrl, ip);
+            if (!string.IsNullOrWhiteSpace(reconnectUrl)) ini.Write("PROPAY", "RECONNECT_URL", reconnectUrl);
         }
 
         private void SaveProPaySettingsFromUi(bool showMessage)
@@ -486,7 +486,7 @@ namespace BrilaTro.Forms
         private async Task PairProPayAsync()
         {
             string ip = _txtProPayIp.Text.Trim();
-            string dev = _txtProPayDeviceName.Text.Trim();
+            string deviceName = _txtProPayDeviceName.Text.Trim();
             string mac = _txtProPayMac.Text.Trim();
             if (!TryReadProPayPairPort(out int pairPort))
                 return;
@@ -497,7 +497,7 @@ namespace BrilaTro.Forms
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(dev))
+            if (string.IsNullOrWhiteSpace(deviceName))
             {
                 XtraMessageBox.Show(this, "Device Name gerekli.", "Hata", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -532,7 +532,7 @@ namespace BrilaTro.Forms
             _lblProPayStatusValue.ForeColor = Color.Orange;
             try
             {
-                var result = await ProPayWebSocketClient.PairAsync(ip, dev, mac, pairPort);
+                var result = await ProPayWebSocketClient.PairAsync(ip, deviceName, mac, pairPort);
 
                 if (result.IsSuccess)
                 {
