@@ -974,11 +974,11 @@ namespace BrilaTro.Forms
                 return;
             }
             var gid = TryGetSelectedFastSaleGroupId();
-            // Products already in the list are passed to the picker as disabled.
-            var disabled = new HashSet<long>(_fsAssignedRows.Select(r => r.LocalProductId));
+            // Products already in the list are passed to the picker, which shows them ticked.
+            var alreadyAssigned = new HashSet<long>(_fsAssignedRows.Select(r => r.LocalProductId));
             using (var pick = new FastSaleProductPickForm(
                        LookAndFeel,
-                       disabled,
+                       alreadyAssigned,
                        _fastSaleSvc.GetActiveGroupsOrdered(),
                        gid))
             {

@@ -103,14 +103,14 @@ namespace BrilaTro.Forms
         private string _pendingSearch = string.Empty;
         private bool _catalogRefreshPending;
 
-        public FastSaleProductPickForm(UserLookAndFeel parentLook, ISet<long> excludeProductIds, IList<FastSaleGroup> destinationGroups = null,
+        public FastSaleProductPickForm(UserLookAndFeel parentLook, ISet<long> alreadyInGroupIds, IList<FastSaleGroup> destinationGroups = null,
             long? selectedDestinationGroupId = null)
         {
-            // Products passed in as excluded are not hidden. They are seeded into the selection
-            // and show as ticked.
-            _alreadyInGroupIds = excludeProductIds != null ? new HashSet<long>(excludeProductIds) : new HashSet<long>();
-            foreach (var ex in _alreadyInGroupIds)
-                _selectedIds.Add(ex);
+            // Products passed in are not hidden. They are seeded into the selection and show as
+            // ticked.
+            _alreadyInGroupIds = alreadyInGroupIds != null ? new HashSet<long>(alreadyInGroupIds) : new HashSet<long>();
+            foreach (var id in _alreadyInGroupIds)
+                _selectedIds.Add(id);
 
             _allRows = new List<FastSalePickRow>();
             // Runs before the grid exists. Rows are only loaded here and are bound later by the
