@@ -250,20 +250,20 @@ namespace BrilaTro.Forms
             // Quick Cash Amounts
             int quickY = 155;
             var btnQuickExact = CreateFastButton("Tam Tutar", _netTotal, 0, quickY, 90);
-            // Rounds the total up to the next multiple of 10 despite the variable name; e.g.
-            // 123.40 gives 130, 150 and 200 for the three buttons. A total that is already a
-            // multiple keeps its value, so buttons can show the same amount as "Tam Tutar".
-            var valRound5 = Math.Ceiling(_netTotal / 10m) * 10m;
+            // Rounds the total up to the next multiple of 10; e.g. 123.40 gives 130, 150 and 200
+            // for the three buttons. A total that is already a multiple keeps its value, so
+            // buttons can show the same amount as "Tam Tutar".
+            var valRound10 = Math.Ceiling(_netTotal / 10m) * 10m;
             // Formatted with the current culture's default decimal format, not N2, so a label may
             // show "130,00" or "130" depending on the scale of the decimal.
-            var btnQuickRound5 = CreateFastButton("₺" + valRound5.ToString(), valRound5, 95, quickY, 90);
+            var btnQuickRound10 = CreateFastButton("₺" + valRound10.ToString(), valRound10, 95, quickY, 90);
             var valRound50 = Math.Ceiling(_netTotal / 50m) * 50m;
             var btnQuickRound50 = CreateFastButton("₺" + valRound50.ToString(), valRound50, 190, quickY, 90);
             var valRound100 = Math.Ceiling(_netTotal / 100m) * 100m;
             var btnQuickRound100 = CreateFastButton("₺" + valRound100.ToString(), valRound100, 285, quickY, 99);
 
             panelCenter.Controls.AddRange(new Control[] { lblNetLabel, lblNetValue, lblReceivedLabel, _txtReceivedAmount, btnClearText, _lblChangeAmountCaption, _lblChangeAmountValue });
-            panelCenter.Controls.AddRange(new Control[] { btnQuickExact, btnQuickRound5, btnQuickRound50, btnQuickRound100 });
+            panelCenter.Controls.AddRange(new Control[] { btnQuickExact, btnQuickRound10, btnQuickRound50, btnQuickRound100 });
 
             // Pinpad Numerical Grid
             int pinpadY = 205;
