@@ -267,7 +267,7 @@ namespace BrilaTro.Forms
 
             // Pinpad Numerical Grid
             int pinpadY = 205;
-            int pinpadBtnW = 50;
+            int pinpadBtnH = 50;
             int spacing = 5;
 
             string[] pinButtons = { "1", "2", "3", "4", "5", "6", "7", "8", "9", ",", "0", "00" };
@@ -277,16 +277,16 @@ namespace BrilaTro.Forms
             {
                 int row = i / 3;
                 int col = i % 3;
-                var btnPin = CreatePinpadButton(pinButtons[i], col * (90 + spacing), pinpadY + row * (pinpadBtnW + spacing), 90, pinpadBtnW);
+                var btnPin = CreatePinpadButton(pinButtons[i], col * (90 + spacing), pinpadY + row * (pinpadBtnH + spacing), 90, pinpadBtnH);
                 panelCenter.Controls.Add(btnPin);
             }
 
             // Backspace & clear pin
-            var btnDel = CreatePinpadButton("Sil", 3 * (90 + spacing), pinpadY, 99, pinpadBtnW * 2 + spacing);
+            var btnDel = CreatePinpadButton("Sil", 3 * (90 + spacing), pinpadY, 99, pinpadBtnH * 2 + spacing);
             btnDel.Appearance.BackColor = Color.FromArgb(250, 200, 200);
             btnDel.Appearance.ForeColor = Color.FromArgb(180, 40, 40);
 
-            var btnClear = CreatePinpadButton("Temizle", 3 * (90 + spacing), pinpadY + 2 * (pinpadBtnW + spacing), 99, pinpadBtnW * 2 + spacing);
+            var btnClear = CreatePinpadButton("Temizle", 3 * (90 + spacing), pinpadY + 2 * (pinpadBtnH + spacing), 99, pinpadBtnH * 2 + spacing);
             btnClear.Appearance.BackColor = Color.FromArgb(200, 230, 250);
             btnClear.Appearance.ForeColor = Color.FromArgb(40, 100, 180);
 
