@@ -776,27 +776,27 @@ namespace BrilaTro.Forms
             //  - Fiyat barkodunda tutar esas; miktar = tutar / KG fiyatı.
             //  - Ağırlık barkodunda ağırlık esas; tutar = ağırlık × KG fiyatı.
             decimal weightKg;
-            decimal price;
+            decimal totalAmount;
             if (parsed.IsPriceBarcode)
             {
-                price = parsed.PriceAmount;
+                totalAmount = parsed.PriceAmount;
                 // Quantity is rounded to three places, grams: 12.50 TL at 25.00 TL per kg gives
                 // 0.500 kg.
-                weightKg = product.Price > 0 ? decimal.Round(price / product.Price, 3, MidpointRounding.AwayFromZero) : 0;
+                weightKg = product.Price > 0 ? decimal.Round(totalAmount / product.Price, 3, MidpointRounding.AwayFromZero) : 0;
             }
             else
             {
                 weightKg = parsed.WeightKg;
                 // Total is rounded to two places, away from zero at the midpoint: 0.755 kg at
                 // 19.90 per kg is 15.0245, shown as 15.02.
-                price = decimal.Round(weightKg * product.Price, 2, MidpointRounding.AwayFromZero);
+                totalAmount = decimal.Round(weightKg * product.Price, 2, MidpointRounding.AwayFromZero);
             }
 
             _labelPreview.DisplayProductName = product.Name ?? "—";
             _labelPreview.LabelDateText = DateTime.Now.ToString("dd.MM.yyyy", Inv);
             _labelPreview.WeightKg = weightKg;
             _labelPreview.PricePerKg = product.Price;
-            _labelPreview.TotalAmount = price;
+            _labelPreview.TotalAmount = totalAmount;
             _labelPreview.BarcodeText = barcode;
 
             // Adım adım ayrıştırma detayını ekranda göster.
