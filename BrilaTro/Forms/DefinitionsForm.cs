@@ -974,11 +974,11 @@ namespace BrilaTro.Forms
                 return;
             }
             var gid = TryGetSelectedFastSaleGroupId();
-            // Products already in the list are passed to the picker as disabled.
-            var disabled = new HashSet<long>(_fsAssignedRows.Select(r => r.LocalProductId));
+            // Products already in the list are passed to the picker, which shows them ticked.
+            var alreadyAssigned = new HashSet<long>(_fsAssignedRows.Select(r => r.LocalProductId));
             using (var pick = new FastSaleProductPickForm(
                        LookAndFeel,
-                       disabled,
+                       alreadyAssigned,
                        _fastSaleSvc.GetActiveGroupsOrdered(),
                        gid))
             {
@@ -1038,14 +1038,14 @@ namespace BrilaTro.Forms
             }
             // The focused row handle is mapped to its index in _fsAssignedRows, so sorting or
             // filtering the view does not change which row is removed.
-            var hnd = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
-            if (hnd < 0 || hnd >= _fsAssignedRows.Count)
+            var rowIndex = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
+            if (rowIndex < 0 || rowIndex >= _fsAssignedRows.Count)
             {
                 XtraMessageBox.Show(this, "Silmek için bir satır seçin.", Text,
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            _fsAssignedRows.RemoveAt(hnd);
+            _fsAssignedRows.RemoveAt(rowIndex);
             ResequenceFsAssignedRows();
         }
 
@@ -1053,13 +1053,13 @@ namespace BrilaTro.Forms
         {
             if (_viewFsAssigned == null || _fsAssignedRows == null || _fsAssignedRows.Count == 0)
                 return;
-            int hnd = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
-            int j = hnd + delta;
+            int rowIndex = _viewFsAssigned.GetDataSourceRowIndex(_viewFsAssigned.FocusedRowHandle);
+            int j = rowIndex + delta;
             // Moving past either end does nothing. For example, "Yukarı" on the first row gives j
             // = -1 and returns.
-            if (hnd < 0 || j < 0 || j >= _fsAssignedRows.Count) return;
-            var t = _fsAssignedRows[hnd];
-            _fsAssignedRows.RemoveAt(hnd);
+            if (rowIndex < 0 || j < 0 || j >= _fsAssignedRows.Count) return;
+            var t = _fsAssignedRows[rowIndex];
+            _fsAssignedRows.RemoveAt(rowIndex);
             _fsAssignedRows.Insert(j, t);
             ResequenceFsAssignedRows();
             // Focus is set again after resequencing because the reset moves the focused row. This
@@ -1434,17 +1434,17 @@ namespace BrilaTro.Forms
             txtPrinterInfo.Text = eff["PrinterInfoSlip"];
             txtPrinterReport.Text = eff["PrinterReport"];
             // Fiş / ÖKC — kayıtlı değer liste dışındaysa ilk öğe
-            string vb = (eff["FiscalBrand"] ?? string.Empty).Trim();
-            if (!string.IsNullOrEmpty(vb) && comboFiscalBrand.Properties.Items.Contains(vb))
-                comboFiscalBrand.SelectedItem = vb;
+            string fiscalBrand = (eff["FiscalBrand"] ?? string.Empty).Trim();
+            if (!string.IsNullOrEmpty(fiscalBrand) && comboFiscalBrand.Properties.Items.Contains(fiscalBrand))
+                comboFiscalBrand.SelectedItem = fiscalBrand;
             else if (comboFiscalBrand.Properties.Items.Count > 0)
                 comboFiscalBrand.SelectedIndex = 0;
             txtFiscalPort.Text = eff["FiscalComPort"];
             // The connection type follows the same rule: a value not in the list selects the first
             // choice.
-            string vc = (eff["FiscalConnectionType"] ?? string.Empty).Trim();
-            if (!string.IsNullOrEmpty(vc) && comboFiscalConn.Properties.Items.Contains(vc))
-                comboFiscalConn.SelectedItem = vc;
+            string fiscalConnectionType = (eff["FiscalConnectionType"] ?? string.Empty).Trim();
+            if (!string.IsNullOrEmpty(fiscalConnectionType) && comboFiscalConn.Properties.Items.Contains(fiscalConnectionType))
+                comboFiscalConn.SelectedItem = fiscalConnectionType;
             else if (comboFiscalConn.Properties.Items.Count > 0)
                 comboFiscalConn.SelectedIndex = 0;
             txtFiscalModel.Text = eff["FiscalModel"];

@@ -50,12 +50,12 @@ namespace BrilaTro.Forms
                     // instead of sending a new receipt.
                     if (!(dev != null && PavoManualTestPlan.IsCompletedSale(dev.HasError, dev.IsSuspendedSale, dev.RemainingAmount, dev.SaleNumber, dev.ReceiptNo)))
                     {
-                        string device = dev != null ? (dev.ErrorKind ?? "") : "";
+                        string errorKind = dev != null ? (dev.ErrorKind ?? "") : "";
                         // Transport-level failures such as timeouts, connection and TLS errors, or
                         // no answer at all, leave the device state unknown. Only these cases set a
                         // hold. Any other error means the device answered and the sale is still
                         // open.
-                        bool unknown = dev == null || device == "timeout" || device == "connection" || device == "tls" || device == "connection_refused";
+                        bool unknown = dev == null || errorKind == "timeout" || errorKind == "connection" || errorKind == "tls" || errorKind == "connection_refused";
                         outcome.Status = unknown ? "UNKNOWN" : "OPEN";
                         outcome.HoldWritten = unknown;
                         // The device's sale number is preferred over the stored one. The stored
@@ -63,7 +63,7 @@ namespace BrilaTro.Forms
                         outcome.SaleNumber = dev != null && !string.IsNullOrWhiteSpace(dev.SaleNumber) ? dev.SaleNumber.Trim() : (knownSale.SaleNumber ?? "").Trim();
                         outcome.Message = unknown
                             ? "Sonuç UNKNOWN. Aynı işlemle ikinci fiş gönderilmedi. Yeni mali test, cihaz sonucu doğrulanmadan başlamaz."
-                            : PavoManualTestPlan.OpenSaleMessage(outcome.SaleNumber, dev != null ? dev.PaidAmount : null, dev == null ? (decimal?)knownSale.Remaining : dev.RemainingAmount);
+                            : PavoManualTestPlan.OpenSaleMessage(outcome.SaleNumber, dev != null ? dev.PaidAmount : null, dev == null ? knownSale.Remaining : dev.RemainingAmount);
                         return outcome;
                     }
                 }
@@ -433,7 +433,7 @@ namespace BrilaTro.Forms
             // An invalid port falls back to 3001. The error box has already been shown by
             // TryReadProPayPairPort.
             if (!TryReadProPayPairPort(out int pairPort))
-                pairPort = 3001;
+                pairPort = ProPayWebSocketClient.PairPort;
             string ip = _txtProPayIp.Text?.Trim() ?? "";
             string deviceName = _txtProPayDeviceName.Text?.Trim() ?? "OblaLia";
             string mac = _txtProPayMac.Text?.Trim() ?? "";
@@ -453,10 +453,10 @@ namespace BrilaTro.Forms
             if (!string.IsNullOrWhiteSpace(s.PairingId)) ini.Write("PROPAY", "PAIRING_ID", s.PairingId);
             if (!string.IsNullOrWhiteSpace(s.DeviceSerial)) ini.Write("PROPAY", "DEVICE_SERIAL", s.DeviceSerial);
             if (!string.IsNullOrWhiteSpace(s.RootCaEnc)) ini.Write("PROPAY", "ROOT_CA_ENC", s.RootCaEnc);
-            string rec = s.ReconnectUrl ?? "";
-            if (!string.IsNullOrWhiteSpace(ip) && !string.IsNullOrWhiteSpace(rec))
-                rec = ProPayIniSettings.SynchronizeReconnectUrlHost(rec, ip);
-            if (!string.IsNullOrWhiteSpace(rec)) ini.Write("PROPAY", "RECONNECT_URL", rec);
+            string reconnectUrl = s.ReconnectUrl ?? "";
+            if (!string.IsNullOrWhiteSpace(ip) && !string.IsNullOrWhiteSpace(reconnectUrl))
+                reconnectUrl = ProPayIniSettings.SynchronizeReconnectUrlHost(reconnectUrl, ip);
+            if (!string.IsNullOrWhiteSpace(reconnectUrl)) ini.Write("PROPAY", "RECONNECT_URL", reconnectUrl);
         }
 
         private void SaveProPaySettingsFromUi(bool showMessage)
@@ -486,7 +486,7 @@ namespace BrilaTro.Forms
         private async Task PairProPayAsync()
         {
             string ip = _txtProPayIp.Text.Trim();
-            string dev = _txtProPayDeviceName.Text.Trim();
+            string deviceName = _txtProPayDeviceName.Text.Trim();
             string mac = _txtProPayMac.Text.Trim();
             if (!TryReadProPayPairPort(out int pairPort))
                 return;
@@ -497,7 +497,7 @@ namespace BrilaTro.Forms
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(dev))
+            if (string.IsNullOrWhiteSpace(deviceName))
             {
                 XtraMessageBox.Show(this, "Device Name gerekli.", "Hata", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -532,7 +532,7 @@ namespace BrilaTro.Forms
             _lblProPayStatusValue.ForeColor = Color.Orange;
             try
             {
-                var result = await ProPayWebSocketClient.PairAsync(ip, dev, mac, pairPort);
+                var result = await ProPayWebSocketClient.PairAsync(ip, deviceName, mac, pairPort);
 
                 if (result.IsSuccess)
                 {
@@ -595,7 +595,7 @@ namespace BrilaTro.Forms
         /// </summary>
         private bool TryReadProPayPairPort(out int pairPort)
         {
-            pairPort = 3001;
+            pairPort = ProPayWebSocketClient.PairPort;
             int.TryParse(_txtProPayPort == null ? "" : _txtProPayPort.Text.Trim(), out pairPort);
             if (pairPort < 1 || pairPort > 65535)
             {

@@ -310,15 +310,15 @@ namespace BrilaTro.Forms
 
         private void LayoutFooterButtons()
         {
-            int total = pnlMainFooter.ClientSize.Height;
-            int total2 = pnlMainFooter.ClientSize.Width;
+            int footerHeight = pnlMainFooter.ClientSize.Height;
+            int footerWidth = pnlMainFooter.ClientSize.Width;
 
             // Skips layout while the footer has no width yet, such as during early construction or
             // while minimised.
-            if (total2 <= 0)
+            if (footerWidth <= 0)
                 return;
 
-            btnSave.SetBounds(0, 0, total2, total);
+            btnSave.SetBounds(0, 0, footerWidth, footerHeight);
         }
 
         private void RefreshActiveTabScroll()
@@ -564,8 +564,8 @@ namespace BrilaTro.Forms
 
             // Brand comes only from the INI. An empty value leaves the combo unselected, so the
             // brand guards block device actions until staff choose one.
-            string ini1 = ini.Read("General", "ActiveBrand", "");
-            YazarkasaIniStore.LogBrand("LOAD", ini1, ini1,
+            string activeBrand = ini.Read("General", "ActiveBrand", "");
+            YazarkasaIniStore.LogBrand("LOAD", activeBrand, activeBrand,
                 "file=" + YazarkasaIniStore.FilePath + " key=General.ActiveBrand enabled=" + ini.Read("General", "Enabled", ""));
             // A missing Enabled value counts as "false", so the register stays off until
             // explicitly turned on.
@@ -573,14 +573,14 @@ namespace BrilaTro.Forms
                 ini.Read("General", "Enabled", ""), "false"));
             chkYazarkasaEnabled.EditValue = chkYazarkasaEnabled.Checked;
             // Marka alanı tamamen INI'den; boş = hiçbiri seçili (INPOS/PAYGO varsayılanı yok)
-            if (string.IsNullOrWhiteSpace(ini1))
+            if (string.IsNullOrWhiteSpace(activeBrand))
             {
                 cmbMarka.EditValue = null;
                 cmbMarka.SelectedIndex = -1;
             }
             else
             {
-                SelectBrandCombo(ini1);
+                SelectBrandCombo(activeBrand);
             }
 
             // Each field takes the first non-empty of INI, app setting and built-in default. "COM"
