@@ -384,27 +384,27 @@ namespace BrilaTro
                 lbl.Font = MakeUiFont("Segoe UI Semibold", size, style);
             }
             if (this.lblGrandValue == null) return;
-            bool vShort = this.IsVeryCompactPosLayout();
-            bool shortH = this.IsCompactPosLayout();
-            bool very = this.IsShortPosLayout();
+            bool veryCompact = this.IsVeryCompactPosLayout();
+            bool compact = this.IsCompactPosLayout();
+            bool shortLayout = this.IsShortPosLayout();
             // Size tiers run from most to least compact. The short layout wins over very-compact,
             // which wins over compact. In the full layout the grand amount is 20pt; in the short
             // layout it is 12pt.
-            float captionSize = very ? 8f : vShort ? 9f : shortH ? 10f : 11f;
-            float amountSize = very ? 9f : vShort ? 10f : shortH ? 11f : 13f;
-            float taxCaptionSize = very ? 8f : vShort ? 9f : shortH ? 10f : 12f;
-            float taxAmountSize = very ? 10f : vShort ? 11f : shortH ? 13f : 15f;
-            float grandCompactSize = very ? 9f : vShort ? 10f : shortH ? 11f : 12f;
-            float grandAmountSize = very ? 12f : vShort ? 14f : shortH ? 16f : 20f;
-            var totalPad = very ? new System.Windows.Forms.Padding(4, 2, 4, 2) :
-                vShort ? new System.Windows.Forms.Padding(6, 4, 6, 4) :
-                shortH ? new System.Windows.Forms.Padding(8, 6, 8, 6) :
+            float captionSize = shortLayout ? 8f : veryCompact ? 9f : compact ? 10f : 11f;
+            float amountSize = shortLayout ? 9f : veryCompact ? 10f : compact ? 11f : 13f;
+            float taxCaptionSize = shortLayout ? 8f : veryCompact ? 9f : compact ? 10f : 12f;
+            float taxAmountSize = shortLayout ? 10f : veryCompact ? 11f : compact ? 13f : 15f;
+            float grandCompactSize = shortLayout ? 9f : veryCompact ? 10f : compact ? 11f : 12f;
+            float grandAmountSize = shortLayout ? 12f : veryCompact ? 14f : compact ? 16f : 20f;
+            var totalPad = shortLayout ? new System.Windows.Forms.Padding(4, 2, 4, 2) :
+                veryCompact ? new System.Windows.Forms.Padding(6, 4, 6, 4) :
+                compact ? new System.Windows.Forms.Padding(8, 6, 8, 6) :
                 new System.Windows.Forms.Padding(12, 10, 12, 8);
             this.tableLayoutTotals.Padding = totalPad;
             int clearBtnH = PosLayout.ClearCartButtonHeight;
             if (this.tableLayoutCartFooterActions != null)
             {
-                this.tableLayoutCartFooterActions.Margin = new System.Windows.Forms.Padding(0, (very || vShort) ? 4 : 10, 0, 0);
+                this.tableLayoutCartFooterActions.Margin = new System.Windows.Forms.Padding(0, (shortLayout || veryCompact) ? 4 : 10, 0, 0);
                 if (this.tableLayoutCartFooterActions.RowStyles.Count > 0)
                 {
                     this.tableLayoutCartFooterActions.RowStyles[0].SizeType = System.Windows.Forms.SizeType.Absolute;
