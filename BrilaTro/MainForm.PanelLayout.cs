@@ -348,11 +348,11 @@ namespace BrilaTro
                 return;
             var l = PosLayout;
             bool shortRight = l.IsShortWindow;
-            int clientHr0 = ClientSize.Height;
-            bool veryCompact0 = IsVeryCompactPosLayout();
+            int clientHeight = ClientSize.Height;
+            bool veryCompact = IsVeryCompactPosLayout();
             // The quick-action row height is 54 in a short window and 56 when very compact.
             // Otherwise it is 70 when the form is at least 1000 px tall and 62 when it is shorter.
-            float quickH = shortRight ? 54f : (veryCompact0 ? 56f : (clientHr0 >= 1000 ? 70f : 62f));
+            float quickH = shortRight ? 54f : (veryCompact ? 56f : (clientHeight >= 1000 ? 70f : 62f));
 
             tableLayoutRightRoot.SuspendLayout();
             // The row count is set to 3 again even after EnsureOperationHostRow. That method
