@@ -629,10 +629,10 @@ namespace BrilaTro
                 return;
             }
 
-            HuginPcLinkCashSale.Result said;
+            HuginPcLinkCashSale.Result resumeResult;
             try
             {
-                said = RunHuginRecoveryWork("Hugin açık fişe devam ediliyor...", delegate
+                resumeResult = RunHuginRecoveryWork("Hugin açık fişe devam ediliyor...", delegate
                 {
                     return HuginPcLinkCashSale.Resume(pending);
                 });
@@ -649,12 +649,12 @@ namespace BrilaTro
                 return;
             }
 
-            if (said == null || !said.Success)
+            if (resumeResult == null || !resumeResult.Success)
             {
                 TortadorMessageBox.Show(
                     this,
-                    said != null && !string.IsNullOrWhiteSpace(said.ErrorMessage)
-                        ? said.ErrorMessage
+                    resumeResult != null && !string.IsNullOrWhiteSpace(resumeResult.ErrorMessage)
+                        ? resumeResult.ErrorMessage
                         : "Hugin fişi tamamlanamadı. Kayıt silinmedi.",
                     "Yazarkasa",
                     MessageBoxButtons.OK,
@@ -668,10 +668,10 @@ namespace BrilaTro
 
             var msg = new System.Text.StringBuilder();
             msg.Append("Hugin fişi tamamlandı.");
-            if (!string.IsNullOrWhiteSpace(said.ReceiptNo))
+            if (!string.IsNullOrWhiteSpace(resumeResult.ReceiptNo))
             {
                 msg.AppendLine();
-                msg.Append("Fiş no: ").Append(said.ReceiptNo);
+                msg.Append("Fiş no: ").Append(resumeResult.ReceiptNo);
             }
             if (!saved)
             {
