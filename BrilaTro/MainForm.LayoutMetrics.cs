@@ -702,13 +702,13 @@ namespace BrilaTro
             this.gridCart.Rows.Clear();
             foreach (PosCartLineSnapshot posCartLineSnapshot in posBasketSnapshot.Lines)
             {
-                int num = this.gridCart.Rows.Add();
+                int rowIndex = this.gridCart.Rows.Add();
                 // Rows.Add returns the new index. The range check guards against using an index
                 // the grid did not produce.
-                bool flag = num >= 0 && num < this.gridCart.RowCount;
-                if (flag)
+                bool rowIndexValid = rowIndex >= 0 && rowIndex < this.gridCart.RowCount;
+                if (rowIndexValid)
                 {
-                    DataGridViewRow dataGridViewRow = this.gridCart.Rows[num];
+                    DataGridViewRow dataGridViewRow = this.gridCart.Rows[rowIndex];
                     this.FillCartRowCells(dataGridViewRow, posCartLineSnapshot.Product, posCartLineSnapshot.ProductName, posCartLineSnapshot.Qty, posCartLineSnapshot.Price, posCartLineSnapshot.Disc, posCartLineSnapshot.Line);
                     // The product is put back on the row Tag because PersistActiveBasketFromUi
                     // reads it from there on the next switch.
