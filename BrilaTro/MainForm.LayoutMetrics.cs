@@ -661,9 +661,8 @@ namespace BrilaTro
             posBasketSnapshot.Lines.Clear();
             posBasketSnapshot.SelectedCustomer = this._selectedCustomer;
             posBasketSnapshot.GlobalDiscountAmount = _globalDiscountAmount < 0m ? 0m : _globalDiscountAmount;
-            foreach (object obj in this.gridCart.Rows)
+            foreach (DataGridViewRow dataGridViewRow in this.gridCart.Rows)
             {
-                DataGridViewRow dataGridViewRow = (DataGridViewRow)obj;
                 bool isNewRow = dataGridViewRow.IsNewRow;
                 // The grid's placeholder new row is skipped so an empty editing row is never
                 // stored as a cart line.
