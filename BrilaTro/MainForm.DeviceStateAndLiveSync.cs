@@ -561,60 +561,60 @@ namespace BrilaTro
                 // below can tell which snapshot rows are new.
                 HashSet<long> memLocal = new HashSet<long>();
                 HashSet<string> memCloud = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (ProductDto pm in _products)
+                foreach (ProductDto memProduct in _products)
                 {
-                    if (pm == null) continue;
-                    if (pm.LocalDbId > 0) memLocal.Add(pm.LocalDbId);
-                    if (!string.IsNullOrWhiteSpace(pm.Id)) memCloud.Add(pm.Id);
+                    if (memProduct == null) continue;
+                    if (memProduct.LocalDbId > 0) memLocal.Add(memProduct.LocalDbId);
+                    if (!string.IsNullOrWhiteSpace(memProduct.Id)) memCloud.Add(memProduct.Id);
                 }
                 List<ProductDto> changed = new List<ProductDto>();
                 Dictionary<ProductDto, decimal> oldActivePriceByProduct = new Dictionary<ProductDto, decimal>();
                 bool barcodeIndexChanged = false;
-                foreach (ProductDto mp in _products)
+                foreach (ProductDto memProduct in _products)
                 {
-                    if (mp == null) continue;
+                    if (memProduct == null) continue;
                     LocalProduct src = null;
                     // Matching tries the local id first and falls back to the cloud id, so
                     // products saved locally before they got a cloud id still match.
-                    if (mp.LocalDbId > 0) byLocalId.TryGetValue(mp.LocalDbId, out src);
-                    if (src == null && !string.IsNullOrWhiteSpace(mp.Id)) byCloudId.TryGetValue(mp.Id, out src);
+                    if (memProduct.LocalDbId > 0) byLocalId.TryGetValue(memProduct.LocalDbId, out src);
+                    if (src == null && !string.IsNullOrWhiteSpace(memProduct.Id)) byCloudId.TryGetValue(memProduct.Id, out src);
                     if (src == null) continue;
 
                     // The old active-level price is captured before any fields are overwritten, so
                     // cart rows can later compare their unit price against it.
-                    decimal oldActivePrice = PriceForActiveLevel(mp);
+                    decimal oldActivePrice = PriceForActiveLevel(memProduct);
                     decimal newP1 = src.Price, newP2 = src.Price2, newP3 = src.Price3, newStock = src.StockQuantity;
                     decimal newVat = ProductGroupLocalService.NormalizeVatRatePercent(src.VatRate);
                     string newName = string.IsNullOrWhiteSpace(src.Name) ? "-" : src.Name.Trim();
                     string newBarcode = src.Barcode ?? string.Empty;
                     string newCode = src.Code ?? string.Empty;
-                    bool nameChanged = !string.Equals(mp.Name ?? string.Empty, newName, StringComparison.Ordinal);
-                    bool barcodeChanged = !string.Equals(mp.Barcode ?? string.Empty, newBarcode, StringComparison.Ordinal);
-                    bool codeChanged = !string.Equals(mp.Code ?? string.Empty, newCode, StringComparison.Ordinal);
-                    bool scaleChanged = mp.IsScaleProduct != src.IsScaleProduct;
-                    bool autoScaleChanged = mp.AutoScaleEnabled != src.AutoScaleEnabled;
+                    bool nameChanged = !string.Equals(memProduct.Name ?? string.Empty, newName, StringComparison.Ordinal);
+                    bool barcodeChanged = !string.Equals(memProduct.Barcode ?? string.Empty, newBarcode, StringComparison.Ordinal);
+                    bool codeChanged = !string.Equals(memProduct.Code ?? string.Empty, newCode, StringComparison.Ordinal);
+                    bool scaleChanged = memProduct.IsScaleProduct != src.IsScaleProduct;
+                    bool autoScaleChanged = memProduct.AutoScaleEnabled != src.AutoScaleEnabled;
                     // An empty unit becomes "Adet", and units are compared ignoring case, so a
                     // change in case alone does not count as an update.
                     string newUnit = string.IsNullOrWhiteSpace(src.Unit) ? "Adet" : src.Unit.Trim();
-                    bool unitChanged = !string.Equals(mp.Unit ?? string.Empty, newUnit, StringComparison.OrdinalIgnoreCase);
-                    if (mp.Price != newP1 || mp.Price2 != newP2 || mp.Price3 != newP3 || mp.StockQty != newStock || mp.VatRate != newVat || nameChanged || barcodeChanged || codeChanged || scaleChanged || autoScaleChanged || unitChanged)
+                    bool unitChanged = !string.Equals(memProduct.Unit ?? string.Empty, newUnit, StringComparison.OrdinalIgnoreCase);
+                    if (memProduct.Price != newP1 || memProduct.Price2 != newP2 || memProduct.Price3 != newP3 || memProduct.StockQty != newStock || memProduct.VatRate != newVat || nameChanged || barcodeChanged || codeChanged || scaleChanged || autoScaleChanged || unitChanged)
                     {
-                        oldActivePriceByProduct[mp] = oldActivePrice;
-                        mp.Price = newP1;
-                        mp.Price2 = newP2;
-                        mp.Price3 = newP3;
-                        mp.StockQty = newStock;
-                        mp.VatRate = newVat;
-                        mp.IsScaleProduct = src.IsScaleProduct;
-                        mp.AutoScaleEnabled = src.AutoScaleEnabled;
-                        mp.Unit = newUnit;
-                        if (nameChanged) mp.Name = newName;
-                        if (barcodeChanged) mp.Barcode = newBarcode;
-                        if (codeChanged) mp.Code = newCode;
+                        oldActivePriceByProduct[memProduct] = oldActivePrice;
+                        memProduct.Price = newP1;
+                        memProduct.Price2 = newP2;
+                        memProduct.Price3 = newP3;
+                        memProduct.StockQty = newStock;
+                        memProduct.VatRate = newVat;
+                        memProduct.IsScaleProduct = src.IsScaleProduct;
+                        memProduct.AutoScaleEnabled = src.AutoScaleEnabled;
+                        memProduct.Unit = newUnit;
+                        if (nameChanged) memProduct.Name = newName;
+                        if (barcodeChanged) memProduct.Barcode = newBarcode;
+                        if (codeChanged) memProduct.Code = newCode;
                         // Barcode, code and scale flag changes make the barcode lookup stale, so
                         // the index is rebuilt once after all passes.
                         if (barcodeChanged || codeChanged || scaleChanged) barcodeIndexChanged = true;
-                        changed.Add(mp);
+                        changed.Add(memProduct);
                     }
                 }
                 int added = 0;
@@ -697,13 +697,13 @@ namespace BrilaTro
                         ProductDto cardP = card.Tag as ProductDto;
                         if (cardP == null)
                             continue;
-                        ProductDto ch = null;
+                        ProductDto changedProduct = null;
                         if (cardP.LocalDbId > 0)
-                            changedByLocal.TryGetValue(cardP.LocalDbId, out ch);
-                        if (ch == null && !string.IsNullOrWhiteSpace(cardP.Id))
-                            changedById.TryGetValue(cardP.Id, out ch);
-                        if (ch != null)
-                            card.UpdateFromProduct(ch);
+                            changedByLocal.TryGetValue(cardP.LocalDbId, out changedProduct);
+                        if (changedProduct == null && !string.IsNullOrWhiteSpace(cardP.Id))
+                            changedById.TryGetValue(cardP.Id, out changedProduct);
+                        if (changedProduct != null)
+                            card.UpdateFromProduct(changedProduct);
                     }
                 }
 
@@ -713,28 +713,28 @@ namespace BrilaTro
                     {
                         if (row.IsNewRow)
                             continue;
-                        ProductDto sn = row.Tag as ProductDto;
-                        if (sn == null)
+                        ProductDto rowProduct = row.Tag as ProductDto;
+                        if (rowProduct == null)
                             continue;
-                        ProductDto ch = null;
-                        if (sn.LocalDbId > 0)
-                            changedByLocal.TryGetValue(sn.LocalDbId, out ch);
-                        if (ch == null && !string.IsNullOrWhiteSpace(sn.Id))
-                            changedById.TryGetValue(sn.Id, out ch);
-                        if (ch == null)
+                        ProductDto changedProduct = null;
+                        if (rowProduct.LocalDbId > 0)
+                            changedByLocal.TryGetValue(rowProduct.LocalDbId, out changedProduct);
+                        if (changedProduct == null && !string.IsNullOrWhiteSpace(rowProduct.Id))
+                            changedById.TryGetValue(rowProduct.Id, out changedProduct);
+                        if (changedProduct == null)
                             continue;
-                        sn.Unit = ch.Unit;
+                        rowProduct.Unit = changedProduct.Unit;
                         if (gridCart.Columns.Contains("ColUnit"))
-                            row.Cells["ColUnit"].Value = FormatCartUnit(sn);
+                            row.Cells["ColUnit"].Value = FormatCartUnit(rowProduct);
                         // Only products whose fields were updated in this pass have an old price
                         // recorded; the policy decides whether the row's current unit price should
                         // follow the new list price.
                         decimal oldActive;
-                        bool hasOldActive = oldActivePriceByProduct.TryGetValue(ch, out oldActive);
+                        bool hasOldActive = oldActivePriceByProduct.TryGetValue(changedProduct, out oldActive);
                         if (hasOldActive && gridCart.Columns.Contains("ColPrice"))
                         {
                             decimal oldUnit = ParseMoney(row.Cells["ColPrice"].Value);
-                            decimal newActive = PriceForActiveLevel(ch);
+                            decimal newActive = PriceForActiveLevel(changedProduct);
                             if (OpenCartPricePolicy.ShouldReplaceUnitPrice(oldUnit, oldActive, newActive))
                             {
                                 // The new price is written as a lira string in the current
