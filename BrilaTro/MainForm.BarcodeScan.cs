@@ -289,9 +289,9 @@ namespace BrilaTro
                 {
                     // Parsing is repeated only to get its error message for the dialog. The result
                     // is already known to be invalid.
-                    ScaleBarcodeParser.TryParse(barcode, out var s2);
+                    ScaleBarcodeParser.TryParse(barcode, out var invalidScale);
                     TortadorMessageBox.Show(this,
-                        string.IsNullOrWhiteSpace(s2?.ErrorMessage) ? "Terazi barkodu geçersiz." : s2.ErrorMessage,
+                        string.IsNullOrWhiteSpace(invalidScale?.ErrorMessage) ? "Terazi barkodu geçersiz." : invalidScale.ErrorMessage,
                         "Barkod", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     DiscardPendingScanQuantity();
                     ClearBarcodeInputAndFocus();
@@ -394,17 +394,17 @@ namespace BrilaTro
             ProductDto parentDto = _products.FirstOrDefault(x => x.LocalDbId == localVar.ProductId);
             if (parentDto == null)
             {
-                LocalProduct p2 = null;
+                LocalProduct parentLocal = null;
                 try
                 {
-                    p2 = _productLocalService.GetById(localVar.ProductId);
+                    parentLocal = _productLocalService.GetById(localVar.ProductId);
                 }
                 catch
                 {
                 }
-                // A failed GetById leaves p2 null; MapLocalProductToCartDto is then relied on to
+                // A failed GetById leaves parentLocal null; MapLocalProductToCartDto is then relied on to
                 // yield null, which returns false below.
-                parentDto = MapLocalProductToCartDto(p2);
+                parentDto = MapLocalProductToCartDto(parentLocal);
             }
             if (parentDto == null)
                 return false;
