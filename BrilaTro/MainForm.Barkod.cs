@@ -626,14 +626,14 @@ namespace BrilaTro
             var text = raw;
             // A leading quantity prefix is stripped before searching; text that is only a prefix
             // hides the list instead of matching everything.
-            if (PosQuantityPrefix.TrySplit(text, out _, out var rest2))
+            if (PosQuantityPrefix.TrySplit(text, out _, out var rest))
             {
-                if (rest2.Length == 0)
+                if (rest.Length == 0)
                 {
                     HideLiveSearch();
                     return;
                 }
-                text = rest2;
+                text = rest;
             }
 
             if (string.IsNullOrWhiteSpace(text))

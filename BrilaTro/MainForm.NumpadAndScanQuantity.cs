@@ -454,10 +454,10 @@ namespace BrilaTro
                     }
                     if (current.Contains(".") || current.Contains(","))
                     {
-                        var parts2 = current.Split('.', ',');
-                        if (parts2.Length > 1 && parts2[1].Length >= 2)
+                        var parts = current.Split('.', ',');
+                        if (parts.Length > 1 && parts[1].Length >= 2)
                             return;
-                        if (parts2.Length > 1 && parts2[1].Length == 1)
+                        if (parts.Length > 1 && parts[1].Length == 1)
                             token = "0";
                     }
                 }

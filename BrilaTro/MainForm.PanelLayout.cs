@@ -100,7 +100,7 @@ namespace BrilaTro
 
                 // The thumbnail width is only a candidate. PreferThumb below lets the plan drop it
                 // in short or very compact windows.
-                int thumbW2 = DensityPx(compact ? 28 : 40);
+                int thumbW = DensityPx(compact ? 28 : 40);
                 var hf = gridCart.ColumnHeadersDefaultCellStyle.Font
                          ?? new Font("Segoe UI Semibold", headerFsz, FontStyle.Bold, GraphicsUnit.Point);
                 int qtyHeaderW = System.Windows.Forms.TextRenderer.MeasureText("Miktar", hf).Width + DpiPx(compact ? 8 : 12);
@@ -125,7 +125,7 @@ namespace BrilaTro
                     MinusWidth = minusW,
                     PlusWidth = plusW,
                     DeleteWidth = deleteW,
-                    ThumbWidth = thumbW2,
+                    ThumbWidth = thumbW,
                     ProductMinimum = DpiPx(64),
                     PreferThumb = !shortWin && !compact,
                     PreferPrice = true,
