@@ -392,7 +392,7 @@ namespace BrilaTro
 
             var infos = new List<PosFilledBasketInfo>();
             // Exactly four baskets are assumed. _posBaskets must hold at least that many entries.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < PosBasketCount; i++)
             {
                 int count = 0;
                 PosBasketSnapshot snap = _posBaskets[i];

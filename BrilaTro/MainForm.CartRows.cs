@@ -612,7 +612,7 @@ namespace BrilaTro
             EnsurePosBasketsInitialized();
             // Only four basket slots exist; an index outside them reads as fee off and a write to
             // it is ignored.
-            if (_activeBasketIndex < 0 || _activeBasketIndex >= 4)
+            if (_activeBasketIndex < 0 || _activeBasketIndex >= PosBasketCount)
                 return false;
             var snap = _posBaskets[_activeBasketIndex];
             return snap != null && snap.ServiceFeeActive;
@@ -621,7 +621,7 @@ namespace BrilaTro
         private void SetActiveBasketServiceFeeEnabled(bool enabled)
         {
             EnsurePosBasketsInitialized();
-            if (_activeBasketIndex < 0 || _activeBasketIndex >= 4)
+            if (_activeBasketIndex < 0 || _activeBasketIndex >= PosBasketCount)
                 return;
             if (_posBaskets[_activeBasketIndex] != null)
                 _posBaskets[_activeBasketIndex].ServiceFeeActive = enabled;

@@ -72,7 +72,7 @@ namespace BrilaTro
                 PersistActiveBasketFromUi();
                 // Only four basket slots exist, and empty slots are skipped without touching their
                 // tabs.
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < PosBasketCount; i++)
                 {
                     MainForm.PosBasketSnapshot snap = _posBaskets[i];
                     if (snap == null) continue;

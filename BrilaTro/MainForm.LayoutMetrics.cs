@@ -479,7 +479,7 @@ namespace BrilaTro
         /// </summary>
         private void EnsurePosBasketsInitialized()
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < PosBasketCount; i++)
             {
                 if (_posBaskets[i] == null)
                     _posBaskets[i] = new PosBasketSnapshot();
@@ -518,7 +518,7 @@ namespace BrilaTro
                 _tableBasketTabs.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25f));
             _tableBasketTabs.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < PosBasketCount; i++)
             {
                 // The loop index is copied so each tab's Tag gets its own value.
                 int idx = i;
@@ -594,7 +594,7 @@ namespace BrilaTro
         /// </summary>
         private void SwitchPosBasket(int index)
         {
-            if (index < 0 || index >= 4 || index == this._activeBasketIndex)
+            if (index < 0 || index >= PosBasketCount || index == this._activeBasketIndex)
             {
                 return;
             }
@@ -610,7 +610,7 @@ namespace BrilaTro
         private void SyncActiveBasketGlobalDiscount()
         {
             EnsurePosBasketsInitialized();
-            if (_activeBasketIndex < 0 || _activeBasketIndex >= 4) return;
+            if (_activeBasketIndex < 0 || _activeBasketIndex >= PosBasketCount) return;
             PosBasketSnapshot snap = _posBaskets[_activeBasketIndex];
             if (snap == null) return;
             snap.GlobalDiscountAmount = _globalDiscountAmount < 0m ? 0m : _globalDiscountAmount;
@@ -647,7 +647,7 @@ namespace BrilaTro
                 return;
             }
             this.EnsurePosBasketsInitialized();
-            if (this._activeBasketIndex < 0 || this._activeBasketIndex >= 4)
+            if (this._activeBasketIndex < 0 || this._activeBasketIndex >= PosBasketCount)
             {
                 return;
             }
@@ -686,7 +686,7 @@ namespace BrilaTro
 
         private void LoadPosBasketToUi(int index)
         {
-            if (index < 0 || index >= 4 || this.gridCart == null)
+            if (index < 0 || index >= PosBasketCount || this.gridCart == null)
             {
                 return;
             }
