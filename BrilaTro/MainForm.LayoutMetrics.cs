@@ -79,8 +79,8 @@ namespace BrilaTro
         {
             int cw = Math.Max(1, ClientSize.Width);
             int ch = Math.Max(1, ClientSize.Height);
-            float sx = cw / 1920f;
-            float sy = ch / 1080f;
+            float sx = (float)cw / PosLayoutRefWidth;
+            float sy = (float)ch / PosLayoutRefHeight;
             float s = Math.Min(sx, sy);
             if (s < 0.72f) s = 0.72f;
             if (s > 1.15f) s = 1.15f;
