@@ -144,7 +144,7 @@ namespace BrilaTro
             if (this.IsWindows7OrOlder && this.DeviceDpi > 0 && this.DeviceDpi != 96)
             {
                 float scale = this.DeviceDpi / 96f;
-                return Math.Max(1, (int)Math.Round((float)designPx * scale));
+                return Math.Max(1, (int)Math.Round(designPx * scale));
             }
             return BrilaTro.Services.ResponsiveLayoutService.LogicalPx(designPx);
         }
@@ -154,7 +154,7 @@ namespace BrilaTro
             if (this.IsWindows7OrOlder && this.DeviceDpi > 0 && this.DeviceDpi != 96)
             {
                 float scale = this.DeviceDpi / 96f;
-                return Math.Max(1, (int)Math.Round((float)designPx * scale));
+                return Math.Max(1, (int)Math.Round(designPx * scale));
             }
             return BrilaTro.Services.ResponsiveLayoutService.LogicalPx(designPx);
         }
