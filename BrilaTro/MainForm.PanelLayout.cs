@@ -24,8 +24,8 @@ namespace BrilaTro
 
                 // The three layout flags are checked with short window first, then very compact,
                 // then compact. That order decides which size each ternary below picks.
-                bool compact = IsVeryCompactPosLayout();
-                bool normalComp = IsCompactPosLayout();
+                bool veryCompact = IsVeryCompactPosLayout();
+                bool compact = IsCompactPosLayout();
                 bool shortWin = IsShortPosLayout();
 
                 // Automatic sizing is switched off so the widths planned by CartFluidLayout are
@@ -38,10 +38,10 @@ namespace BrilaTro
                 int rowHeight = GetCartRowHeightPx();
                 // Header height steps down from 32 to 28, 24 and 22 density pixels as the window
                 // gets smaller.
-                int headerHeight = DensityPx(shortWin ? 22 : (compact ? 24 : (normalComp ? 28 : 32)));
+                int headerHeight = DensityPx(shortWin ? 22 : (veryCompact ? 24 : (compact ? 28 : 32)));
                 // Vertical padding drops to zero in short and very compact modes so text fits the
                 // smaller row height.
-                int vPad = (shortWin || compact) ? 0 : 4;
+                int vPad = (shortWin || veryCompact) ? 0 : 4;
 
                 gridCart.DefaultCellStyle.Padding = new Padding(2, vPad, 2, vPad);
                 gridCart.DefaultCellStyle.WrapMode = DataGridViewTriState.False;
@@ -54,10 +54,10 @@ namespace BrilaTro
                 if (gridCart.ColumnHeadersHeight != headerHeight)
                     gridCart.ColumnHeadersHeight = headerHeight;
 
-                float bodyFsz = shortWin ? 8.5f : (compact ? 9f : (normalComp ? 10f : 11f));
-                float priceFsz = shortWin ? 8.5f : (compact ? 9f : (normalComp ? 10f : 11f));
-                float qtyFsz = shortWin ? 9f : (compact ? 10f : (normalComp ? 11f : 12f));
-                float headerFsz = shortWin ? 7.5f : (compact ? 8f : (normalComp ? 9f : 10f));
+                float bodyFsz = shortWin ? 8.5f : (veryCompact ? 9f : (compact ? 10f : 11f));
+                float priceFsz = shortWin ? 8.5f : (veryCompact ? 9f : (compact ? 10f : 11f));
+                float qtyFsz = shortWin ? 9f : (veryCompact ? 10f : (compact ? 11f : 12f));
+                float headerFsz = shortWin ? 7.5f : (veryCompact ? 8f : (compact ? 9f : 10f));
 
                 // Fonts are set before any measuring, because FontOf and the header measurement
                 // read them back.
@@ -76,9 +76,9 @@ namespace BrilaTro
                     qtyCol.DefaultCellStyle.Padding = new Padding(1, vPad, 1, vPad);
                 }
 
-                // The action fonts use the looser flag (compact or normal compact), so they shrink
+                // The action fonts use the looser flag (very compact or compact), so they shrink
                 // in both compact modes.
-                EnsureCartActionFonts(compact || normalComp);
+                EnsureCartActionFonts(veryCompact || compact);
 
                 // Column widths are planned against the grid's display width, not the form width.
                 int gridW = CartGridDisplayWidth();
@@ -86,34 +86,34 @@ namespace BrilaTro
                 // Genişlik ÖLÇÜLEN İÇERİĞE göre verilir: her kolon metin genişliği + pay kadar.
                 int lineW, priceWc, minusW, plusW, deleteW;
                 {
-                    int lineMin = DpiPx(compact ? 68 : 92);
+                    int lineMin = DpiPx(veryCompact ? 68 : 92);
                     // Use the larger of a DPI-scaled floor and the measured width of a sample
                     // amount in the column's own font plus a margin. Measuring the real font keeps
                     // the totals from clipping when the font size changes with the layout mode.
-                    lineW = Math.Max(lineMin, System.Windows.Forms.TextRenderer.MeasureText("₺9.999,00", FontOf("ColLine")).Width + DpiPx(compact ? 8 : 14));
-                    int priceMin = DpiPx(compact ? 58 : 78);
-                    priceWc = Math.Max(priceMin, System.Windows.Forms.TextRenderer.MeasureText("₺9.999,00", FontOf("ColPrice")).Width + DpiPx(compact ? 6 : 12));
-                    int btnW = DensityPx(shortWin || compact ? 26 : (normalComp ? 28 : 30));
+                    lineW = Math.Max(lineMin, System.Windows.Forms.TextRenderer.MeasureText("₺9.999,00", FontOf("ColLine")).Width + DpiPx(veryCompact ? 8 : 14));
+                    int priceMin = DpiPx(veryCompact ? 58 : 78);
+                    priceWc = Math.Max(priceMin, System.Windows.Forms.TextRenderer.MeasureText("₺9.999,00", FontOf("ColPrice")).Width + DpiPx(veryCompact ? 6 : 12));
+                    int btnW = DensityPx(shortWin || veryCompact ? 26 : (compact ? 28 : 30));
                     minusW = plusW = btnW;
-                    deleteW = DensityPx(shortWin || compact ? 50 : (normalComp ? 55 : 60));
+                    deleteW = DensityPx(shortWin || veryCompact ? 50 : (compact ? 55 : 60));
                 }
 
                 // The thumbnail width is only a candidate. PreferThumb below lets the plan drop it
                 // in short or very compact windows.
-                int thumbW = DensityPx(compact ? 28 : 40);
+                int thumbW = DensityPx(veryCompact ? 28 : 40);
                 var hf = gridCart.ColumnHeadersDefaultCellStyle.Font
                          ?? new Font("Segoe UI Semibold", headerFsz, FontStyle.Bold, GraphicsUnit.Point);
-                int qtyHeaderW = System.Windows.Forms.TextRenderer.MeasureText("Miktar", hf).Width + DpiPx(compact ? 8 : 12);
+                int qtyHeaderW = System.Windows.Forms.TextRenderer.MeasureText("Miktar", hf).Width + DpiPx(veryCompact ? 8 : 12);
                 // Birim: başlık "Birim" + en geniş değer ("Kilogram") sığsın.
-                int unitHeaderW = System.Windows.Forms.TextRenderer.MeasureText("Birim", hf).Width + DpiPx(compact ? 8 : 12);
+                int unitHeaderW = System.Windows.Forms.TextRenderer.MeasureText("Birim", hf).Width + DpiPx(veryCompact ? 8 : 12);
                 // The unit column has to fit both the header text and the widest unit value shown
                 // in the cell font. The largest of the two measurements and the floor wins.
-                int unitCellW = System.Windows.Forms.TextRenderer.MeasureText("Kilogram", FontOf("ColUnit")).Width + DpiPx(compact ? 8 : 12);
-                int unitW = Math.Max(DpiPx(compact ? 52 : 64), Math.Max(unitHeaderW, unitCellW));
+                int unitCellW = System.Windows.Forms.TextRenderer.MeasureText("Kilogram", FontOf("ColUnit")).Width + DpiPx(veryCompact ? 8 : 12);
+                int unitW = Math.Max(DpiPx(veryCompact ? 52 : 64), Math.Max(unitHeaderW, unitCellW));
                 // The quantity width is measured from a sample weight with three decimals, so
                 // weighed items fit without clipping.
-                int qtyCellW = System.Windows.Forms.TextRenderer.MeasureText("15,950 kg", FontOf("ColQty")).Width + DpiPx(compact ? 10 : 16);
-                int qtyW = Math.Max(DpiPx(compact ? 72 : (normalComp ? 82 : 92)), Math.Max(qtyHeaderW, qtyCellW));
+                int qtyCellW = System.Windows.Forms.TextRenderer.MeasureText("15,950 kg", FontOf("ColQty")).Width + DpiPx(veryCompact ? 10 : 16);
+                int qtyW = Math.Max(DpiPx(veryCompact ? 72 : (compact ? 82 : 92)), Math.Max(qtyHeaderW, qtyCellW));
 
                 var plan = CartFluidLayout.Compute(new CartFluidLayout.Spec
                 {
@@ -127,7 +127,7 @@ namespace BrilaTro
                     DeleteWidth = deleteW,
                     ThumbWidth = thumbW,
                     ProductMinimum = DpiPx(64),
-                    PreferThumb = !shortWin && !compact,
+                    PreferThumb = !shortWin && !veryCompact,
                     PreferPrice = true,
                 });
                 CartFluidLayout.Apply(gridCart, plan);
@@ -142,7 +142,7 @@ namespace BrilaTro
                     col.HeaderCell.Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
                     col.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
                     col.DefaultCellStyle.WrapMode = DataGridViewTriState.False;
-                    int qPad = compact ? 2 : 4;
+                    int qPad = veryCompact ? 2 : 4;
                     // Quantity padding is set a second time here with wider horizontal values.
                     // This later assignment is the one that stays.
                     col.DefaultCellStyle.Padding = new Padding(qPad, vPad, qPad, vPad);
