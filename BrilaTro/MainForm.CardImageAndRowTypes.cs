@@ -183,12 +183,12 @@ namespace BrilaTro
                 Add(imageSourceUrl);
                 var resolved = ProductImageRuntime.Resolve(imageSourceUrl);
                 Add(resolved);
-                if (ProductImageCacheService.TryGetExistingCachedPath(imageSourceUrl, out var ex1)) Add(ex1);
+                if (ProductImageCacheService.TryGetExistingCachedPath(imageSourceUrl, out var cachedRaw)) Add(cachedRaw);
                 // The resolved form is looked up in the cache only when it differs from the raw
                 // source, which avoids a repeat lookup.
                 if (!string.Equals(resolved, imageSourceUrl, StringComparison.OrdinalIgnoreCase)
-                    && ProductImageCacheService.TryGetExistingCachedPath(resolved, out var ex2))
-                    Add(ex2);
+                    && ProductImageCacheService.TryGetExistingCachedPath(resolved, out var cachedResolved))
+                    Add(cachedResolved);
                 return list;
             }
 
