@@ -45,7 +45,7 @@ namespace BrilaTro
             {
                 var g = pe.Graphics;
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                var ctrl = (System.Windows.Forms.Control)(DevExpress.XtraEditors.SimpleButton)s;
+                var ctrl = (DevExpress.XtraEditors.SimpleButton)s;
                 int cx = ctrl.Width / 2, cy = ctrl.Height / 2;
                 using (var pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(120, 125, 135), 2.0f))
                 {
@@ -118,7 +118,7 @@ namespace BrilaTro
             {
                 var g = pe.Graphics;
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                var ctrl = (System.Windows.Forms.Control)(DevExpress.XtraEditors.SimpleButton)s;
+                var ctrl = (DevExpress.XtraEditors.SimpleButton)s;
                 int cx = ctrl.Width / 2, cy = ctrl.Height / 2;
                 var col = Color.FromArgb(100, 103, 112);
                 using (var pen = new Pen(col, 1.8f))
