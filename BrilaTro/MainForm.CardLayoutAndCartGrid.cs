@@ -134,7 +134,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         // Shrink the card margin until the usable width is more than three slots (3 * 2 * margin),
         // so the minimum of three columns still leaves room for cards; the loop can end at margin
         // 0.
-        for (; margin > 0 && usable <= 3 * margin * 2; margin--)
+        for (; margin > 0 && usable <= ProductCardFluidMinColumns * margin * 2; margin--)
         {
         }
 
@@ -144,7 +144,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         var minRowCardWidth = (int)Math.Round(154.56);
         // The grid always has at least three columns and at most maxCols. When the width is
         // narrow, three columns are kept even if each card falls below the minimum width.
-        columns = 3;
+        columns = ProductCardFluidMinColumns;
         while (columns < maxCols)
         {
             var next = columns + 1;
