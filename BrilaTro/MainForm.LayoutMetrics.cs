@@ -275,8 +275,8 @@ namespace BrilaTro
         private int GetProductGridColumns()
         {
             int columns;
-            int idx;
-            ResolveFluidCardRow(out columns, out idx);
+            int cardWidth;
+            ResolveFluidCardRow(out columns, out cardWidth);
             return columns;
         }
 
