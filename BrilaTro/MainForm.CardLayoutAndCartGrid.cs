@@ -230,7 +230,7 @@ public partial class MainForm : XtraForm, IMessageFilter
             }
         }
 
-        GetFluidCardMetrics(w, out var basePrice, out var _, out var _, out var _);
+        GetFluidCardMetrics(w, out var baseNameHeight, out var _, out var _, out var _);
         var baseCardH = GetProductCardHeightPx(w);
         var uniformH = baseCardH;
         // The fast path is skipped when force is set, when the width changed, or when there are no
@@ -242,10 +242,10 @@ public partial class MainForm : XtraForm, IMessageFilter
             var allFresh = true;
             for (var i = 0; i < cards.Count; i++)
             {
-                // The height grows only by the amount the name block needs beyond basePrice, taken
+                // The height grows only by the amount the name block needs beyond baseNameHeight, taken
                 // from GetFluidCardMetrics. A short name never makes a card shorter than
                 // baseCardH.
-                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - basePrice);
+                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - baseNameHeight);
                 // uniformH is tracked as the tallest card height, but only the fast-path loop can
                 // stop partway through. In that case the value kept here may reflect only the
                 // cards before the first stale one.
@@ -270,7 +270,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         {
             for (var i = 0; i < cards.Count; i++)
             {
-                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - basePrice);
+                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - baseNameHeight);
                 if (rowRequired > uniformH)
                 {
                     uniformH = rowRequired;
@@ -286,7 +286,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         {
             for (var i = 0; i < cards.Count; i++)
             {
-                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - basePrice);
+                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - baseNameHeight);
                 cards[i].Margin = new Padding(_productCardLayoutMargin);
                 cards[i].ApplyLayout(w, rowRequired);
             }
