@@ -733,10 +733,10 @@ namespace BrilaTro
             }
             else if (string.Equals(pending.SaleType, "PARTIAL", StringComparison.OrdinalIgnoreCase))
             {
-                decimal c;
-                decimal cd;
-                pending.SumCashAndCard(out c, out cd);
-                SaveLocalSalePartial(c, cd, null, null, null);
+                decimal cash;
+                decimal card;
+                pending.SumCashAndCard(out cash, out card);
+                SaveLocalSalePartial(cash, card, null, null, null);
             }
             else
             {
