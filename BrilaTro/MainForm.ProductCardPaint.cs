@@ -191,14 +191,14 @@ namespace BrilaTro
                 int tileW = Math.Max(8, Width);
                 int priceBlock;
                 int nameRowH;
-                float nameFont;
-                float priceFont;
-                MainForm.GetFluidCardMetrics(tileW, out nameRowH, out priceBlock, out nameFont, out priceFont);
+                float namePt;
+                float pricePt;
+                MainForm.GetFluidCardMetrics(tileW, out nameRowH, out priceBlock, out namePt, out pricePt);
 
                 var chrome = MainForm.ProductCardChrome(tileW);
                 var innerPad = MainForm.ProductCardFooterPadding(tileW);
                 string priceText = _lblPrice?.Text ?? "";
-                int cardScale = Math.Max(3, (int)Math.Round(tileW * 0.035f));
+                int sideMargin = Math.Max(3, (int)Math.Round(tileW * 0.035f));
                 // The pill height is the price block minus a scaled bottom gap of at least 3 px,
                 // and never less than 18 px. This matches the pill geometry used in
                 // PriceStrip_OnPaint.
@@ -207,14 +207,14 @@ namespace BrilaTro
                 // The widest usable pill is the tile width minus the chrome, the footer padding,
                 // the side margins on both sides and the text padding inside the pill. The value
                 // never drops below 12 px.
-                int pillMaxWidth = Math.Max(12, tileW - chrome.Horizontal - innerPad.Horizontal - cardScale * 2 - pillPad * 2);
+                int pillMaxWidth = Math.Max(12, tileW - chrome.Horizontal - innerPad.Horizontal - sideMargin * 2 - pillPad * 2);
                 var priceMeasureFlags = System.Windows.Forms.TextFormatFlags.SingleLine | System.Windows.Forms.TextFormatFlags.NoPadding;
                 // The price font is reduced in 0.25 pt steps until the text, plus 6 px of slack,
                 // fits the widest pill the tile allows. It stops at 6 pt even if the text still
                 // does not fit. For example, a 13 pt start that needs 11.5 pt takes six steps.
-                while (priceFont > 6f)
+                while (pricePt > 6f)
                 {
-                    using (var f = MainForm.MakeUiFontStatic("Segoe UI", priceFont, System.Drawing.FontStyle.Bold))
+                    using (var f = MainForm.MakeUiFontStatic("Segoe UI", pricePt, System.Drawing.FontStyle.Bold))
                     {
                         int measured = System.Windows.Forms.TextRenderer
                             .MeasureText(priceText, f, new System.Drawing.Size(int.MaxValue, int.MaxValue), priceMeasureFlags).Width;
@@ -224,13 +224,13 @@ namespace BrilaTro
                         }
                     }
 
-                    priceFont -= 0.25f;
+                    pricePt -= 0.25f;
                 }
 
                 _lblName.Text = _productName;
                 _lblName.Visible = true;
                 _lblName.Height = nameRowH;
-                _lblName.Appearance.Font = MainForm.MakeUiFontStatic("Segoe UI", nameFont, System.Drawing.FontStyle.Bold);
+                _lblName.Appearance.Font = MainForm.MakeUiFontStatic("Segoe UI", namePt, System.Drawing.FontStyle.Bold);
                 _lblName.Appearance.Options.UseFont = true;
                 _lblName.Appearance.ForeColor = Color.FromArgb(15, 23, 42);
                 _lblName.Appearance.Options.UseForeColor = true;
@@ -244,7 +244,7 @@ namespace BrilaTro
                 if (_lblPrice != null)
                 {
                     _lblPrice.Height = priceBlock;
-                    _lblPrice.Appearance.Font = MainForm.MakeUiFontStatic("Segoe UI", priceFont, System.Drawing.FontStyle.Bold);
+                    _lblPrice.Appearance.Font = MainForm.MakeUiFontStatic("Segoe UI", pricePt, System.Drawing.FontStyle.Bold);
                     _lblPrice.Appearance.Options.UseFont = true;
                     // The price label stays hidden. PriceStrip_OnPaint draws its text and font
                     // onto the pill itself, so the label only carries the text and the fitted
