@@ -112,19 +112,19 @@ public static class TortadorMessageBox
             var made = new Button[spec.Length];
             for (int i = 0; i < spec.Length; i++)
             {
-                string caption0 = spec[i].Item1;
-                if (i == 0 && !string.IsNullOrWhiteSpace(okButtonText)) caption0 = okButtonText;
-                if (i == spec.Length - 1 && i > 0 && !string.IsNullOrWhiteSpace(cancelButtonText)) caption0 = cancelButtonText;
-                made[i] = new Button { Text = caption0, DialogResult = spec[i].Item2, AutoSize = true, MinimumSize = new Size(96, 36), Margin = new Padding(8, 0, 0, 0) };
+                string buttonText = spec[i].Item1;
+                if (i == 0 && !string.IsNullOrWhiteSpace(okButtonText)) buttonText = okButtonText;
+                if (i == spec.Length - 1 && i > 0 && !string.IsNullOrWhiteSpace(cancelButtonText)) buttonText = cancelButtonText;
+                made[i] = new Button { Text = buttonText, DialogResult = spec[i].Item2, AutoSize = true, MinimumSize = new Size(96, 36), Margin = new Padding(8, 0, 0, 0) };
             }
 
             // RightToLeft flow: the last added button stands at the left, so add them backwards.
             for (int i = made.Length - 1; i >= 0; i--) row.Controls.Add(made[i]);
 
-            int def = defaultButton == MessageBoxDefaultButton.Button2 ? 1 : defaultButton == MessageBoxDefaultButton.Button3 ? 2 : 0;
-            var first = made[Math.Min(def, made.Length - 1)];
-            AcceptButton = first;
-            ActiveControl = first;
+            int defaultIndex = defaultButton == MessageBoxDefaultButton.Button2 ? 1 : defaultButton == MessageBoxDefaultButton.Button3 ? 2 : 0;
+            var defaultChoice = made[Math.Min(defaultIndex, made.Length - 1)];
+            AcceptButton = defaultChoice;
+            ActiveControl = defaultChoice;
             var cancel = Array.Find(made, b => b.DialogResult == DialogResult.Cancel || b.DialogResult == DialogResult.No);
             if (cancel != null) CancelButton = cancel;
         }
