@@ -388,12 +388,12 @@ internal static class YazarkasaBaglanButtonSelfTest
 
     /// <summary>
     /// Runs the message loop in 15 ms steps until the condition holds or the timeout passes, then
-    /// checks the condition one last time. The variable named stop is the start time.
+    /// checks the condition one last time.
     /// </summary>
     private static bool Pump(Func<bool> done, int timeoutMs)
     {
-        var stop = DateTime.UtcNow;
-        while ((DateTime.UtcNow - stop).TotalMilliseconds < timeoutMs)
+        var start = DateTime.UtcNow;
+        while ((DateTime.UtcNow - start).TotalMilliseconds < timeoutMs)
         {
             if (done())
             {
