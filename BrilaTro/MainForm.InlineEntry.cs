@@ -539,10 +539,10 @@ namespace BrilaTro
 
             // Short layouts use a fixed 80 design pixels. Otherwise the height depends on the
             // layout kind. DpiPx scales the chosen value to the current DPI.
-            bool shorty = IsShortPosLayout();
+            bool shortLayout = IsShortPosLayout();
             tableLayoutCenter.RowStyles[row].SizeType = SizeType.Absolute;
             int h;
-            if (shorty) h = 80;
+            if (shortLayout) h = 80;
             else
             {
                 switch (PosLayout.Kind)
