@@ -236,9 +236,7 @@ namespace BrilaTro
         {
             int nameLineFloor;
             float namePt;
-            int _dummyPriceH;
-            float _dummyPricePt;
-            GetFluidCardMetrics(cardWidth, out nameLineFloor, out _dummyPriceH, out namePt, out _dummyPricePt);
+            GetFluidCardMetrics(cardWidth, out nameLineFloor, out _, out namePt, out _);
             if (string.IsNullOrWhiteSpace(text) || text == "-")
                 return nameLineFloor;
             Padding chrome = ProductCardChrome(cardWidth);
