@@ -32,18 +32,18 @@ namespace BrilaTro
                 return true;
             }
 
-            SimpleButton b;
+            SimpleButton payButton;
             if (key == Keys.F5)
             {
-                b = btnPayCash;
+                payButton = btnPayCash;
             }
             else if (key == Keys.F7)
             {
-                b = btnPayCard;
+                payButton = btnPayCard;
             }
             else if (key == Keys.F9)
             {
-                b = btnPayCredit;
+                payButton = btnPayCredit;
             }
             else
             {
@@ -57,7 +57,7 @@ namespace BrilaTro
             }
 
             // Held-key repeats and disabled or disposed buttons are consumed without paying.
-            if (isRepeat || b == null || b.IsDisposed || !b.Enabled)
+            if (isRepeat || payButton == null || payButton.IsDisposed || !payButton.Enabled)
             {
                 return true;
             }
@@ -77,7 +77,6 @@ namespace BrilaTro
 
             _payShortcutTick = tickPay;
 
-            SimpleButton payButton = b;
             // The click is deferred until after the key message is handled, and all checks run
             // again when it executes.
             BeginInvoke((Action)(() => InvokeExistingPayButtonClick(payButton)));
