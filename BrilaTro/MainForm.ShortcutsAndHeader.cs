@@ -122,9 +122,9 @@ namespace BrilaTro
 
         private void btnHeaderCloudConnection_Click(object sender, EventArgs e)
         {
-            AppSettingsService startupCloudPreflightSettings = new AppSettingsService();
+            AppSettingsService settings = new AppSettingsService();
             // The account sync starts in the background before the dialog opens.
-            PosAccountSyncRunner.RunInBackground(startupCloudPreflightSettings, "cloud-button-click");
+            PosAccountSyncRunner.RunInBackground(settings, "cloud-button-click");
             using (CloudConnectionForm form = new CloudConnectionForm())
             {
                 form.ShowDialog(this);
