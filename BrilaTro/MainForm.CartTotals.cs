@@ -82,7 +82,7 @@ namespace BrilaTro
                     ComputeBasketSummary(snap, out subtotal, out itemCount, out grand);
                     bool sel = i == _activeBasketIndex;
                     BrilaTro.Controls.PremiumCartTab tab = _posBasketButtons[i];
-                    System.Windows.Forms.Label badg = _posBasketBadges[i];
+                    System.Windows.Forms.Label badge = _posBasketBadges[i];
                     if (tab != null)
                     {
                         bool hasItems = false;
@@ -118,8 +118,8 @@ namespace BrilaTro
                         tab.HasItems = hasItems;
                         tab.Invalidate();
                         // The badge is always hidden, because the tab itself shows the item count.
-                        if (badg != null)
-                            badg.Visible = false;
+                        if (badge != null)
+                            badge.Visible = false;
                     }
                 }
             }
