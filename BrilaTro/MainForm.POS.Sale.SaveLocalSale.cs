@@ -468,11 +468,10 @@ VALUES
                                     }
                                 }
 
-                                string dbgDoc = localDocumentNo;
                                 SyncPerfLog.SaleCreatedLocalAt(saleId, dbNow);
                                 global::BrilaTro.Services.SaleSyncLog.Save(
                                     "saleId=" + saleId
-                                    + " receiptNo=" + dbgDoc
+                                    + " receiptNo=" + localDocumentNo
                                     + " paymentType=" + paymentType
                                     + " total=" + netTotal.ToString("N2", CultureInfo.InvariantCulture));
                                 global::BrilaTro.Services.SaleSyncLog.Queue(
@@ -480,7 +479,7 @@ VALUES
                                 // Called after commit. If it throws, the catch below reports the
                                 // saved-sale warning and does not roll back.
                                 SyncPendingSalesImmediately();
-                                global::BrilaTro.Services.FiscalDiagnosticLog.Info("TORTADOR", "SALE_PERSIST", "SUCCESS", "SaleId=" + saleId + "; InvoiceNo=" + dbgDoc + "; PaymentType=" + (paymentType ?? string.Empty) + "; " + global::BrilaTro.Services.FiscalDiagnosticLog.MoneyPair("Net", netTotal));
+                                global::BrilaTro.Services.FiscalDiagnosticLog.Info("TORTADOR", "SALE_PERSIST", "SUCCESS", "SaleId=" + saleId + "; InvoiceNo=" + localDocumentNo + "; PaymentType=" + (paymentType ?? string.Empty) + "; " + global::BrilaTro.Services.FiscalDiagnosticLog.MoneyPair("Net", netTotal));
 
                                 // Receipt failures are only logged, so a printing problem never
                                 // reaches the saved-sale warning.
@@ -493,8 +492,8 @@ VALUES
                                         PaidTotal = paidTotal,
                                         PaymentType = paymentType,
                                         CustomerName = !string.IsNullOrEmpty(creditCustDisplayName) ? creditCustDisplayName : (_selectedCustomer != null ? _selectedCustomer.FullName : null),
-                                        ReceiptNo = dbgDoc,
-                                        LocalDocumentNo = dbgDoc,
+                                        ReceiptNo = localDocumentNo,
+                                        LocalDocumentNo = localDocumentNo,
                                         CashierName = cashierName,
                                         IsCreditSale = isCreditSalePm
                                     };
