@@ -263,10 +263,10 @@ namespace BrilaTro
                         if (Services.InPosFiscalService.Instance.IsConnected)
                             return true;
 
-                        var iniFs = Services.YazarkasaIniStore.Open();
-                        string inposIp = (iniFs.Read("InPOS", "Ip", "") ?? string.Empty).Trim();
+                        var ini = Services.YazarkasaIniStore.Open();
+                        string inposIp = (ini.Read("InPOS", "Ip", "") ?? string.Empty).Trim();
                         // A missing, unparsable or non-positive port falls back to 2005.
-                        if (!int.TryParse((iniFs.Read("InPOS", "Port", "") ?? "2005").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var inposPort) || inposPort <= 0)
+                        if (!int.TryParse((ini.Read("InPOS", "Port", "") ?? "2005").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var inposPort) || inposPort <= 0)
                             inposPort = 2005;
                         return QuickTcpPortCheck(inposIp, inposPort, 1000);
 
