@@ -189,7 +189,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         ResolveFluidCardRow(out var cols, out var w);
         if (cols < 1)
         {
-            cols = 3;
+            cols = ProductCardFluidMinColumns;
         }
 
         var cards = new List<PosProductCardControl>();
