@@ -81,7 +81,7 @@ namespace BrilaTro
                         ServiceFeeSettings.Value,
                         subtotal - discountAmt);
                     if (serviceFeeAmt > 0m)
-                        serviceFeeVat = ExtractVatFromInclusiveAmount(serviceFeeAmt, 20m);
+                        serviceFeeVat = ExtractVatFromInclusiveAmount(serviceFeeAmt, ServiceFeeCalculator.VatRatePercent);
                 }
                 else
                 {
@@ -91,7 +91,7 @@ namespace BrilaTro
                         var rowFee = ComputeGridRowServiceFee(row, subtotal, discountAmt);
                         if (rowFee <= 0m) continue;
                         serviceFeeAmt += rowFee;
-                        serviceFeeVat += ExtractVatFromInclusiveAmount(rowFee, 20m);
+                        serviceFeeVat += ExtractVatFromInclusiveAmount(rowFee, ServiceFeeCalculator.VatRatePercent);
                     }
                 }
             }

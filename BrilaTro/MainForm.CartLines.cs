@@ -331,7 +331,7 @@ LIMIT 1;";
                 UnitPrice = serviceFeeAmount,
                 LineTotal = serviceFeeAmount,
                 Discount = 0m,
-                VatRate = 20m,
+                VatRate = ServiceFeeCalculator.VatRatePercent,
                 FiscalSectionNo = ResolveServiceFeeFiscalSectionNo(),
                 IsServiceFee = true
             });
