@@ -32,7 +32,7 @@ namespace BrilaTro
         private void SetInputMode(InputMode mode)
         {
             // Tab ile genel indirime geçince: barkoda yazılmış ama henüz Enter ile eklenmemiş miktarı temizle.
-            bool enteringGlobalDiscount = _currentInputMode == InputMode.GlobalDiscount && mode == InputMode.Normal;
+            bool leavingGlobalDiscount = _currentInputMode == InputMode.GlobalDiscount && mode == InputMode.Normal;
             // Moving from Normal to GlobalDiscount drops a quantity typed into the barcode box but
             // not yet confirmed with Enter, so it cannot carry over into the discount entry.
             if (mode == InputMode.GlobalDiscount && _currentInputMode == InputMode.Normal)
@@ -54,7 +54,7 @@ namespace BrilaTro
                 if (_btnNumpadClear != null) _btnNumpadClear.Text = "Temizle";
                 if (_btnNumpadEnter != null) _btnNumpadEnter.Text = "Enter";
                 UpdatePinpadModeButtons();
-                if (enteringGlobalDiscount)
+                if (leavingGlobalDiscount)
                     DiscardPendingScanQuantity();
                 return;
             }
