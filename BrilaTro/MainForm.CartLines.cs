@@ -535,11 +535,11 @@ LIMIT 1;";
                 // changes.
                 if (row.Cells["ColPrice"].ToolTipText == "MANUAL") continue;
 
-                var newUnit = PriceForActiveLevel(prod);
-                row.Cells["ColPrice"].Value = "₺" + newUnit.ToString("N2");
+                var newUnitPrice = PriceForActiveLevel(prod);
+                row.Cells["ColPrice"].Value = "₺" + newUnitPrice.ToString("N2");
                 // The tag holds the exact decimal so later reads do not have to parse the
                 // formatted text.
-                row.Cells["ColPrice"].Tag = newUnit;
+                row.Cells["ColPrice"].Tag = newUnitPrice;
                 UpdateCartRowLineTotal(row);
             }
             // Footer totals are refreshed once after every row is repriced, not once per row.
