@@ -134,7 +134,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         // Shrink the card margin until the usable width is more than three slots (3 * 2 * margin),
         // so the minimum of three columns still leaves room for cards; the loop can end at margin
         // 0.
-        for (; margin > 0 && usable <= 3 * margin * 2; margin--)
+        for (; margin > 0 && usable <= ProductCardFluidMinColumns * margin * 2; margin--)
         {
         }
 
@@ -144,7 +144,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         var minRowCardWidth = (int)Math.Round(154.56);
         // The grid always has at least three columns and at most maxCols. When the width is
         // narrow, three columns are kept even if each card falls below the minimum width.
-        columns = 3;
+        columns = ProductCardFluidMinColumns;
         while (columns < maxCols)
         {
             var next = columns + 1;
@@ -189,7 +189,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         ResolveFluidCardRow(out var cols, out var w);
         if (cols < 1)
         {
-            cols = 3;
+            cols = ProductCardFluidMinColumns;
         }
 
         var cards = new List<PosProductCardControl>();
@@ -230,7 +230,7 @@ public partial class MainForm : XtraForm, IMessageFilter
             }
         }
 
-        GetFluidCardMetrics(w, out var basePrice, out var _, out var _, out var _);
+        GetFluidCardMetrics(w, out var baseNameHeight, out var _, out var _, out var _);
         var baseCardH = GetProductCardHeightPx(w);
         var uniformH = baseCardH;
         // The fast path is skipped when force is set, when the width changed, or when there are no
@@ -242,10 +242,10 @@ public partial class MainForm : XtraForm, IMessageFilter
             var allFresh = true;
             for (var i = 0; i < cards.Count; i++)
             {
-                // The height grows only by the amount the name block needs beyond basePrice, taken
+                // The height grows only by the amount the name block needs beyond baseNameHeight, taken
                 // from GetFluidCardMetrics. A short name never makes a card shorter than
                 // baseCardH.
-                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - basePrice);
+                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - baseNameHeight);
                 // uniformH is tracked as the tallest card height, but only the fast-path loop can
                 // stop partway through. In that case the value kept here may reflect only the
                 // cards before the first stale one.
@@ -270,7 +270,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         {
             for (var i = 0; i < cards.Count; i++)
             {
-                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - basePrice);
+                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - baseNameHeight);
                 if (rowRequired > uniformH)
                 {
                     uniformH = rowRequired;
@@ -286,7 +286,7 @@ public partial class MainForm : XtraForm, IMessageFilter
         {
             for (var i = 0; i < cards.Count; i++)
             {
-                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - basePrice);
+                var rowRequired = baseCardH + Math.Max(0, requiredNameHeights[i] - baseNameHeight);
                 cards[i].Margin = new Padding(_productCardLayoutMargin);
                 cards[i].ApplyLayout(w, rowRequired);
             }

@@ -79,8 +79,8 @@ namespace BrilaTro
         {
             int cw = Math.Max(1, ClientSize.Width);
             int ch = Math.Max(1, ClientSize.Height);
-            float sx = cw / 1920f;
-            float sy = ch / 1080f;
+            float sx = (float)cw / PosLayoutRefWidth;
+            float sy = (float)ch / PosLayoutRefHeight;
             float s = Math.Min(sx, sy);
             if (s < 0.72f) s = 0.72f;
             if (s > 1.15f) s = 1.15f;
@@ -144,7 +144,7 @@ namespace BrilaTro
             if (this.IsWindows7OrOlder && this.DeviceDpi > 0 && this.DeviceDpi != 96)
             {
                 float scale = this.DeviceDpi / 96f;
-                return Math.Max(1, (int)Math.Round((float)designPx * scale));
+                return Math.Max(1, (int)Math.Round(designPx * scale));
             }
             return BrilaTro.Services.ResponsiveLayoutService.LogicalPx(designPx);
         }
@@ -154,7 +154,7 @@ namespace BrilaTro
             if (this.IsWindows7OrOlder && this.DeviceDpi > 0 && this.DeviceDpi != 96)
             {
                 float scale = this.DeviceDpi / 96f;
-                return Math.Max(1, (int)Math.Round((float)designPx * scale));
+                return Math.Max(1, (int)Math.Round(designPx * scale));
             }
             return BrilaTro.Services.ResponsiveLayoutService.LogicalPx(designPx);
         }
@@ -236,9 +236,7 @@ namespace BrilaTro
         {
             int nameLineFloor;
             float namePt;
-            int _dummyPriceH;
-            float _dummyPricePt;
-            GetFluidCardMetrics(cardWidth, out nameLineFloor, out _dummyPriceH, out namePt, out _dummyPricePt);
+            GetFluidCardMetrics(cardWidth, out nameLineFloor, out _, out namePt, out _);
             if (string.IsNullOrWhiteSpace(text) || text == "-")
                 return nameLineFloor;
             Padding chrome = ProductCardChrome(cardWidth);
@@ -275,8 +273,8 @@ namespace BrilaTro
         private int GetProductGridColumns()
         {
             int columns;
-            int idx;
-            ResolveFluidCardRow(out columns, out idx);
+            int cardWidth;
+            ResolveFluidCardRow(out columns, out cardWidth);
             return columns;
         }
 
@@ -479,7 +477,7 @@ namespace BrilaTro
         /// </summary>
         private void EnsurePosBasketsInitialized()
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < PosBasketCount; i++)
             {
                 if (_posBaskets[i] == null)
                     _posBaskets[i] = new PosBasketSnapshot();
@@ -518,7 +516,7 @@ namespace BrilaTro
                 _tableBasketTabs.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25f));
             _tableBasketTabs.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < PosBasketCount; i++)
             {
                 // The loop index is copied so each tab's Tag gets its own value.
                 int idx = i;
@@ -594,7 +592,7 @@ namespace BrilaTro
         /// </summary>
         private void SwitchPosBasket(int index)
         {
-            if (index < 0 || index >= 4 || index == this._activeBasketIndex)
+            if (index < 0 || index >= PosBasketCount || index == this._activeBasketIndex)
             {
                 return;
             }
@@ -610,7 +608,7 @@ namespace BrilaTro
         private void SyncActiveBasketGlobalDiscount()
         {
             EnsurePosBasketsInitialized();
-            if (_activeBasketIndex < 0 || _activeBasketIndex >= 4) return;
+            if (_activeBasketIndex < 0 || _activeBasketIndex >= PosBasketCount) return;
             PosBasketSnapshot snap = _posBaskets[_activeBasketIndex];
             if (snap == null) return;
             snap.GlobalDiscountAmount = _globalDiscountAmount < 0m ? 0m : _globalDiscountAmount;
@@ -647,7 +645,7 @@ namespace BrilaTro
                 return;
             }
             this.EnsurePosBasketsInitialized();
-            if (this._activeBasketIndex < 0 || this._activeBasketIndex >= 4)
+            if (this._activeBasketIndex < 0 || this._activeBasketIndex >= PosBasketCount)
             {
                 return;
             }
@@ -661,9 +659,8 @@ namespace BrilaTro
             posBasketSnapshot.Lines.Clear();
             posBasketSnapshot.SelectedCustomer = this._selectedCustomer;
             posBasketSnapshot.GlobalDiscountAmount = _globalDiscountAmount < 0m ? 0m : _globalDiscountAmount;
-            foreach (object obj in this.gridCart.Rows)
+            foreach (DataGridViewRow dataGridViewRow in this.gridCart.Rows)
             {
-                DataGridViewRow dataGridViewRow = (DataGridViewRow)obj;
                 bool isNewRow = dataGridViewRow.IsNewRow;
                 // The grid's placeholder new row is skipped so an empty editing row is never
                 // stored as a cart line.
@@ -687,7 +684,7 @@ namespace BrilaTro
 
         private void LoadPosBasketToUi(int index)
         {
-            if (index < 0 || index >= 4 || this.gridCart == null)
+            if (index < 0 || index >= PosBasketCount || this.gridCart == null)
             {
                 return;
             }
@@ -702,13 +699,13 @@ namespace BrilaTro
             this.gridCart.Rows.Clear();
             foreach (PosCartLineSnapshot posCartLineSnapshot in posBasketSnapshot.Lines)
             {
-                int num = this.gridCart.Rows.Add();
+                int rowIndex = this.gridCart.Rows.Add();
                 // Rows.Add returns the new index. The range check guards against using an index
                 // the grid did not produce.
-                bool flag = num >= 0 && num < this.gridCart.RowCount;
-                if (flag)
+                bool rowIndexValid = rowIndex >= 0 && rowIndex < this.gridCart.RowCount;
+                if (rowIndexValid)
                 {
-                    DataGridViewRow dataGridViewRow = this.gridCart.Rows[num];
+                    DataGridViewRow dataGridViewRow = this.gridCart.Rows[rowIndex];
                     this.FillCartRowCells(dataGridViewRow, posCartLineSnapshot.Product, posCartLineSnapshot.ProductName, posCartLineSnapshot.Qty, posCartLineSnapshot.Price, posCartLineSnapshot.Disc, posCartLineSnapshot.Line);
                     // The product is put back on the row Tag because PersistActiveBasketFromUi
                     // reads it from there on the next switch.
