@@ -155,8 +155,8 @@ namespace BrilaTro
             panelHeader.Dock = System.Windows.Forms.DockStyle.Fill;
             panelHeader.Location = new System.Drawing.Point(3, 3);
             panelHeader.Name = "panelHeader";
-            panelHeader.Padding = new System.Windows.Forms.Padding(ProductCardCornerRadius, 8, ProductCardCornerRadius, 8);
-            panelHeader.Size = new System.Drawing.Size(1274, FastSaleGroupChipMinW);
+            panelHeader.Padding = new System.Windows.Forms.Padding(16, 8, 16, 8);
+            panelHeader.Size = new System.Drawing.Size(1274, 72);
             panelHeader.TabIndex = 1;
             // 
             // tableLayoutHeader
@@ -171,7 +171,7 @@ namespace BrilaTro
             tableLayoutHeader.Controls.Add(panelHeaderFill, 2, 0);
             tableLayoutHeader.Controls.Add(flowHeaderRight, 3, 0);
             tableLayoutHeader.Dock = System.Windows.Forms.DockStyle.Fill;
-            tableLayoutHeader.Location = new System.Drawing.Point(ProductCardCornerRadius, 8);
+            tableLayoutHeader.Location = new System.Drawing.Point(16, 8);
             tableLayoutHeader.Name = "tableLayoutHeader";
             tableLayoutHeader.RowCount = 1;
             tableLayoutHeader.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100F));
@@ -347,7 +347,7 @@ namespace BrilaTro
             lblClock.Font = new System.Drawing.Font("Segoe UI Semibold", 11F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(162)));
             lblClock.ForeColor = System.Drawing.Color.FromArgb(44, 48, 58);
             lblClock.Location = new System.Drawing.Point(435, 8);
-            lblClock.Margin = new System.Windows.Forms.Padding(0, 8, FastSaleGroupChipPadX, 0);
+            lblClock.Margin = new System.Windows.Forms.Padding(0, 8, 12, 0);
             lblClock.Name = "lblClock";
             lblClock.Size = new System.Drawing.Size(65, 20);
             lblClock.TabIndex = 0;
@@ -679,7 +679,7 @@ namespace BrilaTro
             gridHeaderStyle.SelectionForeColor = System.Drawing.Color.FromArgb(70, 74, 82);
             gridHeaderStyle.WrapMode = System.Windows.Forms.DataGridViewTriState.True;
             gridCart.ColumnHeadersDefaultCellStyle = gridHeaderStyle;
-            gridCart.ColumnHeadersHeight = ProductCardFooterNameRowHeight;
+            gridCart.ColumnHeadersHeight = 36;
             gridCart.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] { ColProduct, ColQty, ColPrice, ColDisc, ColLine });
             gridCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
             gridCellStyle.BackColor = System.Drawing.Color.White;
@@ -782,7 +782,7 @@ namespace BrilaTro
             tableLayoutTotals.Location = new System.Drawing.Point(0, 8);
             tableLayoutTotals.Margin = new System.Windows.Forms.Padding(0, 8, 0, 0);
             tableLayoutTotals.Name = "tableLayoutTotals";
-            tableLayoutTotals.Padding = new System.Windows.Forms.Padding(FastSaleGroupChipPadX, 10, FastSaleGroupChipPadX, 8);
+            tableLayoutTotals.Padding = new System.Windows.Forms.Padding(12, 10, 12, 8);
             tableLayoutTotals.RowCount = 5;
             tableLayoutTotals.RowStyles.Add(new System.Windows.Forms.RowStyle());
             tableLayoutTotals.RowStyles.Add(new System.Windows.Forms.RowStyle());
@@ -1000,7 +1000,7 @@ namespace BrilaTro
             panelRightCard.Dock = System.Windows.Forms.DockStyle.Fill;
             panelRightCard.Location = new System.Drawing.Point(8, 0);
             panelRightCard.Name = "panelRightCard";
-            panelRightCard.Padding = new System.Windows.Forms.Padding(FastSaleGroupChipPadX);
+            panelRightCard.Padding = new System.Windows.Forms.Padding(12);
             panelRightCard.Size = new System.Drawing.Size(275, 672);
             panelRightCard.TabIndex = 0;
             // 
@@ -1013,7 +1013,7 @@ namespace BrilaTro
             tableLayoutRightRoot.Controls.Add(panelRightNumpadHost, 0, 1);
             tableLayoutRightRoot.Controls.Add(tableLayoutRightPayments, 0, 2);
             tableLayoutRightRoot.Dock = System.Windows.Forms.DockStyle.Fill;
-            tableLayoutRightRoot.Location = new System.Drawing.Point(FastSaleGroupChipPadX, FastSaleGroupChipPadX);
+            tableLayoutRightRoot.Location = new System.Drawing.Point(12, 12);
             tableLayoutRightRoot.Margin = new System.Windows.Forms.Padding(0);
             tableLayoutRightRoot.Name = "tableLayoutRightRoot";
             tableLayoutRightRoot.Padding = new System.Windows.Forms.Padding(4);
@@ -1078,7 +1078,7 @@ namespace BrilaTro
             lblSelectedCustomerName.Location = new System.Drawing.Point(0, 0);
             lblSelectedCustomerName.Margin = new System.Windows.Forms.Padding(0);
             lblSelectedCustomerName.Name = "lblSelectedCustomerName";
-            lblSelectedCustomerName.Size = new System.Drawing.Size(MaxProductCardsOnScreen, 25);
+            lblSelectedCustomerName.Size = new System.Drawing.Size(150, 25);
             lblSelectedCustomerName.TabIndex = 1;
             lblSelectedCustomerName.Text = "Müşteri seçilmedi";
             lblSelectedCustomerName.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
@@ -1092,7 +1092,7 @@ namespace BrilaTro
             lblSelectedCustomerPhone.Location = new System.Drawing.Point(0, 25);
             lblSelectedCustomerPhone.Margin = new System.Windows.Forms.Padding(0);
             lblSelectedCustomerPhone.Name = "lblSelectedCustomerPhone";
-            lblSelectedCustomerPhone.Size = new System.Drawing.Size(MaxProductCardsOnScreen, 21);
+            lblSelectedCustomerPhone.Size = new System.Drawing.Size(150, 21);
             lblSelectedCustomerPhone.TabIndex = 3;
             lblSelectedCustomerPhone.Text = "Telefon: -";
             lblSelectedCustomerPhone.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
@@ -1102,7 +1102,7 @@ namespace BrilaTro
             lblSelectedCustomerBalance.Dock = System.Windows.Forms.DockStyle.Fill;
             lblSelectedCustomerBalance.Font = new System.Drawing.Font("Segoe UI Semibold", 12.5F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(162)));
             lblSelectedCustomerBalance.ForeColor = System.Drawing.Color.FromArgb(22, 101, 52);
-            lblSelectedCustomerBalance.Location = new System.Drawing.Point(MaxProductCardsOnScreen, 0);
+            lblSelectedCustomerBalance.Location = new System.Drawing.Point(150, 0);
             lblSelectedCustomerBalance.Margin = new System.Windows.Forms.Padding(0);
             lblSelectedCustomerBalance.Name = "lblSelectedCustomerBalance";
             tableLayoutSelectedCustomer.SetRowSpan(lblSelectedCustomerBalance, 2);
@@ -1114,7 +1114,7 @@ namespace BrilaTro
             // btnActionCustomer
             // 
             btnActionCustomer.Appearance.BackColor = System.Drawing.Color.FromArgb(90, 140, 188);
-            btnActionCustomer.Appearance.BorderColor = System.Drawing.Color.FromArgb(FastSaleGroupChipMinW, 118, 168);
+            btnActionCustomer.Appearance.BorderColor = System.Drawing.Color.FromArgb(72, 118, 168);
             btnActionCustomer.Appearance.Font = new System.Drawing.Font("Segoe UI Semibold", 11F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(162)));
             btnActionCustomer.Appearance.ForeColor = System.Drawing.Color.White;
             btnActionCustomer.Appearance.Options.UseBackColor = true;
@@ -1122,7 +1122,7 @@ namespace BrilaTro
             btnActionCustomer.Appearance.Options.UseFont = true;
             btnActionCustomer.Appearance.Options.UseForeColor = true;
             btnActionCustomer.Dock = System.Windows.Forms.DockStyle.Fill;
-            btnActionCustomer.Location = new System.Drawing.Point(0, FastSaleGroupChipMinW);
+            btnActionCustomer.Location = new System.Drawing.Point(0, 72);
             btnActionCustomer.LookAndFeel.Style = DevExpress.LookAndFeel.LookAndFeelStyle.Flat;
             btnActionCustomer.LookAndFeel.UseDefaultLookAndFeel = false;
             btnActionCustomer.Margin = new System.Windows.Forms.Padding(0, 0, 6, 4);
@@ -1143,7 +1143,7 @@ namespace BrilaTro
             btnRightQuickDayEnd.Appearance.Options.UseFont = true;
             btnRightQuickDayEnd.Appearance.Options.UseForeColor = true;
             btnRightQuickDayEnd.Dock = System.Windows.Forms.DockStyle.Fill;
-            btnRightQuickDayEnd.Location = new System.Drawing.Point(121, FastSaleGroupChipMinW);
+            btnRightQuickDayEnd.Location = new System.Drawing.Point(121, 72);
             btnRightQuickDayEnd.LookAndFeel.Style = DevExpress.LookAndFeel.LookAndFeelStyle.Flat;
             btnRightQuickDayEnd.LookAndFeel.UseDefaultLookAndFeel = false;
             btnRightQuickDayEnd.Margin = new System.Windows.Forms.Padding(0, 0, 0, 4);
@@ -1177,7 +1177,7 @@ namespace BrilaTro
             // btnActionCustomerCollection
             // 
             btnActionCustomerCollection.Appearance.BackColor = System.Drawing.Color.FromArgb(103, 58, 183);
-            btnActionCustomerCollection.Appearance.BorderColor = System.Drawing.Color.FromArgb(82, 46, ProductCardDesignHeight);
+            btnActionCustomerCollection.Appearance.BorderColor = System.Drawing.Color.FromArgb(82, 46, 148);
             btnActionCustomerCollection.Appearance.Font = new System.Drawing.Font("Segoe UI Semibold", 11F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(162)));
             btnActionCustomerCollection.Appearance.ForeColor = System.Drawing.Color.White;
             btnActionCustomerCollection.Appearance.Options.UseBackColor = true;
@@ -1261,7 +1261,7 @@ namespace BrilaTro
             // 
             // btnPayCard
             // 
-            btnPayCard.Appearance.BackColor = System.Drawing.Color.FromArgb(33, MaxProductCardsOnScreen, 243);
+            btnPayCard.Appearance.BackColor = System.Drawing.Color.FromArgb(33, 150, 243);
             btnPayCard.Appearance.Font = new System.Drawing.Font("Segoe UI Semibold", 12F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(162)));
             btnPayCard.Appearance.ForeColor = System.Drawing.Color.White;
             btnPayCard.Appearance.Options.UseBackColor = true;
@@ -1281,14 +1281,14 @@ namespace BrilaTro
             // 
             // btnPayCredit
             // 
-            btnPayCredit.Appearance.BackColor = System.Drawing.Color.FromArgb(216, 27, DigitalTotalPanelHeight);
+            btnPayCredit.Appearance.BackColor = System.Drawing.Color.FromArgb(216, 27, 96);
             btnPayCredit.Appearance.Font = new System.Drawing.Font("Segoe UI Semibold", 12F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(162)));
             btnPayCredit.Appearance.ForeColor = System.Drawing.Color.White;
             btnPayCredit.Appearance.Options.UseBackColor = true;
             btnPayCredit.Appearance.Options.UseFont = true;
             btnPayCredit.Appearance.Options.UseForeColor = true;
             btnPayCredit.Dock = System.Windows.Forms.DockStyle.Fill;
-            btnPayCredit.Location = new System.Drawing.Point(0, DigitalTotalPanelHeight);
+            btnPayCredit.Location = new System.Drawing.Point(0, 96);
             btnPayCredit.LookAndFeel.Style = DevExpress.LookAndFeel.LookAndFeelStyle.Flat;
             btnPayCredit.LookAndFeel.UseDefaultLookAndFeel = false;
             btnPayCredit.Margin = new System.Windows.Forms.Padding(0, 0, 2, 3);
@@ -1307,7 +1307,7 @@ namespace BrilaTro
             btnPayMeal.Appearance.Options.UseFont = true;
             btnPayMeal.Appearance.Options.UseForeColor = true;
             btnPayMeal.Dock = System.Windows.Forms.DockStyle.Fill;
-            btnPayMeal.Location = new System.Drawing.Point(123, DigitalTotalPanelHeight);
+            btnPayMeal.Location = new System.Drawing.Point(123, 96);
             btnPayMeal.LookAndFeel.Style = DevExpress.LookAndFeel.LookAndFeelStyle.Flat;
             btnPayMeal.LookAndFeel.UseDefaultLookAndFeel = false;
             btnPayMeal.Margin = new System.Windows.Forms.Padding(2, 0, 0, 3);
@@ -1319,7 +1319,7 @@ namespace BrilaTro
             // 
             // btnServiceFee
             // 
-            btnServiceFee.Appearance.BackColor = System.Drawing.Color.FromArgb(13, ProductCardDesignHeight, 136);
+            btnServiceFee.Appearance.BackColor = System.Drawing.Color.FromArgb(13, 148, 136);
             btnServiceFee.Appearance.Font = new System.Drawing.Font("Segoe UI Semibold", 9F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(162)));
             btnServiceFee.Appearance.ForeColor = System.Drawing.Color.White;
             btnServiceFee.Appearance.Options.UseBackColor = true;
@@ -1330,7 +1330,7 @@ namespace BrilaTro
             btnServiceFee.Appearance.TextOptions.VAlignment = DevExpress.Utils.VertAlignment.Center;
             btnServiceFee.Appearance.Options.UseTextOptions = true;
             btnServiceFee.Dock = System.Windows.Forms.DockStyle.Fill;
-            btnServiceFee.Location = new System.Drawing.Point(184, DigitalTotalPanelHeight);
+            btnServiceFee.Location = new System.Drawing.Point(184, 96);
             btnServiceFee.LookAndFeel.Style = DevExpress.LookAndFeel.LookAndFeelStyle.Flat;
             btnServiceFee.LookAndFeel.UseDefaultLookAndFeel = false;
             btnServiceFee.Margin = new System.Windows.Forms.Padding(2, 0, 0, 3);
