@@ -1438,14 +1438,14 @@ namespace BrilaTro
                 }
 
                 string current = Path.GetDirectoryName(Application.ExecutablePath);
-                string updater = Path.Combine(current ?? "", "PelvaZaUpdater.exe");
+                string updater = Path.Combine(current ?? "", UpdateShared.AppExeNames.UpdaterExeName);
                 if (!File.Exists(updater))
                 {
                     // If the primary updater name is missing, the second name is tried.
-                    updater = Path.Combine(current ?? "", "SelraRen.exe");
+                    updater = Path.Combine(current ?? "", UpdateShared.AppExeNames.LegacyUpdaterExeName);
                 }
 
-                string runtimeUpdater = Path.Combine(UpdateShared.UpdatePaths.UpdaterRuntimeDirectory, "PelvaZaUpdater.exe");
+                string runtimeUpdater = Path.Combine(UpdateShared.UpdatePaths.UpdaterRuntimeDirectory, UpdateShared.AppExeNames.UpdaterExeName);
                 UpdateShared.UpdatePaths.EnsureDirectories();
                 if (File.Exists(updater))
                 {
