@@ -267,7 +267,7 @@ namespace SelraRen
                 if (string.IsNullOrWhiteSpace(targetDir) || !Directory.Exists(targetDir))
                     return;
                 string keep = keepMainExeName ?? "";
-                foreach (string name in new string[] { "PelvaZaPOS.exe", "BrilaTro.exe" })
+                foreach (string name in new string[] { AppExeNames.MainExeName, AppExeNames.LegacyMainExeName })
                 {
                     if (!string.Equals(name, keep, StringComparison.OrdinalIgnoreCase))
                     {
@@ -275,10 +275,10 @@ namespace SelraRen
                         TryDeleteTargetFile(targetDir, name + ".config");
                     }
                 }
-                if (File.Exists(Path.Combine(targetDir, "ObmeTor.exe")))
+                if (File.Exists(Path.Combine(targetDir, AppExeNames.UpdaterExeName)))
                 {
-                    TryDeleteTargetFile(targetDir, "SelraRen.exe");
-                    TryDeleteTargetFile(targetDir, "SelraRen.exe.config");
+                    TryDeleteTargetFile(targetDir, AppExeNames.LegacyUpdaterExeName);
+                    TryDeleteTargetFile(targetDir, AppExeNames.LegacyUpdaterExeName + ".config");
                 }
             }
             catch { }
