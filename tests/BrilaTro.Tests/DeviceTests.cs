@@ -171,6 +171,15 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void Pavo_report_is_taken_from_the_device_and_refused_when_its_certificate_is_not_the_pinned_one()
+        {
+            Assert.True(PavoSaleHelper.ExecuteReport(false, PavoRestIniSettings.Load()).Success);
+            var pinned = PavoRestIniSettings.Load();
+            pinned.CertificateThumbprint = "00112233445566778899AABBCCDDEEFF00112233";
+            Assert.False(PavoSaleHelper.ExecuteReport(false, pinned).Success);
+        }
+
+        [Fact]
         public void Pavo_refusal_shows_device_error()
         {
             using (var engine = new PavoRestSaleEngine())

@@ -320,7 +320,7 @@ namespace BrilaTro.Services.Pavo
             string url = scheme + "://" + (cfg.DeviceIp ?? "").Trim() + ":" + port.ToString(CultureInfo.InvariantCulture) + "/CreateReport";
 
             var handler = new HttpClientHandler();
-            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => true;
+            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => PavoRestCertificateValidator.Validate(cfg.DeviceIp, cfg.CertificateThumbprint, message, cert, chain, errors, out _);
 
             using (var http = new HttpClient(handler))
             {
@@ -420,7 +420,7 @@ namespace BrilaTro.Services.Pavo
             LogDiagnostic("[PAVO CheckPendingSale] Request JSON: " + json);
 
             var handler = new HttpClientHandler();
-            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => true;
+            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => PavoRestCertificateValidator.Validate(cfg.DeviceIp, cfg.CertificateThumbprint, message, cert, chain, errors, out _);
 
             using (var client = new HttpClient(handler))
             {
@@ -480,7 +480,7 @@ namespace BrilaTro.Services.Pavo
             string url = scheme + "://" + (cfg.DeviceIp ?? "").Trim() + ":" + port.ToString(CultureInfo.InvariantCulture) + "/CompleteSale";
 
             var handler = new HttpClientHandler();
-            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => true;
+            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => PavoRestCertificateValidator.Validate(cfg.DeviceIp, cfg.CertificateThumbprint, message, cert, chain, errors, out _);
 
             using (var client = new HttpClient(handler))
             {
