@@ -168,6 +168,7 @@ namespace BrilaTro.Tests
             var card = PavoSaleHelper.ExecuteSale(json, cfg, true);
             Assert.True(card.Success, card.Message + "\n" + _devices.Output);
             Assert.Equal("2", card.ReceiptNo);
+            Assert.NotEqual(0, PavoSaleHelper.CheckPendingSaleAsync("T-PAVO-1", cfg).Result.HttpStatus); // reached the configured port
         }
 
         [Fact]

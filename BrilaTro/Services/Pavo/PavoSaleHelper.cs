@@ -399,7 +399,7 @@ namespace BrilaTro.Services.Pavo
             }
 
             bool https = cfg != null && cfg.UseHttps;
-            int port = https ? PavoRestIniSettings.SuggestedHttpsPort : PavoRestIniSettings.SuggestedHttpPort;
+            int port = cfg.Port > 0 ? cfg.Port : (https ? PavoRestIniSettings.SuggestedHttpsPort : PavoRestIniSettings.SuggestedHttpPort);
             string scheme = https ? "https" : "http";
             string url = scheme + "://" + (cfg.DeviceIp ?? "").Trim() + ":" + port.ToString(CultureInfo.InvariantCulture) + "/CheckPendingSale";
             var root = new Dictionary<string, object>
@@ -475,7 +475,7 @@ namespace BrilaTro.Services.Pavo
             LogDiagnostic("[PAVO ExecuteSale] Request JSON: " + jsonBody);
 
             bool https = cfg != null && cfg.UseHttps;
-            int port = https ? PavoRestIniSettings.SuggestedHttpsPort : PavoRestIniSettings.SuggestedHttpPort;
+            int port = cfg.Port > 0 ? cfg.Port : (https ? PavoRestIniSettings.SuggestedHttpsPort : PavoRestIniSettings.SuggestedHttpPort);
             string scheme = https ? "https" : "http";
             string url = scheme + "://" + (cfg.DeviceIp ?? "").Trim() + ":" + port.ToString(CultureInfo.InvariantCulture) + "/CompleteSale";
 
