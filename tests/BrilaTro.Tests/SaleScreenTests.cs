@@ -132,6 +132,25 @@ namespace BrilaTro.Tests
             => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
         [Fact]
+        public void CardPanelGrowsWhenAWiderViewShowsPooledCardsAgain()
+        {
+            for (int i = 0; i < 28; i++)
+                Call("AddProduct", "t" + i, "Ürün " + i, 1m, null, System.Drawing.Color.Gray, null, 0m, null);
+            _form.Show();
+            var all = Get<IList>("_products");
+            var narrow = (IList)Activator.CreateInstance(all.GetType());
+            narrow.Add(all[0]);
+            Call("ApplyProductCardsVisibility", all);
+            Call("ApplyProductCardsVisibility", narrow);
+            Call("ApplyProductCardsVisibility", all);
+
+            // No card is new or hidden on the last pass, yet the panel must reach the lowest card.
+            var flow = Get<FlowLayoutPanel>("flowProducts");
+            Assert.Equal(30, flow.Controls.Cast<Control>().Count(c => c.Visible));
+            Assert.True(flow.Height >= flow.Controls.Cast<Control>().Max(c => c.Bottom), flow.Height + " < lowest card");
+        }
+
+        [Fact]
         public void CartTotalsApplyLineDiscountBasketDiscountAndServiceFee()
         {
             var settings = new AppSettingsService();
