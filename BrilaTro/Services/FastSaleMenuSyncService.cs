@@ -538,7 +538,18 @@ namespace BrilaTro.Services
             if (cloud == null || cloud.Groups == null || cloud.Groups.Count == 0)
                 return;
 
-            var left = ApplyCloudDocument(cloud, replaceMappedItems: false, deleteMissingMapped: false, keepLocalOnlyProducts: true, updateMappedMetadata: false);
+            // Only the pending products are retried; the rest of the cloud document would put back
+            // products the user has removed locally since.
+            var pendingOnly = new List<QuickMenuGroupDto>();
+            foreach (var cg in cloud.Groups)
+            {
+                if (cg == null)
+                    continue;
+                var pids = (cg.ProductIds ?? new List<Guid>()).FindAll(p => pending.Exists(u => u != null && u.GroupId == cg.Id && u.ProductId == p));
+                pendingOnly.Add(new QuickMenuGroupDto { Id = cg.Id, Name = cg.Name, Sort = cg.Sort, ProductIds = pids });
+            }
+
+            var left = ApplyCloudDocument(new QuickMenuDto { Exists = true, Revision = cloud.Revision, Groups = pendingOnly }, replaceMappedItems: false, deleteMissingMapped: false, keepLocalOnlyProducts: true, updateMappedMetadata: false);
             FastSaleMenuSyncState.SaveUnmatched(_settings, left);
             if (left.Count != pending.Count)
                 applied = true;

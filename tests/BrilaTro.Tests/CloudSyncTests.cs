@@ -173,6 +173,27 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void QuickMenu_PendingUnmatchedRetry_DoesNotPutBackAProductRemovedLocally()
+        {
+            const string Removed = "5b1f7a10-8d2c-4e8e-b0a4-000000000002";
+            Assert.True(FullSync().Success);
+            var menu = new FastSaleMenuSyncService(_settings);
+            Assert.True(menu.SyncInitialAsync().GetAwaiter().GetResult().Success);
+            FastSaleMenuSyncState.SaveUnmatched(_settings, new[] { new FastSaleUnmatchedProduct
+                { GroupId = Guid.Parse("f0e1d2c3-0000-4000-8000-000000000001"), ProductId = Guid.Parse("5b1f7a10-8d2c-4e8e-b0a4-000000000003") } });
+            using (var cn = LocalDbContext.CreateOpenConnection())
+                cn.Execute("DELETE FROM FastSaleItems WHERE ProductId = (SELECT Id FROM Products WHERE lower(CloudId) = @Removed)", new { Removed });
+            FastSaleMenuSyncState.MarkLocalChanged(_settings);
+
+            FastSaleMenuSyncResult live = menu.SyncLiveAsync().GetAwaiter().GetResult();
+
+            Assert.True(live.Success, live.Message);
+            using (var cn = LocalDbContext.CreateOpenConnection())
+                Assert.Equal(0, cn.ExecuteScalar<int>("SELECT COUNT(1) FROM FastSaleItems WHERE ProductId = (SELECT Id FROM Products WHERE lower(CloudId) = @Removed)", new { Removed }));
+            Assert.DoesNotContain(Removed, Send("api/pos-sync/quick-menu", null));
+        }
+
+        [Fact]
         public void DesktopUpdate_OffersNewerPackage_AndTheDownloadMatchesItsHash()
         {
             string package = Path.Combine(_dir, "cloud", "updates", "BrilaTro-9.9.9.zip");
