@@ -949,11 +949,10 @@ VALUES($n, $f, 1, $u)";
                 FastReport.Utils.Config.DesignerSettings.CustomSaveDialog += openSaveDialogHandler;
                 try
                 {
-                    // Design(true) opens the designer modally. After it closes, the report is
-                    // always written back to its own path through the temporary-file and backup
-                    // sequence, and the method returns true.
+                    // Design(true) opens the designer modally. The designer's own Save writes the
+                    // template, so nothing is written after it closes: edits discarded there stay
+                    // out of the file and the pre-edit ".bak" is kept. The method returns true.
                     report.Design(true);
-                    SafeSaveReport(report, path);
                     return true;
                 }
                 finally

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using BrilaTro.Data;
 using BrilaTro.Forms;
 using BrilaTro.Models;
@@ -36,6 +38,42 @@ namespace BrilaTro.Tests
             Assert.Contains("(ARMUT DEVECI)", text);
             Assert.Contains("12,50", text);
             Assert.Contains("34,75", text);
+        }
+
+        [Fact]
+        public void ShelfLabelDesigner_KeepsWhatItSaved_AndThePreEditBackup()
+        {
+            LocalDbContext.ConfigureDatabasePath(Path.Combine(Path.GetTempPath(), "brilatro-labels-" + Guid.NewGuid().ToString("N"), "pos.db"));
+            LocalDbInitializer.Initialize();
+            string name = "raf_tasarim_" + Guid.NewGuid().ToString("N") + ".frx";
+            string path = ReportDefinitionLocalService.ResolveTemplatePath(name);
+            ReportDefinitionLocalService.EnsureTemplateFile(name);
+            string before = File.ReadAllText(path);
+            string saved = before + "\n<!-- kaydedildi -->";
+            try
+            {
+                using (var timer = new Timer { Interval = 200 })
+                {
+                    timer.Tick += (_, __) =>
+                    {
+                        var designer = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.StartsWith("Tasarım"));
+                        if (designer == null) return;
+                        timer.Stop();
+                        File.WriteAllText(path, saved); // the designer's own Save
+                        designer.Close();
+                    };
+                    timer.Start();
+                    ReportDefinitionLocalService.OpenDesign(name);
+                }
+
+                Assert.Equal(saved, File.ReadAllText(path));
+                Assert.Equal(before, File.ReadAllText(path + ".bak"));
+            }
+            finally
+            {
+                File.Delete(path);
+                File.Delete(path + ".bak");
+            }
         }
 
         [Fact]
