@@ -1361,7 +1361,10 @@ ORDER BY c.Id;";
 
         /// <summary>
         /// A payment with a null SyncStatus counts as Pending. The left join leaves CloudCariId
-        /// null for a missing customer, which sends it down the customer-push path above.
+        /// null for a missing customer, which sends it down the customer-push path above. A
+        /// payment whose open queue row has a NextRetryAt in the future is skipped until that
+        /// time, and Failed payments come after Pending ones, so payments that keep failing do
+        /// not fill the 50 rows ahead of newer ones.
         /// </summary>
         private static List<PendingCollectionItem> LoadPendingCollectionItems(DateTime utcNow)
         {
@@ -1378,15 +1381,22 @@ SELECT col.CollectionId,
        cust.CloudCariId
 FROM CustomerCollections col
 LEFT JOIN Customers cust ON cust.Id = col.CustomerId
-WHERE IFNULL(col.SyncStatus,'Pending') IN ('Pending','Failed')
+WHERE (IFNULL(col.SyncStatus,'Pending') IN ('Pending','Failed')
    OR EXISTS (
         SELECT 1 FROM SyncQueue q
         WHERE q.EntityType = 'CustomerCollection'
           AND q.EntityId = col.CollectionId
           AND q.Status IN ('Pending','Failed')
           AND (q.NextRetryAt IS NULL OR q.NextRetryAt = '' OR q.NextRetryAt <= @NowIso)
+      ))
+  AND NOT EXISTS (
+        SELECT 1 FROM SyncQueue w
+        WHERE w.EntityType = 'CustomerCollection'
+          AND w.EntityId = col.CollectionId
+          AND w.Status IN ('Pending','Failed')
+          AND w.NextRetryAt IS NOT NULL AND w.NextRetryAt <> '' AND w.NextRetryAt > @NowIso
       )
-ORDER BY col.Id
+ORDER BY CASE WHEN IFNULL(col.SyncStatus,'Pending') = 'Failed' THEN 1 ELSE 0 END, col.Id
 LIMIT 50;";
                 return conn.Query<PendingCollectionItem>(sql, new { NowIso = utcNow.ToString("o", CultureInfo.InvariantCulture) }).ToList();
             }

@@ -123,6 +123,24 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void PaymentsOfACustomerTheCloudRefuses_DoNotHoldBackALaterPayment()
+        {
+            // The cloud refuses a customer without a name, so its payments never get a cloud id.
+            using (var cn = LocalDbContext.CreateOpenConnection())
+                cn.Execute("INSERT INTO Customers (Id, FullName, Balance) VALUES (8, '', 0);"
+                    + "INSERT INTO Customers (Id, FullName, Balance, CloudCariId) VALUES (7, 'Ahmet Yılmaz', 90, 'c3d4e5f6-0000-4000-8000-000000000001')");
+            for (int i = 0; i < 50; i++)
+                CustomerCollectionService.RecordCollection(8, "", 1m, "Cash", null, "Kasiyer", null, null, null);
+            CustomerCollectionService.RecordCollection(7, "Ahmet Yılmaz", 40m, "Cash", null, "Kasiyer", null, null, null);
+
+            new PosSyncClientService(_settings).SyncPendingSalesAsync().GetAwaiter().GetResult();
+            new PosSyncClientService(_settings).SyncPendingSalesAsync().GetAwaiter().GetResult();
+
+            using (var cn = LocalDbContext.CreateOpenConnection())
+                Assert.Equal("Synced", cn.ExecuteScalar<string>("SELECT SyncStatus FROM CustomerCollections WHERE CustomerId = 7"));
+        }
+
+        [Fact]
         public void RefusingLicenceServer_LocksStartupGate_AndPassiveFirmSuspends()
         {
             WorkPermitEvaluation expired = WorkPermitService.RunStartupGate(_settings);
