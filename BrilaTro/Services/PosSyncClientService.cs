@@ -17,11 +17,14 @@ namespace BrilaTro.Services
     {
         private readonly AppSettingsService _settings;
         /// <summary>
-        /// A single named semaphore with count 1 shared by every POS process in the same Windows
-        /// session ("Local\\" namespace). It is null when creation fails, and callers treat null as
-        /// "no cross-process lock available".
+        /// Set by ReleaseProcessSyncLock to let the thread that holds the named mutex release it.
+        /// The mutex is shared by every POS process in the same Windows session ("Local\\"
+        /// namespace). A mutex whose owner dies is abandoned and can be taken again, so a killed
+        /// process does not stop the others syncing. It can only be released by the thread that
+        /// took it, and the pass resumes on pool threads after its awaits, so a thread of its own
+        /// takes it, holds it until this is set and then releases it.
         /// </summary>
-        private static readonly Semaphore ProcessSyncSemaphore = CreateProcessSyncSemaphore();
+        private static ManualResetEventSlim _processSyncRelease;
         /// <summary>
         /// Process-wide run gate: 0 means idle, 1 means a pass is running. It is changed only
         /// through Interlocked calls.
@@ -44,38 +47,53 @@ namespace BrilaTro.Services
         }
 
         /// <summary>
-        /// Creates or opens the shared semaphore. Any failure, such as access denied, gives null,
-        /// and callers then run without the cross-process lock.
-        /// </summary>
-        private static Semaphore CreateProcessSyncSemaphore()
-        {
-            try
-            {
-                bool created;
-                return new Semaphore(1, 1, "Local\\BrilaTro.PosSalesSync.V2", out created);
-            }
-            catch
-            {
-                return null;
-            }
-        }
-
-        /// <summary>
-        /// Returns true when the lock is held, or when there is no working semaphore. It returns
-        /// false only when another holder keeps it for the full 5 seconds.
+        /// Returns true when the lock is held, or when the mutex cannot be created or waited on,
+        /// and callers then run without the cross-process lock. It returns false only when another
+        /// holder keeps it for the full 5 seconds.
         /// </summary>
         private static bool TryEnterProcessSyncLock()
         {
-            if (ProcessSyncSemaphore == null)
-                return true;
-            try
+            bool held = true;
+            var entered = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            var holder = new Thread(() =>
             {
-                return ProcessSyncSemaphore.WaitOne(TimeSpan.FromSeconds(5));
-            }
-            catch
-            {
-                return true;
-            }
+                try
+                {
+                    using (var mutex = new Mutex(false, "Local\\BrilaTro.PosSalesSync.V2"))
+                    {
+                        try
+                        {
+                            held = mutex.WaitOne(TimeSpan.FromSeconds(5));
+                        }
+                        catch (AbandonedMutexException)
+                        {
+                            // The previous owner ended without releasing it; this thread now owns it.
+                            held = true;
+                        }
+
+                        entered.Set();
+                        if (held)
+                        {
+                            release.Wait();
+                            mutex.ReleaseMutex();
+                        }
+                    }
+                }
+                catch
+                {
+                    // ignore
+                }
+                finally
+                {
+                    entered.Set();
+                }
+            });
+            holder.IsBackground = true;
+            holder.Start();
+            entered.Wait();
+            _processSyncRelease = release;
+            return held;
         }
 
         /// <summary>
@@ -86,8 +104,7 @@ namespace BrilaTro.Services
         {
             try
             {
-                if (ProcessSyncSemaphore != null)
-                    ProcessSyncSemaphore.Release();
+                _processSyncRelease?.Set();
             }
             catch
             {
@@ -141,7 +158,7 @@ WHERE q.EntityType = 'Sale'
 
         /// <summary>
         /// Entry point for one sync run. Only one run is active per process, guarded by _syncGate,
-        /// and per session, guarded by the named semaphore. A call that arrives while a run is
+        /// and per session, guarded by the named mutex. A call that arrives while a run is
         /// active does not wait. It leaves a wake signal in _syncWake and returns Skipped, and the
         /// active run, or the follow-up it schedules, picks up the work.
         /// </summary>
@@ -164,9 +181,9 @@ WHERE q.EntityType = 'Sale'
             var result = new PosSyncRunResult();
             try
             {
-                // This waits up to 5 seconds for the cross-process lock. If the semaphore could
-                // not be created, or WaitOne throws, TryEnterProcessSyncLock returns true and the
-                // pass runs without cross-process exclusion.
+                // This waits up to 5 seconds for the cross-process lock. If the mutex could not be
+                // created, or WaitOne throws, TryEnterProcessSyncLock returns true and the pass
+                // runs without cross-process exclusion.
                 namedLockHeld = TryEnterProcessSyncLock();
                 if (!namedLockHeld)
                 {
@@ -197,9 +214,8 @@ WHERE q.EntityType = 'Sale'
             }
             finally
             {
-                // The semaphore is released only if this call acquired it. Releasing a semaphore
-                // of count 1 that was not taken would throw, and ReleaseProcessSyncLock swallows
-                // that.
+                // The mutex is released only if this call acquired it. When the wait timed out,
+                // the holder thread has already ended without taking it.
                 if (namedLockHeld)
                     ReleaseProcessSyncLock();
 
