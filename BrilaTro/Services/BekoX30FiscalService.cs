@@ -747,20 +747,33 @@ namespace BrilaTro.Services
                 decimal qty = line.Quantity > 0 ? line.Quantity : 1m;
                 decimal lineTotal = line.LineTotal > 0 ? line.LineTotal : line.UnitPrice * qty;
                 // The unit price is derived from the line total so that the device total matches
-                // the line. For example, 10.00 for 3 units becomes 333 kuruş each.
+                // the line.
                 decimal unitPrice = qty == 0m ? lineTotal : lineTotal / qty;
+                long priceMinor = ToKurus(unitPrice);
+                // A whole quantity whose line total does not divide into kuruş goes out as two
+                // items: all units but one at the lower unit price, and the last unit carrying the
+                // remainder. For example, 10.00 for 3 units becomes 2 × 333 and 1 × 334 kuruş.
+                long lineMinor = ToKurus(lineTotal);
+                long lastUnitMinor = 0;
+                if (qty > 1m && qty == decimal.Truncate(qty) && lineMinor % (long)qty != 0)
+                {
+                    priceMinor = lineMinor / (long)qty;
+                    lastUnitMinor = lineMinor - priceMinor * ((long)qty - 1);
+                    qty -= 1m;
+                }
+
                 string safeName = (line.ProductName ?? "").Trim();
                 if (string.IsNullOrEmpty(safeName))
                 {
                     safeName = "-";
                 }
 
-                items.Add(new BekoItem
+                BekoItem item = new BekoItem
                 {
                     barcode = line.Barcode ?? "",
                     name = safeName,
                     pluNo = 0,
-                    price = (int)ToKurus(unitPrice),
+                    price = (int)priceMinor,
                     sectionNo = section.SectionNo,
                     taxPercent = section.TaxPercent,
                     type = 0,
@@ -769,7 +782,26 @@ namespace BrilaTro.Services
                     limit = 0,
                     quantity = ToQuantity(qty),
                     paymentType = 0
-                });
+                };
+                items.Add(item);
+                if (lastUnitMinor > 0)
+                {
+                    items.Add(new BekoItem
+                    {
+                        barcode = item.barcode,
+                        name = item.name,
+                        pluNo = 0,
+                        price = (int)lastUnitMinor,
+                        sectionNo = item.sectionNo,
+                        taxPercent = item.taxPercent,
+                        type = 0,
+                        unit = item.unit,
+                        vatID = item.vatID,
+                        limit = 0,
+                        quantity = ToQuantity(1m),
+                        paymentType = 0
+                    });
+                }
             }
 
             if (items.Count == 0)

@@ -115,6 +115,22 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void BekoX30CardSaleOfThreeUnitsForARoundTotalIsPaidInFull()
+        {
+            UseBrand("BEKOX30");
+            var service = BekoX30FiscalService.Instance;
+            // 20.00 for 3 units does not divide into kuruş; the items must still add up to 20.00.
+            var lines = new List<BekoSaleLine>
+            {
+                new BekoSaleLine { ProductName = "ELMA", Quantity = 3, UnitPrice = 6.67m, LineTotal = 20m, VatRate = 1 }
+            };
+
+            BekoX30FiscalResult sale = service.SendSale(lines, 0m, 20m, 20m);
+            Assert.True(sale.Success, sale.Message);
+            service.Disconnect();
+        }
+
+        [Fact]
         public void BekoX30ConnectNamesTheDeviceKeepsItsIdAndReportsTheState()
         {
             UseBrand("BEKOX30");
