@@ -485,8 +485,14 @@ namespace BrilaTro
             action();
         }
 
+        private static bool _cardSaleInProgress;
+
         private async void btnPayCard_Click(object sender, EventArgs e)
         {
+            // As for cash, this flag stops a second click from starting another card sale while
+            // the picker, the device wait or the awaits below pump messages. The finally block
+            // resets it on every exit.
+            if (_cardSaleInProgress) return;
             if (IsSaleOperationsBlocked()) return;
             if (!CurrentUserHasCardSalePermission())
             {
@@ -496,6 +502,9 @@ namespace BrilaTro
 
             if (!TryPrepareShiftForSale()) return;
 
+            _cardSaleInProgress = true;
+            try
+            {
             if (!PosAccountPickerForm.TryPick(this, out var posSel, out var posMsg))
             {
                 if (!string.IsNullOrWhiteSpace(posMsg))
@@ -512,6 +521,11 @@ namespace BrilaTro
                 return;
 
             SaveLocalSale("Card", posSelection: posSel, posAccountInfo: posMsg);
+            }
+            finally
+            {
+                _cardSaleInProgress = false;
+            }
         }
 
         /// <summary>Veresiye: the sale goes on the selected customer's account; without one the customer picker opens first.</summary>

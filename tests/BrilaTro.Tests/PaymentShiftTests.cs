@@ -112,6 +112,36 @@ namespace BrilaTro.Tests
         }
 
         [Fact]
+        public void ASecondCardClickWhileTheFirstCardSaleWaits_StartsNoSecondSale()
+        {
+            using (var cn = LocalDbContext.CreateOpenConnection())
+            using (var cmd = cn.CreateCommand())
+            {
+                cmd.CommandText = "INSERT INTO LocalPosAccounts (CloudId, AccountName) VALUES ('pa-1', 'Ziraat POS'), ('pa-2', 'Garanti POS')";
+                cmd.ExecuteNonQuery();
+            }
+            AddKola();
+            int maxOpen = 0;
+            bool clickedAgain = false;
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var open = Application.OpenForms.OfType<PosAccountPickerForm>().Where(f => f.Visible).ToList();
+                    maxOpen = Math.Max(maxOpen, open.Count);
+                    if (open.Count == 0) return;
+                    if (!clickedAgain) { clickedAgain = true; _form.BeginInvoke((Action)(() => Call("btnPayCard_Click", _form, EventArgs.Empty))); return; }
+                    foreach (var picker in open)
+                        typeof(PosAccountPickerForm).GetMethod("ConfirmSelection", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(picker, null);
+                };
+                timer.Start();
+                Call("btnPayCard_Click", _form, EventArgs.Empty);
+            }
+            Assert.Equal(1, maxOpen);
+            Assert.Equal(new[] { "Card|Card|25|Garanti POS|" }, Payments());
+        }
+
+        [Fact]
         public void CreditSaleRaisesTheCustomersDebt_AndACollectionLowersIt()
         {
             typeof(MainForm).GetField("_selectedCustomer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(_form, new CustomerService().GetById(7));
