@@ -806,6 +806,11 @@ namespace BrilaTro
                 return false;
             }
 
+            // The sale lock keeps the pay buttons from starting another sale while the loop
+            // below pumps messages.
+            EnterYazarkasaUiLock();
+            try
+            {
             using (var connectingForm = new YazarkasaConnectingForm("Paygo"))
             {
                 connectingForm.SetStatus("Nakit satış işlemi başlatılıyor...");
@@ -832,6 +837,11 @@ namespace BrilaTro
                 }
 
                 return true;
+            }
+            }
+            finally
+            {
+                LeaveYazarkasaUiLock();
             }
         }
 
@@ -888,6 +898,11 @@ namespace BrilaTro
                 return false;
             }
 
+            // The sale lock keeps the pay buttons from starting another sale while the loop
+            // below pumps messages.
+            EnterYazarkasaUiLock();
+            try
+            {
             using (var connectingForm = new YazarkasaConnectingForm("Paygo"))
             {
                 connectingForm.SetStatus("Kredi kartı işlemi başlatılıyor... Lütfen POS cihazını kontrol edin.");
@@ -911,6 +926,11 @@ namespace BrilaTro
                 }
 
                 return true;
+            }
+            }
+            finally
+            {
+                LeaveYazarkasaUiLock();
             }
         }
     }
