@@ -74,6 +74,11 @@ namespace BrilaTro
                 return false;
             }
 
+            // The sale lock keeps the pay buttons from starting another sale while the loop
+            // below pumps messages.
+            EnterYazarkasaUiLock();
+            try
+            {
             // The form is disposed on every exit, including the failure return inside this block.
             using (var wait = new YazarkasaConnectingForm("Paygo"))
             {
@@ -107,6 +112,11 @@ namespace BrilaTro
                         MessageBoxIcon.Exclamation);
                     return false;
                 }
+            }
+            }
+            finally
+            {
+                LeaveYazarkasaUiLock();
             }
 
             return true;
