@@ -28,7 +28,9 @@ namespace BrilaTro.Tests
 
         public PaymentShiftTests()
         {
-            LocalDbContext.ConfigureDatabasePath(Path.Combine(Path.GetTempPath(), "brilatro-pay-" + Guid.NewGuid().ToString("N"), "pos.db"));
+            string dir = Path.Combine(Path.GetTempPath(), "brilatro-pay-" + Guid.NewGuid().ToString("N"));
+            LocalDbContext.ConfigureDatabasePath(Path.Combine(dir, "pos.db"));
+            YazarkasaIniStore.ConfigureFilePathForTests(Path.Combine(dir, "yazarkasa.ini")); // no register
             LocalDbInitializer.Initialize();
             long group = new ProductGroupLocalService().InsertGroup("Genel", "G1", 0, true);
             new ProductLocalService().InsertProduct("Kola", "8690000000011", group, 25m, 20m, true);
